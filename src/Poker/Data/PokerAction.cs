@@ -1,0 +1,16 @@
+namespace LorlaVo.Poker.Data
+{
+    public enum PokerAction
+    {
+        /// <summary>
+        /// None is the default, meaning no action chosen.
+        /// </summary>
+        None,
+        Fold,
+        Check,
+        Call,
+        Bet,
+        Raise,
+        AllIn
+    }
+}
