@@ -1,0 +1,10 @@
+// Stand-in for Unity's Gizmos (engine not rebuilt): editor scene-view drawing; keeps the colour, draws nothing.
+namespace UnityEngine
+{
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static void DrawCube(Vector3 center, Vector3 size) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+    }
+}
