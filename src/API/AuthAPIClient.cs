@@ -41,7 +41,7 @@ namespace LorlaVo.API
         {
             APIResponse<AuthResponse> result = null;
             yield return PostRequest<TRequest, AuthResponse>(endpoint, body,
-                (APIResponse<AuthResponse> r) => { result = r; }, addAuthHeader: false);
+                (APIResponse<AuthResponse> r) => { result = r; }, includeAuth: false);
 
             if (result != null && result.statusCode == 428)
             {
@@ -59,7 +59,7 @@ namespace LorlaVo.API
                 setIntegrityToken(integrityToken ?? string.Empty);   // empty = tokenless retry
 
                 yield return PostRequest<TRequest, AuthResponse>(endpoint, body,
-                    (APIResponse<AuthResponse> r) => { result = r; }, addAuthHeader: false);
+                    (APIResponse<AuthResponse> r) => { result = r; }, includeAuth: false);
 
                 if (result != null && result.statusCode == 428)
                 {
@@ -105,7 +105,7 @@ namespace LorlaVo.API
                         OnLoginCompleted?.Invoke(false, response.message);
                     }
                 },
-                addAuthHeader: false
+                includeAuth: false
             );
         }
 
@@ -280,7 +280,7 @@ namespace LorlaVo.API
                         callback?.Invoke(false, null, response.message);
                     }
                 },
-                addAuthHeader: false);
+                includeAuth: false);
         }
 
         /// <summary>
@@ -309,7 +309,7 @@ namespace LorlaVo.API
                         OnForgotPasswordCompleted?.Invoke(false, response.message);
                     }
                 },
-                addAuthHeader: false
+                includeAuth: false
             );
         }
 

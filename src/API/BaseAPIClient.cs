@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
-using LorlaVo.Cache;
 using LorlaVo.Storage;
 using QuavovelConstants = LorlaVo.Utilities.Constants.QuavoVelConstants;
 using Constants = LorlaVo.Utilities.Constants;

@@ -71,7 +71,7 @@ namespace LorlaVo.API
                     // own text.
                     callback?.Invoke(false, null, response.message);
                 }
-            }, requiresAuth: false);
+            }, includeAuth: false);
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace LorlaVo.API
                         OnPurchaseError?.Invoke(response.message ?? "Claim failed");
                     }
                 }
-            }, requiresAuth: false);
+            }, includeAuth: false);
         }
 
         /// <summary>

@@ -108,7 +108,7 @@ namespace LorlaVo.API
                         OnError?.Invoke(message);
                     }
                 },
-                requiresAuth: false
+                includeAuth: false
             );
         }
     }

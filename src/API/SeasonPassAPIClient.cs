@@ -387,7 +387,7 @@ namespace LorlaVo.API
                     Log.E($"[SeasonPassAPI] Failed to claim milestone: {response.message}");
                     OnSeasonPassError?.Invoke(response.message ?? "Failed to claim milestone");
                 }
-            }, requiresAuth: false);
+            }, includeAuth: false);
         }
     }
 

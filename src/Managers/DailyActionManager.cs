@@ -69,7 +69,7 @@ namespace LorlaVo.Managers
 
         private string GetUserToken()
         {
-            var (token, _) = Storage.SecureStorage.LoadAuthTokens();
+            var (token, _, _) = Storage.SecureStorage.LoadAuthTokens();
             return token ?? "";
         }
 

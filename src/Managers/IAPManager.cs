@@ -573,7 +573,7 @@ namespace LorlaVo.Managers
             IAPLog($"Validating purchase with server: {productId}");
 
             // Get auth token
-            var (accessToken, _) = SecureStorage.LoadAuthTokens();
+            var (accessToken, _, _) = SecureStorage.LoadAuthTokens();
             // The request needs a bearer token. Without one the purchase is finished as not
             // confirmed and reported as failed before any network call.
             if (string.IsNullOrEmpty(accessToken))

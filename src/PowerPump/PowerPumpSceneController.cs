@@ -103,7 +103,7 @@ namespace LorlaVo.PowerPump
             {
                 // Only the first token is used; a missing or empty token leaves the game manager
                 // without one.
-                var (token, _) = Storage.SecureStorage.LoadAuthTokens();
+                var (token, _, _) = Storage.SecureStorage.LoadAuthTokens();
                 if (!string.IsNullOrEmpty(token))
                 {
                     gameManager.SetAuthToken(token);

@@ -100,7 +100,7 @@ namespace LorlaVo.UI
 
                 // The stored token is applied to both clients. Without a token they are still
                 // created, but with no user token set.
-                var (authToken, _) = SecureStorage.LoadAuthTokens();
+                var (authToken, _, _) = SecureStorage.LoadAuthTokens();
                 if (!string.IsNullOrEmpty(authToken))
                 {
                     avatarAPI.UserToken = authToken;

@@ -209,7 +209,7 @@ namespace LorlaVo.UI
                 personalizationTokens["{playerName}"] = response.personalization.playerName ?? "Player";
                 personalizationTokens["{chipBalance}"] = FormatNumber(response.personalization.chipBalance);
                 personalizationTokens["{gemBalance}"] = FormatNumber(response.personalization.gemBalance);
-                personalizationTokens["{streakCount}"] = UtilitiesManager.FormatNumber(response.personalization.streakCount, decimalPrecision: 4);
+                personalizationTokens["{streakCount}"] = UtilitiesManager.FormatNumber(response.personalization.streakCount, decimals: 4);
             }
 
             // Build message queue
@@ -322,7 +322,7 @@ namespace LorlaVo.UI
 
         private string FormatNumber(long value)
         {
-            return UtilitiesManager.FormatNumber(value, decimalPrecision: 4);
+            return UtilitiesManager.FormatNumber(value, decimals: 4);
         }
 
         private void StartScrolling()

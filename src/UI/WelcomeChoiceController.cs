@@ -181,12 +181,12 @@ namespace LorlaVo.UI
             {
                 // Switching from another track loops with no fade; starting from silence fades in
                 // but plays once.
-                AudioManager.Instance.PlayMusic("registration_music", loop: true, fadeIn: false);
+                AudioManager.Instance.PlayMusic("registration_music", fadeIn: false);
             }
             else
             {
                 // Start registration music
-                AudioManager.Instance.PlayMusic("registration_music", loop: false, fadeIn: true);
+                AudioManager.Instance.PlayMusic("registration_music", fadeIn: true);
             }
         }
 

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using TMPro;
 using LorlaVo.Managers;
-using LorlaVo.Audio;
 using LorlaVo.Utilities;
 
 namespace LorlaVo.UI

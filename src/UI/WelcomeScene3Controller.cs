@@ -268,10 +268,10 @@ namespace LorlaVo.UI
             {
                 // Start animation sequence with actual balance numbers (not 0 to 0)
                 atmDisplay.DisplayTransaction(
-                    previousChips: 0L,
-                    previousGems: 0L,
-                    newChips: chips,
-                    newGems: gems
+                    currentChips: 0L,
+                    currentFlash: 0L,
+                    creditChips: chips,
+                    creditFlash: gems
                 );
             }
             else

@@ -47,7 +47,7 @@ namespace LorlaVo.Blackjack.Audio
         {
             if (AudioManager.Instance != null)
             {
-                AudioManager.Instance.PlayMusic(MUSIC, loop: false);
+                AudioManager.Instance.PlayMusic(MUSIC);
             }
         }
 

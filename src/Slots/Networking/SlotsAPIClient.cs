@@ -141,7 +141,7 @@ namespace LorlaVo.Slots.Networking
                     Log.E($"[SlotsAPIClient] {error}");
                     OnError?.Invoke(error);
                 }
-            }, showErrorPanel: false);
+            });
         }
 
         private IEnumerator GetSpinStatusCoroutine(string requestId, Action<SlotsSpinResponse> onFound, Action onNotFound, Action<string> onError)

@@ -580,7 +580,7 @@ public class SeatChipController : MonoBehaviour
 
     private string FormatChips(long chips)
     {
-        return UtilitiesManager.FormatNumber(chips, maximumFractionDigits: 4);
+        return UtilitiesManager.FormatNumber(chips, decimals: 4);
 
     }
 	/// <summary>
@@ -616,7 +616,7 @@ public class SeatChipController : MonoBehaviour
         }
         else
         {
-            return UtilitiesManager.FormatNumber(amount, maximumFractionDigits: 4);  // Small numbers - no abbreviation
+            return UtilitiesManager.FormatNumber(amount, decimals: 4);  // Small numbers - no abbreviation
         }
     }
 }
