@@ -636,7 +636,7 @@ namespace LorlaVo.Blackjack
             {
                 // Dealer cards are placed without animation. The card-deal sound below is the only
                 // cue for this deal.
-                dealerController.SetHand(new List<Card>(evt.dealerCards), animate: false);
+                dealerController.SetHand(new List<Card>(evt.dealerCards));
             }
 
             // Set active hand
@@ -1200,13 +1200,13 @@ namespace LorlaVo.Blackjack
                     if (dealerController != null && dealerController.IsAnimating())
                     {
                         // Only the latest Betting change is kept, and it is always run with the
-                        // delay once the dealer finishes, even when the old phase was Init.
+                        // delay once the dealer finishes, even when the old phase was Waiting.
                         pendingBettingPhaseChange = evt;
                         return;
                     }
                     
                     // Dealer is idle, process immediately
-                    if (evt.oldPhase == GamePhase.Init)
+                    if (evt.oldPhase == GamePhase.Waiting)
                     {
                         ProcessBettingPhaseChange();
                     }
@@ -1327,20 +1327,21 @@ namespace LorlaVo.Blackjack
 
         private void HandleSplitComplete(BlackjackSplitCompleteMessage msg)
         {
-            // Fewer than two hands in the message leaves both slots unchanged.
-            if (multiHandManager != null && msg.hands != null && msg.hands.Length >= 2)
+            // A message that does not reach both hand indices leaves both slots unchanged.
+            if (multiHandManager != null && msg.hands != null
+                && msg.hands.Length > Math.Max(msg.originalHandIndex, msg.newHandIndex))
             {
                 // Clear existing cards in both slots
                 multiHandManager.ClearHand(msg.originalHandIndex);
                 multiHandManager.ClearHand(msg.newHandIndex);
 
-                // Set first hand cards in original position
-                var hand0Cards = new List<Card>(msg.hands[0]);
-                multiHandManager.SetHand(msg.originalHandIndex, hand0Cards);
+                // Set original hand cards in original position
+                var originalCards = new List<Card>(msg.hands[msg.originalHandIndex]);
+                multiHandManager.SetHand(msg.originalHandIndex, originalCards);
 
-                // Set second hand cards in new position
-                var hand1Cards = new List<Card>(msg.hands[1]);
-                multiHandManager.SetHand(msg.newHandIndex, hand1Cards);
+                // Set new hand cards in new position
+                var newCards = new List<Card>(msg.hands[msg.newHandIndex]);
+                multiHandManager.SetHand(msg.newHandIndex, newCards);
 
                 // Update bets (both hands have same bet as original)
                 long originalBet = gameManager.GetBet(msg.originalHandIndex);
@@ -1462,7 +1463,7 @@ namespace LorlaVo.Blackjack
 
             // Get auth token from secure storage
             var tokens = Storage.SecureStorage.LoadAuthTokens();
-            string authToken = tokens.accessToken;
+            string authToken = tokens.userToken;
 
             if (!string.IsNullOrEmpty(authToken))
             {

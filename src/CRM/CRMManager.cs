@@ -116,10 +116,10 @@ namespace LorlaVo.CRM
 
             // Load auth tokens from secure storage
             var tokens = SecureStorage.LoadAuthTokens();
-            _apiClient.UserToken = tokens.UserToken;
-            _apiClient.RefreshToken = tokens.RefreshToken;
-            _authAPIClient.UserToken = tokens.UserToken;
-            _authAPIClient.RefreshToken = tokens.RefreshToken;
+            _apiClient.UserToken = tokens.userToken;
+            _apiClient.RefreshToken = tokens.refreshToken;
+            _authAPIClient.UserToken = tokens.userToken;
+            _authAPIClient.RefreshToken = tokens.refreshToken;
 
             // Subscribe to API responses
             _apiClient.OnMessagesReceived.AddListener(HandleMessagesReceived);
@@ -209,10 +209,10 @@ namespace LorlaVo.CRM
             var tokens = SecureStorage.LoadAuthTokens();
             // Tokens are reloaded here because they are written to storage at login, after Start
             // may already have read empty ones.
-            _apiClient.UserToken = tokens.UserToken;
-            _apiClient.RefreshToken = tokens.RefreshToken;
-            _authAPIClient.UserToken = tokens.UserToken;
-            _authAPIClient.RefreshToken = tokens.RefreshToken;
+            _apiClient.UserToken = tokens.userToken;
+            _apiClient.RefreshToken = tokens.refreshToken;
+            _authAPIClient.UserToken = tokens.userToken;
+            _authAPIClient.RefreshToken = tokens.refreshToken;
             LoadMessages();
             // Runs after LoadMessages; if the trigger reports new messages, its handler loads
             // again.
@@ -647,7 +647,7 @@ namespace LorlaVo.CRM
 
             // Ensure auth tokens are loaded before making the request
             var tokens = SecureStorage.LoadAuthTokens();
-            if (string.IsNullOrEmpty(tokens.UserToken))
+            if (string.IsNullOrEmpty(tokens.userToken))
             {
                 // No auth token yet — user hasn't logged in. Skip refresh to avoid "Authentication required" error.
                 Log.W("CRMManager: User-data refresh skipped (no auth token yet)");
@@ -655,8 +655,8 @@ namespace LorlaVo.CRM
             }
 
             // Make sure the auth client has the latest tokens
-            _authAPIClient.UserToken = tokens.UserToken;
-            _authAPIClient.RefreshToken = tokens.RefreshToken;
+            _authAPIClient.UserToken = tokens.userToken;
+            _authAPIClient.RefreshToken = tokens.refreshToken;
 
             // The timestamp is set only once a request is really sent, so a skip for a missing
             // token does not start the cooldown.

@@ -204,18 +204,18 @@ namespace LorlaVo.Monetization
             controller.ShowWithCountdownAndTwoButtons(
                 message ?? "Empty stack. Happens to everyone in Galbeza, sooner or later.",
                 COUNTDOWN_SECONDS,
-                onTimeout: () => resolve("offer_dismissed"),
-                leftButtonText: "GET CHIPS",
-                onLeftClick: () =>
+                onCountdownComplete: () => resolve("offer_dismissed"),
+                buttonLabel: "GET CHIPS",
+                onButtonClick: () =>
                 {
                     // Resolving first destroys the popup and releases the slot before the store
                     // overlay opens. It also logs offer_tapped ahead of store_opened.
                     resolve("offer_tapped");
                     OpenPurchaseStore("rebuy_prompt");
                 },
-                rightButtonText: "NOT NOW",
-                onRightClick: () => resolve("offer_dismissed"),
-                countdownTextFormat: "{0}s"
+                secondaryLabel: "NOT NOW",
+                onSecondaryClick: () => resolve("offer_dismissed"),
+                countdownFormat: "{0}s"
             );
             return true;
         }

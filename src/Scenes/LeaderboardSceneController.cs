@@ -108,16 +108,16 @@ namespace LorlaVo.Scenes
         {
             if (AudioManager.Instance != null)
             {
-                // Ambience is restarted, and music stopped, only when casinoambience1 is not
+                // Ambience is restarted, and music stopped, only when casino_ambience1 is not
                 // already playing. Coming back from a scene that plays it keeps the track going
                 // with no fade or restart.
-                if (!(AudioManager.Instance.IsAmbiencePlaying() && AudioManager.Instance.GetCurrentAmbienceTrack() == "casinoambience1"))
+                if (!(AudioManager.Instance.IsAmbiencePlaying() && AudioManager.Instance.GetCurrentAmbienceTrack() == "casino_ambience1"))
                 {
                     if (AudioManager.Instance.IsMusicPlaying())
                     {
                         AudioManager.Instance.StopMusic();
                     }
-                    AudioManager.Instance.PlayAmbience("casinoambience1", fade: true);
+                    AudioManager.Instance.PlayAmbience("casino_ambience1", fadeIn: true);
                 }
             }
 

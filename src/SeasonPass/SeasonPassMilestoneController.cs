@@ -6,6 +6,107 @@ using TMPro;
 
 namespace LorlaVo.SeasonPass
 {
+    /// <summary>
+    /// One milestone in the legacy scrolling season pass (spawned by
+    /// SeasonPassMilestoneLayoutManager): its number, required AP, rewards and claim state.
+    /// </summary>
+    public class SeasonPassMilestoneController : MonoBehaviour
+    {
+        [Header("Milestone Info")]
+        [SerializeField] private TextMeshProUGUI milestoneNumberText;
+        [SerializeField] private TextMeshProUGUI requiredPointsText;
+        [SerializeField] private TextMeshProUGUI rewardsText;
+
+        [Header("Track Type Background")]
+        [SerializeField] private Image backgroundImage;
+        [SerializeField] private Sprite basicTrackBackgroundSprite;
+        [SerializeField] private Sprite insideTrackBackgroundSprite;
+
+        [Header("State Visuals")]
+        [SerializeField] private TextMeshProUGUI stateText;
+        [SerializeField] private GameObject lockedOverlay;
+        [SerializeField] private CanvasGroup canvasGroup;
+
+        private MilestoneData milestoneData;
+        private bool hasInsideTrack;
+
+        /// <summary>
+        /// Shows a milestone; the Inside Track flag decides whether its premium track is open.
+        /// </summary>
+        public void Initialize(MilestoneData data, bool playerHasInsideTrack)
+        {
+            milestoneData = data;
+            hasInsideTrack = playerHasInsideTrack;
+
+            if (milestoneNumberText != null)
+                milestoneNumberText.text = data.milestoneNumber.ToString();
+
+            if (requiredPointsText != null)
+                requiredPointsText.text = $"{data.requiredPoints} AP";
+
+            if (rewardsText != null)
+                rewardsText.text = FormatRewards(data.rewards);
+
+            if (backgroundImage != null)
+            {
+                Sprite sprite = data.trackType == TrackType.InsideTrack ? insideTrackBackgroundSprite : basicTrackBackgroundSprite;
+                if (sprite != null) backgroundImage.sprite = sprite;
+            }
+
+            UpdateClaimState(data.claimState);
+        }
+
+        /// <summary>
+        /// Shows a new claim state and writes it into the milestone's data.
+        /// </summary>
+        public void UpdateClaimState(ClaimState state)
+        {
+            bool lockedForUser = false;
+            if (milestoneData != null)
+            {
+                milestoneData.claimState = state;
+                lockedForUser = milestoneData.isLockedForUser ||
+                                (milestoneData.trackType == TrackType.InsideTrack && !hasInsideTrack);
+            }
+
+            if (lockedOverlay != null)
+                lockedOverlay.SetActive(state == ClaimState.Locked || lockedForUser);
+
+            if (stateText != null)
+            {
+                switch (state)
+                {
+                    case ClaimState.Locked:
+                        stateText.text = "LOCKED";
+                        break;
+                    case ClaimState.Available:
+                        stateText.text = lockedForUser ? "INSIDE TRACK" : "READY";
+                        break;
+                    case ClaimState.Claimed:
+                        stateText.text = "CLAIMED";
+                        break;
+                }
+            }
+
+            // Claimed milestones are dimmed.
+            if (canvasGroup != null)
+                canvasGroup.alpha = state == ClaimState.Claimed ? 0.5f : 1f;
+        }
+
+        private static string FormatRewards(List<RewardData> rewards)
+        {
+            if (rewards == null || rewards.Count == 0) return "";
+
+            var parts = new List<string>();
+            foreach (RewardData reward in rewards)
+            {
+                if (reward == null) continue;
+                parts.Add($"{LorlaVo.Managers.UtilitiesManager.FormatNumber(reward.amount)} {reward.type}");
+            }
+            return string.Join("\n", parts);
+        }
+    }
+
     [System.Serializable]
     public class SeasonPassData
     {

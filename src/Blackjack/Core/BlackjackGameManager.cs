@@ -567,17 +567,17 @@ namespace LorlaVo.Blackjack.Core
             int newIndex = msg.newHandIndex;
 
             // Copy split data into the hand slots (PRD 02 §4.2)
-            if (msg.hands != null && msg.hands.Length >= 2)
+            if (msg.hands != null && msg.hands.Length > Math.Max(originalIndex, newIndex))
             {
-                // First hand (original) → slot originalHandIndex
-                playerHands[originalIndex] = new List<Card>(msg.hands[0]);
+                // Original hand → slot originalHandIndex
+                playerHands[originalIndex] = new List<Card>(msg.hands[originalIndex]);
                 // The split message carries only cards, so both values are recalculated locally
                 // rather than taken from the server.
                 handValues[originalIndex] = BlackjackHandEvaluator.CalculateHandValue(playerHands[originalIndex]);
                 activeHands[originalIndex] = true;
 
-                // Second hand → slot newHandIndex
-                playerHands[newIndex] = new List<Card>(msg.hands[1]);
+                // New hand → slot newHandIndex
+                playerHands[newIndex] = new List<Card>(msg.hands[newIndex]);
                 handValues[newIndex] = BlackjackHandEvaluator.CalculateHandValue(playerHands[newIndex]);
                 activeHands[newIndex] = true;
 

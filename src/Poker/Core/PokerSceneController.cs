@@ -204,7 +204,7 @@ namespace LorlaVo.Poker.Core
                     }
 
                     // Play poker ambience and loop
-                    AudioManager.Instance.PlayAmbience("poker_ambience", loop: true);
+                    AudioManager.Instance.PlayAmbience("poker_ambience");
                 }
             }
         }
@@ -944,7 +944,7 @@ namespace LorlaVo.Poker.Core
                     isShowingReconnectionUI = false;
                     NavigateToMainHub();
                 },
-                buttonText: "Return to Lobby",
+                buttonLabel: "Return to Lobby",
                 onButtonClick: () =>
                 {
                     // User chose to leave immediately
@@ -1371,7 +1371,7 @@ namespace LorlaVo.Poker.Core
                     isShowingBustTimerUI = false;
                     bustTimerNotification = null;
                 },
-                buttonText: "Add Chips",
+                buttonLabel: "Add Chips",
                 onButtonClick: () =>
                 {
                     // Open the add chips overlay
@@ -1379,8 +1379,8 @@ namespace LorlaVo.Poker.Core
                     bustTimerNotification = null;
                     OpenAddChipsUI();
                 },
-                button2Text: "Leave Table",
-                onButton2Click: () =>
+                secondaryLabel: "Leave Table",
+                onSecondaryClick: () =>
                 {
                     // Dismiss countdown UI, then explicitly leave on user action.
                     isShowingBustTimerUI = false;
@@ -1971,7 +1971,7 @@ namespace LorlaVo.Poker.Core
             }
 
             // Update hole cards with face-up data
-            seatControllers[displaySeat].UpdateHoleCardsDirectly(msg.holeCards, faceUp: true);
+            seatControllers[displaySeat].UpdateHoleCardsDirectly(msg.holeCards, showFaceUp: true);
 
             // Raise hole cards for showdown reveal
             seatControllers[displaySeat].RaiseHoleCardsForShowdown();

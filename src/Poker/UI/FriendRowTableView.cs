@@ -1,6 +1,5 @@
 using System;
 using LorlaVo.API;
-using LorlaVo.Soni;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

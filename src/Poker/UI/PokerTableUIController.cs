@@ -751,7 +751,7 @@ namespace LorlaVo.Poker.UI
             }
 
             // Update my own seat's cards directly
-            seatControllers[displaySeat].UpdateHoleCardsDirectly(msg.cards, animate: true);
+            seatControllers[displaySeat].UpdateHoleCardsDirectly(msg.cards, showFaceUp: true);
         }
 
         private void HandlePlayerSitOutChanged(int serverSeatIndex, bool isSittingOut)

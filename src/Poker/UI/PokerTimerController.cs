@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using TMPro;
 using LorlaVo.Poker.Core;
 using LorlaVo.Managers;
-using LorlaVo.Models.Poker;
 
 namespace LorlaVo.Poker.UI
 {

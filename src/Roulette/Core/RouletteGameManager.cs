@@ -408,10 +408,13 @@ namespace LorlaVo.Roulette.Core
             {
                 if (EventBus.Instance != null)
                 {
+                    // As with UndoLastBet, the event's bet carries the amount removed, not the
+                    // amount left on the spot.
+                    var removedChip = new RouletteBet { type = bet.type, numbers = (int[])bet.numbers?.Clone(), column = bet.column, dozen = bet.dozen, amount = chipValue, boardPosition = bet.boardPosition };
                     EventBus.Instance.TriggerRouletteBetRemoved(
                         new EventBus.RouletteBetRemovedEvent
                         {
-                            bet = bet,
+                            bet = removedChip,
                             totalBetAmount = gameState.totalBetAmount,
                             betCount = gameState.currentBets.Count
                         });
@@ -851,7 +854,7 @@ namespace LorlaVo.Roulette.Core
             StartCoroutine(TrackDailyTasksDeferred(response.result));
         }
 
-        private System.Collections.IEnumerator TrackDailyTasksDeferred(RouletteSpinResultData result)
+        private System.Collections.IEnumerator TrackDailyTasksDeferred(RouletteSpinResult result)
         {
             yield return null; // Wait one frame
             

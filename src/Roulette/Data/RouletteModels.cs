@@ -40,7 +40,7 @@ namespace LorlaVo.Roulette.Data
         public bool success;
         public int gameId;
         public string sessionId;
-        public RouletteSpinResultData result;
+        public RouletteSpinResult result;
         /// <summary>
         /// Balance after the spin as reported by the server, rather than one derived on the client.
         /// </summary>
@@ -49,10 +49,10 @@ namespace LorlaVo.Roulette.Data
     }
     
     /// <summary>
-    /// Spin result data from API
+    /// Spin result data from API; also kept as the game state's last result
     /// </summary>
     [Serializable]
-    public class RouletteSpinResultData
+    public class RouletteSpinResult
     {
         public int winningNumber;
         public string winningNumberDisplay;

@@ -104,7 +104,7 @@ namespace LorlaVo.UI.Promotions
             {
                 // The list is assumed to be in order, so the first Locked entry is the next goal.
                 // Its lower bound is the previous entry's requirement.
-                if (milestones[i].claimState == MilestoneClaimState.Locked)
+                if (milestones[i].claimState == ClaimState.Locked)
                 {
                     targetMilestone = milestones[i].milestoneNumber;
                     targetAP = milestones[i].requiredPoints;

@@ -121,12 +121,12 @@ namespace LorlaVo.UI.Promotions
                 isPurchasing = true;
                 if (buyButton != null) buyButton.interactable = false;
 
-                // onSuccess is null, so on desktop only failure resets isPurchasing. Hiding the
+                // onLaunched is null, so on desktop only failure resets isPurchasing. Hiding the
                 // panel after a desktop purchase relies on HandleUserDataUpdated.
                 DesktopPurchaseManager.Instance.StartCheckout(
                     productId: PRODUCT_ID,
-                    onSuccess: null,
-                    onFailure: (string errorMsg) =>
+                    onLaunched: null,
+                    onError: (string errorMsg) =>
                     {
                         Log.E($"[WelcomeBundle4999] Desktop checkout failed: {errorMsg}");
                         isPurchasing = false;

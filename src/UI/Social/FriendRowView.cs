@@ -84,7 +84,7 @@ namespace LorlaVo.UI.Social
             string displayName = entry.User != null ? entry.User.display_name : $"User {entry.user_id}";
             var avatarData = entry.User != null ? entry.User.AvatarDict : null;
 
-            SetCommon(displayName, avatarData, status: null, gameType: null, showStatus: false);
+            SetCommon(displayName, avatarData, rawStatus: null, gameType: null, showStatus: false);
             SetGroups(RowType.IncomingRequest);
 
             // Callbacks read pendingData at click time, so they always act on the row's latest
@@ -116,7 +116,7 @@ namespace LorlaVo.UI.Social
             string displayName = entry.Friend != null ? entry.Friend.display_name : $"User {entry.friend_id}";
             var avatarData = entry.Friend != null ? entry.Friend.AvatarDict : null;
 
-            SetCommon(displayName, avatarData, status: null, gameType: null, showStatus: false);
+            SetCommon(displayName, avatarData, rawStatus: null, gameType: null, showStatus: false);
             SetGroups(RowType.OutgoingRequest);
 
             // SetCommon hid the status line; it is turned back on here only to show the fixed

@@ -416,7 +416,7 @@ namespace LorlaVo.UI.Social
                 // cleared rather than left on the loading placeholder.
                 if (keys != null && i < keys.Length && index.TryGetValue(keys[i], out StatSlot slot))
                 {
-                    cells[i].Bind(slot);
+                    cells[i].Bind(slot, null);
                 }
                 else
                 {
