@@ -1,0 +1,59 @@
+// Stand-in for the game's server (not rebuilt): one ASP.NET Core process, state in memory, bound to
+// 127.0.0.1 on APIConfig's default port 3000 (src/API/APIConfig.cs), or on the port given with
+// `--port N` (`--port 0` picks a free one). Prints `listening on http://127.0.0.1:N` once it
+// accepts connections. Each area maps its own routes from a Map...(app, state) method in its file.
+//
+// Optional: --min-client-version V (older X-App-Version headers get 403 UPDATE_REQUIRED, as
+// BaseAPIClient.FlagIfUpdateRequired reads it), --latest-client-version V and --update-url URL
+// (auth/user then carries client_update for older clients).
+using System.Net;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using GameServer;
+
+var state = new ServerState();
+int port = 3000;
+for (int i = 0; i < args.Length; i++)
+{
+    string Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException($"{args[i]} needs a value");
+    switch (args[i])
+    {
+        case "--port": port = int.Parse(Next()); break;
+        case "--min-client-version": state.MinClientVersion = Version.Parse(Next()); break;
+        case "--latest-client-version": state.LatestClientVersion = Version.Parse(Next()); break;
+        case "--update-url": state.ClientUpdateUrl = Next(); break;
+        default: Console.Error.WriteLine($"unknown argument {args[i]}"); return 2;
+    }
+}
+
+var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });
+builder.Logging.ClearProviders();
+builder.Logging.AddSimpleConsole().SetMinimumLevel(LogLevel.Warning);
+builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
+
+var app = builder.Build();
+app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(30) });
+
+// Version gate: a client older than --min-client-version is refused on every path.
+app.Use(async (ctx, next) =>
+{
+    if (state.MinClientVersion != null && Version.TryParse(ctx.Request.Headers["X-App-Version"].ToString(), out var v) && v < state.MinClientVersion)
+    {
+        await ServerState.Error(403, "A newer version of the game is required. Please update.", "UPDATE_REQUIRED").ExecuteAsync(ctx);
+        return;
+    }
+    await next(ctx);
+});
+
+Accounts.MapAccounts(app, state);
+Stats.MapStats(app, state);
+Sockets.MapSockets(app, state);
+
+// Any other path: a JSON 404 the clients can read (BaseAPIClient takes "message").
+app.MapFallback(() => ServerState.Error(404, "Not found"));
+
+await app.StartAsync();
+var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+Console.WriteLine($"listening on http://127.0.0.1:{new Uri(address).Port}");
+await app.WaitForShutdownAsync();
+return 0;
