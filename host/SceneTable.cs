@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using LorlaVo.Authentication;
 using LorlaVo.Managers;
+using LorlaVo.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -21,6 +22,22 @@ namespace LorlaVo.Host
         public static readonly Dictionary<string, Type[]> Scenes = new Dictionary<string, Type[]>
         {
             ["LoginScene"] = new[] { typeof(EventBus), typeof(WebSocketManager), typeof(LoginSceneController) },
+            ["WelcomeChoice"] = new[] { typeof(WelcomeChoiceController) },
+            ["WelcomeScene1"] = new[] { typeof(WelcomeScene1Controller) },
+            ["NewspaperIntro"] = new[] { typeof(NewspaperIntroController) },
+            ["VideoIntro"] = new[] { typeof(VideoIntroController) },
+            ["WelcomeScene2"] = new[] { typeof(WelcomeScene2Controller) },
+            ["WelcomeAvatarSelection"] = new[] { typeof(WelcomeSceneAvatarSelectionController) },
+            ["WelcomeScene3"] = new[] { typeof(WelcomeScene3Controller) },
+            ["MainHub"] = new[] { typeof(MainHubController), typeof(AccountDeletionController) },
+            ["PlayerPersonalisationScene"] = new[] { typeof(PlayerPersonalisationSceneController) },
+        };
+
+        /// <summary>The prefabs that scenes refer to, by the name of the field that holds them, with the components each holds.</summary>
+        public static readonly Dictionary<string, Type[]> Prefabs = new Dictionary<string, Type[]>
+        {
+            ["skipIntroOverlayPrefab"] = new[] { typeof(SkipIntroController) },
+            ["editNamePopupPrefab"] = new[] { typeof(EditNamePopup) },
         };
 
         /// <summary>Makes this table the engine's scene source and asks for the scene (it opens on the next frame).</summary>
@@ -38,6 +55,7 @@ namespace LorlaVo.Host
                 return;
             }
             new Wiring().Place(types);
+            Debug.Log($"[Host] Scene {scene} opened");
         }
 
         private sealed class Wiring
@@ -89,7 +107,7 @@ namespace LorlaVo.Host
                 }
                 if (typeof(ScriptableObject).IsAssignableFrom(type))
                     return Resources.Load(type.Name, type) ?? (type.IsAbstract ? null : ScriptableObject.CreateInstance(type));
-                if (type == typeof(GameObject)) return Child(name, owner).gameObject;
+                if (type == typeof(GameObject)) return Prefab(Child(name, owner).gameObject, name, depth);
                 if (typeof(Transform).IsAssignableFrom(type)) return Child(name, owner);
                 if (typeof(Component).IsAssignableFrom(type))
                 {
@@ -103,6 +121,13 @@ namespace LorlaVo.Host
                     return c;
                 }
                 return Resources.Load(name, type);
+            }
+
+            private GameObject Prefab(GameObject go, string name, int depth)
+            {
+                if (Prefabs.TryGetValue(name, out var components))
+                    foreach (var type in components) Fill(go.AddComponent(type), go, depth + 1);
+                return go;
             }
 
             // A referenced object is a child of the object that refers to it; a prefab sits under an inactive holder,
