@@ -168,6 +168,7 @@ namespace LorlaVo.API
                     else
                     {
                         LorlaVo.Utilities.Log.E($"[Auth] Failed to get user data: {response.message}");
+                        OnUserDataReceived?.Invoke(null);
                     }
                 }
             );

@@ -101,6 +101,7 @@ namespace UnityEngine
                 bool moved;
                 try { moved = top.MoveNext(); }
                 catch (Exception e) { Debug.LogException(e); Finish(co); return; }
+                if (co.done) return; // the coroutine stopped itself (StopCoroutine / StopAllCoroutines from its own body)
                 if (!moved)
                 {
                     co.stack.Pop();

@@ -1,6 +1,6 @@
 // Stand-in for Unity's UnityEngine.Resources (engine not rebuilt): a ScriptableObject asset is read from
 // Resources/<path>.json beside the program (null when there is none, as for a missing asset); art (sprites,
-// textures, audio, materials, fonts, prefabs) is a blank placeholder named after the path, as the game
+// textures, audio, video clips, materials, fonts, prefabs) is a blank placeholder named after the path, as the game
 // expects its art to exist. Each path gives the same object until it is destroyed, as in Unity.
 using System;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ namespace UnityEngine
         private static readonly HashSet<string> ArtTypes = new HashSet<string>
         {
             "UnityEngine.Sprite", "UnityEngine.Texture2D", "UnityEngine.AudioClip", "UnityEngine.Material",
-            "UnityEngine.Font", "TMPro.TMP_FontAsset", "UnityEngine.U2D.SpriteAtlas", "UnityEngine.GameObject",
+            "UnityEngine.Font", "TMPro.TMP_FontAsset", "UnityEngine.U2D.SpriteAtlas", "UnityEngine.GameObject", "UnityEngine.Video.VideoClip",
         };
 
         private static readonly Dictionary<(string, Type), Object> Loaded = new Dictionary<(string, Type), Object>();
@@ -53,6 +53,7 @@ namespace UnityEngine
         {
             if (type == typeof(Sprite)) return Sprite.Placeholder(name);
             if (type == typeof(AudioClip)) return AudioClip.Placeholder(name);
+            if (type == typeof(Video.VideoClip)) return Video.VideoClip.Placeholder(name);
             if (type == typeof(GameObject))
             {
                 var prefab = new GameObject(name);
