@@ -805,6 +805,14 @@ namespace LorlaVo.Roulette.Core
 
         private void HandleSpinComplete(RouletteSpinResponse response)
         {
+            // A spin answer arriving after the reconcile already replayed it (or refunded it) has no
+            // spin in flight left to settle, and is not applied a second time.
+            if (currentSpinRequestId == null)
+            {
+                Log.W("[RouletteGameManager] Spin answer arrived with no spin in flight, ignoring");
+                return;
+            }
+
             // First successful response (spin or reconcile) clears the watchdog.
             CancelSpinWatchdog();
             currentSpinRequestId = null;
