@@ -545,13 +545,9 @@ namespace LorlaVo.Managers
             OnShowdownPlayerMucked?.Invoke(evt);
         }
 
-        /// <summary>
-        /// Takes the server message's fields in their order. Listeners get no pot total (they read
-        /// it from the state manager, which is updated first) and no reason: the reason is null.
-        /// </summary>
-        public void TriggerChipsReturned(string playerId, int seatIndex, long amount, long newChipTotal, long newPotTotal)
+        public void TriggerChipsReturned(string playerId, long amount, long newChipTotal, int seatIndex, string reason)
         {
-            OnChipsReturned?.Invoke(playerId, amount, newChipTotal, seatIndex, null);
+            OnChipsReturned?.Invoke(playerId, amount, newChipTotal, seatIndex, reason);
         }
 
         public void TriggerUIAnimationCompleted(string animationType, int targetSeat)

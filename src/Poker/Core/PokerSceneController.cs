@@ -38,6 +38,7 @@ namespace LorlaVo.Poker.Core
         [SerializeField] private PokerPotDisplayController potDisplayController;
         [SerializeField] private PokerCommunityCardsController communityCardsController;
         [SerializeField] private PokerHandStrengthController handStrengthController;
+        [SerializeField] private PokerTimerController timerController;
 
         [Header("Animation")]
         [SerializeField] private PokerAnimationSequencer animationSequencer;
@@ -570,6 +571,12 @@ namespace LorlaVo.Poker.Core
             if (handStrengthController != null)
             {
                 handStrengthController.Initialize(gameStateManager);
+            }
+
+            // Timer Controller
+            if (timerController != null)
+            {
+                timerController.Initialize(gameStateManager);
             }
 
             // Initialize animation sequencer

@@ -243,9 +243,7 @@ namespace LorlaVo.Poker.Data
     [Serializable]
     public struct WinnerData
     {
-        /// <summary>
-        /// No JsonProperty here, so this binds only to a key spelled as the field name.
-        /// </summary>
+        [JsonProperty("playerId")]
         public string oddsPlayerId;
         public int seatIndex;
         public long amount;
@@ -316,11 +314,9 @@ namespace LorlaVo.Poker.Data
     [Serializable]
     public struct PlayerJoinedMessage
     {
-        /// <summary>
-        /// These fields bind by their own names, unlike messages that map playerId with
-        /// JsonProperty.
-        /// </summary>
+        [JsonProperty("playerId")]
         public string oddsPlayerId;
+        [JsonProperty("playerName")]
         public string oddsPlayerName;
         public int seatIndex;
         public long chips;
@@ -331,6 +327,7 @@ namespace LorlaVo.Poker.Data
     [Serializable]
     public struct PlayerLeftMessage
     {
+        [JsonProperty("playerId")]
         public string oddsPlayerId;
         public int seatIndex;
         public string reason;

@@ -24,6 +24,7 @@ namespace LorlaVo.Poker.SNG
         [SerializeField] private BlindLevelDisplayController blindLevelDisplayController;
         [SerializeField] private SNGResultsController resultsController;
         [SerializeField] private SNGPrizepoolDisplayController prizepoolDisplayController;
+        [SerializeField] private EliminationNotificationController eliminationNotificationController;
 
         [Header("Poker UI Controllers")]
         [SerializeField] private SNGTableUIController tableUIController;
@@ -403,6 +404,11 @@ namespace LorlaVo.Poker.SNG
             else
             {
                 Utilities.Log.W("[SNGSceneController] prizepoolDisplayController is NULL - prizepool display will not work!");
+            }
+
+            if (eliminationNotificationController != null)
+            {
+                eliminationNotificationController.Initialize(webSocketClient);
             }
 
             WirePokerUIControllers();
@@ -1137,7 +1143,7 @@ namespace LorlaVo.Poker.SNG
 
                 if (EventBus.Instance != null)
                 {
-                    EventBus.Instance.TriggerChipsReturned(msg.playerId, msg.seatIndex, msg.amount, msg.newChipTotal, msg.newPotTotal);
+                    EventBus.Instance.TriggerChipsReturned(msg.playerId, msg.amount, msg.newChipTotal, msg.seatIndex, msg.reason);
                 }
             }
         }

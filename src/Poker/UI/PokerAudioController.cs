@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using LorlaVo.Managers;
 using LorlaVo.Poker.Core;
+using LorlaVo.Poker.Data;
 using LorlaVo.Poker.SNG;
 
 namespace LorlaVo.Poker.UI
@@ -144,12 +145,10 @@ namespace LorlaVo.Poker.UI
             {
                 foreach (var player in playerData)
                 {
-                    // Only a "cards" value that is a List<object> or IList<object> is counted. Any
-                    // other shape adds zero, and a total of zero starts no coroutine.
                     if (player.ContainsKey("cards"))
                     {
                         var cards = player["cards"];
-                        if (cards is List<object> cardList)
+                        if (cards is List<Card> cardList)
                         {
                             totalCards += cardList.Count;
                         }

@@ -72,6 +72,12 @@ namespace LorlaVo.Poker.UI
             HideTimer();
             
             isInitialized = true;
+
+            // Already enabled: OnEnable ran before there was a state manager to subscribe for.
+            if (isActiveAndEnabled)
+            {
+                SubscribeToEvents();
+            }
         }
 
         private void OnEnable()

@@ -1,0 +1,363 @@
+using System.Net.WebSockets;
+using LorlaVo.Authentication;
+using LorlaVo.Managers;
+using LorlaVo.Poker.Core;
+using LorlaVo.Poker.Data;
+using LorlaVo.Poker.Network;
+using LorlaVo.Poker.SNG;
+using LorlaVo.Poker.UI;
+using LorlaVo.UI;
+using Newtonsoft.Json.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace LorlaVo.Tests
+{
+    [Collection("game")]
+    public class PokerTests : GameTest
+    {
+        public PokerTests(ServerFixture server) : base(server) { }
+
+        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
+
+        private string email;
+
+        /// <summary>A new player signs in and arrives at the welcome choice.</summary>
+        private void SignIn()
+        {
+            email = Server.Register();
+            Open("LoginScene");
+            Field<TMP_InputField>(Find<LoginSceneController>(), "loginEmailInput").text = email;
+            Field<TMP_InputField>(Find<LoginSceneController>(), "loginPasswordInput").text = "password123";
+            Click(Field<Button>(Find<LoginSceneController>(), "loginButton"));
+            Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
+        }
+
+        /// <summary>A new player signs in and takes "skip intro and play" (poker) on the welcome choice.</summary>
+        private long SkipIntroToPoker(string table = null)
+        {
+            SignIn();
+            if (table != null) GameDataManager.Instance.SetData("selected_table_id", table);
+            var balance = PlayerDataManager.Instance.GetBalance();
+            Click(Field<Button>(Find<WelcomeChoiceController>(), "skipAndPlayButton"));
+            Assert.True(RunUntil(() => ActiveScene == "PokerScene"), ActiveScene);
+            return balance;
+        }
+
+        private static PokerSceneController Scene => Find<PokerSceneController>();
+        private static ClientGameStateManager Table => ClientGameStateManager.Instance;
+        private static PokerWebSocketClient Socket => Field<PokerWebSocketClient>(Scene, "webSocketClient");
+        private static PokerActionUIController Actions => Field<PokerActionUIController>(Scene, "actionUIController");
+
+        /// <summary>Seated at a low-stakes table with the first hand dealt.</summary>
+        private long SeatedAtATable()
+        {
+            var before = SkipIntroToPoker();
+            Assert.True(RunUntil(() => Table.MySeatIndex >= 0 && Table.MyHoleCards.Count == 2, 60), "not seated");
+            return before;
+        }
+
+        // ---------------- Jobs ----------------
+
+        [Fact]
+        public void SkippingTheIntroSeatsThePlayerAtPokerAndDealsAHand()
+        {
+            var before = SeatedAtATable();
+
+            Assert.NotNull(Scene.GetCurrentServerTableId());
+            Assert.Equal(before - Scene.GetBuyinAmount(), PlayerDataManager.Instance.GetBalance());
+            Assert.Equal(4, Table.CurrentTableState.seats.FindAll(s => s.IsOccupied).Count);   // the player and three bots
+            Assert.All(Table.CurrentTableState.seats.FindAll(s => s.IsOccupied), s => Assert.False(string.IsNullOrEmpty(s.playerId)));
+        }
+
+        [Fact]
+        public void ABuyInAboveTheBalanceIsRefusedAndTheGameGoesBackToTheHub()
+        {
+            string refused = null;
+            var before = SkipIntroToPoker("high_stakes");   // 100,000 to buy in, 10,000 held
+            EventBus.Instance.OnPokerError += (message, type) => refused = type;
+
+            Assert.True(RunUntil(() => ActiveScene == "MainHub", 60), ActiveScene);
+            Assert.Equal("insufficient_chips", refused);
+            Assert.Equal(before, PlayerDataManager.Instance.GetBalance());
+        }
+
+        [Fact]
+        public void OnItsTurnThePlayerRaisesCallsOrChecksFoldsAndSitsOut()
+        {
+            SeatedAtATable();
+            var mine = new List<string>();
+            Socket.OnPlayerAction.AddListener(m => { if (m.seatIndex == Table.MySeatIndex && !m.isAutoAction) mine.Add(m.action); });
+
+            foreach (var button in new[] { "raiseButton", "checkCallButton", "foldButton" })
+            {
+                int n = mine.Count;
+                Assert.True(RunUntil(() => Actions.IsMyTurn && Field<Button>(Actions, button).interactable, 900), "no turn for " + button);
+                Click(Field<Button>(Actions, button));
+                Assert.True(RunUntil(() => mine.Count > n, 60), "no player_action for " + button);
+            }
+            Assert.Contains(mine[0], new[] { "bet", "raise", "all_in" });
+            Assert.Contains(mine[1], new[] { "check", "call" });
+            Assert.Equal("fold", mine[2]);
+
+            Click(Field<Button>(Actions, "sitOutButton"));
+            Assert.True(RunUntil(() => Table.AmISittingOut, 60), "no sit_out_success");
+            Assert.Equal("SIT IN", Field<TextMeshProUGUI>(Actions, "sitOutLabel").text);
+        }
+
+        [Fact]
+        public void AHandWonWithoutShowdownIsShownThenThePotIsAwardedAndTheNextHandIsAskedFor()
+        {
+            SeatedAtATable();
+            PotAwardedMessage? award = null;
+            ShowdownPlayerRevealedMessage? shown = null;
+            HandEndedMessage? ended = null;
+            Socket.OnShowdownPlayerRevealed.AddListener(m => shown = m);
+            long seatChips = -1;
+            Socket.OnPotAwarded.AddListener(m => { if (m.seatIndex == Table.MySeatIndex) { award = m; seatChips = Table.GetMySeatState().chips; } });
+            Socket.OnHandEnded.AddListener(m => ended = m);
+            var prompt = Field<GameObject>(Actions, "showMuckContainer");
+
+            // Betting at every turn makes the bots fold; the uncontested winner is asked to show or muck.
+            Assert.True(RunUntil(() =>
+            {
+                if (prompt.activeSelf) { Click(Field<Button>(Actions, "showButton")); return true; }
+                if (Actions.IsMyTurn) Click(Field<Button>(Actions, Field<Button>(Actions, "raiseButton").interactable ? "raiseButton" : "checkCallButton"));
+                return false;
+            }, 1800), "no show_or_muck_prompt");
+
+            Assert.True(RunUntil(() => shown != null, 120), "no showdown_player_revealed");
+            Assert.Equal(ended!.Value.handNumber, shown!.Value.handNumber);   // the pot went out with hand_ended before the prompt
+            Assert.Equal(Table.MySeatIndex, shown!.Value.seatIndex);
+            Assert.Equal(2, shown.Value.holeCards.Count);
+            Assert.NotNull(award);
+            Assert.Equal(award!.Value.winnerNewChips, seatChips);
+            Assert.True(RunUntil(() => Field<int>(Scene, "lastSignaledHandNumber") == ended!.Value.handNumber, 120), "no frontend_ready_for_next_hand");
+        }
+
+        [Fact]
+        public void AddingChipsMovesThemFromTheBalanceToTheSeat()
+        {
+            SeatedAtATable();
+            AddChipsSuccessMessage? added = null;
+            Socket.OnAddChipsSuccess.AddListener(m => added = m);
+            var balance = PlayerDataManager.Instance.GetBalance();
+
+            Click(Field<Button>(Actions, "addChipsButton"));
+            var overlay = Find<AddChipsOverlayController>();
+            Assert.NotNull(overlay);
+            var amount = (long)Field<Slider>(overlay, "topUpSlider").value;   // the most the table takes: 2,000 less the stack
+            Assert.True(amount > 0);
+            Click(Field<Button>(overlay, "confirmButton"));
+
+            Assert.True(RunUntil(() => added != null, 600), "no add_chips_success");   // queued while a hand runs
+            Assert.Equal(amount, added!.Value.newChips - added.Value.oldChips);
+            Assert.Equal(balance - amount, PlayerDataManager.Instance.GetBalance());
+            Assert.Equal(added.Value.newChips, Table.GetMySeatState().chips);
+        }
+
+        [Fact]
+        public void ComingBackToTheAppResyncsTheTableAndLeavingCashesTheChipsOut()
+        {
+            var before = SeatedAtATable();
+            var buyin = Scene.GetBuyinAmount();
+            TableStateMessage synced = null;
+            TableLeftMessage? left = null;
+            Socket.OnTableState.AddListener(m => synced = m);
+            Socket.OnTableLeft.AddListener(m => left = m);
+
+            EngineLoop.SetPaused(true);
+            EngineLoop.SetPaused(false);
+            Assert.True(RunUntil(() => synced != null && synced.reason == "state_sync", 120), "no get_table_state answer");
+            Assert.Equal(Scene.GetCurrentServerTableId(), synced!.tableId);
+
+            Click(Field<Button>(Scene, "leaveTableButton"));
+            Assert.True(RunUntil(() => left != null, 120), "no table_left");
+            Assert.True(RunUntil(() => ActiveScene == "MainHub", 60), ActiveScene);
+            Assert.Equal(left!.Value.newBalance, PlayerDataManager.Instance.GetBalance());
+            Assert.Equal(before - buyin + left.Value.chipsCashedOut, left.Value.newBalance);
+        }
+
+        [Fact]
+        public void ASitAndGoIsPlayedToTheResultsScreenAndRecorded()
+        {
+            SignIn();
+            Open("SNGScene");
+            var scene = Find<SNGSceneController>();
+            var ui = Field<SNGActionUIController>(scene, "actionUIController");
+            var results = Field<SNGResultsController>(scene, "resultsController");
+            bool? recorded = null;
+            Field<LorlaVo.Poker.SNG.SNGRecordingAPIClient>(scene, "sngRecordingClient").OnRecordComplete.AddListener(ok => recorded = ok);
+            SNGFinishedMessage finished = null;
+            Field<SNGWebSocketClient>(scene, "webSocketClient").OnSNGFinished.AddListener(m => finished = m);
+
+            // All in at every turn: the tournament ends within a few hands.
+            var buttons = Field<GameObject>(ui, "bettingButtonsContainer");
+            var raise = Field<Button>(ui, "raiseButton");
+            Assert.True(RunUntil(() =>
+            {
+                if (buttons.activeInHierarchy && raise.interactable)
+                {
+                    Field<PokerBetSliderController>(ui, "betSlider").SetValue(long.MaxValue / 4, false);
+                    Click(raise);
+                }
+                else if (buttons.activeInHierarchy) Click(Field<Button>(ui, "checkCallButton"));
+                return finished != null;
+            }, 3600), "no sng_finished");
+
+            Assert.Equal(3, finished!.results.Count);
+            Assert.True(RunUntil(() => recorded != null, 60), "no api/poker/record-sng answer");
+            Assert.True(recorded);
+            Assert.True(RunUntil(() => Field<GameObject>(results, "overlayContainer").activeInHierarchy, 60), "no results screen");
+        }
+
+        [Fact]
+        public void TappingASeatOpensThePlayersInfoWithTheirStats()
+        {
+            SeatedAtATable();
+            var seats = Field<PokerSeatController[]>(Field<PokerTableUIController>(Scene, "tableUIController"), "seatControllers");
+
+            TapSeat(seats[0]);   // the player is always drawn at seat 0
+            var popup = Find<PlayerInfoPopupController>();
+            Assert.NotNull(popup);
+            var hands = Field<TextMeshProUGUI>(popup, "lifetimeHandsValue");
+            Assert.True(RunUntil(() => hands.text != "…", 60), "no stats/player answer");
+            Assert.Equal(PlayerDataManager.Instance.CurrentPlayerData.display_name ?? "Player", Field<TextMeshProUGUI>(popup, "nameLabel").text);
+            Assert.True(Field<GameObject>(popup, "humanRoot").activeSelf);
+        }
+
+        [Fact]
+        public void AFriendIsInvitedToTheTableFromThePlayerInfoPopup()
+        {
+            SeatedAtATable();
+            var friend = Server.Register();
+            var friendToken = Login(friend);
+            var me = PlayerDataManager.Instance.CurrentPlayerData.id;
+            var request = Call(friendToken, HttpMethod.Post, "/friends/request", $"{{\"friendId\":{me}}}");
+            Call(LorlaVo.Storage.SecureStorage.LoadAuthTokens().userToken, HttpMethod.Put, $"/friends/request/{request["friendship"]!["id"]}", "{\"status\":\"accepted\"}");
+            using var friendSocket = new ClientWebSocket();
+            friendSocket.Options.SetRequestHeader("Authorization", "Bearer " + friendToken);
+            friendSocket.ConnectAsync(new Uri($"ws://127.0.0.1:{Server.Port}"), CancellationToken.None).Wait();
+            var received = ReceiveAsync(friendSocket);
+
+            var seats = Field<PokerSeatController[]>(Field<PokerTableUIController>(Scene, "tableUIController"), "seatControllers");
+            TapSeat(seats[0]);
+            var popup = Find<PlayerInfoPopupController>();
+            Click(Field<Button>(popup, "friendsTabButton"));
+            FriendRowTableView row = null;
+            Assert.True(RunUntil(() => (row = Find<FriendRowTableView>()) != null && row.gameObject.activeInHierarchy, 60), "no friends list");
+            Click(Field<Button>(row, "inviteButton"));
+
+            Assert.True(RunUntil(() => received.IsCompleted, 200), "no poker_invite");
+            Assert.Equal("poker_invite", (string)received.Result["type"]);
+            Assert.Equal(Scene.GetCurrentServerTableId(), (string)received.Result["data"]!["tableId"]);
+        }
+
+        /// <summary>A tap on a seat's avatar, as the seat raises it (the start program gives every seat one shared
+        /// avatar object, so tapping that object would raise it for all seats).</summary>
+        private static void TapSeat(PokerSeatController seat) =>
+            EventBus.Instance.TriggerSeatTapped(new EventBus.SeatTappedEvent { seatIndex = Field<int>(seat, "seatIndex"), seatState = Field<PlayerSeatState>(seat, "currentState") });
+
+        private static async Task<JObject> ReceiveAsync(ClientWebSocket socket)
+        {
+            var buffer = new byte[64 * 1024];
+            while (true)
+            {
+                var r = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                var msg = JObject.Parse(System.Text.Encoding.UTF8.GetString(buffer, 0, r.Count));
+                if ((string)msg["type"] == "poker_invite") return msg;
+            }
+        }
+
+        private string Login(string who) =>
+            (string)Call(null, HttpMethod.Post, "/auth/login", $"{{\"email\":\"{who}\",\"password\":\"password123\"}}")["token"];
+
+        private JToken Call(string bearer, HttpMethod method, string path, string body = null)
+        {
+            using var http = new HttpClient();
+            var request = new HttpRequestMessage(method, Server.BaseUrl + path);
+            if (bearer != null) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearer);
+            if (body != null) request.Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
+            return JToken.Parse(http.Send(request).Content.ReadAsStringAsync().Result);
+        }
+
+        // ---------------- Rules ----------------
+
+        [Fact]
+        public void AJoinRefusedAsAlreadySeatedIsRetriedThenForcedOutAndJoinedAfresh()
+        {
+            SeatedAtATable();
+            var oldTable = Scene.GetCurrentServerTableId();
+            var errors = new List<string>();
+
+            // The app is closed and opened again while the server still holds the seat.
+            Restart();
+            Open("LoginScene");
+            Field<TMP_InputField>(Find<LoginSceneController>(), "loginEmailInput").text = email;
+            Field<TMP_InputField>(Find<LoginSceneController>(), "loginPasswordInput").text = "password123";
+            Click(Field<Button>(Find<LoginSceneController>(), "loginButton"));
+            Assert.True(RunUntil(() => PlayerDataManager.Instance?.CurrentPlayerData != null && ActiveScene != "LoginScene", 60), ActiveScene);
+            Open("PokerScene");
+            EventBus.Instance.OnPokerError += (message, type) => errors.Add(type);
+
+            Assert.True(RunUntil(() => Scene.GetCurrentServerTableId() != null, 120), "not joined again");
+            Assert.Equal(new[] { "already_seated", "already_seated", "already_seated" }, errors);
+            Assert.NotEqual(oldTable, Scene.GetCurrentServerTableId());
+        }
+
+        [Theory]
+        // phase, table bet, my bet, last raise, my chips, my seat (dealer 0, big blind seat 2) -> actions, call, min, max
+        [InlineData("preflop", 10, 0, 0, 990, 2, "fold,check,raise,all_in", 0, 20, 1000)]   // big blind's own blind counts as its bet
+        [InlineData("flop", 40, 10, 20, 100, 1, "fold,call,raise,all_in", 30, 60, 110)]
+        [InlineData("turn", 0, 20, 0, 500, 1, "fold,check,bet,all_in", 0, 10, 500)]          // an earlier street's bet does not count
+        [InlineData("river", 200, 0, 100, 50, 1, "fold,all_in", 50, 300, 50)]               // too short to call
+        public void WithoutServerOptionsTheTurnsOptionsAreWorkedOutLocally(string phase, long tableBet, long myBet, long lastRaise, long chips, int mySeat,
+            string actions, long call, long min, long max)
+        {
+            var client = new PokerWebSocketClient(null);
+            var manager = new GameObject("manager").AddComponent<ClientGameStateManager>();
+            manager.Initialize(client, "me");
+            var seats = Enumerable.Range(0, 5).Select(i => new PlayerSeatState { seatIndex = i, playerId = i < 3 ? "p" + i : null, chips = 1000 }).ToList();
+            seats[mySeat].chips = chips;
+            seats[mySeat].currentBet = myBet;
+            var state = new PokerTableState { tableId = "t", gamePhase = phase, dealerPosition = 0, currentBet = tableBet, lastRaiseAmount = lastRaise, seats = seats, config = new PokerTableConfig { smallBlind = 5, bigBlind = 10 } };
+            client.OnTableJoined.Invoke(new TableJoinedMessage { tableId = "t", seatIndex = mySeat, tableState = state });
+            YourTurnMessage? turn = null;
+            client.OnYourTurn.AddListener(m => turn = m);
+
+            client.OnActionTimerStarted.Invoke(new ActionTimerStartedMessage { seatIndex = mySeat, gamePhase = phase, currentBet = tableBet, playerChips = chips, timeLimit = 15000 });
+
+            Assert.NotNull(turn);
+            Assert.Equal(actions, string.Join(",", turn!.Value.validActions));
+            Assert.Equal((call, min, max), (turn.Value.callAmount, turn.Value.minBet, turn.Value.maxBet));
+        }
+
+        [Fact]
+        public void PotAwardsAreBatchedBySidePotAndPlayedInPotOrderBeforeTheHandBoundary()
+        {
+            var sequencer = new GameObject("sequencer").AddComponent<PokerAnimationSequencer>();
+            var played = new List<string>();
+            sequencer.OnAnimationStarted += type =>
+            {
+                var current = Field<IPokerAnimationData>(sequencer, "currentAnimation");
+                played.Add(current is AnimationPotAwardData award ? $"pot{award.PotIndex}:{award.Winners.Count}" : type);
+            };
+            AnimationPotAwardData Award(int pot, int seat) =>
+                new AnimationPotAwardData { PotIndex = pot, TotalPots = 2, Winners = new List<PotWinnerShare> { new PotWinnerShare { SeatIndex = seat, Amount = 100 } } };
+
+            sequencer.QueuePotAward(Award(1, 2));
+            sequencer.QueuePotAward(Award(0, 0));
+            sequencer.QueuePotAward(Award(0, 1));   // the main pot split between seats 0 and 1
+            EngineLoop.Step();
+            Assert.Empty(played);                    // the batch window is still open
+            sequencer.QueueHandBoundary(7);          // closes it at once
+
+            int? done = null;
+            sequencer.OnHandVisualsComplete += n => done = n;
+            Assert.True(RunUntil(() => done == 7, 30));
+            Assert.Equal(new[] { "pot0:2", "pot1:1", "HandBoundary" }, played);
+        }
+    }
+}
