@@ -22,6 +22,7 @@ namespace UnityEngine
     {
         private Keyframe[] m_keys;
 
+        public AnimationCurve() : this(new Keyframe[0]) { }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
 
         public Keyframe[] keys
