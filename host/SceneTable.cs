@@ -29,15 +29,83 @@ namespace LorlaVo.Host
             ["WelcomeScene2"] = new[] { typeof(WelcomeScene2Controller) },
             ["WelcomeAvatarSelection"] = new[] { typeof(WelcomeSceneAvatarSelectionController) },
             ["WelcomeScene3"] = new[] { typeof(WelcomeScene3Controller) },
-            ["MainHub"] = new[] { typeof(MainHubController), typeof(AccountDeletionController) },
+            ["MainHub"] = new[] { typeof(Canvas), typeof(SeasonPassManager), typeof(MainHubController), typeof(AccountDeletionController), typeof(UpdateNoticePanelController), typeof(MainHubGamePanelsController), typeof(MapController), typeof(StockTickerController), typeof(SeasonPassAlertController), typeof(DailyActionAlertController), typeof(LorlaVo.CRM.PagerButton), typeof(LorlaVo.UI.Social.FriendsPanelController), typeof(LorlaVo.UI.Social.SearchPanelController), typeof(LorlaVo.UI.Social.PlayerProfilePopupManager), typeof(LorlaVo.UI.Stats.StatsPanelController), typeof(LorlaVo.Tutorial.TutorialManager) },
+            ["PurchaseScene"] = new[] { typeof(Canvas), typeof(PurchaseSceneController) },
             ["PlayerPersonalisationScene"] = new[] { typeof(PlayerPersonalisationSceneController) },
+            ["SeasonPass"] = new[] { typeof(LorlaVo.SeasonPass.SeasonPassController) },
+            ["DailyAction"] = new[] { typeof(DailyActionController) },
+            ["LeaderBoardScene"] = new[] { typeof(LorlaVo.Scenes.LeaderboardSceneController), typeof(InfoOverlayButtonController) },
+            ["BlackjackScene"] = new[] { typeof(Canvas), typeof(LorlaVo.Blackjack.Core.BlackjackGameManager), typeof(LorlaVo.Blackjack.BlackjackSceneController) },
+            ["PokerScene"] = new[] { typeof(LorlaVo.Poker.Core.ClientGameStateManager), typeof(LorlaVo.Poker.UI.PlayerInfoPopupManager), typeof(LorlaVo.Poker.Core.PokerSceneController) },
+            ["SNGScene"] = new[] { typeof(LorlaVo.Poker.SNG.SNGGameStateManager), typeof(LorlaVo.Poker.UI.PlayerInfoPopupManager), typeof(LorlaVo.Poker.SNG.SNGSceneController) },
+            ["RouletteScene"] = new[] { typeof(Canvas), typeof(LorlaVo.Roulette.Core.RouletteGameManager), typeof(LorlaVo.Roulette.UI.RouletteSceneController) },
+            ["PlinkoScene"] = new[] { typeof(Canvas), typeof(LorlaVo.Plinko.PlinkoBoardController), typeof(LorlaVo.Plinko.PlinkoGameManager), typeof(LorlaVo.Plinko.PlinkoSceneController) },
+            ["PowerPumpScene"] = new[] { typeof(Canvas), typeof(LorlaVo.PowerPump.PowerPumpGameManager), typeof(LorlaVo.PowerPump.PowerPumpUIController), typeof(LorlaVo.PowerPump.PowerPumpSceneController) },
+            ["SlotMachineScene"] = new[] { typeof(Canvas), typeof(LorlaVo.Slots.Core.SlotsGameController) },
+            ["SportsBettingScene"] = new[] { typeof(Canvas), typeof(LorlaVo.SportsBetting.SportsBettingSceneController) },
         };
 
-        /// <summary>The prefabs that scenes refer to, by the name of the field that holds them, with the components each holds.</summary>
+        /// <summary>The prefabs that scenes refer to, by the name of the field that holds them (or by OwnerType.field, which comes
+        /// first, where fields of one name hold different prefabs), with the components each holds.</summary>
         public static readonly Dictionary<string, Type[]> Prefabs = new Dictionary<string, Type[]>
         {
+            ["leaderboardItemPrefab"] = new[] { typeof(LeaderboardItemController) },
+            ["pagerPrefab"] = new[] { typeof(LorlaVo.CRM.PagerController) },
+            ["messageItemPrefab"] = new[] { typeof(LorlaVo.CRM.CRMMessageItem) },
+            ["messageViewPrefab"] = new[] { typeof(TMPro.TextMeshProUGUI) },
+            ["surveyPanelPrefab"] = new[] { typeof(LorlaVo.Survey.SurveyPanelController) },
+            ["infoOverlayPrefab"] = new[] { typeof(InfoOverlayController) },
             ["skipIntroOverlayPrefab"] = new[] { typeof(SkipIntroController) },
             ["editNamePopupPrefab"] = new[] { typeof(EditNamePopup) },
+            ["itemCardGridCellPrefab"] = new[] { typeof(ItemCardGridCell) },
+            ["itemCardPrefab"] = new[] { typeof(ItemCard) },
+            ["PackRevealPopupController.itemCardPrefab"] = new[] { typeof(ItemCardController) },
+            ["packagePanelPrefab"] = new[] { typeof(PackagePanelController) },
+            ["bonusPackagePanelPrefab"] = new[] { typeof(PackagePanelController) },
+            ["flashPackagePanelPrefab"] = new[] { typeof(PackagePanelController) },
+            ["welcomeBundlePackagePrefab"] = new[] { typeof(PackagePanelController) },
+            ["packPanelPopupPrefab"] = new[] { typeof(PackPanelPopupController) },
+            ["packRevealPopupPrefab"] = new[] { typeof(PackRevealPopupController) },
+            ["probabilitiesPopupPrefab"] = new[] { typeof(PackProbabilitiesPopupController) },
+            ["lowBalancePopupPrefab"] = new[] { typeof(LorlaVo.Monetization.LowBalancePopupController) },
+            ["offerModalPrefab"] = new[] { typeof(LorlaVo.Monetization.OfferModalController) },
+            ["generalNotificationPrefab"] = new[] { typeof(GeneralNotificationController) },
+            ["gamePanelPrefab"] = new[] { typeof(GamePanelController) },
+            ["gameStakeSelectionPrefab"] = new[] { typeof(GameStakeSelectionController) },
+            ["stakeCardPrefab"] = new[] { typeof(StakeCardController) },
+            ["locationButtonPrefab"] = new[] { typeof(MapLocationButton) },
+            ["gameOptionRowPrefab"] = new[] { typeof(GameOptionRow) },
+            ["dailyActionTaskPrefab"] = new[] { typeof(DailyActionTaskController) },
+            ["milestonePrefab"] = new[] { typeof(LorlaVo.SeasonPass.CarouselMilestoneView) },
+            ["insideTrackPopup"] = new[] { typeof(InsideTrackViewPurchaseController) },
+            ["popupPrefab"] = new[] { typeof(LorlaVo.Poker.UI.PlayerInfoPopupController) },
+            ["addChipsOverlayPrefab"] = new[] { typeof(LorlaVo.Poker.UI.AddChipsOverlayController) },
+            ["chipButtonPrefab"] = new[] { typeof(UnityEngine.UI.Button), typeof(TMPro.TextMeshProUGUI) },
+            ["pegPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoPeg) },
+            ["slotPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoSlot) },
+            ["slotBucketPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoSlotBucket) },
+            ["ballPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoBallPhysics) },
+            ["pathBallPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoBallPathFollower) },
+            ["selectionButtonPrefab"] = new[] { typeof(LorlaVo.SportsBetting.SportsSelectionButtonController) },
+            ["ratingButtonPrefab"] = new[] { typeof(UnityEngine.UI.Button), typeof(UnityEngine.UI.Image), typeof(TMPro.TextMeshProUGUI) },
+        };
+
+        /// <summary>The prefabs that the game loads from Resources, by path, with the components each holds.</summary>
+        public static readonly Dictionary<string, Type[]> ResourcePrefabs = new Dictionary<string, Type[]>
+        {
+            ["Prefabs/LoginStreakPopup"] = new[] { typeof(LoginStreakPopupController) },
+            ["Prefabs/TaskProgressPopup"] = new[] { typeof(TaskProgressPopupController) },
+            ["Prefabs/SeasonPassMilestonePopup"] = new[] { typeof(SeasonPassMilestonePopupController) },
+            ["Prefabs/CRMMessagePopup"] = new[] { typeof(LorlaVo.CRM.CRMMessagePopupController) },
+            ["Prefabs/LeaderboardRewardPopup"] = new[] { typeof(LeaderboardRewardPopupController) },
+        };
+
+        /// <summary>Arrays of scene objects that a scene fills with that many objects of their own, by the name of the field.</summary>
+        public static readonly Dictionary<string, int> ArrayLengths = new Dictionary<string, int>
+        {
+            ["reels"] = 3,
+            ["tabButtons"] = 11,
+            ["contentPanels"] = 11,
         };
 
         /// <summary>Makes this table the engine's scene source and asks for the scene (it opens on the next frame).</summary>
@@ -54,7 +122,9 @@ namespace LorlaVo.Host
                 Debug.LogError($"Scene '{scene}' couldn't be loaded because it has not been added to the build settings");
                 return;
             }
-            new Wiring().Place(types);
+            var wiring = new Wiring();
+            wiring.PrepareResourcePrefabs();
+            wiring.Place(types);
             Debug.Log($"[Host] Scene {scene} opened");
         }
 
@@ -64,6 +134,7 @@ namespace LorlaVo.Host
             private readonly Dictionary<Type, Component> placed = new Dictionary<Type, Component>();
             private readonly List<GameObject> roots = new List<GameObject>();
             private GameObject prefabs;
+            private static GameObject resourcePrefabs;
 
             public void Place(Type[] types)
             {
@@ -78,6 +149,25 @@ namespace LorlaVo.Host
                 foreach (var go in roots) go.SetActive(true);
             }
 
+            /// <summary>Gives each prefab in ResourcePrefabs its components, once per loaded asset: the asset is kept
+            /// under an inactive holder that outlives scenes, so its scripts only run in the copies the game makes.</summary>
+            public void PrepareResourcePrefabs()
+            {
+                foreach (var entry in ResourcePrefabs)
+                {
+                    var prefab = Resources.Load<GameObject>(entry.Key);
+                    if (prefab == null || prefab.GetComponent(entry.Value[0]) != null) continue;
+                    if (resourcePrefabs == null)
+                    {
+                        resourcePrefabs = new GameObject("[Resource prefabs]");
+                        resourcePrefabs.SetActive(false);
+                        UnityEngine.Object.DontDestroyOnLoad(resourcePrefabs);
+                    }
+                    prefab.transform.SetParent(resourcePrefabs.transform, false);
+                    foreach (var type in entry.Value) Fill(prefab.AddComponent(type), prefab, 1);
+                }
+            }
+
             private void Fill(object target, GameObject owner, int depth)
             {
                 for (var t = target.GetType(); t != null && t != typeof(UnityEngine.Object) && t != typeof(object); t = t.BaseType)
@@ -85,7 +175,17 @@ namespace LorlaVo.Host
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || !f.IsPublic && !f.IsDefined(typeof(SerializeField))) continue;
-                        if (f.GetValue(target) is object current && !(current is UnityEngine.Object o && o == null)) continue;
+                        if (f.GetValue(target) is Array slots && typeof(Component).IsAssignableFrom(f.FieldType.GetElementType()))
+                        {
+                            // A sized array of scene objects (slots, seats, buttons) has each slot filled in a scene.
+                            for (var i = 0; i < slots.Length; i++)
+                                if (!(slots.GetValue(i) is UnityEngine.Object e) || e == null) slots.SetValue(Slot(f.FieldType.GetElementType(), f.Name + i, owner, depth), i);
+                            continue;
+                        }
+                        // A field already set is kept, except an empty list of assets: the scene's own list replaces the initializer.
+                        if (f.GetValue(target) is object current && !(current is UnityEngine.Object o && o == null)
+                            && !(current is IList list && list.Count == 0 && AssetElement(f.FieldType) != null)) continue;
+                        declaringType = t;
                         object value = Make(f.FieldType, f.Name, owner, depth);
                         if (value != null) f.SetValue(target, value);
                     }
@@ -95,7 +195,29 @@ namespace LorlaVo.Host
             private object Make(Type type, string name, GameObject owner, int depth)
             {
                 if (type == typeof(string)) return "";
-                if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
+                if (AssetElement(type) is Type element)
+                {
+                    // A list of ScriptableObjects holds every asset shipped in Resources/<ElementTypeName>/.
+                    var assets = Assets(element);
+                    if (type.IsArray)
+                    {
+                        var array = Array.CreateInstance(element, assets.Count);
+                        for (int i = 0; i < assets.Count; i++) array.SetValue(assets[i], i);
+                        return array;
+                    }
+                    var filled = (IList)Activator.CreateInstance(type);
+                    foreach (var asset in assets) filled.Add(asset);
+                    return filled;
+                }
+                if (type.IsArray)
+                {
+                    int length = 0;
+                    var sized = (typeof(Component).IsAssignableFrom(type.GetElementType()) || type.GetElementType() == typeof(GameObject)) && ArrayLengths.TryGetValue(name, out length);
+                    var array = Array.CreateInstance(type.GetElementType(), sized ? length : 0);
+                    for (var i = 0; i < array.Length; i++)
+                        array.SetValue(type.GetElementType() == typeof(GameObject) ? Child(name + i, owner).gameObject : Slot(type.GetElementType(), name + i, owner, depth), i);
+                    return array;
+                }
                 if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
                 if (!typeof(UnityEngine.Object).IsAssignableFrom(type))
                 {
@@ -123,9 +245,39 @@ namespace LorlaVo.Host
                 return Resources.Load(name, type);
             }
 
+            // One object of its own for each slot of an array, not the scene's shared one of that type.
+            private Component Slot(Type type, string name, GameObject owner, int depth)
+            {
+                if (type.IsAbstract || depth >= MaxDepth) return null;
+                var c = Child(name, owner).gameObject.AddComponent(type);
+                Fill(c, c.gameObject, depth + 1);
+                return c;
+            }
+
+            /// <summary>The element type of an array or List whose elements are ScriptableObjects, else null.</summary>
+            private static Type AssetElement(Type type)
+            {
+                var element = type.IsArray ? type.GetElementType()
+                    : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
+                return element != null && typeof(ScriptableObject).IsAssignableFrom(element) && !element.IsAbstract ? element : null;
+            }
+
+            /// <summary>Every asset in Resources/<TypeName>/, in file name order, each loaded by its path.</summary>
+            private static List<UnityEngine.Object> Assets(Type element)
+            {
+                string folder = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources", element.Name);
+                if (!System.IO.Directory.Exists(folder)) return new List<UnityEngine.Object>();
+                return System.IO.Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal)
+                    .Select(f => Resources.Load(element.Name + "/" + System.IO.Path.GetFileNameWithoutExtension(f), element))
+                    .Where(a => a != null).ToList();
+            }
+
+            // The type declaring the field being filled, for prefab entries keyed OwnerType.field.
+            private Type declaringType;
+
             private GameObject Prefab(GameObject go, string name, int depth)
             {
-                if (Prefabs.TryGetValue(name, out var components))
+                if (Prefabs.TryGetValue(declaringType?.Name + "." + name, out var components) || Prefabs.TryGetValue(name, out components))
                     foreach (var type in components) Fill(go.AddComponent(type), go, depth + 1);
                 return go;
             }

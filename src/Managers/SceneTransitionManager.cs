@@ -39,6 +39,7 @@ namespace LorlaVo.Managers
 
         private CanvasGroup fadeGroup;
         private bool isTransitioning;
+        private Coroutine fadeRoutine;
 
         private void Awake()
         {
@@ -65,7 +66,8 @@ namespace LorlaVo.Managers
         /// <summary>
         /// Loads the scene. With fadeEffect the screen fades to black, the scene loads, and the
         /// screen fades back in; without it the scene loads at the start of the next frame.
-        /// A request made while a fade transition is running is ignored.
+        /// A request made while a fade transition is leaving the current scene is ignored; once the
+        /// new scene has loaded, a request cuts its fade-in short.
         /// </summary>
         public void LoadScene(string sceneName, bool fadeEffect = true)
         {
@@ -85,7 +87,8 @@ namespace LorlaVo.Managers
 
             if (fadeEffect)
             {
-                StartCoroutine(FadeAndLoad(sceneName));
+                if (fadeRoutine != null) StopCoroutine(fadeRoutine);
+                fadeRoutine = StartCoroutine(FadeAndLoad(sceneName));
             }
             else
             {
@@ -106,11 +109,12 @@ namespace LorlaVo.Managers
             {
                 yield return null;
             }
+            isTransitioning = false;
 
             yield return Fade(1f, 0f);
 
             fadeGroup.blocksRaycasts = false;
-            isTransitioning = false;
+            fadeRoutine = null;
         }
 
         private IEnumerator Fade(float from, float to)

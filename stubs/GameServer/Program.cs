@@ -5,7 +5,10 @@
 //
 // Optional: --min-client-version V (older X-App-Version headers get 403 UPDATE_REQUIRED, as
 // BaseAPIClient.FlagIfUpdateRequired reads it), --latest-client-version V and --update-url URL
-// (auth/user then carries client_update for older clients).
+// (auth/user then carries client_update for older clients). --starter-packs envelope=1,holdall=2 gives
+// every player those unopened packs (Packs.cs). --roulette-answer-delay S / --roulette-arrival-delay S
+// slow each roulette spin's answer / request by S seconds (Roulette.cs).
+// --plinko-bonus-max N fills the Plinko bonus after N trigger balls instead of 90 (Plinko.cs).
 using System.Net;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -22,6 +25,10 @@ for (int i = 0; i < args.Length; i++)
         case "--min-client-version": state.MinClientVersion = Version.Parse(Next()); break;
         case "--latest-client-version": state.LatestClientVersion = Version.Parse(Next()); break;
         case "--update-url": state.ClientUpdateUrl = Next(); break;
+        case "--roulette-answer-delay": Roulette.AnswerDelay = TimeSpan.FromSeconds(double.Parse(Next(), System.Globalization.CultureInfo.InvariantCulture)); break;
+        case "--roulette-arrival-delay": Roulette.ArrivalDelay = TimeSpan.FromSeconds(double.Parse(Next(), System.Globalization.CultureInfo.InvariantCulture)); break;
+        case "--starter-packs": foreach (var p in Next().Split(',', StringSplitOptions.RemoveEmptyEntries)) Packs.StarterPacks[p.Split('=')[0]] = int.Parse(p.Split('=')[1]); break;
+        case "--plinko-bonus-max": Plinko.BonusMax = int.Parse(Next()); break;
         default: Console.Error.WriteLine($"unknown argument {args[i]}"); return 2;
     }
 }
@@ -48,6 +55,23 @@ app.Use(async (ctx, next) =>
 Accounts.MapAccounts(app, state);
 Stats.MapStats(app, state);
 Sockets.MapSockets(app, state);
+Blackjack.MapBlackjack(app, state);
+Poker.MapPoker(app, state);
+DailyTasks.MapDailyTasks(app, state);
+SeasonPass.MapSeasonPass(app, state);
+Ticker.MapTicker(app, state);
+Shop.MapShop(app, state);
+Packs.MapPacks(app, state);
+Leaderboard.MapLeaderboard(app, state);
+Friends.MapFriends(app, state);
+Referral.MapReferral(app, state);
+Crm.MapCrm(app, state);
+Surveys.MapSurveys(app, state);
+Roulette.MapRoulette(app, state);
+Plinko.MapPlinko(app, state);
+PowerPump.MapPowerPump(app, state);
+Slots.MapSlots(app, state);
+SportsBetting.MapSportsBetting(app, state);
 
 // Any other path: a JSON 404 the clients can read (BaseAPIClient takes "message").
 app.MapFallback(() => ServerState.Error(404, "Not found"));

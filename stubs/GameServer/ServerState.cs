@@ -118,6 +118,9 @@ public sealed class ServerState
     /// message's "data" object ({} when the client sent none).</summary>
     public readonly ConcurrentDictionary<string, Func<WsSession, JsonObject, Task>> WsHandlers = new();
 
+    /// <summary>The poker cash table a player sits at (set by the poker area), for the friends' presence. Call under Sync.</summary>
+    public Func<int, (string TableId, int StakeLevel)?>? PlayerTable;
+
     public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = null, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     // ================= Accounts =================

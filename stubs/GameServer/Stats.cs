@@ -67,18 +67,18 @@ public static class Stats
         new("poker_hands_won", "Hands Won", (s, a) => Get(s, a.Id, Counter.PokerHands) == null ? null : Get(s, a.Id, Counter.PokerHandsWon) ?? 0),
         new("poker_win_rate", "Win Rate", (s, a) => Ratio(s, a, Counter.PokerHandsWon, Counter.PokerHands), true),
         new("poker_vpip", "VPIP", (s, a) => Ratio(s, a, Counter.PokerVpipHands, Counter.PokerHands), true),
-        new("poker_total_winnings", "Total Winnings", (s, a) => Get(s, a.Id, Counter.PokerWinnings)),
+        new("poker_total_won", "Total Winnings", (s, a) => Get(s, a.Id, Counter.PokerWinnings)),
         new("poker_biggest_pot", "Biggest Pot", (s, a) => Get(s, a.Id, Counter.PokerBiggestPot)),
     };
 
     static readonly SlotDef[] Blackjack =
     {
-        new("blackjack_hands_played", "Hands Played", (s, a) => Get(s, a.Id, Counter.BlackjackHands)),
-        new("blackjack_hands_won", "Hands Won", (s, a) => Get(s, a.Id, Counter.BlackjackHands) == null ? null : Get(s, a.Id, Counter.BlackjackHandsWon) ?? 0),
-        new("blackjack_win_rate", "Win Rate", (s, a) => Ratio(s, a, Counter.BlackjackHandsWon, Counter.BlackjackHands), true),
-        new("blackjack_blackjacks", "Blackjacks", (s, a) => Get(s, a.Id, Counter.BlackjackHands) == null ? null : Get(s, a.Id, Counter.BlackjackNaturals) ?? 0),
-        new("blackjack_total_winnings", "Total Winnings", (s, a) => Get(s, a.Id, Counter.BlackjackWinnings)),
-        new("blackjack_biggest_win", "Biggest Win", (s, a) => Get(s, a.Id, Counter.BlackjackBiggestWin)),
+        new("bj_hands_played", "Hands Played", (s, a) => Get(s, a.Id, Counter.BlackjackHands)),
+        new("bj_hands_won", "Hands Won", (s, a) => Get(s, a.Id, Counter.BlackjackHands) == null ? null : Get(s, a.Id, Counter.BlackjackHandsWon) ?? 0),
+        new("bj_win_rate", "Win Rate", (s, a) => Ratio(s, a, Counter.BlackjackHandsWon, Counter.BlackjackHands), true),
+        new("bj_blackjacks", "Blackjacks", (s, a) => Get(s, a.Id, Counter.BlackjackHands) == null ? null : Get(s, a.Id, Counter.BlackjackNaturals) ?? 0),
+        new("bj_total_won", "Total Winnings", (s, a) => Get(s, a.Id, Counter.BlackjackWinnings)),
+        new("bj_biggest_win", "Biggest Win", (s, a) => Get(s, a.Id, Counter.BlackjackBiggestWin)),
     };
 
     static readonly SlotDef[] Roulette =
@@ -87,7 +87,7 @@ public static class Stats
         new("roulette_wins", "Winning Spins", (s, a) => Get(s, a.Id, Counter.RouletteSpins) == null ? null : Get(s, a.Id, Counter.RouletteWins) ?? 0),
         new("roulette_win_rate", "Win Rate", (s, a) => Ratio(s, a, Counter.RouletteWins, Counter.RouletteSpins), true),
         new("roulette_total_wagered", "Total Wagered", (s, a) => Get(s, a.Id, Counter.RouletteWagered)),
-        new("roulette_total_winnings", "Total Winnings", (s, a) => Get(s, a.Id, Counter.RouletteWinnings)),
+        new("roulette_total_won", "Total Winnings", (s, a) => Get(s, a.Id, Counter.RouletteWinnings)),
         new("roulette_biggest_win", "Biggest Win", (s, a) => Get(s, a.Id, Counter.RouletteBiggestWin)),
     };
 
@@ -104,6 +104,7 @@ public static class Stats
         new("overall_total_winnings", "Total Winnings", (s, a) => Sum(s, a, Counter.PokerWinnings, Counter.BlackjackWinnings, Counter.RouletteWinnings, Counter.SngWinnings)),
         new("overall_biggest_win", "Biggest Win", (s, a) => MaxOf(s, a, Counter.PokerBiggestPot, Counter.BlackjackBiggestWin, Counter.RouletteBiggestWin)),
         new("overall_member_days", "Days in Paradise City", (s, a) => MemberSinceDays(a)),
+        new("items_collected", "Items Collected", (s, a) => a.OwnedAvatarParts.Count),
     };
 
     static string Format(double v, bool percent) =>

@@ -39,11 +39,33 @@ namespace UnityEngine
             {
                 if (!File.Exists(file)) return null;
                 string json = File.ReadAllText(file);
-                var so = ScriptableObject.Create(type, o => JsonConvert.PopulateObject(json, o));
+                var so = ScriptableObject.Create(type, o => JsonConvert.PopulateObject(json, o, AssetJson));
                 so.name = Path.GetFileName(path);
                 return so;
             }
             return IsArt(type) ? Placeholder(type, Path.GetFileName(path)) : null;
+        }
+
+        // An asset's fields are filled as Unity serializes them: public fields and [SerializeField] private ones.
+        private static readonly JsonSerializerSettings AssetJson = new JsonSerializerSettings { ContractResolver = new SerializedFieldResolver() };
+
+        private sealed class SerializedFieldResolver : Newtonsoft.Json.Serialization.DefaultContractResolver
+        {
+            protected override List<System.Reflection.MemberInfo> GetSerializableMembers(Type objectType)
+            {
+                var members = base.GetSerializableMembers(objectType);
+                for (var t = objectType; t != null && t != typeof(object); t = t.BaseType)
+                    members.AddRange(t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly)
+                        .Where(f => f.IsDefined(typeof(SerializeField), false) && !members.Contains(f)));
+                return members;
+            }
+
+            protected override Newtonsoft.Json.Serialization.JsonProperty CreateProperty(System.Reflection.MemberInfo member, MemberSerialization memberSerialization)
+            {
+                var property = base.CreateProperty(member, memberSerialization);
+                if (member is System.Reflection.FieldInfo f && f.IsDefined(typeof(SerializeField), false)) property.Readable = property.Writable = true;
+                return property;
+            }
         }
 
         internal static bool IsArt(Type type) => ArtTypes.Contains(type.FullName);
