@@ -328,7 +328,10 @@ public sealed class PokerTable
 
     readonly ServerState state;
     readonly PokerLobby lobby;
-    readonly Random rng = new();
+    /// <summary>Set by --poker-seed: every table deals and plays its bots from this seed, so a hand can be replayed.</summary>
+    public static int? Seed;
+
+    readonly Random rng = Seed is int seed ? new Random(seed) : new();
     readonly List<(int User, string Type, object Data)> outbox = new();
     readonly SemaphoreSlim sending = new(1, 1);
 
@@ -353,6 +356,7 @@ public sealed class PokerTable
     int waitingFor = -1;
     (string Action, long Amount, string? MessageId)? answer;
     readonly HashSet<int> notReady = new();
+    readonly HashSet<int> readyEarly = new();                           // signalled ready for this hand before the wait began
     TaskCompletionSource wake = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public PokerTable(ServerState state, PokerLobby lobby, string id, bool sng, int stake)
@@ -592,6 +596,7 @@ public sealed class PokerTable
     {
         if (name != "frontend_ready_for_next_hand") return;
         if (data != null && PokerLobby.Num(data, "handNumber") != handNumber) return;
+        readyEarly.Add(userId);
         if (notReady.Remove(userId) && notReady.Count == 0) Wake();
     }
 
@@ -740,6 +745,7 @@ public sealed class PokerTable
     void StartHand()
     {
         handNumber++;
+        readyEarly.Clear();
         foreach (var s in Occupied)
         {
             s.Cards.Clear(); s.Bet = 0; s.Contributed = 0; s.Folded = false; s.AllIn = false; s.Acted = false; s.Shown = false;
@@ -1127,7 +1133,7 @@ public sealed class PokerTable
         lock (state.Sync)
         {
             notReady.Clear();
-            foreach (var h in Humans.Where(h => state.IsOnline(h.UserId) && !h.Eliminated)) notReady.Add(h.UserId);
+            foreach (var h in Humans.Where(h => state.IsOnline(h.UserId) && !h.Eliminated && !readyEarly.Contains(h.UserId))) notReady.Add(h.UserId);
         }
         var deadline = DateTime.UtcNow + ReadyWait;
         while (DateTime.UtcNow < deadline)

@@ -9,6 +9,7 @@
 // every player those unopened packs (Packs.cs). --roulette-answer-delay S / --roulette-arrival-delay S
 // slow each roulette spin's answer / request by S seconds (Roulette.cs).
 // --plinko-bonus-max N fills the Plinko bonus after N trigger balls instead of 90 (Plinko.cs).
+// --poker-seed N deals every poker table's cards and plays its bots from the random seed N (Poker.cs).
 using System.Net;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -29,6 +30,7 @@ for (int i = 0; i < args.Length; i++)
         case "--roulette-arrival-delay": Roulette.ArrivalDelay = TimeSpan.FromSeconds(double.Parse(Next(), System.Globalization.CultureInfo.InvariantCulture)); break;
         case "--starter-packs": foreach (var p in Next().Split(',', StringSplitOptions.RemoveEmptyEntries)) Packs.StarterPacks[p.Split('=')[0]] = int.Parse(p.Split('=')[1]); break;
         case "--plinko-bonus-max": Plinko.BonusMax = int.Parse(Next()); break;
+        case "--poker-seed": PokerTable.Seed = int.Parse(Next()); break;
         default: Console.Error.WriteLine($"unknown argument {args[i]}"); return 2;
     }
 }

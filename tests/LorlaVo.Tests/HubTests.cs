@@ -225,6 +225,8 @@ namespace LorlaVo.Tests
         public void ANewPagerMessageSlidesInAsAPopup()
         {
             SignInToHub();
+            // The hub starts the pager's manager and its first load; an event reported before then is not sent.
+            Assert.True(RunUntil(() => Find<LorlaVo.CRM.CRMManager>() is { } crm && !Field<bool>(crm, "_isFirstLoad")), "pager messages not loaded");
             Open("DailyAction");
             LorlaVo.CRM.CRMManager.Instance.TriggerEvent("game_completed");   // as a finished Plinko game reports it
 

@@ -25,9 +25,9 @@ namespace LorlaVo.Tests
         private string email;
 
         /// <summary>A new player signs in and arrives at the welcome choice.</summary>
-        private void SignIn()
+        private void SignIn(ServerFixture server = null)
         {
-            email = Server.Register();
+            email = (server ?? Server).Register();
             Open("LoginScene");
             Field<TMP_InputField>(Find<LoginSceneController>(), "loginEmailInput").text = email;
             Field<TMP_InputField>(Find<LoginSceneController>(), "loginPasswordInput").text = "password123";
@@ -36,9 +36,9 @@ namespace LorlaVo.Tests
         }
 
         /// <summary>A new player signs in and takes "skip intro and play" (poker) on the welcome choice.</summary>
-        private long SkipIntroToPoker(string table = null)
+        private long SkipIntroToPoker(string table = null, ServerFixture server = null)
         {
-            SignIn();
+            SignIn(server);
             if (table != null) GameDataManager.Instance.SetData("selected_table_id", table);
             var balance = PlayerDataManager.Instance.GetBalance();
             Click(Field<Button>(Find<WelcomeChoiceController>(), "skipAndPlayButton"));
@@ -51,10 +51,21 @@ namespace LorlaVo.Tests
         private static PokerWebSocketClient Socket => Field<PokerWebSocketClient>(Scene, "webSocketClient");
         private static PokerActionUIController Actions => Field<PokerActionUIController>(Scene, "actionUIController");
 
-        /// <summary>Seated at a low-stakes table with the first hand dealt.</summary>
-        private long SeatedAtATable()
+        /// <summary>A server of its own whose poker tables deal the cards and play the bots from the given seed
+        /// (the bots play at random), the game pointed at it.</summary>
+        private static ServerFixture SeededServer(int seed)
         {
-            var before = SkipIntroToPoker();
+            var server = new ServerFixture($"--poker-seed {seed}");
+            var config = Resources.Load<LorlaVo.API.APIConfig>("APIConfig");
+            config.baseURL = server.BaseUrl;
+            config.webSocketURL = $"ws://127.0.0.1:{server.Port}";
+            return server;
+        }
+
+        /// <summary>Seated at a low-stakes table with the first hand dealt.</summary>
+        private long SeatedAtATable(ServerFixture server = null)
+        {
+            var before = SkipIntroToPoker(server: server);
             Assert.True(RunUntil(() => Table.MySeatIndex >= 0 && Table.MyHoleCards.Count == 2, 60), "not seated");
             return before;
         }
@@ -87,7 +98,8 @@ namespace LorlaVo.Tests
         [Fact]
         public void OnItsTurnThePlayerRaisesCallsOrChecksFoldsAndSitsOut()
         {
-            SeatedAtATable();
+            using var server = SeededServer(4);   // a deal on which the player's turns come within two hands
+            SeatedAtATable(server);
             var mine = new List<string>();
             Socket.OnPlayerAction.AddListener(m => { if (m.seatIndex == Table.MySeatIndex && !m.isAutoAction) mine.Add(m.action); });
 
@@ -110,7 +122,8 @@ namespace LorlaVo.Tests
         [Fact]
         public void AHandWonWithoutShowdownIsShownThenThePotIsAwardedAndTheNextHandIsAskedFor()
         {
-            SeatedAtATable();
+            using var server = SeededServer(4);   // a deal on which the bots all fold to the player's first raise
+            SeatedAtATable(server);
             PotAwardedMessage? award = null;
             ShowdownPlayerRevealedMessage? shown = null;
             HandEndedMessage? ended = null;
@@ -120,13 +133,13 @@ namespace LorlaVo.Tests
             Socket.OnHandEnded.AddListener(m => ended = m);
             var prompt = Field<GameObject>(Actions, "showMuckContainer");
 
-            // Betting at every turn makes the bots fold; the uncontested winner is asked to show or muck.
+            // Betting at every turn; the uncontested winner is asked to show or muck.
             Assert.True(RunUntil(() =>
             {
                 if (prompt.activeSelf) { Click(Field<Button>(Actions, "showButton")); return true; }
                 if (Actions.IsMyTurn) Click(Field<Button>(Actions, Field<Button>(Actions, "raiseButton").interactable ? "raiseButton" : "checkCallButton"));
                 return false;
-            }, 1800), "no show_or_muck_prompt");
+            }, 300), "no show_or_muck_prompt");
 
             Assert.True(RunUntil(() => shown != null, 120), "no showdown_player_revealed");
             Assert.Equal(ended!.Value.handNumber, shown!.Value.handNumber);   // the pot went out with hand_ended before the prompt
@@ -140,7 +153,8 @@ namespace LorlaVo.Tests
         [Fact]
         public void AddingChipsMovesThemFromTheBalanceToTheSeat()
         {
-            SeatedAtATable();
+            using var server = SeededServer(4);   // a deal whose hand the bots play out quickly
+            SeatedAtATable(server);
             AddChipsSuccessMessage? added = null;
             Socket.OnAddChipsSuccess.AddListener(m => added = m);
             var balance = PlayerDataManager.Instance.GetBalance();
@@ -152,7 +166,12 @@ namespace LorlaVo.Tests
             Assert.True(amount > 0);
             Click(Field<Button>(overlay, "confirmButton"));
 
-            Assert.True(RunUntil(() => added != null, 600), "no add_chips_success");   // queued while a hand runs
+            // Queued while a hand runs: the player folds it, and the chips come at its end.
+            Assert.True(RunUntil(() =>
+            {
+                if (Actions.IsMyTurn) Click(Field<Button>(Actions, "foldButton"));
+                return added != null;
+            }, 600), "no add_chips_success");
             Assert.Equal(amount, added!.Value.newChips - added.Value.oldChips);
             Assert.Equal(balance - amount, PlayerDataManager.Instance.GetBalance());
             Assert.Equal(added.Value.newChips, Table.GetMySeatState().chips);
@@ -183,7 +202,8 @@ namespace LorlaVo.Tests
         [Fact]
         public void ASitAndGoIsPlayedToTheResultsScreenAndRecorded()
         {
-            SignIn();
+            using var server = SeededServer(6);   // a deal on which the tournament ends within a few hands
+            SignIn(server);
             Open("SNGScene");
             var scene = Find<SNGSceneController>();
             var ui = Field<SNGActionUIController>(scene, "actionUIController");

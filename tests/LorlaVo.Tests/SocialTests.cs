@@ -74,9 +74,10 @@ namespace LorlaVo.Tests
             var other = Server.Register();
             var otherToken = Login(other);
             SignInToHub();
+            var panel = Find<FriendsPanelController>();
+            Assert.True(RunUntil(() => !Field<bool>(panel, "isFetching")), "friends not loaded");   // a refresh asked meanwhile is dropped
             Call(otherToken, HttpMethod.Post, "/friends/request", $"{{\"friendId\":{MyId()}}}");
 
-            var panel = Find<FriendsPanelController>();
             panel.Refresh();
             var rows = Field<List<FriendRowView>>(panel, "spawnedRows");
             Assert.True(RunUntil(() => rows.Count == 1), "no request row");
@@ -134,12 +135,13 @@ namespace LorlaVo.Tests
         public void AFriendsProfileShowsTheirStatsAndRemoveTakesThemOffTheList()
         {
             SignInToHub();
+            var panel = Find<FriendsPanelController>();
+            Assert.True(RunUntil(() => !Field<bool>(panel, "isFetching")), "friends not loaded");   // a refresh asked meanwhile is dropped
             var friend = OtherPlayer("Bea");
             Call(friend.Token, HttpMethod.Post, "/friends/request", $"{{\"friendId\":{MyId()}}}");
             var requestId = (int)Call(token, HttpMethod.Get, "/friends/pending")[0]["id"];
             Call(token, HttpMethod.Put, $"/friends/request/{requestId}", "{\"status\":\"accepted\"}");
 
-            var panel = Find<FriendsPanelController>();
             panel.Refresh();
             var rows = Field<List<FriendRowView>>(panel, "spawnedRows");
             Assert.True(RunUntil(() => rows.Count == 1 && Field<FriendEntry>(rows[0], "friendData") != null), "friend not listed");
