@@ -132,6 +132,9 @@ namespace LorlaVo.Host
         {
             private const int MaxDepth = 4;
             private readonly Dictionary<Type, Component> placed = new Dictionary<Type, Component>();
+            private readonly HashSet<Type> sceneTypes = new HashSet<Type>();
+            // Set while filling an array slot's own objects: a seat or a row gets its own parts, sharing only the scene's objects.
+            private bool ownParts;
             private readonly List<GameObject> roots = new List<GameObject>();
             private GameObject prefabs;
             private static GameObject resourcePrefabs;
@@ -144,6 +147,7 @@ namespace LorlaVo.Host
                     go.SetActive(false);
                     roots.Add(go);
                     placed[type] = go.AddComponent(type);
+                    sceneTypes.Add(type);
                 }
                 foreach (var type in types) Fill(placed[type], placed[type].gameObject, 0);
                 foreach (var go in roots) go.SetActive(true);
@@ -233,12 +237,12 @@ namespace LorlaVo.Host
                 if (typeof(Transform).IsAssignableFrom(type)) return Child(name, owner);
                 if (typeof(Component).IsAssignableFrom(type))
                 {
-                    if (placed.TryGetValue(type, out var existing)) return existing;
+                    if (placed.TryGetValue(type, out var existing) && (!ownParts || sceneTypes.Contains(type))) return existing;
                     if (depth >= MaxDepth) return null;
                     Type concrete = type.IsAbstract ? type.Assembly.GetTypes().FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) : type;
                     if (concrete == null || type.IsInterface) return null;
                     var c = Child(name, owner).gameObject.AddComponent(concrete);
-                    if (concrete.Assembly != typeof(MonoBehaviour).Assembly) placed[type] = c;
+                    if (concrete.Assembly != typeof(MonoBehaviour).Assembly && !ownParts) placed[type] = c;
                     Fill(c, c.gameObject, depth + 1);
                     return c;
                 }
@@ -250,7 +254,10 @@ namespace LorlaVo.Host
             {
                 if (type.IsAbstract || depth >= MaxDepth) return null;
                 var c = Child(name, owner).gameObject.AddComponent(type);
+                bool outer = ownParts;
+                ownParts = true;
                 Fill(c, c.gameObject, depth + 1);
+                ownParts = outer;
                 return c;
             }
 

@@ -11,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace LorlaVo.Tests
@@ -275,10 +276,9 @@ namespace LorlaVo.Tests
             Assert.Equal(Scene.GetCurrentServerTableId(), (string)received.Result["data"]!["tableId"]);
         }
 
-        /// <summary>A tap on a seat's avatar, as the seat raises it (the start program gives every seat one shared
-        /// avatar object, so tapping that object would raise it for all seats).</summary>
+        /// <summary>A tap on a seat's avatar.</summary>
         private static void TapSeat(PokerSeatController seat) =>
-            EventBus.Instance.TriggerSeatTapped(new EventBus.SeatTappedEvent { seatIndex = Field<int>(seat, "seatIndex"), seatState = Field<PlayerSeatState>(seat, "currentState") });
+            Field<AvatarDisplayNode>(seat, "avatarDisplay").OnPointerClick(new PointerEventData(EventSystem.current));
 
         private static async Task<JObject> ReceiveAsync(ClientWebSocket socket)
         {
