@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 using LorlaVo.API;
 using LorlaVo.UI;
 using LorlaVo.Utilities;
@@ -13,31 +12,8 @@ namespace LorlaVo.Managers
     /// acknowledged to the server when its popup is dismissed, so it is shown once. It creates
     /// itself on first use and survives scene loads, with its own overlay canvas for the popup.
     /// </summary>
-    public class LeaderboardRewardPopupManager : MonoBehaviour
+    public class LeaderboardRewardPopupManager : PopupManager<LeaderboardRewardPopupManager>
     {
-        #region Singleton
-
-        private static LeaderboardRewardPopupManager _instance;
-
-        /// <summary>
-        /// Creates the manager on first access.
-        /// </summary>
-        public static LeaderboardRewardPopupManager Instance
-        {
-            get
-            {
-                if (_instance == null)
-                {
-                    GameObject go = new GameObject("LeaderboardRewardPopupManager");
-                    _instance = go.AddComponent<LeaderboardRewardPopupManager>();
-                    DontDestroyOnLoad(go);
-                }
-                return _instance;
-            }
-        }
-
-        #endregion
-
         #region Configuration
 
         [Header("Popup Settings")]
@@ -56,35 +32,8 @@ namespace LorlaVo.Managers
         private readonly HashSet<int> knownRewardIds = new HashSet<int>();
 
         private bool isFetching;
-        private GameObject popupPrefab;
         private LeaderboardRewardPopupController currentPopup;
         private LeaderboardRewardNotification shownReward;
-        private Canvas popupCanvas;
-        private RectTransform popupSafeArea;
-
-        #endregion
-
-        #region Unity Lifecycle
-
-        private void Awake()
-        {
-            if (_instance != null && _instance != this)
-            {
-                Destroy(gameObject);
-                return;
-            }
-
-            _instance = this;
-            DontDestroyOnLoad(gameObject);
-        }
-
-        private void OnDestroy()
-        {
-            if (_instance == this)
-            {
-                _instance = null;
-            }
-        }
 
         #endregion
 
@@ -181,76 +130,22 @@ namespace LorlaVo.Managers
         {
             if (currentPopup != null) return;
 
-            if (popupPrefab == null)
-            {
-                popupPrefab = Resources.Load<GameObject>(popupResourcesPath);
-                if (popupPrefab == null)
-                {
-                    Log.E($"[LeaderboardRewardPopupManager] Failed to load popup prefab from Resources: {popupResourcesPath}");
-                    return;
-                }
-            }
+            currentPopup = CreatePopup<LeaderboardRewardPopupController>(popupResourcesPath, POPUP_ID);
+            if (currentPopup == null) return;
 
-            EnsurePopupCanvas();
-
-            GameObject popupObject = Instantiate(popupPrefab);
-            popupObject.name = POPUP_ID;
-
-            RectTransform popupRT = popupObject.GetComponent<RectTransform>();
+            RectTransform popupRT = currentPopup.GetComponent<RectTransform>();
             if (popupRT != null)
             {
                 // Full-screen: the popup's background blur covers the screen behind the panel.
-                popupRT.SetParent(popupSafeArea, false);
                 popupRT.anchorMin = Vector2.zero;
                 popupRT.anchorMax = Vector2.one;
                 popupRT.offsetMin = Vector2.zero;
                 popupRT.offsetMax = Vector2.zero;
             }
-            else
-            {
-                popupObject.transform.SetParent(popupSafeArea, false);
-            }
-
-            currentPopup = popupObject.GetComponent<LeaderboardRewardPopupController>();
-            if (currentPopup == null)
-            {
-                Log.E("[LeaderboardRewardPopupManager] Prefab missing LeaderboardRewardPopupController!");
-                Destroy(popupObject);
-                return;
-            }
 
             // The instance is kept and reused for every prize.
             currentPopup.Initialize(this);
-            popupObject.SetActive(false);
-        }
-
-        private void EnsurePopupCanvas()
-        {
-            if (popupCanvas != null) return;
-
-            GameObject canvasGO = new GameObject("LeaderboardRewardPopupCanvas");
-            canvasGO.transform.SetParent(transform);
-
-            popupCanvas = canvasGO.AddComponent<Canvas>();
-            popupCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            popupCanvas.sortingOrder = 1000;
-
-            CanvasScaler scaler = canvasGO.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(874, 402); // Landscape mode
-            scaler.matchWidthOrHeight = 0.5f;
-
-            canvasGO.AddComponent<GraphicRaycaster>();
-
-            // Safe area wrapper keeps the popup clear of notches
-            GameObject sa = new GameObject("SafeArea", typeof(RectTransform));
-            popupSafeArea = sa.GetComponent<RectTransform>();
-            popupSafeArea.SetParent(canvasGO.transform, false);
-            popupSafeArea.anchorMin = Vector2.zero;
-            popupSafeArea.anchorMax = Vector2.one;
-            popupSafeArea.offsetMin = Vector2.zero;
-            popupSafeArea.offsetMax = Vector2.zero;
-            sa.AddComponent<SafeAreaFitter>();
+            currentPopup.gameObject.SetActive(false);
         }
 
         #endregion

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 using LorlaVo.API;
 using LorlaVo.Monetization;
 using LorlaVo.UI;
@@ -17,31 +16,8 @@ namespace LorlaVo.Managers
     /// tracked. It creates itself on first use and survives scene loads, with its own overlay
     /// canvas for the modal.
     /// </summary>
-    public class NextLoginOfferPopupManager : MonoBehaviour
+    public class NextLoginOfferPopupManager : PopupManager<NextLoginOfferPopupManager>
     {
-        #region Singleton
-
-        private static NextLoginOfferPopupManager _instance;
-
-        /// <summary>
-        /// Creates the manager on first access.
-        /// </summary>
-        public static NextLoginOfferPopupManager Instance
-        {
-            get
-            {
-                if (_instance == null)
-                {
-                    GameObject go = new GameObject("NextLoginOfferPopupManager");
-                    _instance = go.AddComponent<NextLoginOfferPopupManager>();
-                    DontDestroyOnLoad(go);
-                }
-                return _instance;
-            }
-        }
-
-        #endregion
-
         #region Private Fields
 
         private const string SURFACE = "next_login_offer";
@@ -59,36 +35,19 @@ namespace LorlaVo.Managers
         private OfferData pendingOffer;
 
         private bool isChecking;
-        private Canvas popupCanvas;
-        private RectTransform popupSafeArea;
 
         #endregion
 
         #region Unity Lifecycle
 
-        private void Awake()
-        {
-            if (_instance != null && _instance != this)
-            {
-                Destroy(gameObject);
-                return;
-            }
-
-            _instance = this;
-            DontDestroyOnLoad(gameObject);
-        }
-
-        private void OnDestroy()
+        protected override void OnDestroy()
         {
             if (purchaseAPI != null)
             {
                 purchaseAPI.OnPackagesReceived.RemoveListener(HandlePackagesReceived);
             }
 
-            if (_instance == this)
-            {
-                _instance = null;
-            }
+            base.OnDestroy();
         }
 
         #endregion
@@ -196,7 +155,7 @@ namespace LorlaVo.Managers
 
             if (offerModalPrefab != null)
             {
-                GameObject modalObject = Instantiate(offerModalPrefab, popupSafeArea, false);
+                GameObject modalObject = Instantiate(offerModalPrefab, PopupSafeArea, false);
                 OfferModalController modal = modalObject.GetComponent<OfferModalController>();
                 if (modal != null && modal.TrySetup(offer, packages, outcome => TrackOutcome(outcome, offer)))
                 {
@@ -223,15 +182,8 @@ namespace LorlaVo.Managers
                 return;
             }
 
-            GameObject notificationObject = Instantiate(generalNotificationPrefab, popupSafeArea, false);
-            GeneralNotificationController notification = notificationObject.GetComponent<GeneralNotificationController>();
-            if (notification == null)
-            {
-                // A prefab without the controller gets one wired by child names, as
-                // GeneralNotificationController.ShowNotification does.
-                notification = notificationObject.AddComponent<GeneralNotificationController>();
-                notification.AutoWireReferences();
-            }
+            GameObject notificationObject = Instantiate(generalNotificationPrefab, PopupSafeArea, false);
+            GeneralNotificationController notification = NotificationControllerOf(notificationObject);
 
             bool tapped = false;
             notification.ShowWithButton(
@@ -264,35 +216,6 @@ namespace LorlaVo.Managers
                 { "offer_key", offer.offer_key },
                 { "user_offer_id", offer.user_offer_id }
             });
-        }
-
-        private void EnsurePopupCanvas()
-        {
-            if (popupCanvas != null) return;
-
-            GameObject canvasGO = new GameObject("NextLoginOfferPopupCanvas");
-            canvasGO.transform.SetParent(transform);
-
-            popupCanvas = canvasGO.AddComponent<Canvas>();
-            popupCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            popupCanvas.sortingOrder = 1000;
-
-            CanvasScaler scaler = canvasGO.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(874, 402); // Landscape mode
-            scaler.matchWidthOrHeight = 0.5f;
-
-            canvasGO.AddComponent<GraphicRaycaster>();
-
-            // Safe area wrapper keeps the modal clear of notches
-            GameObject sa = new GameObject("SafeArea", typeof(RectTransform));
-            popupSafeArea = sa.GetComponent<RectTransform>();
-            popupSafeArea.SetParent(canvasGO.transform, false);
-            popupSafeArea.anchorMin = Vector2.zero;
-            popupSafeArea.anchorMax = Vector2.one;
-            popupSafeArea.offsetMin = Vector2.zero;
-            popupSafeArea.offsetMax = Vector2.zero;
-            sa.AddComponent<SafeAreaFitter>();
         }
 
         #endregion
