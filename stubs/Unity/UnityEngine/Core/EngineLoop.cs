@@ -29,6 +29,7 @@ namespace UnityEngine
         private static readonly List<(Object target, float at)> Doomed = new List<(Object, float)>();
         private static readonly LoopContext Context = new LoopContext();
         internal static float LevelLoadTime;
+        internal static int RequestsInFlight;
         private static Thread loopThread;
 
         /// <summary>Raised once a frame after Update and the coroutines, before LateUpdate (tweens run here).</summary>
@@ -84,7 +85,10 @@ namespace UnityEngine
             {
                 if (condition()) return true;
                 Step(deltaTime);
-                if (Posted.IsEmpty && (DateTime.UtcNow - started).TotalSeconds < maxSeconds) Thread.Sleep(1);
+                // While a web request is out, the clock keeps pace with real time, so that an answer is not
+                // outrun by the game's own timers; otherwise frames run as fast as they can.
+                if (Volatile.Read(ref RequestsInFlight) > 0) Thread.Sleep(Math.Max(1, (int)(deltaTime * 1000f)));
+                else if (Posted.IsEmpty && (DateTime.UtcNow - started).TotalSeconds < maxSeconds) Thread.Sleep(1);
             }
             return condition();
         }

@@ -79,6 +79,7 @@ namespace UnityEngine.Networking
                 return operation;
             }
             var token = cancel.Token;
+            Interlocked.Increment(ref EngineLoop.RequestsInFlight);
             Task.Run(() => Exchange(message, token));
             return operation;
         }
@@ -103,6 +104,18 @@ namespace UnityEngine.Networking
         }
 
         private async Task Exchange(HttpRequestMessage message, CancellationToken token)
+        {
+            try
+            {
+                await ExchangeOnce(message, token).ConfigureAwait(false);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref EngineLoop.RequestsInFlight);
+            }
+        }
+
+        private async Task ExchangeOnce(HttpRequestMessage message, CancellationToken token)
         {
             try
             {
