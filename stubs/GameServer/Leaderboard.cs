@@ -5,9 +5,10 @@
 // Plain: a player's score of a type is computed from what the server holds — poker_winnings from
 // the poker and Sit-and-Go winnings counters (Stats.cs), casino_winnings from the blackjack and
 // roulette winnings counters, action_points from the account — minus what it was when the period
-// began (a snapshot taken at each UTC period start: daily at midnight, weekly on Monday, seasonal on
-// the 1st of the month). When a period ends its top ranks win the prize of their rank, paid to the
-// account and kept as pending until the player acknowledges the popup.
+// began (a snapshot taken at each period start: daily at each server day (ServerState.Today, midnight
+// UTC unless --day-seconds shortens the day), weekly on Monday UTC, seasonal on the 1st of the month).
+// When a period ends its top ranks win the prize of their rank, paid to the account and kept as
+// pending until the player acknowledges the popup.
 using static GameServer.ServerState;
 
 namespace GameServer;
@@ -33,7 +34,7 @@ public static class Leaderboard
     /// <summary>The key of the period that contains the given UTC time.</summary>
     public static string PeriodKey(string period, DateTime utc) => period switch
     {
-        "daily" => utc.ToString("yyyy-MM-dd"),
+        "daily" => DayOf(utc).ToString("yyyy-MM-dd"),
         "weekly" => utc.Date.AddDays(-(((int)utc.DayOfWeek + 6) % 7)).ToString("yyyy-MM-dd"),
         _ => utc.ToString("yyyy-MM"),
     };
@@ -103,7 +104,8 @@ public static class Leaderboard
             Roll();
             state.AccountDeleted += id => pending.RemoveAll(r => r.UserId == id);
         }
-        var timer = new Timer(_ => { lock (state.Sync) Roll(); }, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
+        var every = DayLength < TimeSpan.FromSeconds(10) ? DayLength : TimeSpan.FromSeconds(10);
+        var timer = new Timer(_ => { lock (state.Sync) Roll(); }, null, every, every);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
 
         app.MapGet("/leaderboard", (HttpContext ctx, string? period, string? type) =>

@@ -10,6 +10,8 @@
 // slow each roulette spin's answer / request by S seconds (Roulette.cs).
 // --plinko-bonus-max N fills the Plinko bonus after N trigger balls instead of 90 (Plinko.cs).
 // --poker-seed N deals every poker table's cards and plays its bots from the random seed N (Poker.cs).
+// --day-seconds N makes a server day last N seconds instead of a real day: the daily leaderboard's
+// period (Leaderboard.cs) and the login days of the 7-day streak (ServerState.cs) follow it.
 using System.Net;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -31,6 +33,7 @@ for (int i = 0; i < args.Length; i++)
         case "--starter-packs": foreach (var p in Next().Split(',', StringSplitOptions.RemoveEmptyEntries)) Packs.StarterPacks[p.Split('=')[0]] = int.Parse(p.Split('=')[1]); break;
         case "--plinko-bonus-max": Plinko.BonusMax = int.Parse(Next()); break;
         case "--poker-seed": PokerTable.Seed = int.Parse(Next()); break;
+        case "--day-seconds": ServerState.DayLength = TimeSpan.FromSeconds(double.Parse(Next(), System.Globalization.CultureInfo.InvariantCulture)); break;
         default: Console.Error.WriteLine($"unknown argument {args[i]}"); return 2;
     }
 }

@@ -30,15 +30,15 @@ public sealed class Account
     public bool WelcomeCompleted;
     public string? LanguagePreference;    // "en", "tr" or null
     public long LastFreeChipsClaim;       // unix ms
-    public readonly HashSet<DateOnly> LoginDays = new(); // UTC days the player signed in or fetched auth/user
+    public readonly HashSet<DateOnly> LoginDays = new(); // server days (ServerState.Today) the player signed in or fetched auth/user
 
     /// <summary>Days of the login streak cycle (the client's 7-day login streak).</summary>
     public const int LoginStreakLength = 7;
 
-    /// <summary>Consecutive days with a login, ending today (UTC).</summary>
+    /// <summary>Consecutive server days with a login, ending today.</summary>
     public int LoginStreakDays()
     {
-        var day = DateOnly.FromDateTime(DateTime.UtcNow);
+        var day = ServerState.Today;
         var n = 0;
         while (LoginDays.Contains(day)) { n++; day = day.AddDays(-1); }
         return n;
@@ -47,7 +47,7 @@ public sealed class Account
     /// <summary>UserData.login_streak_completed: a login on each of the last 7 days.</summary>
     public bool LoginStreakCompleted => LoginStreakDays() >= LoginStreakLength;
 
-    public void RecordLogin() => LoginDays.Add(DateOnly.FromDateTime(DateTime.UtcNow));
+    public void RecordLogin() => LoginDays.Add(ServerState.Today);
     public bool WelcomeBundlePurchased, WelcomeBundle4999Purchased, ComebackBundlePurchased;
     public int FriendCount;
 
@@ -97,6 +97,18 @@ public sealed class ServerState
 
     /// <summary>Raised (under Sync) after an account was deleted, so areas can drop what they hold for it.</summary>
     public event Action<int>? AccountDeleted;
+
+    // ---- The server's calendar (--day-seconds): the days of the daily leaderboard and of login streaks ----
+    /// <summary>Length of a server day; a real day unless --day-seconds shortens it.</summary>
+    public static TimeSpan DayLength = TimeSpan.FromDays(1);
+    /// <summary>Days are counted from the midnight (UTC) before the server started.</summary>
+    static readonly DateTime CalendarStart = DateTime.UtcNow.Date;
+
+    /// <summary>The server day containing the given UTC time: its UTC date with real days.</summary>
+    public static DateOnly DayOf(DateTime utc) =>
+        DateOnly.FromDateTime(CalendarStart).AddDays((int)Math.Floor((utc - CalendarStart) / DayLength));
+
+    public static DateOnly Today => DayOf(DateTime.UtcNow);
 
     // ---- Tokens ----
     public static readonly TimeSpan AccessTokenLifetime = TimeSpan.FromHours(4320); // APIConfig.tokenExpiryHours

@@ -14,16 +14,29 @@ namespace LorlaVo.Tests
     [Collection("game")]
     public class HubTests : GameTest
     {
-        public HubTests(ServerFixture server) : base(server) { }
+        public HubTests(ServerFixture server) : base(server) => at = server;
 
         private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
         private string token;
 
+        /// <summary>The server the game and Call talk to.</summary>
+        private ServerFixture at;
+
+        /// <summary>A server of its own whose days last the given seconds, the game pointed at it.</summary>
+        private ServerFixture ServerWithDaysOf(int seconds)
+        {
+            at = new ServerFixture($"--day-seconds {seconds}");
+            var config = Resources.Load<LorlaVo.API.APIConfig>("APIConfig");
+            config.baseURL = at.BaseUrl;
+            config.webSocketURL = $"ws://127.0.0.1:{at.Port}";
+            return at;
+        }
+
         /// <summary>A player who finished the welcome flow signs in and lands on the hub.</summary>
         private void SignInToHub(string nickname = null)
         {
-            var email = Server.Register();
+            var email = at.Register();
             token = (string)Call(HttpMethod.Post, "/auth/login", $"{{\"email\":\"{email}\",\"password\":\"password123\"}}")["token"];
             Call(HttpMethod.Put, "/auth/mark-welcome-completed", "{}");
             if (nickname != null) SetName(nickname);
@@ -42,7 +55,7 @@ namespace LorlaVo.Tests
         private JObject Call(HttpMethod method, string path, string body = null)
         {
             using var http = new HttpClient();
-            var request = new HttpRequestMessage(method, Server.BaseUrl + path);
+            var request = new HttpRequestMessage(method, at.BaseUrl + path);
             if (token != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
             return JObject.Parse(http.Send(request).Content.ReadAsStringAsync().Result);
@@ -265,6 +278,37 @@ namespace LorlaVo.Tests
             SeasonPassMilestonePopupController Popup() => Field<SeasonPassMilestonePopupController>(SeasonPassMilestonePopupManager.Instance, "currentPopup");
             Assert.True(RunUntil(() => Popup() is { } p && p.gameObject.activeInHierarchy), "no milestone popup");
             Assert.Contains("1", Field<TextMeshProUGUI>(Popup(), "milestoneNumberText").text);
+        }
+
+        [Fact]
+        public void AfterADayInWhichThePlayerRankedTheHubShowsThePrizeAndDismissingItAcknowledgesIt()
+        {
+            using var days = ServerWithDaysOf(2);
+            SignInToHub();
+            EarnActionPoints();   // the only player on the day's action-points leaderboard
+            Thread.Sleep(2500);   // the day ends
+            SceneTransitionManager.Instance.ReturnToMainHub();
+
+            LeaderboardRewardPopupController Popup() => Field<LeaderboardRewardPopupController>(LeaderboardRewardPopupManager.Instance, "currentPopup");
+            Assert.True(RunUntil(() => Popup() is { } p && p.gameObject.activeInHierarchy), "no prize popup");
+            var prize = Popup().CurrentReward;
+            Assert.Equal(("daily", "action_points", 1, "chips", 25000), (prize.period, prize.leaderboardType, prize.finalRank, prize.rewardType, prize.rewardAmount));
+            Click(Field<Button>(Popup(), "dismissButton"));
+            Assert.True(RunUntil(() => Call(HttpMethod.Get, "/leaderboard/pending-rewards")["rewards"].All(r => (int)r["id"] != prize.id)), "prize still pending");
+        }
+
+        [Fact]
+        public void SigningInOnSevenDaysInARowShowsTheLoginStreakPopupOnTheHub()
+        {
+            using var days = ServerWithDaysOf(2);
+            SignInToHub();
+            LoginStreakPopupController Popup() => Field<LoginStreakPopupController>(LoginStreakPopupManager.Instance, "currentPopup");
+            Assert.Null(Popup());   // not on the first day
+
+            // Signs in from another device through the days that follow, until the seventh day in a row.
+            for (int i = 0; i < 60 && !(bool)Call(HttpMethod.Get, "/auth/user")["login_streak_completed"]; i++) Thread.Sleep(500);
+            SceneTransitionManager.Instance.ReturnToMainHub();
+            Assert.True(RunUntil(() => Popup() is { } p && p.gameObject.activeInHierarchy), "no login streak popup");
         }
 
         [Fact]
