@@ -14,15 +14,10 @@ namespace LorlaVo.Tests
     {
         public AccountTests(ServerFixture server) : base(server) { }
 
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
         private static void SignIn(string email)
         {
-            Open("LoginScene");
-            var login = Find<LoginSceneController>();
-            Field<TMP_InputField>(login, "loginEmailInput").text = email;
-            Field<TMP_InputField>(login, "loginPasswordInput").text = "password123";
-            Click(Field<Button>(login, "loginButton"));
+            SignInWithEmail(email);
         }
 
         /// <summary>Opens the personalisation scene and taps the grid cell of an owned part, which shows its card.</summary>

@@ -34,7 +34,6 @@ namespace LorlaVo.Tests
 
         public ArcadeTests(ServerFixture server, QuickPlinkoBonusServer quickBonus) : base(server) { this.quickBonus = quickBonus.Server; }
 
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
         /// <summary>A new player signs in on the given server and, once the game's socket is up, opens a game's scene.</summary>
         private static void SignInAndOpen(ServerFixture server, string scene)
@@ -43,11 +42,7 @@ namespace LorlaVo.Tests
             config.baseURL = server.BaseUrl;
             config.webSocketURL = $"ws://127.0.0.1:{server.Port}";
             var email = server.Register();
-            Open("LoginScene");
-            var login = Find<LoginSceneController>();
-            Field<TMP_InputField>(login, "loginEmailInput").text = email;
-            Field<TMP_InputField>(login, "loginPasswordInput").text = "password123";
-            Click(Field<Button>(login, "loginButton"));
+            SignInWithEmail(email);
             Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
             Assert.True(RunUntil(() => WebSocketManager.Instance.IsConnected && PlayerDataManager.Instance.Balance > 0));
             Open(scene);

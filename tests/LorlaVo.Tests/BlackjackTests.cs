@@ -16,16 +16,12 @@ namespace LorlaVo.Tests
     {
         public BlackjackTests(ServerFixture server) : base(server) { }
 
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
         /// <summary>A new player signs in and takes "skip intro and play blackjack" on the welcome choice.</summary>
         private void SkipIntroToBlackjack()
         {
             var email = Server.Register();
-            Open("LoginScene");
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginEmailInput").text = email;
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginPasswordInput").text = "password123";
-            Click(Field<Button>(Find<LoginSceneController>(), "loginButton"));
+            SignInWithEmail(email);
             Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
 
             Click(Field<Button>(Find<WelcomeChoiceController>(), "skipAndPlayBlackjackButton"));

@@ -16,7 +16,6 @@ namespace LorlaVo.Tests
     {
         public HubTests(ServerFixture server) : base(server) => at = server;
 
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
         private string token;
 
@@ -40,10 +39,7 @@ namespace LorlaVo.Tests
             token = (string)Call(HttpMethod.Post, "/auth/login", $"{{\"email\":\"{email}\",\"password\":\"password123\"}}")["token"];
             Call(HttpMethod.Put, "/auth/mark-welcome-completed", "{}");
             if (nickname != null) SetName(nickname);
-            Open("LoginScene");
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginEmailInput").text = email;
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginPasswordInput").text = "password123";
-            Click(Field<Button>(Find<LoginSceneController>(), "loginButton"));
+            SignInWithEmail(email);
             Assert.True(RunUntil(() => ActiveScene == "MainHub" && !Field<bool>(SceneTransitionManager.Instance, "isTransitioning")), ActiveScene);
         }
 

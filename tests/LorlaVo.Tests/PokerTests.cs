@@ -21,7 +21,6 @@ namespace LorlaVo.Tests
     {
         public PokerTests(ServerFixture server) : base(server) { }
 
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
         private string email;
 
@@ -29,10 +28,7 @@ namespace LorlaVo.Tests
         private void SignIn(ServerFixture server = null)
         {
             email = (server ?? Server).Register();
-            Open("LoginScene");
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginEmailInput").text = email;
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginPasswordInput").text = "password123";
-            Click(Field<Button>(Find<LoginSceneController>(), "loginButton"));
+            SignInWithEmail(email);
             Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
         }
 
@@ -314,10 +310,7 @@ namespace LorlaVo.Tests
 
             // The app is closed and opened again while the server still holds the seat.
             Restart();
-            Open("LoginScene");
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginEmailInput").text = email;
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginPasswordInput").text = "password123";
-            Click(Field<Button>(Find<LoginSceneController>(), "loginButton"));
+            SignInWithEmail(email);
             Assert.True(RunUntil(() => PlayerDataManager.Instance?.CurrentPlayerData != null && ActiveScene != "LoginScene", 60), ActiveScene);
             Open("PokerScene");
             EventBus.Instance.OnPokerError += (message, type) => errors.Add(type);

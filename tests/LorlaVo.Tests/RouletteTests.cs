@@ -25,11 +25,7 @@ namespace LorlaVo.Tests
         private static void SitAtRoulette(ServerFixture server)
         {
             var email = server.Register();
-            Open("LoginScene");
-            var login = UnityEngine.Object.FindObjectOfType<LoginSceneController>();
-            Field<TMP_InputField>(login, "loginEmailInput").text = email;
-            Field<TMP_InputField>(login, "loginPasswordInput").text = "password123";
-            Click(Field<Button>(login, "loginButton"));
+            SignInWithEmail(email);
             Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
             Open("RouletteScene");
             Assert.True(RunUntil(() => Game.CurrentPhase == RoulettePhase.Betting), Game.CurrentPhase.ToString());

@@ -33,17 +33,12 @@ namespace LorlaVo.Tests
             return packOwners.Register();
         }
 
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
         /// <summary>Signs a new player in (the welcome flow opens) and opens the given scene.</summary>
         private string SignInAndOpen(string scene, string email = null)
         {
             email ??= Server.Register();
-            Open("LoginScene");
-            var login = Find<LoginSceneController>();
-            Field<TMP_InputField>(login, "loginEmailInput").text = email;
-            Field<TMP_InputField>(login, "loginPasswordInput").text = "password123";
-            Click(Field<Button>(login, "loginButton"));
+            SignInWithEmail(email);
             Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
             Open(scene);
             return email;

@@ -16,14 +16,6 @@ namespace LorlaVo.Tests
 
         private static void Type(string field, string text) => Field<TMP_InputField>(Login(), field).text = text;
 
-        private void SignInWithEmail(string email)
-        {
-            Open("LoginScene");
-            Type("loginEmailInput", email);
-            Type("loginPasswordInput", "password123");
-            Click(Field<Button>(Login(), "loginButton"));
-        }
-
         [Fact]
         public void EmailSignInLoadsThePlayerAndOpensTheWelcomeFlow()
         {

@@ -20,7 +20,6 @@ namespace LorlaVo.Tests
     {
         public SocialTests(ServerFixture server) : base(server) { }
 
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
         private string email, token;
 
@@ -30,10 +29,7 @@ namespace LorlaVo.Tests
             email = Server.Register();
             token = Login(email);
             Call(token, HttpMethod.Put, "/auth/mark-welcome-completed", "{}");
-            Open("LoginScene");
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginEmailInput").text = email;
-            Field<TMP_InputField>(Find<LoginSceneController>(), "loginPasswordInput").text = "password123";
-            Click(Field<Button>(Find<LoginSceneController>(), "loginButton"));
+            SignInWithEmail(email);
             Assert.True(RunUntil(() => ActiveScene == "MainHub" && !Field<bool>(SceneTransitionManager.Instance, "isTransitioning")), ActiveScene);
         }
 

@@ -24,11 +24,7 @@ namespace LorlaVo.Tests
         private void ViewIntroUpToNameEntry()
         {
             var email = Server.Register();
-            Open("LoginScene");
-            var login = Scene<LoginSceneController>();
-            Field<TMP_InputField>(login, "loginEmailInput").text = email;
-            Field<TMP_InputField>(login, "loginPasswordInput").text = "password123";
-            Click(Field<Button>(login, "loginButton"));
+            SignInWithEmail(email);
             Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
 
             var choice = Scene<WelcomeChoiceController>();
