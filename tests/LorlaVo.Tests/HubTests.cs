@@ -76,6 +76,35 @@ namespace LorlaVo.Tests
                                         && intro.gameObject.activeInHierarchy), "no season intro popup");
         }
 
+        /// <summary>Sends one socket message from the player's other device and waits for the server's answer of the given type.</summary>
+        private void FromOtherDevice(string type, string data, string answer)
+        {
+            using var ws = new System.Net.WebSockets.ClientWebSocket();
+            ws.Options.SetRequestHeader("Authorization", "Bearer " + token);
+            ws.ConnectAsync(new Uri($"ws://127.0.0.1:{at.Port}/"), CancellationToken.None).Wait();
+            ws.SendAsync(Encoding.UTF8.GetBytes($"{{\"type\":\"{type}\",\"data\":{data}}}"), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            var buffer = new byte[256 * 1024];
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            while (!Encoding.UTF8.GetString(buffer, 0, ws.ReceiveAsync(buffer, timeout.Token).Result.Count).Contains($"\"{answer}\"")) { }
+        }
+
+        [Fact]
+        public void ASitAndGoLeftUnfinishedIsResumedFromTheHub()
+        {
+            SignInToHub();
+            FromOtherDevice("sng_join", "{\"entryFee\":10000}", "sng_joined");   // the player sat down at a Sit-and-Go and left it running
+            long afterEntry = ServerBalance();
+            SceneTransitionManager.Instance.ReturnToMainHub();
+
+            Assert.True(RunUntil(() => Find<MainHubController>() is { } h && Field<Button>(h, "resumeSNGButton").gameObject.activeInHierarchy
+                                        && !Field<bool>(SceneTransitionManager.Instance, "isTransitioning")), "no resume offered");
+            Click(Field<Button>(Find<MainHubController>(), "resumeSNGButton"));
+            Assert.True(RunUntil(() => ActiveScene == "SNGScene"), ActiveScene);
+            Assert.Equal(1, PlayerPrefs.GetInt("SNG_SelectedEntryFee", -1));   // the 10,000 tier
+            Assert.True(RunUntil(() => Field<string>(Find<LorlaVo.Poker.SNG.SNGSceneController>(), "currentTableId") != null), "not back at the tournament");
+            Assert.Equal(afterEntry, ServerBalance());   // rejoined, not entered a second time
+        }
+
         [Fact]
         public void PickingBlackjackAndTheFirstStakeOpensTheBlackjackTable()
         {
@@ -179,6 +208,21 @@ namespace LorlaVo.Tests
             Click(Field<Button>(pass, "claimAllButton"));
             Assert.True(RunUntil(() => ClaimedMilestones().Count(c => c) == 2), "milestones not claimed");
             Assert.Equal(new[] { true, true, false }, ClaimedMilestones().Take(3));   // the third is on the Inside Track
+        }
+
+        [Fact]
+        public void ClaimingOneSeasonPassMilestoneClaimsOnlyThatOne()
+        {
+            SignInToHub();
+            EarnActionPoints();
+            Open("SeasonPass");
+            var pass = Find<LorlaVo.SeasonPass.SeasonPassController>();
+            var views = Field<List<LorlaVo.SeasonPass.CarouselMilestoneView>>(Field<LorlaVo.SeasonPass.SeasonPassCarouselManager>(pass, "carouselManager"), "milestoneViews");
+            Assert.True(RunUntil(() => views.Count == 10), "milestones not shown");
+
+            Click(Field<Button>(views[1], "claimButton"));   // the second milestone
+            Assert.True(RunUntil(() => ClaimedMilestones().Any(c => c)), "milestone not claimed");
+            Assert.Equal(new[] { false, true, false }, ClaimedMilestones().Take(3));
         }
 
         [Fact]

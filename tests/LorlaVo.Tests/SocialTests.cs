@@ -84,6 +84,64 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void AnIncomingFriendRequestIsRejectedFromTheFriendsPanel()
+        {
+            var otherToken = Login(Server.Register());
+            SignInToHub();
+            var panel = Find<FriendsPanelController>();
+            Assert.True(RunUntil(() => !Field<bool>(panel, "isFetching")), "friends not loaded");
+            Call(otherToken, HttpMethod.Post, "/friends/request", $"{{\"friendId\":{MyId()}}}");
+
+            panel.Refresh();
+            var rows = Field<List<FriendRowView>>(panel, "spawnedRows");
+            Assert.True(RunUntil(() => rows.Count == 1), "no request row");
+            Click(Field<Button>(rows[0], "rejectButton"));
+
+            Assert.True(RunUntil(() => Call(token, HttpMethod.Get, "/friends/pending").Count() == 0), "request still pending");
+            Assert.True(RunUntil(() => rows.Count == 0 && !Field<bool>(panel, "isFetching")), "request still listed");
+            Assert.Equal(0, Call(otherToken, HttpMethod.Get, "/friends/list").Count());
+        }
+
+        [Fact]
+        public void JoiningAFriendsTableFromTheFriendsListSeatsThePlayerThere()
+        {
+            SignInToHub();
+            var panel = Find<FriendsPanelController>();
+            Assert.True(RunUntil(() => !Field<bool>(panel, "isFetching")), "friends not loaded");
+            var friend = OtherPlayer("Cleo");
+            Call(friend.Token, HttpMethod.Post, "/friends/request", $"{{\"friendId\":{MyId()}}}");
+            var requestId = (int)Call(token, HttpMethod.Get, "/friends/pending")[0]["id"];
+            Call(token, HttpMethod.Put, $"/friends/request/{requestId}", "{\"status\":\"accepted\"}");
+            using var friendDevice = SeatAtACashTable(friend.Token);
+            var tableId = (string)Call(token, HttpMethod.Get, "/friends/list")[0]["tableId"];
+            Assert.NotNull(tableId);
+
+            panel.Refresh();
+            var rows = Field<List<FriendRowView>>(panel, "spawnedRows");
+            Assert.True(RunUntil(() => rows.Count == 1 && Field<Button>(rows[0], "joinGameButton").gameObject.activeSelf), "no JOIN GAME");
+            Click(Field<Button>(rows[0], "joinGameButton"));
+
+            Assert.True(RunUntil(() => ActiveScene == "PokerScene"), ActiveScene);
+            Assert.True(RunUntil(() => Find<LorlaVo.Poker.Core.PokerSceneController>()?.GetCurrentServerTableId() != null, 30), "not seated");
+            Assert.Equal(tableId, Find<LorlaVo.Poker.Core.PokerSceneController>().GetCurrentServerTableId());
+            Assert.Equal(tableId, (string)Call(friend.Token, HttpMethod.Get, "/friends/list")[0]["tableId"]);
+        }
+
+        /// <summary>The friend, on their own device, sits down at a low-stakes poker cash table; their socket stays open.</summary>
+        private System.Net.WebSockets.ClientWebSocket SeatAtACashTable(string bearer)
+        {
+            var ws = new System.Net.WebSockets.ClientWebSocket();
+            ws.Options.SetRequestHeader("Authorization", "Bearer " + bearer);
+            ws.ConnectAsync(new Uri($"ws://127.0.0.1:{Server.Port}/"), CancellationToken.None).Wait();
+            var join = Encoding.UTF8.GetBytes("{\"type\":\"join_table\",\"data\":{\"stakeLevel\":1,\"buyinAmount\":1000}}");
+            ws.SendAsync(join, System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            var buffer = new byte[256 * 1024];
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            while (!Encoding.UTF8.GetString(buffer, 0, ws.ReceiveAsync(buffer, timeout.Token).Result.Count).Contains("\"table_joined\"")) { }
+            return ws;
+        }
+
+        [Fact]
         public void AFriendRequestToAnUnknownPlayerIsRefused()
         {
             SignInToHub();
@@ -198,6 +256,20 @@ namespace LorlaVo.Tests
             var row = GameObject.Find($"ChoiceRow_{choiceId}");
             Assert.NotNull(row);
             Click(row.GetComponent<Button>());
+        }
+
+        [Fact]
+        public void AcceptingATaskMessageStartsCountingItsHands()
+        {
+            SignInToHub();
+            var pager = OpenPagerOn(3, out var task);   // "Warm up at the tables": 3 hands of blackjack
+            Assert.Equal("ACCEPT", Field<TextMeshProUGUI>(pager, "acceptButtonLabel").text);
+            Click(Field<Button>(pager, "acceptButton"));
+
+            Assert.True(RunUntil(() => ServerMessage(task.Id)["message_state"] is JObject state && (bool)state["accepted"]), "task not accepted on the server");
+            Assert.False((bool)ServerMessage(task.Id)["completed"]);
+            Assert.True(RunUntil(() => Field<TextMeshProUGUI>(pager, "acceptButtonLabel").text == "0/3"), Field<TextMeshProUGUI>(pager, "acceptButtonLabel").text);
+            Assert.False(Field<Button>(pager, "acceptButton").interactable);
         }
 
         [Fact]
