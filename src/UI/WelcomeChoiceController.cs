@@ -179,8 +179,7 @@ namespace LorlaVo.UI
             // If other music is playing, switch to registration music
             if (AudioManager.Instance.IsMusicPlaying())
             {
-                // Switching from another track loops with no fade; starting from silence fades in
-                // but plays once.
+                // Switching from another track starts it with no fade; starting from silence fades in.
                 AudioManager.Instance.PlayMusic("registration_music", fadeIn: false);
             }
             else

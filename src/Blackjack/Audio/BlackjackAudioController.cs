@@ -40,8 +40,7 @@ namespace LorlaVo.Blackjack.Audio
         private const string MUSIC = "casino_ambience1";
 
         /// <summary>
-        /// Music is requested with loop set to false, so the track plays once and is not restarted
-        /// here.
+        /// The track is not restarted here if it is already playing.
         /// </summary>
         public void StartBackgroundMusic()
         {

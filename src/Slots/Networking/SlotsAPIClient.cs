@@ -114,8 +114,7 @@ namespace LorlaVo.Slots.Networking
                 platform_data = AmplitudeManager.Instance?.GetPlatformData()
             };
 
-            // The error panel is suppressed so that callers can decide whether to reconcile
-            // instead of showing a failure straight away.
+            // Callers decide whether to reconcile instead of showing a failure straight away.
             yield return PostRequest<SlotsSpinRequest, SlotsSpinResponse>("/slots/spin", request, (response) =>
             {
                 if (response.success && response.data != null)
