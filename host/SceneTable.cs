@@ -9,6 +9,8 @@ using System.Reflection;
 using LorlaVo.Authentication;
 using LorlaVo.Managers;
 using LorlaVo.UI;
+using LorlaVo.UI.Overlays;
+using LorlaVo.UI.Promotions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -29,21 +31,62 @@ namespace LorlaVo.Host
             ["WelcomeScene2"] = new[] { typeof(WelcomeScene2Controller) },
             ["WelcomeAvatarSelection"] = new[] { typeof(WelcomeSceneAvatarSelectionController) },
             ["WelcomeScene3"] = new[] { typeof(WelcomeScene3Controller) },
-            ["MainHub"] = new[] { typeof(Canvas), typeof(SeasonPassManager), typeof(MainHubController), typeof(AccountDeletionController), typeof(UpdateNoticePanelController), typeof(MainHubGamePanelsController), typeof(MapController), typeof(StockTickerController), typeof(SeasonPassAlertController), typeof(DailyActionAlertController), typeof(LorlaVo.CRM.PagerButton), typeof(LorlaVo.UI.Social.FriendsPanelController), typeof(LorlaVo.UI.Social.SearchPanelController), typeof(LorlaVo.UI.Social.PlayerProfilePopupManager), typeof(LorlaVo.UI.Stats.StatsPanelController), typeof(LorlaVo.Tutorial.TutorialManager) },
+            ["MainHub"] = new[] { typeof(Canvas), typeof(SeasonPassManager), typeof(NavigationHelper), typeof(MainHubController), typeof(AccountDeletionController), typeof(UpdateNoticePanelController), typeof(MainHubGamePanelsController), typeof(MapController), typeof(StockTickerController), typeof(SeasonPassAlertController), typeof(LorlaVo.CRM.PagerButton), typeof(LorlaVo.UI.Social.FriendsPanelController), typeof(LorlaVo.UI.Social.SearchPanelController), typeof(LorlaVo.UI.Social.PlayerProfilePopupManager), typeof(LorlaVo.UI.Stats.StatsPanelController), typeof(LorlaVo.Tutorial.TutorialManager) },
             ["PurchaseScene"] = new[] { typeof(Canvas), typeof(PurchaseSceneController) },
             ["PlayerPersonalisationScene"] = new[] { typeof(PlayerPersonalisationSceneController) },
-            ["SeasonPass"] = new[] { typeof(LorlaVo.SeasonPass.SeasonPassController) },
-            ["DailyAction"] = new[] { typeof(DailyActionController) },
-            ["LeaderBoardScene"] = new[] { typeof(LorlaVo.Scenes.LeaderboardSceneController), typeof(InfoOverlayButtonController) },
+            ["SeasonPass"] = new[] { typeof(LorlaVo.SeasonPass.SeasonPassController), typeof(NavigationHelper) },
+            ["DailyAction"] = new[] { typeof(DailyActionController), typeof(NavigationHelper) },
+            ["LeaderBoardScene"] = new[] { typeof(NavigationHelper), typeof(LorlaVo.Scenes.LeaderboardSceneController), typeof(InfoOverlayButtonController) },
             ["BlackjackScene"] = new[] { typeof(Canvas), typeof(LorlaVo.Blackjack.Core.BlackjackGameManager), typeof(LorlaVo.Blackjack.BlackjackSceneController) },
             ["PokerScene"] = new[] { typeof(LorlaVo.Poker.Core.ClientGameStateManager), typeof(LorlaVo.Poker.UI.PlayerInfoPopupManager), typeof(LorlaVo.Poker.Core.PokerSceneController) },
             ["SNGScene"] = new[] { typeof(LorlaVo.Poker.SNG.SNGGameStateManager), typeof(LorlaVo.Poker.UI.PlayerInfoPopupManager), typeof(LorlaVo.Poker.SNG.SNGSceneController) },
             ["RouletteScene"] = new[] { typeof(Canvas), typeof(LorlaVo.Roulette.Core.RouletteGameManager), typeof(LorlaVo.Roulette.UI.RouletteSceneController) },
-            ["PlinkoScene"] = new[] { typeof(Canvas), typeof(LorlaVo.Plinko.PlinkoBoardController), typeof(LorlaVo.Plinko.PlinkoGameManager), typeof(LorlaVo.Plinko.PlinkoSceneController) },
+            ["PlinkoScene"] = new[] { typeof(Canvas), typeof(LorlaVo.Plinko.PlinkoBoardController), typeof(LorlaVo.Plinko.PlinkoGameManager), typeof(LorlaVo.Plinko.PlinkoSceneController), typeof(NavigationHelper) },
             ["PowerPumpScene"] = new[] { typeof(Canvas), typeof(LorlaVo.PowerPump.PowerPumpGameManager), typeof(LorlaVo.PowerPump.PowerPumpUIController), typeof(LorlaVo.PowerPump.PowerPumpSceneController) },
             ["SlotMachineScene"] = new[] { typeof(Canvas), typeof(LorlaVo.Slots.Core.SlotsGameController) },
-            ["SportsBettingScene"] = new[] { typeof(Canvas), typeof(LorlaVo.SportsBetting.SportsBettingSceneController) },
+            ["SportsBettingScene"] = new[] { typeof(Canvas), typeof(LorlaVo.SportsBetting.SportsBettingSceneController), typeof(NavigationHelper) },
         };
+
+        // The store's overlay button, in the hub and in each game whose low-balance prompt opens the store.
+        private static readonly (string, string, Type[]) StoreButton = ("PurchaseOverlayButton", "PurchaseOverlayPrefab", new[] { typeof(OverlayButtonController) });
+
+        /// <summary>Objects of their own that a scene holds beside its components, by scene: each named as in the scene,
+        /// the Prefabs entry that its prefab field holds, and its components.</summary>
+        public static readonly Dictionary<string, (string name, string prefab, Type[] components)[]> Objects = new Dictionary<string, (string, string, Type[])[]>
+        {
+            ["MainHub"] = new[]
+            {
+                StoreButton,
+                ("DailyActionButton", "DailyActionOverlayPrefab", new[] { typeof(OverlayButtonController), typeof(DailyActionAlertController) }),
+                ("LeaderboardOverlayButton", "LeaderboardOverlayPrefab", new[] { typeof(OverlayButtonController) }),
+            },
+            ["BlackjackScene"] = new[] { StoreButton },
+            ["RouletteScene"] = new[] { StoreButton },
+            ["PlinkoScene"] = new[] { StoreButton },
+            ["SlotMachineScene"] = new[] { StoreButton },
+            ["PowerPumpScene"] = new[] { StoreButton },
+            ["PokerScene"] = new[] { StoreButton },
+        };
+
+        /// <summary>Buttons that a scene or a Resources prefab wires in the inspector to a method of one of its components
+        /// (the engine's persistent listeners), by scene or prefab path: the button (the object of that name there, else a
+        /// new button beside the component), the component's type and its method.</summary>
+        public static readonly Dictionary<string, (string button, Type component, string method)[]> Listeners = new Dictionary<string, (string, Type, string)[]>
+        {
+            ["MainHub"] = Navigation("GoToDailyAction", "GoToPurchase", "GoToSeasonPass", "GoToLeaderboard", "GoToPlayerPersonalisation", "GoToPoker", "GoToBlackjack", "GoToPlinko", "ToggleMap", "OpenBurgerMenu"),
+            ["Prefabs/BurgerMenu"] = Navigation("GoToMainHub", "GoToDailyAction", "GoToPurchase", "GoToSeasonPass", "GoToLeaderboard", "GoToPlayerPersonalisation", "GoToPoker", "GoToBlackjack", "GoToPlinko"),
+            ["PlinkoScene"] = new[] { ("backButton", typeof(NavigationHelper), nameof(NavigationHelper.GoToMainHub)) },
+            ["SportsBettingScene"] = Navigation("GoToMainHub"),
+            ["SeasonPass"] = Navigation("GoToMainHub"),
+            ["DailyAction"] = Navigation("GoToMainHub"),
+        };
+
+        // NavigationHelper's buttons, each named after its handler.
+        private static (string, Type, string)[] Navigation(params string[] handlers) => handlers.Select(h => (h, typeof(NavigationHelper), h)).ToArray();
+
+        /// <summary>Serialized fields (OwnerType.field) that a scene fills only with an object it holds, and else leaves
+        /// empty, so that the code takes its fallback.</summary>
+        public static readonly HashSet<string> SceneOnly = new HashSet<string> { "NavigationHelper.burgerMenuPrefab", "NavigationHelper.mapPrefab", "NavigationHelper.mapInstance" };
 
         /// <summary>The prefabs that scenes refer to, by the name of the field that holds them (or by OwnerType.field, which comes
         /// first, where fields of one name hold different prefabs), with the components each holds.</summary>
@@ -88,6 +131,9 @@ namespace LorlaVo.Host
             ["pathBallPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoBallPathFollower) },
             ["selectionButtonPrefab"] = new[] { typeof(LorlaVo.SportsBetting.SportsSelectionButtonController) },
             ["ratingButtonPrefab"] = new[] { typeof(UnityEngine.UI.Button), typeof(UnityEngine.UI.Image), typeof(TMPro.TextMeshProUGUI) },
+            ["PurchaseOverlayPrefab"] = new[] { typeof(PurchaseOverlayController) },
+            ["DailyActionOverlayPrefab"] = new[] { typeof(DailyActionOverlayController) },
+            ["LeaderboardOverlayPrefab"] = new[] { typeof(LeaderboardOverlayController) },
         };
 
         /// <summary>The prefabs that the game loads from Resources, by path, with the components each holds.</summary>
@@ -98,6 +144,15 @@ namespace LorlaVo.Host
             ["Prefabs/SeasonPassMilestonePopup"] = new[] { typeof(SeasonPassMilestonePopupController) },
             ["Prefabs/CRMMessagePopup"] = new[] { typeof(LorlaVo.CRM.CRMMessagePopupController) },
             ["Prefabs/LeaderboardRewardPopup"] = new[] { typeof(LeaderboardRewardPopupController) },
+            ["Prefabs/BurgerMenu"] = new[] { typeof(BurgerMenuController), typeof(NavigationHelper) },
+            ["Prefabs/Promotions/DailyActionPromoPanel"] = new[] { typeof(DailyActionPromoPanelController) },
+            ["Prefabs/Promotions/SeasonPassPromoPanel"] = new[] { typeof(SeasonPassPromoPanelController) },
+            ["Prefabs/Promotions/LeaderboardPromoPanel"] = new[] { typeof(LeaderboardPromoPanelController) },
+            ["Prefabs/Promotions/LoginStreakPromoPanel"] = new[] { typeof(LoginStreakPromoPanelController) },
+            ["Prefabs/Promotions/ReferAFriendPromoPanel"] = new[] { typeof(ReferAFriendPromoPanelController) },
+            ["Prefabs/Promotions/InsideTrackPromoPanel"] = new[] { typeof(InsideTrackPromoPanelController) },
+            ["Prefabs/Promotions/WelcomeBundlePromoPanel"] = new[] { typeof(WelcomeBundlePromoPanelController) },
+            ["Prefabs/Promotions/WelcomeBundle4999PromoPanel"] = new[] { typeof(WelcomeBundle4999PromoPanelController) },
         };
 
         /// <summary>Arrays of scene objects that a scene fills with that many objects of their own, by the name of the field.</summary>
@@ -106,6 +161,7 @@ namespace LorlaVo.Host
             ["reels"] = 3,
             ["tabButtons"] = 11,
             ["contentPanels"] = 11,
+            ["dayRows"] = 3,
         };
 
         /// <summary>Makes this table the engine's scene source and asks for the scene (it opens on the next frame).</summary>
@@ -124,7 +180,7 @@ namespace LorlaVo.Host
             }
             var wiring = new Wiring();
             wiring.PrepareResourcePrefabs();
-            wiring.Place(types);
+            wiring.Place(scene, types, Objects.TryGetValue(scene, out var objects) ? objects : Array.Empty<(string, string, Type[])>());
             Debug.Log($"[Host] Scene {scene} opened");
         }
 
@@ -139,18 +195,48 @@ namespace LorlaVo.Host
             private GameObject prefabs;
             private static GameObject resourcePrefabs;
 
-            public void Place(Type[] types)
+            public void Place(string scene, Type[] types, (string name, string prefab, Type[] components)[] objects)
             {
                 foreach (var type in types)
                 {
-                    var go = new GameObject(type.Name);
-                    go.SetActive(false);
-                    roots.Add(go);
-                    placed[type] = go.AddComponent(type);
+                    placed[type] = Root(type.Name).AddComponent(type);
                     sceneTypes.Add(type);
                 }
                 foreach (var type in types) Fill(placed[type], placed[type].gameObject, 0);
+                foreach (var (name, prefab, components) in objects)
+                {
+                    var go = Root(name);
+                    objectPrefab = prefab;
+                    foreach (var type in components) Fill(go.AddComponent(type), go, 0);
+                    objectPrefab = null;
+                }
+                Wire(scene, roots);
                 foreach (var go in roots) go.SetActive(true);
+            }
+
+            // The prefab that a scene object's own prefab field holds, while its components are filled.
+            private string objectPrefab;
+
+            private GameObject Root(string name)
+            {
+                var go = new GameObject(name);
+                go.SetActive(false);
+                roots.Add(go);
+                return go;
+            }
+
+            /// <summary>Gives the buttons that a scene or prefab wires to its components (Listeners) their persistent listeners.</summary>
+            private static void Wire(string key, IEnumerable<GameObject> roots)
+            {
+                if (!Listeners.TryGetValue(key, out var listeners)) return;
+                var parts = roots.SelectMany(r => r.GetComponentsInChildren<Transform>(true)).ToList();
+                foreach (var (button, type, method) in listeners)
+                {
+                    var target = parts.Select(t => t.GetComponent(type)).First(c => c != null);
+                    var go = parts.FirstOrDefault(t => t.name == button)?.gameObject ?? new GameObject(button);
+                    if (go.transform.parent == null) go.transform.SetParent(target.transform, false);
+                    (go.GetComponent<UnityEngine.UI.Button>() ?? go.AddComponent<UnityEngine.UI.Button>()).onClick.AddPersistentListener(target, method);
+                }
             }
 
             /// <summary>Gives each prefab in ResourcePrefabs its components, once per loaded asset: the asset is kept
@@ -169,6 +255,7 @@ namespace LorlaVo.Host
                     }
                     prefab.transform.SetParent(resourcePrefabs.transform, false);
                     foreach (var type in entry.Value) Fill(prefab.AddComponent(type), prefab, 1);
+                    Wire(entry.Key, new[] { prefab });
                 }
             }
 
@@ -190,6 +277,11 @@ namespace LorlaVo.Host
                         if (f.GetValue(target) is object current && !(current is UnityEngine.Object o && o == null)
                             && !(current is IList list && list.Count == 0 && AssetElement(f.FieldType) != null)) continue;
                         declaringType = t;
+                        if (SceneOnly.Contains(t.Name + "." + f.Name))
+                        {
+                            f.SetValue(target, placed.TryGetValue(f.FieldType, out var held) ? held : null);
+                            continue;
+                        }
                         object value = Make(f.FieldType, f.Name, owner, depth);
                         if (value != null) f.SetValue(target, value);
                     }
@@ -216,10 +308,12 @@ namespace LorlaVo.Host
                 if (type.IsArray)
                 {
                     int length = 0;
-                    var sized = (typeof(Component).IsAssignableFrom(type.GetElementType()) || type.GetElementType() == typeof(GameObject)) && ArrayLengths.TryGetValue(name, out length);
-                    var array = Array.CreateInstance(type.GetElementType(), sized ? length : 0);
+                    var elementType = type.GetElementType();
+                    var sized = (typeof(Component).IsAssignableFrom(elementType) || elementType == typeof(GameObject) || elementType.IsDefined(typeof(SerializableAttribute))) && ArrayLengths.TryGetValue(name, out length);
+                    var array = Array.CreateInstance(elementType, sized ? length : 0);
                     for (var i = 0; i < array.Length; i++)
-                        array.SetValue(type.GetElementType() == typeof(GameObject) ? Child(name + i, owner).gameObject : Slot(type.GetElementType(), name + i, owner, depth), i);
+                        array.SetValue(elementType == typeof(GameObject) ? Child(name + i, owner).gameObject
+                            : typeof(Component).IsAssignableFrom(elementType) ? Slot(elementType, name + i, owner, depth) : Make(elementType, name + i, owner, depth), i);
                     return array;
                 }
                 if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
@@ -233,7 +327,11 @@ namespace LorlaVo.Host
                 }
                 if (typeof(ScriptableObject).IsAssignableFrom(type))
                     return Resources.Load(type.Name, type) ?? (type.IsAbstract ? null : ScriptableObject.CreateInstance(type));
-                if (type == typeof(GameObject)) return Prefab(Child(name, owner).gameObject, name, depth);
+                if (type == typeof(GameObject))
+                {
+                    if (depth == 0 && objectPrefab != null) name = objectPrefab;
+                    return Prefab(Child(name, owner).gameObject, name, depth);
+                }
                 if (typeof(Transform).IsAssignableFrom(type)) return Child(name, owner);
                 if (typeof(Component).IsAssignableFrom(type))
                 {

@@ -1,7 +1,8 @@
 // Stand-in for Unity's UnityEngine.Resources (engine not rebuilt): a ScriptableObject asset is read from
 // Resources/<path>.json beside the program (null when there is none, as for a missing asset); art (sprites,
 // textures, audio, video clips, materials, fonts, prefabs) is a blank placeholder named after the path, as the game
-// expects its art to exist. Each path gives the same object until it is destroyed, as in Unity.
+// expects its art to exist. Each path gives the same object until it is destroyed, as in Unity. In a settings
+// file, a reference to another asset (a prefab, a sprite) is written as that asset's Resources path.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,7 +48,20 @@ namespace UnityEngine
         }
 
         // An asset's fields are filled as Unity serializes them: public fields and [SerializeField] private ones.
-        private static readonly JsonSerializerSettings AssetJson = new JsonSerializerSettings { ContractResolver = new SerializedFieldResolver() };
+        private static readonly JsonSerializerSettings AssetJson = new JsonSerializerSettings
+        {
+            ContractResolver = new SerializedFieldResolver(),
+            Converters = { new AssetReference() },
+        };
+
+        private sealed class AssetReference : JsonConverter
+        {
+            public override bool CanConvert(Type objectType) => typeof(Object).IsAssignableFrom(objectType);
+            public override bool CanWrite => false;
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) =>
+                reader.Value is string path ? Load(path, objectType) : null;
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => throw new NotSupportedException();
+        }
 
         private sealed class SerializedFieldResolver : Newtonsoft.Json.Serialization.DefaultContractResolver
         {
