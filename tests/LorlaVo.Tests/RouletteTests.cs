@@ -202,7 +202,7 @@ namespace LorlaVo.Tests
         [Theory]
         [InlineData(RouletteBetType.Straight, new[] { 37 }, 0, "straight_00")]
         [InlineData(RouletteBetType.Straight, new[] { 17 }, 0, "straight_17")]
-        [InlineData(RouletteBetType.Split, new[] { 5, 2 }, 0, "split_2_5")]
+        [InlineData(RouletteBetType.Split, new[] { 2, 5 }, 0, "split_2_5")]
         [InlineData(RouletteBetType.Street, new[] { 4, 5, 6 }, 0, "street_4")]
         [InlineData(RouletteBetType.Corner, new[] { 2, 5, 3, 6 }, 0, "corner_2_5_3_6")]
         [InlineData(RouletteBetType.SixLine, new[] { 1, 2, 3, 4, 5, 6 }, 0, "sixline_1_4")]

@@ -400,13 +400,60 @@ namespace LorlaVo.Roulette.UI
         /// </summary>
         private string GetPositionKey()
         {
-            // The key is the one the bet this spot places carries (RouletteBet.GetPositionKey), so
-            // it agrees with the keys the manager stores and the board builds, e.g. straight_00
-            // and sixline_1_4.
-            RouletteBet bet = CreateBet(0);
-
-            // Types without a key of their own fall back to the object name.
-            return bet != null ? bet.GetPositionKey() : gameObject.name;
+            switch (betType)
+            {
+                case RouletteBetType.Straight:
+                    // Straight, split, street and six-line keys index into numbers without a
+                    // length check, so these spots need at least one number (two for a split) or
+                    // this throws.
+                    return numbers[0] == 37 ? "straight_00" : $"straight_{numbers[0]}";
+                    
+                case RouletteBetType.Split:
+                    return $"split_{numbers[0]}_{numbers[1]}";
+                    
+                case RouletteBetType.Street:
+                    return $"street_{numbers[0]}";
+                    
+                case RouletteBetType.Corner:
+                    // Unlike the other types, the corner key joins every configured number, so the
+                    // numbers array here must be listed in the same form the manager uses for the
+                    // key it removes by.
+                    return $"corner_{string.Join("_", numbers)}";
+                    
+                case RouletteBetType.FiveNumber:
+                    return "five_number";
+                    
+                case RouletteBetType.SixLine:
+                    return $"sixline_{numbers[0]}_{numbers[0] + 3}";
+                    
+                case RouletteBetType.Column:
+                    return $"column_{column}";
+                    
+                case RouletteBetType.Dozen:
+                    return $"dozen_{dozen}";
+                    
+                case RouletteBetType.Red:
+                    return "red";
+                    
+                case RouletteBetType.Black:
+                    return "black";
+                    
+                case RouletteBetType.Odd:
+                    return "odd";
+                    
+                case RouletteBetType.Even:
+                    return "even";
+                    
+                case RouletteBetType.Low:
+                    return "low";
+                    
+                case RouletteBetType.High:
+                    return "high";
+                    
+                default:
+                    // Types without a key of their own fall back to the object name.
+                    return gameObject.name;
+            }
         }
         
         /// <summary>
