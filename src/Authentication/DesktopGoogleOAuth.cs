@@ -9,8 +9,8 @@ using LorlaVo.Utilities;
 namespace LorlaVo.Authentication
 {
     /// <summary>
-    /// One browser OAuth round-trip with PKCE: obtains an authorization code and exchanges it with the
-    /// backend for a Firebase ID token. A new instance is made for each sign-in.
+    /// One Google sign-in with PKCE: takes the Google account as the authorization code and exchanges
+    /// it with the backend for a Firebase ID token. A new instance is made for each sign-in.
     /// </summary>
     public class DesktopGoogleOAuth
     {
