@@ -37,9 +37,6 @@ namespace LorlaVo.Managers
 
         #region Private Fields
 
-        /// <summary>"[ManagerName]", the prefix of this manager's log lines.</summary>
-        protected static readonly string LogPrefix = $"[{typeof(T).Name}]";
-
         private GameObject popupPrefab;
         private Canvas popupCanvas;
 
@@ -85,7 +82,7 @@ namespace LorlaVo.Managers
                 popupPrefab = Resources.Load<GameObject>(resourcesPath);
                 if (popupPrefab == null)
                 {
-                    Log.E($"{LogPrefix} Failed to load popup prefab from Resources: {resourcesPath}");
+                    Log.E($"[{typeof(T).Name}] Failed to load popup prefab from Resources: {resourcesPath}");
                 }
             }
             return popupPrefab;
@@ -110,7 +107,7 @@ namespace LorlaVo.Managers
             TPopup popup = popupObject.GetComponent<TPopup>();
             if (popup == null)
             {
-                Log.E($"{LogPrefix} Prefab missing {typeof(TPopup).Name}!");
+                Log.E($"[{typeof(T).Name}] Prefab missing {typeof(TPopup).Name}!");
                 Destroy(popupObject);
                 return null;
             }

@@ -45,7 +45,7 @@ namespace LorlaVo.Managers
                 APIConfig config = Resources.Load<APIConfig>("APIConfig");
                 if (config == null)
                 {
-                    Log.E($"{LogPrefix} APIConfig not found in Resources");
+                    Log.E($"[{typeof(T).Name}] APIConfig not found in Resources");
                     return;
                 }
 
@@ -62,7 +62,7 @@ namespace LorlaVo.Managers
 
         private void HandleSeasonPassError(string error)
         {
-            Log.W($"{LogPrefix} Season data not loaded: {error}");
+            Log.W($"[{typeof(T).Name}] Season data not loaded: {error}");
         }
 
         protected void ShowPopup(string message, string buttonText, System.Action onButton)
@@ -70,7 +70,7 @@ namespace LorlaVo.Managers
             EnsurePopupInstance();
             if (currentPopup == null)
             {
-                Log.E($"{LogPrefix} Cannot show popup - failed to create instance");
+                Log.E($"[{typeof(T).Name}] Cannot show popup - failed to create instance");
                 return;
             }
 
