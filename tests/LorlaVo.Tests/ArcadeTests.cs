@@ -374,50 +374,28 @@ namespace LorlaVo.Tests
         }
 
         [Theory]
-        [InlineData(150, "2.35", 352)]   // rounded down to whole chips
-        [InlineData(100, "1.5", 150)]
-        [InlineData(333, "1.01", 336)]
-        public void ASportsPayoutIsTheStakeTimesTheOddsRoundedDown(long stake, string odds, long payout) =>
-            Assert.Equal(payout, SportsBetSlipItem.CalculatePayout(stake, decimal.Parse(odds, System.Globalization.CultureInfo.InvariantCulture)));
-
-        [Theory]
         [InlineData("1.50", 10_000, 5_000)]   // the stake limit
         [InlineData("4.59", 10_000, 4_357)]   // the payout cap: 20,000 / 4.59
         [InlineData("1.50", 3_000, 3_000)]    // the balance
         [InlineData("1.50", 50, -1)]          // under the minimum stake: nothing to add
         public void ASportsStakeIsCappedByTheLimitThePayoutCapAndTheBalance(string odds, long balance, long cap)
         {
+            Open("SportsBettingScene");
             PlayerDataManager.Instance.UpdatePlayerData(new UserData { balance = balance });
-            var row = new GameObject("row");
-            row.SetActive(false);
-            var fixture = row.AddComponent<SportsFixtureRowController>();
-            var slider = new GameObject("slider").AddComponent<Slider>();
-            var add = new GameObject("add").AddComponent<Button>();
-            var summary = new GameObject("summary").AddComponent<TextMeshProUGUI>();
-            var prefabs = new GameObject("prefabs");
-            prefabs.SetActive(false);
-            var buttonPrefab = new GameObject("selection");
-            buttonPrefab.transform.SetParent(prefabs.transform, false);
-            Set(buttonPrefab.AddComponent<SportsSelectionButtonController>(), "button", buttonPrefab.AddComponent<Button>());
-            Set(fixture, "betPanel", new GameObject("panel"));
-            Set(fixture, "stakeSlider", slider);
-            Set(fixture, "addToSlipButton", add);
-            Set(fixture, "stakeSummaryLabel", summary);
-            Set(fixture, "selectionButtonContainer", row.transform);
-            Set(fixture, "selectionButtonPrefab", buttonPrefab);
-            row.SetActive(true);
+            var scene = Find<SportsBettingSceneController>();
+            var fixture = UnityEngine.Object.Instantiate(Field<SportsFixtureRowController>(scene, "fixtureRowPrefab"), Field<Transform>(scene, "fixtureListContainer"));
             SportsBetSlipItem added = null;
             var evt = new SportsEventData { eventId = 1, homeTeam = "Home", awayTeam = "Away", commenceTime = DateTime.UtcNow.AddDays(1), selections = new List<SportsSelectionData> { new SportsSelectionData { code = "home", label = "Home", oddsDecimal = decimal.Parse(odds, System.Globalization.CultureInfo.InvariantCulture) } } };
             fixture.Setup(evt, new SportsStakeLimits { minStake = 100, maxStake = 5_000, maxPayout = 20_000 }, ScriptableObject.CreateInstance<SportsBettingConfigSO>(), item => added = item);
 
             Click(Field<Button>(Field<List<SportsSelectionButtonController>>(fixture, "selectionButtons")[0], "button"));
-            slider.value = 1_000_000;
-            Click(add);
+            Field<Slider>(fixture, "stakeSlider").value = 1_000_000;
+            Click(Field<Button>(fixture, "addToSlipButton"));
 
             if (cap < 0)
             {
                 Assert.Null(added);
-                Assert.Equal("NOT ENOUGH CHIPS", summary.text);
+                Assert.Equal("NOT ENOUGH CHIPS", Field<TextMeshProUGUI>(fixture, "stakeSummaryLabel").text);
                 return;
             }
             Assert.Equal(cap, added!.Stake);

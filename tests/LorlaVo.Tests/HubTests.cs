@@ -237,7 +237,9 @@ namespace LorlaVo.Tests
             bool granted = false;
             EventBus.Instance.OnInsideTrackPurchased += () => granted = true;
 
-            Click(Field<Button>(popup.GetComponent<InsideTrackViewPurchaseController>(), "purchaseButton"));
+            var view = popup.GetComponent<InsideTrackViewPurchaseController>();
+            Click(Field<Button>(view, "purchaseButton"));
+            Assert.True(Field<GameObject>(view, "loadingOverlay").activeSelf);   // the checkout is asked for
             EngineLoop.Run(2f);
             Assert.False(granted);
             Assert.Equal(0, (int)Call(HttpMethod.Get, "/season-pass/current")["user_progress"]["has_inside_track"]);

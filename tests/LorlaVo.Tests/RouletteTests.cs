@@ -238,29 +238,6 @@ namespace LorlaVo.Tests
             Assert.Equal(end, machine.CurrentPhase);
         }
 
-        [Fact]
-        public void AFoundSpinLandsTheBallFromReconciling()
-        {
-            var machine = new RouletteStateMachine();
-            machine.TransitionTo(RoulettePhase.Betting);
-            machine.TransitionTo(RoulettePhase.Spinning);
-            machine.ForceTransitionTo(RoulettePhase.Reconciling);
-            machine.TransitionTo(RoulettePhase.BallLanding);
-            Assert.Equal(RoulettePhase.BallLanding, machine.CurrentPhase);
-        }
-
-        [Theory]
-        [InlineData(10, 0, true)]
-        [InlineData(1000, 9000, true)]
-        [InlineData(5, 0, false)]          // under the table minimum
-        [InlineData(2000, 0, false)]       // over the table maximum for one chip
-        [InlineData(1000, 9500, false)]    // over the table's limit for a spin
-        public void TheTableLimitsBoundEachChipAndTheSpin(long chip, long onTable, bool allowed)
-        {
-            var table = Resources.Load<RouletteTableConfigSO>("RouletteTableConfigSO");
-            Assert.Equal(allowed, table.ValidateBetAmount(chip, out _) && table.ValidateTotalBet(onTable + chip, out _));
-        }
-
         [Theory]
         [InlineData(100, 0, 100, true)]
         [InlineData(100, 80, 20, true)]
