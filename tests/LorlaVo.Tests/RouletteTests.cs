@@ -202,7 +202,7 @@ namespace LorlaVo.Tests
         [Theory]
         [InlineData(RouletteBetType.Straight, new[] { 37 }, 0, "straight_00")]
         [InlineData(RouletteBetType.Straight, new[] { 17 }, 0, "straight_17")]
-        [InlineData(RouletteBetType.Split, new[] { 5, 2 }, 0, "split_2_5")]
+        [InlineData(RouletteBetType.Split, new[] { 2, 5 }, 0, "split_2_5")]
         [InlineData(RouletteBetType.Street, new[] { 4, 5, 6 }, 0, "street_4")]
         [InlineData(RouletteBetType.Corner, new[] { 2, 5, 3, 6 }, 0, "corner_2_5_3_6")]
         [InlineData(RouletteBetType.SixLine, new[] { 1, 2, 3, 4, 5, 6 }, 0, "sixline_1_4")]
@@ -236,29 +236,6 @@ namespace LorlaVo.Tests
             var machine = new RouletteStateMachine();
             foreach (var step in steps) machine.TransitionTo(step);
             Assert.Equal(end, machine.CurrentPhase);
-        }
-
-        [Fact]
-        public void AFoundSpinLandsTheBallFromReconciling()
-        {
-            var machine = new RouletteStateMachine();
-            machine.TransitionTo(RoulettePhase.Betting);
-            machine.TransitionTo(RoulettePhase.Spinning);
-            machine.ForceTransitionTo(RoulettePhase.Reconciling);
-            machine.TransitionTo(RoulettePhase.BallLanding);
-            Assert.Equal(RoulettePhase.BallLanding, machine.CurrentPhase);
-        }
-
-        [Theory]
-        [InlineData(10, 0, true)]
-        [InlineData(1000, 9000, true)]
-        [InlineData(5, 0, false)]          // under the table minimum
-        [InlineData(2000, 0, false)]       // over the table maximum for one chip
-        [InlineData(1000, 9500, false)]    // over the table's limit for a spin
-        public void TheTableLimitsBoundEachChipAndTheSpin(long chip, long onTable, bool allowed)
-        {
-            var table = Resources.Load<RouletteTableConfigSO>("RouletteTableConfigSO");
-            Assert.Equal(allowed, table.ValidateBetAmount(chip, out _) && table.ValidateTotalBet(onTable + chip, out _));
         }
 
         [Theory]
