@@ -57,6 +57,38 @@ namespace LorlaVo.Tests
             return JObject.Parse(http.Send(request).Content.ReadAsStringAsync().Result);
         }
 
+        private static bool InScene(string scene) => ActiveScene == scene && !Field<bool>(SceneTransitionManager.Instance, "isTransitioning");
+
+        [Fact]
+        public void TheHubsButtonsOpenTheStoreOverlayAndEachScreenTheBurgerMenuLeadsBack()
+        {
+            SignInToHub();
+            Touch("tap PurchaseOverlayButton");
+            Assert.True(RunUntil(() => Find<LorlaVo.UI.Overlays.PurchaseOverlayController>() is { } store
+                                        && Field<TMP_Text>(store, "chipBalanceLabel").text == "10,000"), "no store overlay");
+            Touch("tap PurchaseOverlayPrefab(Clone)/closeButton");
+            Touch("tap GoToSeasonPass");
+            Assert.True(RunUntil(() => InScene("SeasonPass")), ActiveScene);
+            Touch("tap GoToMainHub");
+            Assert.True(RunUntil(() => InScene("MainHub")), ActiveScene);
+            Touch("tap GoToPoker");
+            Assert.True(RunUntil(() => InScene("PokerScene")), ActiveScene);
+            Touch("tap burgerMenuButton");
+            Assert.NotNull(Find<BurgerMenuController>());
+            Touch("tap GoToMainHub");
+            Assert.True(RunUntil(() => InScene("MainHub")), ActiveScene);
+        }
+
+        [Fact]
+        public void ThePromotionsTabListsEachPromotionAndItsButtonLeadsToItsScreen()
+        {
+            SignInToHub();
+            Touch("tap promotionsButton");
+            Assert.Equal(8, Field<List<GameObject>>(Find<MainHubGamePanelsController>(), "promotionPanelInstances").Count);
+            Touch("tap PromoPanel_season-pass/goButton");
+            Assert.True(RunUntil(() => InScene("SeasonPass")), ActiveScene);
+        }
+
         [Fact]
         public void OpeningTheHubRefreshesThePlayerShowsTheSeasonIntroAndFindsNoSitAndGoToResume()
         {

@@ -270,6 +270,19 @@ namespace LorlaVo.Tests
             Assert.False(button.interactable);
         }
 
+        [Fact]
+        public void GetChipsOnTheRebuyMessageOpensTheStoreOverlayOverTheGame()
+        {
+            SignInAndOpen("BlackjackScene");
+            var blackjack = Find<LorlaVo.Blackjack.BlackjackSceneController>();
+            EngineLoop.Step();
+            RebuyOfferPromptService.RegisterLowBalancePopupPrefab(null, Find<Canvas>().transform);   // the message in place of the popup
+            Assert.True(RebuyOfferPromptService.TryShowRebuyPrompt("blackjack", Field<GameObject>(blackjack, "generalNotificationPrefab")));
+
+            Touch("tap actionButton");
+            Assert.NotNull(Find<LorlaVo.UI.Overlays.PurchaseOverlayController>());
+        }
+
         [Theory]
         [InlineData(9, 0, true)]    // the tenth prompt of the day is shown
         [InlineData(10, 0, false)]  // at most ten in any 24 hours
