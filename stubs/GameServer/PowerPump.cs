@@ -15,6 +15,7 @@
 // - a game still open when the player asks for the active game (the scene opened again after being
 //   left) is ended and its stake refunded.
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using static GameServer.ServerState;
 
@@ -125,14 +126,17 @@ public static class PowerPump
                     g.IsGolden = Golden();
                     next = Params(g.Round, g.IsGolden);
                 }
-                return Ok(new
+                var won = JsonSerializer.SerializeToNode(new
                 {
                     win = true, pumpValue, target = Target, marginValue = p.MarginValue,
                     accuracyRatio = (float)Math.Round(accuracy, 4),
                     roundWinnings, cumulativeWinnings = g.Winnings, roundMultiplier = multiplier,
                     multiplierRange = p.MultiplierRange, nextRound = next, autoCashedOut = last,
                     totalPayout, newBalance, roundsCompleted = last ? g.RoundsCompleted : 0,
-                });
+                }, Json)!.AsObject();
+                // The client reads the next round as a struct: after the last round it is left out, not null.
+                if (last) won.Remove("nextRound");
+                return Ok(won);
             }
         });
 

@@ -142,7 +142,7 @@ namespace LorlaVo.Tests
         // ================= Power Pump =================
 
         [Fact]
-        public void PowerPumpRoundsAreWonOrBurstWinningsAreCashedOutAndALeftGameIsRefunded()
+        public void PowerPumpRoundsAreWonOrBurstWinningsAreCashedOutOrPaidAfterTheFifthAndALeftGameIsRefunded()
         {
             SignInAndOpen(Server, "PowerPumpScene");
             var scene = Find<PowerPumpSceneController>();
@@ -190,6 +190,19 @@ namespace LorlaVo.Tests
             balance += won.Value.CumulativeWinnings;
             Assert.Equal((stake + won.Value.CumulativeWinnings, balance), (cashed!.Value.TotalPayout, cashed.Value.NewBalance));
             Assert.Equal(balance, ServerBalance(Server));
+
+            // A new game won to the fifth round is paid out by itself.
+            game.ResetGame();
+            cashed = null;
+            Click(play);
+            for (var r = 1; r <= 5; r++)
+            {
+                Assert.True(RunUntil(() => phase == PowerPumpPhase.ReadyToStart && round.Round == r), $"no round {r}");
+                Pump(() => round.Target);
+            }
+            Assert.True(RunUntil(() => cashed != null && phase == PowerPumpPhase.GameOver), "not paid after the fifth round");
+            balance += cashed!.Value.TotalPayout - stake;
+            Assert.Equal((balance, balance), (cashed.Value.NewBalance, ServerBalance(Server)));
 
             // A new game pumped past target + margin bursts and loses the stake.
             game.ResetGame();
