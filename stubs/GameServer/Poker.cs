@@ -760,7 +760,7 @@ public sealed class PokerTable
         All("hand_starting", new
         {
             handNumber, dealerSeat = dealer, dealerPosition = dealer, smallBlindSeat = sbSeat, bigBlindSeat = bbSeat,
-            seats = Occupied.Select(s => new { seatIndex = s.Index, playerId = s.PlayerId, name = s.Name, chips = s.Chips, isBot = s.IsBot }),
+            seats = Occupied.Select(s => new { seatIndex = s.Index, playerId = s.PlayerId, name = s.Name, chips = s.Chips, isBot = s.IsBot }).ToList(),
         });
         All("dealer_button_moved", new { tableId = Id, oldPosition = Math.Max(oldDealer, 0), newPosition = dealer, handNumber });
         var small = Post(Seats[sbSeat]!, sb);

@@ -231,6 +231,19 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void ASitAndGosFirstHandStartsFromTheStartingStacks()
+        {
+            SignIn();
+            Open("SNGScene");
+            SNGHandStartingMessage first = null;
+            Field<SNGWebSocketClient>(Find<SNGSceneController>(), "webSocketClient").OnHandStarting.AddListener(m => first ??= m);
+
+            Assert.True(RunUntil(() => first != null, 120), "no hand_starting");
+            var stack = SNGGameStateManager.Instance.TournamentState.startingStack;
+            Assert.Equal(new long[] { stack, stack, stack }, first!.seats.Select(s => s.chips));   // before the blinds are posted
+        }
+
+        [Fact]
         public void TappingASeatOpensThePlayersInfoWithTheirStats()
         {
             SeatedAtATable();
