@@ -6,9 +6,10 @@
 // the poker and Sit-and-Go winnings counters (Stats.cs), casino_winnings from the blackjack and
 // roulette winnings counters, action_points from the account — minus what it was when the period
 // began (a snapshot taken at each period start: daily at each server day (ServerState.Today, midnight
-// UTC unless --day-seconds shortens the day), weekly on Monday UTC, seasonal on the 1st of the month).
-// When a period ends its top ranks win the prize of their rank, paid to the account and kept as
-// pending until the player acknowledges the popup.
+// UTC unless --day-seconds shortens the day), weekly on the server day that is a Monday, seasonal on
+// the 1st of the month). When a period ends its top ranks win the prize of their rank, paid to the
+// account (a pack into the player's unopened packs, Packs.cs) and kept as pending until the player
+// acknowledges the popup.
 using static GameServer.ServerState;
 
 namespace GameServer;
@@ -35,7 +36,7 @@ public static class Leaderboard
     public static string PeriodKey(string period, DateTime utc) => period switch
     {
         "daily" => DayOf(utc).ToString("yyyy-MM-dd"),
-        "weekly" => utc.Date.AddDays(-(((int)utc.DayOfWeek + 6) % 7)).ToString("yyyy-MM-dd"),
+        "weekly" => DayOf(utc).AddDays(-(((int)DayOf(utc).DayOfWeek + 6) % 7)).ToString("yyyy-MM-dd"),
         _ => utc.ToString("yyyy-MM"),
     };
 
@@ -90,7 +91,7 @@ public static class Leaderboard
                             var (rewardType, amount) = Prizes[period][rank - 1];
                             if (rewardType == "chips") a.Balance += amount;
                             else if (rewardType == "gems") a.Gems += amount;
-                            else state.GrantItem(a, rewardType, amount);
+                            else Packs.GrantPack(a.Id, rewardType, amount);
                             pending.Add(new PendingReward(nextRewardId++, a.Id, type, period, rank, rewardType, amount));
                         }
                     }

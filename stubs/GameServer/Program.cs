@@ -10,8 +10,8 @@
 // slow each roulette spin's answer / request by S seconds (Roulette.cs).
 // --plinko-bonus-max N fills the Plinko bonus after N trigger balls instead of 90 (Plinko.cs).
 // --poker-seed N deals every poker table's cards and plays its bots from the random seed N (Poker.cs).
-// --day-seconds N makes a server day last N seconds instead of a real day: the daily leaderboard's
-// period (Leaderboard.cs) and the login days of the 7-day streak (ServerState.cs) follow it.
+// --day-seconds N makes a server day last N seconds instead of a real day: the daily and weekly
+// leaderboards' periods (Leaderboard.cs) and the login days of the 7-day streak (ServerState.cs) follow it.
 using System.Net;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;

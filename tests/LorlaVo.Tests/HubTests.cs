@@ -352,6 +352,20 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void AWeeksPackPrizeComesToThePlayersPacksAndIsOpened()
+        {
+            using var days = ServerWithDaysOf(1);   // a week of at most seven seconds
+            SignInToHub();
+            EarnActionPoints();   // the only player on the week's action-points leaderboard
+            Assert.True(SpinWait.SpinUntil(() => Call(HttpMethod.Get, "/inventory")["items"].Any(), 10000), "no pack prize");
+
+            Open("PlayerPersonalisationScene");
+            Assert.True(RunUntil(() => InventoryManager.Instance.GetPackCount("briefcase") == 1), "the prize is not among the packs");
+            Click(Field<Button>(Find<PlayerPersonalisationSceneController>(), "briefcasePackButton"));
+            Assert.True(RunUntil(() => Find<PackRevealPopupController>() != null && InventoryManager.Instance.GetPackCount("briefcase") == 0), "pack not opened");
+        }
+
+        [Fact]
         public void TheStockTickerScrollsThePlayersFeed()
         {
             SignInToHub("Ace");
