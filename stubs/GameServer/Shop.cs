@@ -22,8 +22,9 @@ public static class Shop
 
     /// <summary>The store's chip packages: the six the client keeps as its defaults
     /// (PurchaseSceneController.SetupDefaultPackages) under the product ids of its legacy mapping and
-    /// of src/Resources/IAPProductCatalog.json, and the offer-only "_bonus" variant of the $9.99 pack
-    /// that a timed offer pins (double chips).</summary>
+    /// of src/Resources/IAPProductCatalog.json, the offer-only "_bonus" variant of the $9.99 pack
+    /// that a timed offer pins (double chips), and the products the promo panels check out: the two
+    /// welcome bundles (their chips and gems as their panels report them) and the Inside Track.</summary>
     public static readonly Package[] Packages =
     {
         new(1, "pack_199", 1.99m, 25000, 200),
@@ -33,6 +34,9 @@ public static class Shop
         new(5, "pack_4999", 49.99m, 1000000, 8000),
         new(6, "pack_9999", 99.99m, 2500000, 20000),
         new(7, "pack_999_bonus", 9.99m, 300000, 1250),
+        new(8, "welcome_bundle_999", 9.99m, 300000, 2500),
+        new(9, "welcome_bundle_4999", 49.99m, 2000000, 16000),
+        new(10, "inside_track", 9.99m, 0, 0),
     };
 
     /// <summary>Chips per free claim and hours between claims (FreeChipsManager.cooldownHours).</summary>

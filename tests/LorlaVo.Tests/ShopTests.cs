@@ -55,9 +55,9 @@ namespace LorlaVo.Tests
             SignInAndOpen("PurchaseScene");
 
             Assert.True(RunUntil(() => StorePanels().Count > 0));
-            Assert.Equal(new[] { "pack_199", "pack_499", "pack_999", "pack_1999", "pack_4999", "pack_9999" },
+            Assert.Equal(new[] { "welcome_bundle_999", "welcome_bundle_4999", "pack_199", "pack_499", "pack_999", "pack_1999", "pack_4999", "pack_9999" },
                 StorePanels().Select(p => p.GetProductId()));
-            Assert.Equal("$9.99", Field<TMP_Text>(StorePanels()[2], "priceLabel").text);
+            Assert.Equal("$9.99", Field<TMP_Text>(StorePanels()[4], "priceLabel").text);
         }
 
         [Fact]
@@ -67,7 +67,8 @@ namespace LorlaVo.Tests
             Assert.True(RunUntil(() => StorePanels().Count > 0));
 
             var opened = Application.LastOpenedURL;
-            Click(Field<Button>(StorePanels()[2], "purchaseButton"));
+            Assert.Equal("welcome_bundle_999", StorePanels()[0].GetProductId());
+            Click(Field<Button>(StorePanels()[0], "purchaseButton"));
             Assert.True(RunUntil(() => Application.LastOpenedURL != opened));
             Assert.StartsWith(Server.BaseUrl + "/purchases/checkout/cs_", Application.LastOpenedURL);
 
@@ -77,7 +78,7 @@ namespace LorlaVo.Tests
             EngineLoop.Run(3f);
             Assert.Equal(10000, PlayerDataManager.Instance.Balance);
             Assert.Equal(500, PlayerDataManager.Instance.Gems);
-            Assert.True(Field<Button>(StorePanels()[2], "purchaseButton").interactable);
+            Assert.True(Field<Button>(StorePanels()[0], "purchaseButton").interactable);
         }
 
         [Fact]
@@ -207,8 +208,8 @@ namespace LorlaVo.Tests
 
             PackagePanelController featured = null;
             Assert.True(RunUntil(() => (featured = Field<PackagePanelController>(popup, "featuredActivePanel")) != null));
-            Assert.Equal("pack_1999", Field<RebuyMomentData>(popup, "rebuyMoment").product_id);
-            Assert.Equal("pack_1999", featured.GetProductId());
+            Assert.Equal("welcome_bundle_999", Field<RebuyMomentData>(popup, "rebuyMoment").product_id);   // a new player has not bought it
+            Assert.Equal("welcome_bundle_999", featured.GetProductId());
         }
 
         [Fact]
@@ -233,7 +234,7 @@ namespace LorlaVo.Tests
             SignInAndOpen("PurchaseScene");
             Assert.True(RunUntil(() => StorePanels().Count > 0));
             var opened = Application.LastOpenedURL;
-            Click(Field<Button>(StorePanels()[0], "purchaseButton"));
+            Click(Field<Button>(StorePanels()[2], "purchaseButton"));   // the $1.99 pack
             Assert.True(RunUntil(() => Application.LastOpenedURL != opened));
 
             Open("MainHub");
