@@ -1,9 +1,10 @@
 // Stand-in for the game's server (not rebuilt): the packs area — buying a pack with gems and opening
 // it at once (POST season-pass/packs/open), the items packs can drop (GET season-pass/packs/spin-pool),
 // the player's inventory of unopened packs (GET inventory, POST inventory/open-pack) and the count of
-// each avatar item in circulation (season-pass/items/circulation). Paths and fields follow
-// src/API/InventoryAPIClient.cs, PackOpenResult.cs, CirculationAPIClient.cs and
-// src/UI/PurchaseSceneController.cs (OpenPackFromServer).
+// each avatar item in circulation (season-pass/items/circulation), and the serial numbers of the
+// player's copies (GET season-pass/user/avatar-items). Paths and fields follow
+// src/API/InventoryAPIClient.cs, PackOpenResult.cs, CirculationAPIClient.cs,
+// src/UI/PurchaseSceneController.cs (OpenPackFromServer) and AvatarCustomizerController.cs.
 //
 // Pack prices match src/Resources/PackDataSO.json; slots, rarity odds and currency bundles match the
 // odds the game shows (src/UI/PackProbabilitiesPopupController.cs). Items are drawn from the catalog
@@ -66,12 +67,13 @@ public static class Packs
     // user id -> pack type -> (instance id of the stack, quantity)
     static readonly Dictionary<int, Dictionary<string, (int InstanceId, int Quantity)>> Inventories = new();
     static readonly Dictionary<string, int> Minted = new();                       // item id -> serial numbers issued
+    static readonly Dictionary<int, List<(string ItemId, int Serial, DateTime Acquired)>> Serials = new(); // user id -> copies drawn
     static readonly Dictionary<string, object> AnswersByRequestId = new();        // a retried purchase gets its first answer
     static int nextInstanceId = 1;
 
     public static void MapPacks(WebApplication app, ServerState state)
     {
-        lock (state.Sync) state.AccountDeleted += id => Inventories.Remove(id);
+        lock (state.Sync) state.AccountDeleted += id => { Inventories.Remove(id); Serials.Remove(id); };
 
         app.MapPost("/season-pass/packs/open", async (HttpContext ctx) =>
         {
@@ -161,6 +163,26 @@ public static class Packs
             }
         });
 
+        // The serial numbers of the copies the player drew and still owns, in the order drawn.
+        app.MapGet("/season-pass/user/avatar-items", (HttpContext ctx) =>
+        {
+            lock (state.Sync)
+            {
+                var a = state.UserFrom(ctx);
+                if (a == null) return Unauthorized();
+                var copies = Serials.GetValueOrDefault(a.Id, new()).Where(c => a.OwnedAvatarParts.GetValueOrDefault(c.ItemId) > 0);
+                return Ok(new
+                {
+                    success = true,
+                    items = copies.Select(c => new
+                    {
+                        user_id = a.Id, item_id = c.ItemId, serial_number = c.Serial, total_in_circulation = Circulation(state, c.ItemId),
+                        total_ever_distributed = Minted[c.ItemId], acquired_date = c.Acquired, source = "pack",
+                    }).ToList(),
+                });
+            }
+        });
+
         app.MapPost("/season-pass/items/circulation/batch", async (HttpContext ctx) =>
         {
             var b = await ReadBody(ctx);
@@ -233,9 +255,10 @@ public static class Packs
             var item = pool[Random.Shared.Next(pool.Length)];
             state.GrantItem(a, item.Id);
             var serial = Minted[item.Id] = Minted.GetValueOrDefault(item.Id) + 1;
+            (Serials.TryGetValue(a.Id, out var drawn) ? drawn : Serials[a.Id] = new()).Add((item.Id, serial, DateTime.UtcNow));
             items.Add(new
             {
-                id = item.Id, display_name = DisplayName(item), type = item.Slot, rarity = item.Rarity,
+                id = item.Id, display_name = item.Name, type = item.Slot, rarity = item.Rarity,
                 rarity_stars = RarityStars[item.Rarity], trade_value = state.ItemTradeValues.GetValueOrDefault(item.Id),
                 flavour_text = (string?)null, is_currency = false, currency_chips = 0L, currency_flash = 0L, bundle_tier = (string?)null,
                 serial_number = (int?)serial, total_in_circulation = Circulation(state, item.Id),
@@ -262,18 +285,5 @@ public static class Packs
             if (r < 0) return o;
         }
         return options[^1];
-    }
-
-    // The catalog holds no names: a plain one from the item's rarity and slot, e.g. "Rare Hat".
-    static string DisplayName(Catalog.Item i)
-    {
-        var rarity = i.Rarity switch
-        {
-            "commonblue" or "commonred" => "Common", "uncommonbrown" or "uncommongreen" => "Uncommon",
-            "rare" => "Rare", "ultrarare" => "Ultra Rare", _ => "Basic",
-        };
-        var slot = string.Join(' ', i.Slot.Replace("clothinglayer", "clothing layer ").Split('_', ' ')
-            .Where(w => w.Length > 0).Select(w => char.ToUpperInvariant(w[0]) + w[1..]));
-        return $"{rarity} {slot}";
     }
 }

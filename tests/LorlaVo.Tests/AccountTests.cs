@@ -20,17 +20,6 @@ namespace LorlaVo.Tests
             SignInWithEmail(email);
         }
 
-        /// <summary>Opens the personalisation scene and taps the grid cell of an owned part, which shows its card.</summary>
-        private static ItemCard OpenItemCard(string itemId)
-        {
-            Open("PlayerPersonalisationScene");
-            ItemCardGridCell cell = null;
-            Assert.True(RunUntil(() => (cell = UnityEngine.Object.FindObjectsOfType<ItemCardGridCell>()
-                .FirstOrDefault(c => Field<AvatarPartsDatabase.AvatarPartData>(c, "currentItemData")?.id == itemId)) != null), itemId);
-            Click(Field<Button>(cell, "itemButton"));
-            return Field<ItemCard>(Find<AvatarCustomizerController>(), "currentOverlayCard");
-        }
-
         [Fact]
         public void WearingAnOwnedPartSavesTheAvatarOnTheServer()
         {

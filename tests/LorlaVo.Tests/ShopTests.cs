@@ -161,6 +161,22 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void ADrawnCardIsNamedAsInTheInventoryWhereItShowsItsSerialNumber()
+        {
+            SignInAndOpen("PlayerPersonalisationScene", PackOwner());
+            Assert.True(RunUntil(() => InventoryManager.Instance.GetPackCount("briefcase") == 1));
+            Click(Field<Button>(Find<PlayerPersonalisationSceneController>(), "briefcasePackButton"));
+            PackRevealPopupController reveal = null;
+            Assert.True(RunUntil(() => (reveal = Find<PackRevealPopupController>()) != null && RevealedCards(reveal).Count(c => c.ItemData != null) == 3, 30f));
+            var drawn = RevealedCards(reveal).First(c => !c.ItemData.IsCurrencyBundle);   // the first slot is always an item
+            var copies = RevealedCards(reveal).Select(c => c.ItemData).Where(d => d.id == drawn.ItemData.id).ToList();
+
+            var card = OpenItemCard(drawn.ItemData.id, withSerial: true);
+            Assert.Equal(drawn.ItemData.displayName, Field<TMP_Text>(card, "itemNameText").text);   // the name the reveal lands on
+            Assert.Equal($"{copies[0].serialNumber} / {copies.Max(d => d.serialNumber)}", Field<TMP_Text>(card, "serialNumberLabel").text);
+        }
+
+        [Fact]
         public void ACardIsTradedForGemsAndTheRestKept()
         {
             SignInAndOpen("PlayerPersonalisationScene", PackOwner());
