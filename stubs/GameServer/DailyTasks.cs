@@ -233,7 +233,7 @@ public static class DailyTasks
                 Grant(a, lv.RewardType, lv.RewardAmount);
                 int previous = p.Level;
                 p.RewardPending = false;
-                if (p.Level < t.Levels.Length) { p.Level++; p.Repetitions = 0; }
+                if (p.Level < t.Levels.Length) p.Level++;
                 else p.Completed = true;
                 var next = p.Completed ? null : t.Levels[p.Level - 1];
                 return Ok(new

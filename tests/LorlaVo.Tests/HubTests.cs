@@ -174,10 +174,17 @@ namespace LorlaVo.Tests
             Assert.True(RunUntil(() => Field<bool>(TaskProgressPopupManager.Instance, "isShowingPopup")), "no progress popup");
 
             long before = ServerBalance();
+            TextMeshProUGUI Count() => Field<TextMeshProUGUI>(TaskCards().Single(c => Field<string>(c, "taskId") == "spin_roulette"), "taskDescription");
             Click(Field<Button>(TaskCards().Single(c => Field<string>(c, "taskId") == "spin_roulette"), "collectButton"));
             Assert.True(RunUntil(() => daily.TaskProgress["spin_roulette"].current_level == 2), "reward not collected");
             Assert.Equal(before + 1000, ServerBalance());
             Assert.Equal(before + 1000, PlayerDataManager.Instance.GetBalance());
+
+            // The count goes on towards the next level, as the card shows it and the server keeps it.
+            Assert.EndsWith("(5/15)", Count().text);
+            Open("DailyAction");   // the cached cards, then the server's
+            Assert.True(RunUntil(() => !Field<bool>(daily, "isLoading") && TaskCards().Count == 4), "daily tasks not fetched");
+            Assert.EndsWith("(5/15)", Count().text);
         }
 
         /// <summary>Earns action points as daily-task rewards, from another device: 350 points.</summary>
