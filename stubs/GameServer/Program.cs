@@ -12,6 +12,8 @@
 // --poker-seed N deals every poker table's cards and plays its bots from the random seed N (Poker.cs).
 // --day-seconds N makes a server day last N seconds instead of a real day: the daily and weekly
 // leaderboards' periods (Leaderboard.cs) and the login days of the 7-day streak (ServerState.cs) follow it.
+// --sports-hour-seconds N makes an hour of the sports fixtures' calendar last N seconds: fixtures kick
+// off six such hours apart and a match is over two after kick-off, when its bets are settled (SportsBetting.cs).
 using System.Net;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -34,6 +36,7 @@ for (int i = 0; i < args.Length; i++)
         case "--plinko-bonus-max": Plinko.BonusMax = int.Parse(Next()); break;
         case "--poker-seed": PokerTable.Seed = int.Parse(Next()); break;
         case "--day-seconds": ServerState.DayLength = TimeSpan.FromSeconds(double.Parse(Next(), System.Globalization.CultureInfo.InvariantCulture)); break;
+        case "--sports-hour-seconds": SportsBetting.Hour = TimeSpan.FromSeconds(double.Parse(Next(), System.Globalization.CultureInfo.InvariantCulture)); break;
         default: Console.Error.WriteLine($"unknown argument {args[i]}"); return 2;
     }
 }

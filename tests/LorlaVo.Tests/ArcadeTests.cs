@@ -329,6 +329,35 @@ namespace LorlaVo.Tests
                 history.Select(h => Field<TMP_Text>(h, "outcomeLabel").text).ToArray());
         }
 
+        [Fact]
+        public void AFinishedMatchSettlesItsBetsWonAndLostAndPaysTheWin()
+        {
+            using var server = new ServerFixture("--sports-hour-seconds 1");   // kick-offs six seconds apart, matches of two
+            SignInAndOpen(server, "SportsBettingScene");
+            var scene = Find<SportsBettingSceneController>();
+            var rows = Field<List<SportsFixtureRowController>>(scene, "fixtureRows");
+            Assert.True(RunUntil(() => rows.Count > 0), "no fixtures");
+
+            // 100 on each outcome of a fixture still two seconds from kick-off: one of the three wins.
+            var fixture = rows.First(r => Field<SportsEventData>(r, "eventData").commenceTime > DateTime.UtcNow.AddSeconds(2));
+            foreach (var selection in Field<List<SportsSelectionButtonController>>(fixture, "selectionButtons"))
+            {
+                Click(Field<Button>(selection, "button"));
+                Click(Field<Button>(fixture, "addToSlipButton"));
+            }
+            Click(Field<Button>(scene, "placeBetsButton"));
+            Assert.True(RunUntil(() => Field<List<BetHistoryRowController>>(scene, "historyRows").Count == 3), "bets not placed");
+            Assert.True(SpinWait.SpinUntil(() => (int)Get(server, "/sports-betting/bets?status=settled")["total"]! == 3, 15000), "bets not settled");
+
+            Open("SportsBettingScene");
+            var history = Field<List<BetHistoryRowController>>(Find<SportsBettingSceneController>(), "historyRows");
+            Assert.True(RunUntil(() => history.Count == 3), "no bet history");
+            var payout = (long)Get(server, "/sports-betting/bets?status=settled")["bets"]!.Single(b => (string)b["status"] == "won")["payout"]!;
+            Assert.Equal(new[] { "LOST", "LOST", $"WON {UtilitiesManager.FormatNumberWithCommas(payout)}" },
+                history.Select(h => Field<TMP_Text>(h, "outcomeLabel").text).OrderBy(t => t));
+            Assert.Equal(10000 - 300 + payout, ServerBalance(server));
+        }
+
         // ================= Rules =================
 
         private static PlinkoCoordinateSystem Board() => new PlinkoCoordinateSystem(ScriptableObject.CreateInstance<PlinkoBoardConfig>());
