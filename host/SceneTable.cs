@@ -21,7 +21,7 @@ namespace LorlaVo.Host
         /// <summary>Each scene the game opens, with the components that scene holds.</summary>
         public static readonly Dictionary<string, Type[]> Scenes = new Dictionary<string, Type[]>
         {
-            ["LoginScene"] = new[] { typeof(EventBus), typeof(WebSocketManager), typeof(LoginSceneController) },
+            ["LoginScene"] = new[] { typeof(EventBus), typeof(WebSocketManager), typeof(AppsFlyerManager), typeof(LoginSceneController) },
             ["WelcomeChoice"] = new[] { typeof(WelcomeChoiceController) },
             ["WelcomeScene1"] = new[] { typeof(WelcomeScene1Controller) },
             ["NewspaperIntro"] = new[] { typeof(NewspaperIntroController) },

@@ -1,4 +1,6 @@
 // Stand-in for the AppsFlyer SDK (not rebuilt): the game's AppsFlyer manager keeps its calls and logs what it is told.
+// The install's deep link is a setting: its referral code is read from LORLAVO_REFERRAL_CODE (none when unset) and
+// handed to ReferralManager on start, as the SDK's deep-link callback hands it.
 using UnityEngine;
 using LorlaVo.Utilities;
 
@@ -10,6 +12,7 @@ namespace LorlaVo.Managers
     public class AppsFlyerManager : MonoBehaviour
     {
         private static AppsFlyerManager _instance;
+        private const string ReferralCodeVariable = "LORLAVO_REFERRAL_CODE";
 
         /// <summary>
         /// Lazily finds an instance in the scene or creates one, so callers always get a manager.
@@ -41,6 +44,7 @@ namespace LorlaVo.Managers
 
             _instance = this;
             DontDestroyOnLoad(gameObject);
+            ReferralManager.Instance.PendingReferralCode = System.Environment.GetEnvironmentVariable(ReferralCodeVariable);
         }
 
         public void SetCustomerUserId(string userId)

@@ -36,11 +36,10 @@ namespace LorlaVo.Managers
         }
 
         /// <summary>
-        /// Code from install attribution, sent with the next registration. The attribution deep
-        /// link that fills it comes through the AppsFlyer SDK, which is not rebuilt, so here it
-        /// stays null.
+        /// Code from install attribution, sent with the next registration. AppsFlyerManager sets it
+        /// from the install's deep link.
         /// </summary>
-        public string PendingReferralCode { get; private set; }
+        public string PendingReferralCode { get; internal set; }
 
         private ReferralAPIClient referralAPI;
 

@@ -282,6 +282,29 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void ANewPlayerSigningUpFromAReferrersInviteEarnsTheReferrerTheReward()
+        {
+            token = (string)Call(HttpMethod.Post, "/auth/login", $"{{\"email\":\"{at.Register()}\",\"password\":\"password123\"}}")["token"];
+            var code = (string)Call(HttpMethod.Get, "/referral/my-code")["referral_code"];
+            long before = ServerBalance();
+            Environment.SetEnvironmentVariable("LORLAVO_REFERRAL_CODE", code);   // the game was installed from the referrer's link
+            try
+            {
+                Open("LoginScene");
+                var login = Find<LoginSceneController>();
+                Field<TMP_InputField>(login, "signupEmailInput").text = $"new{Guid.NewGuid():N}@example.test";
+                Field<TMP_InputField>(login, "signupPasswordInput").text = "password123";
+                Field<TMP_InputField>(login, "signupConfirmPasswordInput").text = "password123";
+                Click(Field<Button>(login, "signupButton"));
+                Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
+            }
+            finally { Environment.SetEnvironmentVariable("LORLAVO_REFERRAL_CODE", null); }
+
+            Assert.Equal(1, (int)Call(HttpMethod.Get, "/referral/stats")["total_referred"]);   // reading the stats pays the reward
+            Assert.Equal(before + 5000, ServerBalance());
+        }
+
+        [Fact]
         public void ANewPagerMessageSlidesInAsAPopup()
         {
             SignInToHub();
