@@ -57,14 +57,10 @@ public static class Shop
         public string? AbandonedProductId;
     }
 
-    public sealed record CheckoutSession(string Id, int UserId, string ProductId, DateTime CreatedAt)
-    {
-        public bool Paid => false; // no payment provider here
-    }
+    public sealed record CheckoutSession(string Id, int UserId, string ProductId, DateTime CreatedAt);
 
     static readonly Dictionary<int, List<Offer>> OffersByUser = new();
     static readonly Dictionary<string, CheckoutSession> Sessions = new();
-    static readonly Dictionary<int, List<string>> PurchasesStarted = new();
     static int nextUserOfferId = 1;
 
     public static void MapShop(WebApplication app, ServerState state)
@@ -73,7 +69,6 @@ public static class Shop
             state.AccountDeleted += id =>
             {
                 OffersByUser.Remove(id);
-                PurchasesStarted.Remove(id);
                 foreach (var s in Sessions.Values.Where(s => s.UserId == id).ToList()) Sessions.Remove(s.Id);
             };
 
@@ -129,7 +124,6 @@ public static class Shop
                 if (b == null) return Error(400, "Invalid JSON body");
                 var product = Str(b, "product_id");
                 if (string.IsNullOrEmpty(product)) return Error(400, "Missing product_id");
-                (PurchasesStarted.TryGetValue(a.Id, out var l) ? l : PurchasesStarted[a.Id] = new()).Add(product);
                 // A store purchase that was started cannot be paid here, so it is abandoned.
                 GrantAbandonedCheckoutOffer(a.Id, product);
                 return Ok(new { success = true });

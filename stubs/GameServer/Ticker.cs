@@ -12,9 +12,6 @@ public static class Ticker
     // user id -> message id -> times shown
     static readonly Dictionary<int, Dictionary<string, int>> Impressions = new();
 
-    public static int ImpressionCount(int userId, string messageId) =>
-        Impressions.TryGetValue(userId, out var m) ? m.GetValueOrDefault(messageId) : 0;
-
     /// <summary>The messages for one player, most important first. Call under state.Sync.</summary>
     static List<object> Messages(ServerState state, Account a, string scene)
     {
