@@ -22,8 +22,9 @@ public static class Shop
 
     /// <summary>The store's chip packages: the six the client keeps as its defaults
     /// (PurchaseSceneController.SetupDefaultPackages) under the product ids of its legacy mapping and
-    /// of src/Resources/IAPProductCatalog.json, and the offer-only "_bonus" variant of the $9.99 pack
-    /// that a timed offer pins (double chips).</summary>
+    /// of src/Resources/IAPProductCatalog.json, the offer-only "_bonus" variant of the $9.99 pack
+    /// that a timed offer pins (double chips), and the products the promo panels check out: the two
+    /// welcome bundles (their chips and gems as their panels report them) and the Inside Track.</summary>
     public static readonly Package[] Packages =
     {
         new(1, "pack_199", 1.99m, 25000, 200),
@@ -33,6 +34,9 @@ public static class Shop
         new(5, "pack_4999", 49.99m, 1000000, 8000),
         new(6, "pack_9999", 99.99m, 2500000, 20000),
         new(7, "pack_999_bonus", 9.99m, 300000, 1250),
+        new(8, "welcome_bundle_999", 9.99m, 300000, 2500),
+        new(9, "welcome_bundle_4999", 49.99m, 2000000, 16000),
+        new(10, "inside_track", 9.99m, 0, 0),
     };
 
     /// <summary>Chips per free claim and hours between claims (FreeChipsManager.cooldownHours).</summary>
@@ -53,14 +57,10 @@ public static class Shop
         public string? AbandonedProductId;
     }
 
-    public sealed record CheckoutSession(string Id, int UserId, string ProductId, DateTime CreatedAt)
-    {
-        public bool Paid => false; // no payment provider here
-    }
+    public sealed record CheckoutSession(string Id, int UserId, string ProductId, DateTime CreatedAt);
 
     static readonly Dictionary<int, List<Offer>> OffersByUser = new();
     static readonly Dictionary<string, CheckoutSession> Sessions = new();
-    static readonly Dictionary<int, List<string>> PurchasesStarted = new();
     static int nextUserOfferId = 1;
 
     public static void MapShop(WebApplication app, ServerState state)
@@ -69,7 +69,6 @@ public static class Shop
             state.AccountDeleted += id =>
             {
                 OffersByUser.Remove(id);
-                PurchasesStarted.Remove(id);
                 foreach (var s in Sessions.Values.Where(s => s.UserId == id).ToList()) Sessions.Remove(s.Id);
             };
 
@@ -125,7 +124,6 @@ public static class Shop
                 if (b == null) return Error(400, "Invalid JSON body");
                 var product = Str(b, "product_id");
                 if (string.IsNullOrEmpty(product)) return Error(400, "Missing product_id");
-                (PurchasesStarted.TryGetValue(a.Id, out var l) ? l : PurchasesStarted[a.Id] = new()).Add(product);
                 // A store purchase that was started cannot be paid here, so it is abandoned.
                 GrantAbandonedCheckoutOffer(a.Id, product);
                 return Ok(new { success = true });

@@ -142,7 +142,7 @@ namespace LorlaVo.Tests
         // ================= Power Pump =================
 
         [Fact]
-        public void PowerPumpRoundsAreWonOrBurstWinningsAreCashedOutAndALeftGameIsRefunded()
+        public void PowerPumpRoundsAreWonOrBurstWinningsAreCashedOutOrPaidAfterTheFifthAndALeftGameIsRefunded()
         {
             SignInAndOpen(Server, "PowerPumpScene");
             var scene = Find<PowerPumpSceneController>();
@@ -190,6 +190,19 @@ namespace LorlaVo.Tests
             balance += won.Value.CumulativeWinnings;
             Assert.Equal((stake + won.Value.CumulativeWinnings, balance), (cashed!.Value.TotalPayout, cashed.Value.NewBalance));
             Assert.Equal(balance, ServerBalance(Server));
+
+            // A new game won to the fifth round is paid out by itself.
+            game.ResetGame();
+            cashed = null;
+            Click(play);
+            for (var r = 1; r <= 5; r++)
+            {
+                Assert.True(RunUntil(() => phase == PowerPumpPhase.ReadyToStart && round.Round == r), $"no round {r}");
+                Pump(() => round.Target);
+            }
+            Assert.True(RunUntil(() => cashed != null && phase == PowerPumpPhase.GameOver), "not paid after the fifth round");
+            balance += cashed!.Value.TotalPayout - stake;
+            Assert.Equal((balance, balance), (cashed.Value.NewBalance, ServerBalance(Server)));
 
             // A new game pumped past target + margin bursts and loses the stake.
             game.ResetGame();
@@ -314,6 +327,35 @@ namespace LorlaVo.Tests
             Assert.Equal(balance, ServerBalance(Server));
             Assert.Equal(new[] { $"PAYS {UtilitiesManager.FormatNumberWithCommas(draw.PotentialPayout)}", $"PAYS {UtilitiesManager.FormatNumberWithCommas(home.PotentialPayout)}" },
                 history.Select(h => Field<TMP_Text>(h, "outcomeLabel").text).ToArray());
+        }
+
+        [Fact]
+        public void AFinishedMatchSettlesItsBetsWonAndLostAndPaysTheWin()
+        {
+            using var server = new ServerFixture("--sports-hour-seconds 1");   // kick-offs six seconds apart, matches of two
+            SignInAndOpen(server, "SportsBettingScene");
+            var scene = Find<SportsBettingSceneController>();
+            var rows = Field<List<SportsFixtureRowController>>(scene, "fixtureRows");
+            Assert.True(RunUntil(() => rows.Count > 0), "no fixtures");
+
+            // 100 on each outcome of a fixture still two seconds from kick-off: one of the three wins.
+            var fixture = rows.First(r => Field<SportsEventData>(r, "eventData").commenceTime > DateTime.UtcNow.AddSeconds(2));
+            foreach (var selection in Field<List<SportsSelectionButtonController>>(fixture, "selectionButtons"))
+            {
+                Click(Field<Button>(selection, "button"));
+                Click(Field<Button>(fixture, "addToSlipButton"));
+            }
+            Click(Field<Button>(scene, "placeBetsButton"));
+            Assert.True(RunUntil(() => Field<List<BetHistoryRowController>>(scene, "historyRows").Count == 3), "bets not placed");
+            Assert.True(SpinWait.SpinUntil(() => (int)Get(server, "/sports-betting/bets?status=settled")["total"]! == 3, 15000), "bets not settled");
+
+            Open("SportsBettingScene");
+            var history = Field<List<BetHistoryRowController>>(Find<SportsBettingSceneController>(), "historyRows");
+            Assert.True(RunUntil(() => history.Count == 3), "no bet history");
+            var payout = (long)Get(server, "/sports-betting/bets?status=settled")["bets"]!.Single(b => (string)b["status"] == "won")["payout"]!;
+            Assert.Equal(new[] { "LOST", "LOST", $"WON {UtilitiesManager.FormatNumberWithCommas(payout)}" },
+                history.Select(h => Field<TMP_Text>(h, "outcomeLabel").text).OrderBy(t => t));
+            Assert.Equal(10000 - 300 + payout, ServerBalance(server));
         }
 
         // ================= Rules =================

@@ -206,10 +206,17 @@ namespace LorlaVo.Tests
             Assert.True(RunUntil(() => Field<bool>(TaskProgressPopupManager.Instance, "isShowingPopup")), "no progress popup");
 
             long before = ServerBalance();
+            TextMeshProUGUI Count() => Field<TextMeshProUGUI>(TaskCards().Single(c => Field<string>(c, "taskId") == "spin_roulette"), "taskDescription");
             Click(Field<Button>(TaskCards().Single(c => Field<string>(c, "taskId") == "spin_roulette"), "collectButton"));
             Assert.True(RunUntil(() => daily.TaskProgress["spin_roulette"].current_level == 2), "reward not collected");
             Assert.Equal(before + 1000, ServerBalance());
             Assert.Equal(before + 1000, PlayerDataManager.Instance.GetBalance());
+
+            // The count goes on towards the next level, as the card shows it and the server keeps it.
+            Assert.EndsWith("(5/15)", Count().text);
+            Open("DailyAction");   // the cached cards, then the server's
+            Assert.True(RunUntil(() => !Field<bool>(daily, "isLoading") && TaskCards().Count == 4), "daily tasks not fetched");
+            Assert.EndsWith("(5/15)", Count().text);
         }
 
         /// <summary>Earns action points as daily-task rewards, from another device: 350 points.</summary>
@@ -309,6 +316,29 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void ANewPlayerSigningUpFromAReferrersInviteEarnsTheReferrerTheReward()
+        {
+            token = (string)Call(HttpMethod.Post, "/auth/login", $"{{\"email\":\"{at.Register()}\",\"password\":\"password123\"}}")["token"];
+            var code = (string)Call(HttpMethod.Get, "/referral/my-code")["referral_code"];
+            long before = ServerBalance();
+            Environment.SetEnvironmentVariable("LORLAVO_REFERRAL_CODE", code);   // the game was installed from the referrer's link
+            try
+            {
+                Open("LoginScene");
+                var login = Find<LoginSceneController>();
+                Field<TMP_InputField>(login, "signupEmailInput").text = $"new{Guid.NewGuid():N}@example.test";
+                Field<TMP_InputField>(login, "signupPasswordInput").text = "password123";
+                Field<TMP_InputField>(login, "signupConfirmPasswordInput").text = "password123";
+                Click(Field<Button>(login, "signupButton"));
+                Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
+            }
+            finally { Environment.SetEnvironmentVariable("LORLAVO_REFERRAL_CODE", null); }
+
+            Assert.Equal(1, (int)Call(HttpMethod.Get, "/referral/stats")["total_referred"]);   // reading the stats pays the reward
+            Assert.Equal(before + 5000, ServerBalance());
+        }
+
+        [Fact]
         public void ANewPagerMessageSlidesInAsAPopup()
         {
             SignInToHub();
@@ -383,6 +413,20 @@ namespace LorlaVo.Tests
             for (int i = 0; i < 60 && !(bool)Call(HttpMethod.Get, "/auth/user")["login_streak_completed"]; i++) Thread.Sleep(500);
             SceneTransitionManager.Instance.ReturnToMainHub();
             Assert.True(RunUntil(() => Popup() is { } p && p.gameObject.activeInHierarchy), "no login streak popup");
+        }
+
+        [Fact]
+        public void AWeeksPackPrizeComesToThePlayersPacksAndIsOpened()
+        {
+            using var days = ServerWithDaysOf(1);   // a week of at most seven seconds
+            SignInToHub();
+            EarnActionPoints();   // the only player on the week's action-points leaderboard
+            Assert.True(SpinWait.SpinUntil(() => Call(HttpMethod.Get, "/inventory")["items"].Any(), 10000), "no pack prize");
+
+            Open("PlayerPersonalisationScene");
+            Assert.True(RunUntil(() => InventoryManager.Instance.GetPackCount("briefcase") == 1), "the prize is not among the packs");
+            Click(Field<Button>(Find<PlayerPersonalisationSceneController>(), "briefcasePackButton"));
+            Assert.True(RunUntil(() => Find<PackRevealPopupController>() != null && InventoryManager.Instance.GetPackCount("briefcase") == 0), "pack not opened");
         }
 
         [Fact]
