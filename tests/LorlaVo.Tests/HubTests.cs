@@ -277,8 +277,9 @@ namespace LorlaVo.Tests
             EventBus.Instance.OnInsideTrackPurchased += () => granted = true;
 
             var view = popup.GetComponent<InsideTrackViewPurchaseController>();
+            var opened = Application.LastOpenedURL;
             Click(Field<Button>(view, "purchaseButton"));
-            Assert.True(Field<GameObject>(view, "loadingOverlay").activeSelf);   // the checkout is asked for
+            Assert.True(RunUntil(() => Application.LastOpenedURL != opened), "no checkout opened");
             EngineLoop.Run(2f);
             Assert.False(granted);
             Assert.Equal(0, (int)Call(HttpMethod.Get, "/season-pass/current")["user_progress"]["has_inside_track"]);
