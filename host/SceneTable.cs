@@ -194,7 +194,38 @@ namespace LorlaVo.Host
                         if (value != null) f.SetValue(target, value);
                     }
                 }
+                if (target is LorlaVo.Roulette.UI.RouletteBoardController board) PlaceBetSpots(board, depth);
             }
+
+            /// <summary>The roulette board's bet spots: under betSpotsContainer, a RouletteBetSpotButton for each of the board's bet
+            /// positions (InitializeBetPositions), named as the board finds them (BetSpot_Straight_17, BetSpot_Straight_00, BetSpot_Red),
+            /// set from that position and laid at its place on the board.</summary>
+            private void PlaceBetSpots(LorlaVo.Roulette.UI.RouletteBoardController board, int depth)
+            {
+                const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+                board.GetType().GetMethod("InitializeBetPositions", flags).Invoke(board, null);
+                var container = (RectTransform)FieldValue(board, "betSpotsContainer");
+                var box = container.rect;
+                foreach (var p in ((Dictionary<string, LorlaVo.Roulette.UI.BetPosition>)FieldValue(board, "betPositions")).Values)
+                {
+                    string numbers = p.key.TrimStart("abcdefghijklmnopqrstuvwxyz_".ToCharArray());
+                    var go = Child($"BetSpot_{p.type}" + (numbers.Length > 0 ? "_" + numbers : ""), container.gameObject).gameObject;
+                    ((RectTransform)go.transform).anchoredPosition = new Vector2(box.x + p.rect.center.x * box.width, box.y + p.rect.center.y * box.height);
+                    var spot = go.AddComponent<LorlaVo.Roulette.UI.RouletteBetSpotButton>();
+                    foreach (var (field, value) in new (string, object)[] { ("betType", p.type), ("numbers", p.numbers), ("column", p.column), ("dozen", p.dozen) })
+                        spot.GetType().GetField(field, flags).SetValue(spot, value);
+                    Fill(spot, go, depth + 1);
+                }
+            }
+
+            /// <summary>The value of an object's field (declared by its type or a base type) by name; null when it has none.</summary>
+            private static object FieldValue(object target, string name)
+            {
+                for (var t = target?.GetType(); t != null; t = t.BaseType)
+                    if (t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is FieldInfo f) return f.GetValue(target);
+                return null;
+            }
+
 
             private object Make(Type type, string name, GameObject owner, int depth)
             {

@@ -38,17 +38,8 @@ namespace LorlaVo.Tests
             Click(rack.GetChild(index).GetComponent<Button>());
         }
 
-        /// <summary>A bet spot of the layout as the scene holds it under the board's BetSpots container.</summary>
-        private static RouletteBetSpotButton Spot(string name, RouletteBetType type, params int[] numbers)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(Field<Transform>(Board, "betSpotsContainer"), false);
-            go.AddComponent<Button>();
-            var spot = go.AddComponent<RouletteBetSpotButton>();
-            typeof(RouletteBetSpotButton).GetField("betType", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(spot, type);
-            typeof(RouletteBetSpotButton).GetField("numbers", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(spot, numbers);
-            return spot;
-        }
+        /// <summary>A bet spot of the scene, under the board's BetSpots container.</summary>
+        private static RouletteBetSpotButton Spot(string name) => Field<Transform>(Board, "betSpotsContainer").Find(name).GetComponent<RouletteBetSpotButton>();
 
         /// <summary>A tap on the board at the middle of the spot with this key (the board's own hit areas).</summary>
         private static void TapBoard(string key, bool right = false)
@@ -80,14 +71,14 @@ namespace LorlaVo.Tests
         public void ChipsArePlacedOnSpotsAndTheBoardThenRemovedUndoneAndCleared()
         {
             SitAtRoulette(Server);
-            var red = Spot("BetSpot_Red", RouletteBetType.Red);
+            var red = Spot("BetSpot_Red");
             ChooseChip(1);                                  // 50
             Assert.Equal(50, Game.SelectedChipValue);
 
             Click(red.GetComponent<Button>());
             Click(red.GetComponent<Button>());
             TapBoard("straight_17");
-            Click(Spot("BetSpot_SixLine_1", RouletteBetType.SixLine, 1, 2, 3, 4, 5, 6).GetComponent<Button>());
+            Click(Spot("BetSpot_SixLine_1_4").GetComponent<Button>());
             Assert.Equal(100, Placed("red"));
             Assert.Equal(50, Placed("straight_17"));
             Assert.Equal(50, Placed("sixline_1_4"));
@@ -144,6 +135,24 @@ namespace LorlaVo.Tests
             Click(Field<Button>(Scene, "repeatBetsButton"));
             Assert.Equal(new[] { "red", "straight_17", "dozen_2" }, Game.GameState.currentBets.Select(b => b.GetPositionKey()));
             Assert.Equal(30, Game.GameState.totalBetAmount);
+        }
+
+        [Fact]
+        public void BetsTappedOnTheBoardsSpotsAreSpunAndPaidByTheirRule()
+        {
+            SitAtRoulette(Server);
+            long before = PlayerDataManager.Instance.Balance;
+            Click(Spot("BetSpot_Straight_00").GetComponent<Button>());     // the first chip, 10
+            Click(Spot("BetSpot_Column_2").GetComponent<Button>());
+            Assert.Equal(new[] { "straight_00", "column_2" }, Game.GameState.currentBets.Select(b => b.GetPositionKey()));
+
+            Spin();
+            Assert.True(RunUntil(() => Game.GameState.lastResult != null), "no spin answer");
+            var spin = Game.GameState.lastResult;
+            int n = spin.winningNumber;
+            Assert.Equal(n == 37 ? 360 : 0, spin.payouts.Single(p => p.betType == "straight").payout);
+            Assert.Equal(n >= 1 && n <= 36 && n % 3 == 2 ? 30 : 0, spin.payouts.Single(p => p.betType == "column").payout);
+            Assert.Equal(before - 20 + spin.totalPayout, PlayerDataManager.Instance.Balance);
         }
 
         [Fact]
