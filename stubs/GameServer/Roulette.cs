@@ -1,8 +1,8 @@
 // Stand-in for the game's server (not rebuilt): the roulette area, over HTTP by the paths of
 // src/Roulette/Networking/RouletteAPIClient.cs and the shapes of src/Roulette/Data (RouletteModels.cs,
 // RouletteSpinRequest.cs, RouletteBet.cs, RouletteBetResult.cs):
-// - GET  /roulette/tables                 the tables (limits and chips; the low table is the one
-//                                         src/Resources/RouletteTableConfigSO.json ships);
+// - GET  /roulette/tables                 the tables (limits and chips, as src/Resources/RouletteTableConfigSO/
+//                                         ships them; the low one is also RouletteTableConfigSO.json);
 // - POST /roulette/spin                   {table_id, bets, request_id}: checks each bet's shape and the
 //                                         table's limits and the balance, draws a pocket of the
 //                                         double-zero wheel, pays each bet by its type (stake back
