@@ -45,6 +45,12 @@ namespace LorlaVo.Host
             ["SportsBettingScene"] = new[] { typeof(Canvas), typeof(LorlaVo.SportsBetting.SportsBettingSceneController) },
         };
 
+        /// <summary>Components that sit on the object of a scene's component (its GetComponent finds them), by that component's type.</summary>
+        public static readonly Dictionary<Type, Type[]> SameObject = new Dictionary<Type, Type[]>
+        {
+            [typeof(PurchaseSceneController)] = new[] { typeof(PurchaseBalanceAnimator) },
+        };
+
         /// <summary>The prefabs that scenes refer to, by the name of the field that holds them (or by OwnerType.field, which comes
         /// first, where fields of one name hold different prefabs), with the components each holds.</summary>
         public static readonly Dictionary<string, Type[]> Prefabs = new Dictionary<string, Type[]>
@@ -67,6 +73,8 @@ namespace LorlaVo.Host
             ["packPanelPopupPrefab"] = new[] { typeof(PackPanelPopupController) },
             ["packRevealPopupPrefab"] = new[] { typeof(PackRevealPopupController) },
             ["probabilitiesPopupPrefab"] = new[] { typeof(PackProbabilitiesPopupController) },
+            ["packProbabilitiesPopupPrefab"] = new[] { typeof(PackProbabilitiesPopupController) },
+            ["insideTrackPromoPanelPrefab"] = new[] { typeof(LorlaVo.UI.Promotions.InsideTrackPromoPanelController) },
             ["lowBalancePopupPrefab"] = new[] { typeof(LorlaVo.Monetization.LowBalancePopupController) },
             ["offerModalPrefab"] = new[] { typeof(LorlaVo.Monetization.OfferModalController) },
             ["generalNotificationPrefab"] = new[] { typeof(GeneralNotificationController) },
@@ -98,6 +106,8 @@ namespace LorlaVo.Host
             ["Prefabs/SeasonPassMilestonePopup"] = new[] { typeof(SeasonPassMilestonePopupController) },
             ["Prefabs/CRMMessagePopup"] = new[] { typeof(LorlaVo.CRM.CRMMessagePopupController) },
             ["Prefabs/LeaderboardRewardPopup"] = new[] { typeof(LeaderboardRewardPopupController) },
+            ["Prefabs/InsideTrackPromoPopup"] = new[] { typeof(GeneralNotificationController) },
+            ["Prefabs/SeasonIntroPopup"] = new[] { typeof(GeneralNotificationController) },
         };
 
         /// <summary>Arrays of scene objects that a scene fills with that many objects of their own, by the name of the field.</summary>
@@ -146,10 +156,13 @@ namespace LorlaVo.Host
                     var go = new GameObject(type.Name);
                     go.SetActive(false);
                     roots.Add(go);
-                    placed[type] = go.AddComponent(type);
-                    sceneTypes.Add(type);
+                    foreach (var t in SameObject.TryGetValue(type, out var more) ? more.Prepend(type) : new[] { type })
+                    {
+                        placed[t] = go.AddComponent(t);
+                        sceneTypes.Add(t);
+                    }
                 }
-                foreach (var type in types) Fill(placed[type], placed[type].gameObject, 0);
+                foreach (var type in placed.Keys.ToList()) Fill(placed[type], placed[type].gameObject, 0);
                 foreach (var go in roots) go.SetActive(true);
             }
 

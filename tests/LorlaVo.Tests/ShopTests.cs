@@ -77,6 +77,7 @@ namespace LorlaVo.Tests
             EngineLoop.Run(3f);
             Assert.Equal(10000, PlayerDataManager.Instance.Balance);
             Assert.Equal(500, PlayerDataManager.Instance.Gems);
+            Assert.Equal(UtilitiesManager.FormatNumber(10000, 4), Field<TMP_Text>(Find<PurchaseBalanceAnimator>(), "chipBalanceLabel").text);   // the refreshed balance shown
             Assert.True(Field<Button>(StorePanels()[2], "purchaseButton").interactable);
         }
 
