@@ -89,6 +89,7 @@ namespace LorlaVo.Host
             ["popupPrefab"] = new[] { typeof(LorlaVo.Poker.UI.PlayerInfoPopupController) },
             ["addChipsOverlayPrefab"] = new[] { typeof(LorlaVo.Poker.UI.AddChipsOverlayController) },
             ["chipButtonPrefab"] = new[] { typeof(UnityEngine.UI.Button), typeof(TMPro.TextMeshProUGUI) },
+            ["chipPrefab"] = new[] { typeof(UnityEngine.UI.Image) },
             ["pegPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoPeg) },
             ["slotPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoSlot) },
             ["slotBucketPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoSlotBucket) },
@@ -108,6 +109,14 @@ namespace LorlaVo.Host
             ["Prefabs/LeaderboardRewardPopup"] = new[] { typeof(LeaderboardRewardPopupController) },
             ["Prefabs/InsideTrackPromoPopup"] = new[] { typeof(GeneralNotificationController) },
             ["Prefabs/SeasonIntroPopup"] = new[] { typeof(GeneralNotificationController) },
+        };
+
+        /// <summary>Children that a prefab in ResourcePrefabs has its code find by name (transform.Find), by the prefab's path:
+        /// each child's path under the prefab with its components.</summary>
+        public static readonly Dictionary<string, (string path, Type[] components)[]> NamedChildren = new Dictionary<string, (string, Type[])[]>
+        {
+            ["Prefabs/LoginStreakPopup"] = new[] { ("Title", new[] { typeof(TMPro.TextMeshProUGUI) }), ("Reward", new[] { typeof(TMPro.TextMeshProUGUI) }) }
+                .Concat(Enumerable.Range(1, 7).SelectMany(day => new[] { ($"Day{day}/MarkerImage", new[] { typeof(UnityEngine.UI.Image) }), ($"Day{day}/Tick", Type.EmptyTypes) })).ToArray(),
         };
 
         /// <summary>Arrays of scene objects that a scene fills with that many objects of their own, by the name of the field.</summary>
@@ -181,6 +190,12 @@ namespace LorlaVo.Host
                         UnityEngine.Object.DontDestroyOnLoad(resourcePrefabs);
                     }
                     prefab.transform.SetParent(resourcePrefabs.transform, false);
+                    foreach (var (path, components) in NamedChildren.TryGetValue(entry.Key, out var children) ? children : new (string, Type[])[0])
+                    {
+                        var at = prefab.transform;
+                        foreach (var part in path.Split('/')) at = at.Find(part) ?? Child(part, at.gameObject);
+                        foreach (var type in components) Fill(at.gameObject.AddComponent(type), at.gameObject, 1);
+                    }
                     foreach (var type in entry.Value) Fill(prefab.AddComponent(type), prefab, 1);
                 }
             }
