@@ -119,6 +119,18 @@ namespace LorlaVo.Host
                 .Concat(Enumerable.Range(1, 7).SelectMany(day => new[] { ($"Day{day}/MarkerImage", new[] { typeof(UnityEngine.UI.Image) }), ($"Day{day}/Tick", Type.EmptyTypes) })).ToArray(),
         };
 
+        /// <summary>References that the scene sets to another object than one of their own, by Owner.field (Owner the type
+        /// declaring the field, or the name of the object holding it): the object at a field path from the same owner, or none (null).</summary>
+        public static readonly Dictionary<string, string> References = new Dictionary<string, string>
+        {
+            // The welcome scene's licence fields are its name popup's; that popup has no confirm or cancel button of its own.
+            ["WelcomeScene2Controller.firstNameInput"] = "editNamePopup.firstNameInput",
+            ["WelcomeScene2Controller.nicknameInput"] = "editNamePopup.nicknameInput",
+            ["WelcomeScene2Controller.surnameInput"] = "editNamePopup.surnameInput",
+            ["editNamePopup.confirmButton"] = null,
+            ["editNamePopup.cancelButton"] = null,
+        };
+
         /// <summary>Arrays of scene objects that a scene fills with that many objects of their own, by the name of the field.</summary>
         public static readonly Dictionary<string, int> ArrayLengths = new Dictionary<string, int>
         {
@@ -218,6 +230,11 @@ namespace LorlaVo.Host
                         if (f.GetValue(target) is object current && !(current is UnityEngine.Object o && o == null)
                             && !(current is IList list && list.Count == 0 && AssetElement(f.FieldType) != null)) continue;
                         declaringType = t;
+                        if (Entry(References, t, owner, f.Name, out var path))
+                        {
+                            if (path != null) f.SetValue(target, path.Split('.').Aggregate(target, FieldValue));
+                            continue;
+                        }
                         object value = Make(f.FieldType, f.Name, owner, depth);
                         if (value != null) f.SetValue(target, value);
                     }
@@ -245,6 +262,10 @@ namespace LorlaVo.Host
                     Fill(spot, go, depth + 1);
                 }
             }
+
+            /// <summary>A table's entry for a field by OwnerType.field, else by the name of the object holding the field and the field.</summary>
+            private static bool Entry<T>(Dictionary<string, T> table, Type declaring, GameObject owner, string field, out T value) =>
+                table.TryGetValue(declaring.Name + "." + field, out value) || table.TryGetValue(owner.name + "." + field, out value);
 
             /// <summary>The value of an object's field (declared by its type or a base type) by name; null when it has none.</summary>
             private static object FieldValue(object target, string name)
