@@ -119,6 +119,28 @@ namespace LorlaVo.Host
                 .Concat(Enumerable.Range(1, 7).SelectMany(day => new[] { ($"Day{day}/MarkerImage", new[] { typeof(UnityEngine.UI.Image) }), ($"Day{day}/Tick", Type.EmptyTypes) })).ToArray(),
         };
 
+        /// <summary>Objects that sit under a container as in the scene, so that hiding it hides them: by Owner.field of the
+        /// container (Owner the type declaring the field), the fields of the same object whose objects it holds; by a scene
+        /// component's type, the scene components its object holds (the hub's panels open on the scene's own Canvas).</summary>
+        public static readonly Dictionary<string, string[]> Containers = new Dictionary<string, string[]>
+        {
+            ["Canvas"] = new[] { nameof(MainHubGamePanelsController), nameof(LorlaVo.CRM.PagerButton) },
+            ["LoginSceneController.loginContainer"] = new[] { "loginEmailInput", "loginPasswordInput", "loginButton", "loginErrorLabel", "forgotPasswordButton", "loginGoogleButton", "loginAppleButton" },
+            ["LoginSceneController.signupContainer"] = new[] { "signupEmailInput", "signupPasswordInput", "signupConfirmPasswordInput", "signupButton", "signupErrorLabel", "signupGoogleButton", "signupAppleButton" },
+            ["LoginSceneController.forgotPasswordOverlay"] = new[] { "forgotPasswordEmailInput", "forgotPasswordSendButton", "forgotPasswordCloseButton", "forgotPasswordStatusLabel" },
+            ["SNGSceneController.waitingPanel"] = new[] { "waitingStatusText", "cancelButton" },
+            ["PokerActionUIController.showMuckContainer"] = new[] { "showButton", "muckButton", "showLabel", "muckLabel" },
+            ["SNGActionUIController.showMuckContainer"] = new[] { "showButton", "muckButton", "showLabel", "muckLabel" },
+            ["AccountDeletionController.warningPopup"] = new[] { "reasonDropdown", "understandToggle", "warningDeleteButton", "warningCancelButton" },
+            ["AccountDeletionController.finalConfirmPopup"] = new[] { "finalYesButton", "finalKeepButton" },
+            ["UpdateNoticePanelController.panelRoot"] = new[] { "titleText", "bodyText", "updateButton", "laterButton" },
+            ["FriendRowView.requestControls"] = new[] { "acceptButton", "rejectButton" },
+            ["FriendRowView.friendControls"] = new[] { "joinGameButton" },
+            ["LocationInfoPanel.playButton"] = new[] { "playButtonText" },
+            ["LocationInfoPanel.comingSoonContainer"] = new[] { "comingSoonText" },
+            ["SurveyPanelController.questionPage"] = new[] { "promptText", "progressText", "questionContainer", "backButton", "nextButton", "nextButtonLabel" },
+        };
+
         /// <summary>References that the scene sets to another object than one of their own, by Owner.field (Owner the type
         /// declaring the field, or the name of the object holding it): the object at a field path from the same owner, or none (null).</summary>
         public static readonly Dictionary<string, string> References = new Dictionary<string, string>
@@ -184,6 +206,8 @@ namespace LorlaVo.Host
                     }
                 }
                 foreach (var type in placed.Keys.ToList()) Fill(placed[type], placed[type].gameObject, 0);
+                if (placed.TryGetValue(typeof(Canvas), out var canvas))
+                    foreach (var type in types.Where(t => Containers["Canvas"].Contains(t.Name))) placed[type].transform.SetParent(canvas.transform, false);
                 foreach (var go in roots) go.SetActive(true);
             }
 
@@ -239,6 +263,11 @@ namespace LorlaVo.Host
                         if (value != null) f.SetValue(target, value);
                     }
                 }
+                // Then the objects a container holds move under it.
+                for (var t = target.GetType(); t != null && t != typeof(UnityEngine.Object) && t != typeof(object); t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (Entry(Containers, t, owner, f.Name, out var held) && TransformOf(f.GetValue(target)) is Transform container)
+                            foreach (var member in held) TransformOf(FieldValue(target, member))?.SetParent(container, false);
                 if (target is LorlaVo.Roulette.UI.RouletteBoardController board) PlaceBetSpots(board, depth);
             }
 
@@ -275,6 +304,7 @@ namespace LorlaVo.Host
                 return null;
             }
 
+            private static Transform TransformOf(object reference) => reference is GameObject go ? go.transform : reference is Component c ? c.transform : null;
 
             private object Make(Type type, string name, GameObject owner, int depth)
             {
@@ -369,8 +399,8 @@ namespace LorlaVo.Host
                 return go;
             }
 
-            // A referenced object is a child of the object that refers to it; a prefab sits under an inactive holder,
-            // so that its scripts do not run until the game instantiates it.
+            // A referenced object is a child of the object that refers to it (until a container in Containers takes it);
+            // a prefab sits under an inactive holder, so that its scripts do not run until the game instantiates it.
             private Transform Child(string name, GameObject owner)
             {
                 var go = new GameObject(name);

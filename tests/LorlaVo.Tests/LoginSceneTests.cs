@@ -17,7 +17,7 @@ namespace LorlaVo.Tests
         public void ForgotPasswordSendsTheResetRequestAndShowsTheAnswer()
         {
             var email = Server.Register();
-            Open("LoginScene");
+            OpenLoginTab();
             Click(Field<Button>(Login(), "forgotPasswordButton"));
             Field<TMP_InputField>(Login(), "forgotPasswordEmailInput").text = email;
             Click(Field<Button>(Login(), "forgotPasswordSendButton"));

@@ -310,7 +310,7 @@ namespace LorlaVo.Tests
 
             // The app is closed and opened again while the server still holds the seat.
             Restart();
-            SignInWithEmail(email);
+            Open("LoginScene");                      // signed in again from the saved token
             Assert.True(RunUntil(() => PlayerDataManager.Instance?.CurrentPlayerData != null && ActiveScene != "LoginScene", 60), ActiveScene);
             Open("PokerScene");
             EventBus.Instance.OnPokerError += (message, type) => errors.Add(type);

@@ -45,7 +45,7 @@ namespace LorlaVo.Tests
         public void WrongPasswordIsRefusedAndStaysOnLogin()
         {
             var email = Server.Register();
-            Open("LoginScene");
+            OpenLoginTab();
             Type("loginEmailInput", email);
             Type("loginPasswordInput", "not-the-password");
             Click(Field<Button>(Login(), "loginButton"));
