@@ -31,7 +31,7 @@ namespace LorlaVo.Host
             ["WelcomeScene2"] = new[] { typeof(WelcomeScene2Controller) },
             ["WelcomeAvatarSelection"] = new[] { typeof(WelcomeSceneAvatarSelectionController) },
             ["WelcomeScene3"] = new[] { typeof(WelcomeScene3Controller) },
-            ["MainHub"] = new[] { typeof(Canvas), typeof(SeasonPassManager), typeof(NavigationHelper), typeof(MainHubController), typeof(AccountDeletionController), typeof(UpdateNoticePanelController), typeof(MainHubGamePanelsController), typeof(MapController), typeof(StockTickerController), typeof(SeasonPassAlertController), typeof(LorlaVo.CRM.PagerButton), typeof(LorlaVo.UI.Social.FriendsPanelController), typeof(LorlaVo.UI.Social.SearchPanelController), typeof(LorlaVo.UI.Social.PlayerProfilePopupManager), typeof(LorlaVo.UI.Stats.StatsPanelController), typeof(LorlaVo.Tutorial.TutorialManager) },
+            ["MainHub"] = new[] { typeof(Canvas), typeof(SeasonPassManager), typeof(NavigationHelper), typeof(MainHubController), typeof(PlayerNameDisplay), typeof(GemBalanceDisplay), typeof(ActionPointsDisplay), typeof(AccountDeletionController), typeof(UpdateNoticePanelController), typeof(MainHubGamePanelsController), typeof(MapController), typeof(StockTickerController), typeof(SeasonPassAlertController), typeof(LorlaVo.CRM.PagerButton), typeof(LorlaVo.UI.Social.FriendsPanelController), typeof(LorlaVo.UI.Social.SearchPanelController), typeof(LorlaVo.UI.Social.PlayerProfilePopupManager), typeof(LorlaVo.UI.Stats.StatsPanelController), typeof(LorlaVo.Tutorial.TutorialManager) },
             ["PurchaseScene"] = new[] { typeof(Canvas), typeof(PurchaseSceneController) },
             ["PlayerPersonalisationScene"] = new[] { typeof(PlayerPersonalisationSceneController) },
             ["SeasonPass"] = new[] { typeof(LorlaVo.SeasonPass.SeasonPassController), typeof(NavigationHelper) },
@@ -88,6 +88,12 @@ namespace LorlaVo.Host
         /// empty, so that the code takes its fallback.</summary>
         public static readonly HashSet<string> SceneOnly = new HashSet<string> { "NavigationHelper.burgerMenuPrefab", "NavigationHelper.mapPrefab", "NavigationHelper.mapInstance" };
 
+        /// <summary>Components that sit on the object of a scene's component (its GetComponent finds them), by that component's type.</summary>
+        public static readonly Dictionary<Type, Type[]> SameObject = new Dictionary<Type, Type[]>
+        {
+            [typeof(PurchaseSceneController)] = new[] { typeof(PurchaseBalanceAnimator) },
+        };
+
         /// <summary>The prefabs that scenes refer to, by the name of the field that holds them (or by OwnerType.field, which comes
         /// first, where fields of one name hold different prefabs), with the components each holds.</summary>
         public static readonly Dictionary<string, Type[]> Prefabs = new Dictionary<string, Type[]>
@@ -110,6 +116,8 @@ namespace LorlaVo.Host
             ["packPanelPopupPrefab"] = new[] { typeof(PackPanelPopupController) },
             ["packRevealPopupPrefab"] = new[] { typeof(PackRevealPopupController) },
             ["probabilitiesPopupPrefab"] = new[] { typeof(PackProbabilitiesPopupController) },
+            ["packProbabilitiesPopupPrefab"] = new[] { typeof(PackProbabilitiesPopupController) },
+            ["insideTrackPromoPanelPrefab"] = new[] { typeof(LorlaVo.UI.Promotions.InsideTrackPromoPanelController) },
             ["lowBalancePopupPrefab"] = new[] { typeof(LorlaVo.Monetization.LowBalancePopupController) },
             ["offerModalPrefab"] = new[] { typeof(LorlaVo.Monetization.OfferModalController) },
             ["generalNotificationPrefab"] = new[] { typeof(GeneralNotificationController) },
@@ -124,6 +132,7 @@ namespace LorlaVo.Host
             ["popupPrefab"] = new[] { typeof(LorlaVo.Poker.UI.PlayerInfoPopupController) },
             ["addChipsOverlayPrefab"] = new[] { typeof(LorlaVo.Poker.UI.AddChipsOverlayController) },
             ["chipButtonPrefab"] = new[] { typeof(UnityEngine.UI.Button), typeof(TMPro.TextMeshProUGUI) },
+            ["chipPrefab"] = new[] { typeof(UnityEngine.UI.Image) },
             ["pegPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoPeg) },
             ["slotPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoSlot) },
             ["slotBucketPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoSlotBucket) },
@@ -153,6 +162,50 @@ namespace LorlaVo.Host
             ["Prefabs/Promotions/InsideTrackPromoPanel"] = new[] { typeof(InsideTrackPromoPanelController) },
             ["Prefabs/Promotions/WelcomeBundlePromoPanel"] = new[] { typeof(WelcomeBundlePromoPanelController) },
             ["Prefabs/Promotions/WelcomeBundle4999PromoPanel"] = new[] { typeof(WelcomeBundle4999PromoPanelController) },
+            ["Prefabs/InsideTrackPromoPopup"] = new[] { typeof(GeneralNotificationController) },
+            ["Prefabs/SeasonIntroPopup"] = new[] { typeof(GeneralNotificationController) },
+        };
+
+        /// <summary>Children that a prefab in ResourcePrefabs has its code find by name (transform.Find), by the prefab's path:
+        /// each child's path under the prefab with its components.</summary>
+        public static readonly Dictionary<string, (string path, Type[] components)[]> NamedChildren = new Dictionary<string, (string, Type[])[]>
+        {
+            ["Prefabs/LoginStreakPopup"] = new[] { ("Title", new[] { typeof(TMPro.TextMeshProUGUI) }), ("Reward", new[] { typeof(TMPro.TextMeshProUGUI) }) }
+                .Concat(Enumerable.Range(1, 7).SelectMany(day => new[] { ($"Day{day}/MarkerImage", new[] { typeof(UnityEngine.UI.Image) }), ($"Day{day}/Tick", Type.EmptyTypes) })).ToArray(),
+        };
+
+        /// <summary>Objects that sit under a container as in the scene, so that hiding it hides them: by Owner.field of the
+        /// container (Owner the type declaring the field), the fields of the same object whose objects it holds; by a scene
+        /// component's type, the scene components its object holds (the hub's panels open on the scene's own Canvas).</summary>
+        public static readonly Dictionary<string, string[]> Containers = new Dictionary<string, string[]>
+        {
+            ["Canvas"] = new[] { nameof(MainHubGamePanelsController), nameof(LorlaVo.CRM.PagerButton) },
+            ["LoginSceneController.loginContainer"] = new[] { "loginEmailInput", "loginPasswordInput", "loginButton", "loginErrorLabel", "forgotPasswordButton", "loginGoogleButton", "loginAppleButton" },
+            ["LoginSceneController.signupContainer"] = new[] { "signupEmailInput", "signupPasswordInput", "signupConfirmPasswordInput", "signupButton", "signupErrorLabel", "signupGoogleButton", "signupAppleButton" },
+            ["LoginSceneController.forgotPasswordOverlay"] = new[] { "forgotPasswordEmailInput", "forgotPasswordSendButton", "forgotPasswordCloseButton", "forgotPasswordStatusLabel" },
+            ["SNGSceneController.waitingPanel"] = new[] { "waitingStatusText", "cancelButton" },
+            ["PokerActionUIController.showMuckContainer"] = new[] { "showButton", "muckButton", "showLabel", "muckLabel" },
+            ["SNGActionUIController.showMuckContainer"] = new[] { "showButton", "muckButton", "showLabel", "muckLabel" },
+            ["AccountDeletionController.warningPopup"] = new[] { "reasonDropdown", "understandToggle", "warningDeleteButton", "warningCancelButton" },
+            ["AccountDeletionController.finalConfirmPopup"] = new[] { "finalYesButton", "finalKeepButton" },
+            ["UpdateNoticePanelController.panelRoot"] = new[] { "titleText", "bodyText", "updateButton", "laterButton" },
+            ["FriendRowView.requestControls"] = new[] { "acceptButton", "rejectButton" },
+            ["FriendRowView.friendControls"] = new[] { "joinGameButton" },
+            ["LocationInfoPanel.playButton"] = new[] { "playButtonText" },
+            ["LocationInfoPanel.comingSoonContainer"] = new[] { "comingSoonText" },
+            ["SurveyPanelController.questionPage"] = new[] { "promptText", "progressText", "questionContainer", "backButton", "nextButton", "nextButtonLabel" },
+        };
+
+        /// <summary>References that the scene sets to another object than one of their own, by Owner.field (Owner the type
+        /// declaring the field, or the name of the object holding it): the object at a field path from the same owner, or none (null).</summary>
+        public static readonly Dictionary<string, string> References = new Dictionary<string, string>
+        {
+            // The welcome scene's licence fields are its name popup's; that popup has no confirm or cancel button of its own.
+            ["WelcomeScene2Controller.firstNameInput"] = "editNamePopup.firstNameInput",
+            ["WelcomeScene2Controller.nicknameInput"] = "editNamePopup.nicknameInput",
+            ["WelcomeScene2Controller.surnameInput"] = "editNamePopup.surnameInput",
+            ["editNamePopup.confirmButton"] = null,
+            ["editNamePopup.cancelButton"] = null,
         };
 
         /// <summary>Arrays of scene objects that a scene fills with that many objects of their own, by the name of the field.</summary>
@@ -199,10 +252,16 @@ namespace LorlaVo.Host
             {
                 foreach (var type in types)
                 {
-                    placed[type] = Root(type.Name).AddComponent(type);
-                    sceneTypes.Add(type);
+                    var go = Root(type.Name);
+                    foreach (var t in SameObject.TryGetValue(type, out var more) ? more.Prepend(type) : new[] { type })
+                    {
+                        placed[t] = go.AddComponent(t);
+                        sceneTypes.Add(t);
+                    }
                 }
-                foreach (var type in types) Fill(placed[type], placed[type].gameObject, 0);
+                foreach (var type in placed.Keys.ToList()) Fill(placed[type], placed[type].gameObject, 0);
+                if (placed.TryGetValue(typeof(Canvas), out var canvas))
+                    foreach (var type in types.Where(t => Containers["Canvas"].Contains(t.Name))) placed[type].transform.SetParent(canvas.transform, false);
                 foreach (var (name, prefab, components) in objects)
                 {
                     var go = Root(name);
@@ -254,6 +313,12 @@ namespace LorlaVo.Host
                         UnityEngine.Object.DontDestroyOnLoad(resourcePrefabs);
                     }
                     prefab.transform.SetParent(resourcePrefabs.transform, false);
+                    foreach (var (path, components) in NamedChildren.TryGetValue(entry.Key, out var children) ? children : new (string, Type[])[0])
+                    {
+                        var at = prefab.transform;
+                        foreach (var part in path.Split('/')) at = at.Find(part) ?? Child(part, at.gameObject);
+                        foreach (var type in components) Fill(at.gameObject.AddComponent(type), at.gameObject, 1);
+                    }
                     foreach (var type in entry.Value) Fill(prefab.AddComponent(type), prefab, 1);
                     Wire(entry.Key, new[] { prefab });
                 }
@@ -277,6 +342,11 @@ namespace LorlaVo.Host
                         if (f.GetValue(target) is object current && !(current is UnityEngine.Object o && o == null)
                             && !(current is IList list && list.Count == 0 && AssetElement(f.FieldType) != null)) continue;
                         declaringType = t;
+                        if (Entry(References, t, owner, f.Name, out var path))
+                        {
+                            if (path != null) f.SetValue(target, path.Split('.').Aggregate(target, FieldValue));
+                            continue;
+                        }
                         if (SceneOnly.Contains(t.Name + "." + f.Name))
                         {
                             f.SetValue(target, placed.TryGetValue(f.FieldType, out var held) ? held : null);
@@ -286,7 +356,48 @@ namespace LorlaVo.Host
                         if (value != null) f.SetValue(target, value);
                     }
                 }
+                // Then the objects a container holds move under it.
+                for (var t = target.GetType(); t != null && t != typeof(UnityEngine.Object) && t != typeof(object); t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (Entry(Containers, t, owner, f.Name, out var held) && TransformOf(f.GetValue(target)) is Transform container)
+                            foreach (var member in held) TransformOf(FieldValue(target, member))?.SetParent(container, false);
+                if (target is LorlaVo.Roulette.UI.RouletteBoardController board) PlaceBetSpots(board, depth);
             }
+
+            /// <summary>The roulette board's bet spots: under betSpotsContainer, a RouletteBetSpotButton for each of the board's bet
+            /// positions (InitializeBetPositions), named as the board finds them (BetSpot_Straight_17, BetSpot_Straight_00, BetSpot_Red),
+            /// set from that position and laid at its place on the board.</summary>
+            private void PlaceBetSpots(LorlaVo.Roulette.UI.RouletteBoardController board, int depth)
+            {
+                const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+                board.GetType().GetMethod("InitializeBetPositions", flags).Invoke(board, null);
+                var container = (RectTransform)FieldValue(board, "betSpotsContainer");
+                var box = container.rect;
+                foreach (var p in ((Dictionary<string, LorlaVo.Roulette.UI.BetPosition>)FieldValue(board, "betPositions")).Values)
+                {
+                    string numbers = p.key.TrimStart("abcdefghijklmnopqrstuvwxyz_".ToCharArray());
+                    var go = Child($"BetSpot_{p.type}" + (numbers.Length > 0 ? "_" + numbers : ""), container.gameObject).gameObject;
+                    ((RectTransform)go.transform).anchoredPosition = new Vector2(box.x + p.rect.center.x * box.width, box.y + p.rect.center.y * box.height);
+                    var spot = go.AddComponent<LorlaVo.Roulette.UI.RouletteBetSpotButton>();
+                    foreach (var (field, value) in new (string, object)[] { ("betType", p.type), ("numbers", p.numbers), ("column", p.column), ("dozen", p.dozen) })
+                        spot.GetType().GetField(field, flags).SetValue(spot, value);
+                    Fill(spot, go, depth + 1);
+                }
+            }
+
+            /// <summary>A table's entry for a field by OwnerType.field, else by the name of the object holding the field and the field.</summary>
+            private static bool Entry<T>(Dictionary<string, T> table, Type declaring, GameObject owner, string field, out T value) =>
+                table.TryGetValue(declaring.Name + "." + field, out value) || table.TryGetValue(owner.name + "." + field, out value);
+
+            /// <summary>The value of an object's field (declared by its type or a base type) by name; null when it has none.</summary>
+            private static object FieldValue(object target, string name)
+            {
+                for (var t = target?.GetType(); t != null; t = t.BaseType)
+                    if (t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is FieldInfo f) return f.GetValue(target);
+                return null;
+            }
+
+            private static Transform TransformOf(object reference) => reference is GameObject go ? go.transform : reference is Component c ? c.transform : null;
 
             private object Make(Type type, string name, GameObject owner, int depth)
             {
@@ -387,8 +498,8 @@ namespace LorlaVo.Host
                 return go;
             }
 
-            // A referenced object is a child of the object that refers to it; a prefab sits under an inactive holder,
-            // so that its scripts do not run until the game instantiates it.
+            // A referenced object is a child of the object that refers to it (until a container in Containers takes it);
+            // a prefab sits under an inactive holder, so that its scripts do not run until the game instantiates it.
             private Transform Child(string name, GameObject owner)
             {
                 var go = new GameObject(name);
