@@ -84,9 +84,15 @@ namespace LorlaVo.Host
         // NavigationHelper's buttons, each named after its handler.
         private static (string, Type, string)[] Navigation(params string[] handlers) => handlers.Select(h => (h, typeof(NavigationHelper), h)).ToArray();
 
-        /// <summary>Serialized fields (OwnerType.field) that a scene fills only with an object it holds, and else leaves
-        /// empty, so that the code takes its fallback.</summary>
-        public static readonly HashSet<string> SceneOnly = new HashSet<string> { "NavigationHelper.burgerMenuPrefab", "NavigationHelper.mapPrefab", "NavigationHelper.mapInstance" };
+        /// <summary>Serialized fields that a scene fills only with an object it holds, and else leaves empty, by Owner.field
+        /// (Owner the type declaring the field, or the name of the object holding it).</summary>
+        public static readonly HashSet<string> SceneOnly = new HashSet<string>
+        {
+            // NavigationHelper then loads the burger menu from Resources and uses the scene's own map, if it has one.
+            "NavigationHelper.burgerMenuPrefab", "NavigationHelper.mapPrefab", "NavigationHelper.mapInstance",
+            // The welcome scene's name popup has no confirm or cancel button of its own.
+            "editNamePopup.confirmButton", "editNamePopup.cancelButton",
+        };
 
         /// <summary>Components that sit on the object of a scene's component (its GetComponent finds them), by that component's type.</summary>
         public static readonly Dictionary<Type, Type[]> SameObject = new Dictionary<Type, Type[]>
@@ -197,15 +203,13 @@ namespace LorlaVo.Host
         };
 
         /// <summary>References that the scene sets to another object than one of their own, by Owner.field (Owner the type
-        /// declaring the field, or the name of the object holding it): the object at a field path from the same owner, or none (null).</summary>
+        /// declaring the field, or the name of the object holding it): the object at a field path from the same owner.</summary>
         public static readonly Dictionary<string, string> References = new Dictionary<string, string>
         {
-            // The welcome scene's licence fields are its name popup's; that popup has no confirm or cancel button of its own.
+            // The welcome scene's licence fields are its name popup's.
             ["WelcomeScene2Controller.firstNameInput"] = "editNamePopup.firstNameInput",
             ["WelcomeScene2Controller.nicknameInput"] = "editNamePopup.nicknameInput",
             ["WelcomeScene2Controller.surnameInput"] = "editNamePopup.surnameInput",
-            ["editNamePopup.confirmButton"] = null,
-            ["editNamePopup.cancelButton"] = null,
         };
 
         /// <summary>Arrays of scene objects that a scene fills with that many objects of their own, by the name of the field.</summary>
@@ -344,10 +348,10 @@ namespace LorlaVo.Host
                         declaringType = t;
                         if (Entry(References, t, owner, f.Name, out var path))
                         {
-                            if (path != null) f.SetValue(target, path.Split('.').Aggregate(target, FieldValue));
+                            f.SetValue(target, path.Split('.').Aggregate(target, FieldValue));
                             continue;
                         }
-                        if (SceneOnly.Contains(t.Name + "." + f.Name))
+                        if (SceneOnly.Contains(t.Name + "." + f.Name) || SceneOnly.Contains(owner.name + "." + f.Name))
                         {
                             f.SetValue(target, placed.TryGetValue(f.FieldType, out var held) ? held : null);
                             continue;
