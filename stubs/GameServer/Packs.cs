@@ -260,7 +260,7 @@ public static class Packs
             {
                 id = item.Id, display_name = item.Name, type = item.Slot, rarity = item.Rarity,
                 rarity_stars = RarityStars[item.Rarity], trade_value = state.ItemTradeValues.GetValueOrDefault(item.Id),
-                flavour_text = (string?)null, is_currency = false, currency_chips = 0L, currency_flash = 0L, bundle_tier = (string?)null,
+                flavour_text = item.FlavourText, is_currency = false, currency_chips = 0L, currency_flash = 0L, bundle_tier = (string?)null,
                 serial_number = (int?)serial, total_in_circulation = Circulation(state, item.Id),
             });
         }
