@@ -24,8 +24,8 @@ public static class Roulette
     static readonly Table[] Tables =
     {
         new("roulette_low", "Turbo Lounge", "low", 10, 1000, 10000, new[] { 10, 50, 100, 500, 1000 }),
-        new("roulette_mid", "High Roller Room", "mid", 500, 5000, 50000, new[] { 500, 1000, 2500, 5000 }),
-        new("roulette_high", "Diamond Salon", "high", 5000, 200000, 1000000, new[] { 5000, 10000, 50000, 100000, 200000 }),
+        new("roulette_mid", "The Lucky Saddle", "mid", 500, 5000, 50000, new[] { 500, 1000, 2500, 5000 }),
+        new("roulette_high", "House of Fortune", "high", 5000, 200000, 1000000, new[] { 5000, 10000, 50000, 100000, 200000 }),
     };
 
     /// <summary>The pockets of the double-zero wheel clockwise from the top (37 is 00); wheelPosition is an index here.</summary>
