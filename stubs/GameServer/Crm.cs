@@ -5,9 +5,10 @@
 //
 // Plain: the messages are the server's own content, a small list of templates below. Each player
 // gets the starting ones the first time the server sees them, and event ones when the event
-// happens (trigger-event) or a choice leads to them. Tasks count the player's stats counters
-// from the moment they were accepted; choices that bet (higher/lower, monty, dice) take the stake
-// from the balance, draw or roll on the server and pay the win at once, with an outcome message.
+// happens (trigger-event) or a choice leads to them, and a friend's invite to their poker table
+// (POST poker/invite, Poker.cs). Tasks count the player's stats counters from the moment they were
+// accepted; choices that bet (higher/lower, monty, dice) take the stake from the balance, draw or
+// roll on the server and pay the win at once, with an outcome message.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using static GameServer.ServerState;
@@ -21,7 +22,7 @@ public static class Crm
 
     public sealed record Template(int Id, string Type, string Sender, string SenderTitle, string Title, string Content,
         string? RewardType = null, int RewardAmount = 0, string? TaskCounter = null, int TaskTarget = 0,
-        Choice[]? Choices = null, string? Visual = null, bool HigherLower = false, string? Trigger = null, bool Start = false);
+        Choice[]? Choices = null, string? Visual = null, bool HigherLower = false, string? Trigger = null, bool Start = false, string? InviterAvatar = null);
 
     static readonly Choice[] MontyChoices =
     {
@@ -71,6 +72,17 @@ public static class Crm
         new(60, "REWARD", "Rosa", "Pit Boss", "Nice game", "Thanks for playing. Have a little something on the house.", "chips", 500, Trigger: "game_completed"),
     };
 
+    /// <summary>A friend's invite to the poker cash table they sit at; its choice joins it (PagerController's join_table).</summary>
+    public static Template PokerInvite(Account from, string tableId, int stakeLevel)
+    {
+        var name = from.DisplayName ?? "A friend";
+        return new(70, "CHOICE", name, "Friend", "Join my poker table", $"{name} invites you to their poker table.",
+            InviterAvatar: from.AvatarData == null ? null : JsonSerializer.Serialize(from.AvatarData), Choices: new Choice[]
+            {
+                new(1, "Join the table", "join_table", new { table_id = tableId, stake_level = stakeLevel, host_user_id = from.Id }),
+            });
+    }
+
     public sealed class Message
     {
         public int Id;
@@ -115,6 +127,7 @@ public static class Crm
             foreach (var t in Templates.Where(t => t.Start)) Give(a, t.Id);
             return list;
         }
+        state.GivePagerMessage = (a, t) => Inbox(a).Add(new Message { Id = nextId++, T = t });
 
         double Counter(Account a, string key) => state.StatCounters.TryGetValue(a.Id, out var c) ? c.GetValueOrDefault(key) : 0;
 
@@ -139,6 +152,7 @@ public static class Crm
                 sender_name = t.Sender,
                 sender_title = t.SenderTitle,
                 sender_avatar_data = JsonSerializer.Serialize(new { name = t.Sender, title = t.SenderTitle }),
+                inviter_avatar_data = t.InviterAvatar,
                 message_type = t.Type,
                 read = m.Read,
                 archived = m.Archived,

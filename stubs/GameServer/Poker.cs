@@ -43,11 +43,10 @@ public static class Poker
             }
         });
 
-        // FriendsAPIClient.InviteToPokerTable: kept for the friend (Invites), who is told over the socket when online.
+        // FriendsAPIClient.InviteToPokerTable: the friend gets a pager message from the player, whose choice joins the table.
         app.MapPost("/poker/invite", async (HttpContext ctx) =>
         {
             var b = await ReadBody(ctx);
-            PokerInvite invite;
             lock (state.Sync)
             {
                 var a = state.UserFrom(ctx);
@@ -55,15 +54,12 @@ public static class Poker
                 if (b == null) return Error(400, "Invalid JSON body");
                 var friendId = (int)PokerLobby.Num(b, "friendId");
                 var tableId = Str(b, "tableId");
-                if (!state.Accounts.ContainsKey(friendId) || friendId == a.Id) return Error(404, "Player not found");
+                if (!state.Accounts.TryGetValue(friendId, out var friend) || friendId == a.Id) return Error(404, "Player not found");
                 if (tableId == null || !lobby.Tables.TryGetValue(tableId, out var table) || table.Sng) return Error(404, "Table not found", "TABLE_UNAVAILABLE");
                 if (!table.Seats.Any(s => s?.UserId == a.Id)) return Error(403, "You are not seated at this table");
-                invite = new PokerInvite(a.Id, a.DisplayName ?? "A friend", friendId, table.Id, table.StakeLevel, DateTime.UtcNow);
-                lobby.Invites.Add(invite);
+                state.GivePagerMessage?.Invoke(friend, Crm.PokerInvite(a, table.Id, table.StakeLevel));
+                return Ok(new { success = true });
             }
-            await state.SendToPlayer(invite.ToUserId, "poker_invite",
-                new { fromUserId = invite.FromUserId, fromName = invite.FromName, tableId = invite.TableId, stakeLevel = invite.StakeLevel, hostUserId = invite.FromUserId });
-            return Ok(new { success = true });
         });
 
         // FriendsAPIClient.CheckTableAvailable: the table still runs (and, when asked, the host still sits at it).
@@ -80,8 +76,6 @@ public static class Poker
     }
 }
 
-public sealed record PokerInvite(int FromUserId, string FromName, int ToUserId, string TableId, int StakeLevel, DateTime At);
-
 public sealed class SngPlacement
 {
     public int Placement, Prize, RecordId;
@@ -94,7 +88,6 @@ public sealed class PokerLobby
     public readonly Dictionary<string, PokerTable> Tables = new();
     public readonly Dictionary<int, PokerTable> TableOf = new();                                  // user -> the table they sit at
     public readonly Dictionary<string, Dictionary<int, SngPlacement>> SngResults = new();          // finished SNG -> user -> place
-    public readonly List<PokerInvite> Invites = new();
     public int LastRecordId;
     int nextTableId = 1;
 

@@ -133,6 +133,9 @@ public sealed class ServerState
     /// <summary>The poker cash table a player sits at (set by the poker area), for the friends' presence. Call under Sync.</summary>
     public Func<int, (string TableId, int StakeLevel)?>? PlayerTable;
 
+    /// <summary>Gives a player a pager message made from the template (set by the CRM area). Call under Sync.</summary>
+    public Action<Account, Crm.Template>? GivePagerMessage;
+
     public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = null, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     // ================= Accounts =================

@@ -1,4 +1,3 @@
-using System.Net.WebSockets;
 using LorlaVo.Authentication;
 using LorlaVo.Managers;
 using LorlaVo.Poker.Core;
@@ -267,10 +266,6 @@ namespace LorlaVo.Tests
             var me = PlayerDataManager.Instance.CurrentPlayerData.id;
             var request = Call(friendToken, HttpMethod.Post, "/friends/request", $"{{\"friendId\":{me}}}");
             Call(LorlaVo.Storage.SecureStorage.LoadAuthTokens().userToken, HttpMethod.Put, $"/friends/request/{request["friendship"]!["id"]}", "{\"status\":\"accepted\"}");
-            using var friendSocket = new ClientWebSocket();
-            friendSocket.Options.SetRequestHeader("Authorization", "Bearer " + friendToken);
-            friendSocket.ConnectAsync(new Uri($"ws://127.0.0.1:{Server.Port}"), CancellationToken.None).Wait();
-            var received = ReceiveAsync(friendSocket);
 
             var seats = Field<PokerSeatController[]>(Field<PokerTableUIController>(Scene, "tableUIController"), "seatControllers");
             TapSeat(seats[0]);
@@ -280,25 +275,17 @@ namespace LorlaVo.Tests
             Assert.True(RunUntil(() => (row = Find<FriendRowTableView>()) != null && row.gameObject.activeInHierarchy, 60), "no friends list");
             Click(Field<Button>(row, "inviteButton"));
 
-            Assert.True(RunUntil(() => received.IsCompleted, 200), "no poker_invite");
-            Assert.Equal("poker_invite", (string)received.Result["type"]);
-            Assert.Equal(Scene.GetCurrentServerTableId(), (string)received.Result["data"]!["tableId"]);
+            JToken invite = null;   // on the friend's pager (message 70), from the player, with a choice that joins the table
+            Assert.True(RunUntil(() => (invite = Call(friendToken, HttpMethod.Get, "/crm/messages").FirstOrDefault(m => (int)m["message_id"] == 70)) != null, 30), "no invite");
+            var join = invite["choice_data"]!["choices"]![0]!;
+            Assert.Equal("join_table", (string)join["action_type"]);
+            Assert.Equal(Scene.GetCurrentServerTableId(), (string)join["action_data"]!["table_id"]);
+            Assert.Equal(me, (int)join["action_data"]!["host_user_id"]);
         }
 
         /// <summary>A tap on a seat's avatar.</summary>
         private static void TapSeat(PokerSeatController seat) =>
             Field<AvatarDisplayNode>(seat, "avatarDisplay").OnPointerClick(new PointerEventData(EventSystem.current));
-
-        private static async Task<JObject> ReceiveAsync(ClientWebSocket socket)
-        {
-            var buffer = new byte[64 * 1024];
-            while (true)
-            {
-                var r = await socket.ReceiveAsync(buffer, CancellationToken.None);
-                var msg = JObject.Parse(System.Text.Encoding.UTF8.GetString(buffer, 0, r.Count));
-                if ((string)msg["type"] == "poker_invite") return msg;
-            }
-        }
 
         private string Login(string who) =>
             (string)Call(null, HttpMethod.Post, "/auth/login", $"{{\"email\":\"{who}\",\"password\":\"password123\"}}")["token"];

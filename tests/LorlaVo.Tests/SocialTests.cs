@@ -127,6 +127,25 @@ namespace LorlaVo.Tests
             Assert.Equal(tableId, (string)Call(friend.Token, HttpMethod.Get, "/friends/list")[0]["tableId"]);
         }
 
+        [Fact]
+        public void AFriendsPokerInviteOnThePagerSeatsThePlayerAtTheirTable()
+        {
+            SignInToHub();
+            var friend = OtherPlayer("Dina");
+            Call(friend.Token, HttpMethod.Post, "/friends/request", $"{{\"friendId\":{MyId()}}}");
+            Call(token, HttpMethod.Put, $"/friends/request/{(int)Call(token, HttpMethod.Get, "/friends/pending")[0]["id"]}", "{\"status\":\"accepted\"}");
+            using var friendDevice = SeatAtACashTable(friend.Token);
+            var tableId = (string)Call(token, HttpMethod.Get, "/friends/list")[0]["tableId"];
+            Call(friend.Token, HttpMethod.Post, "/poker/invite", $"{{\"friendId\":{MyId()},\"tableId\":\"{tableId}\"}}");
+
+            var pager = OpenPagerOn(70, out var invite);
+            Assert.Equal(friend.Name, invite.SenderName);
+            Choose(pager, 1);   // "Join the table"
+
+            Assert.True(RunUntil(() => Find<LorlaVo.Poker.Core.PokerSceneController>()?.GetCurrentServerTableId() != null, 30), "not seated");
+            Assert.Equal(tableId, Find<LorlaVo.Poker.Core.PokerSceneController>().GetCurrentServerTableId());
+        }
+
         /// <summary>The friend, on their own device, sits down at a low-stakes poker cash table; their socket stays open.</summary>
         private System.Net.WebSockets.ClientWebSocket SeatAtACashTable(string bearer)
         {
