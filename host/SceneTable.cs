@@ -145,6 +145,7 @@ namespace LorlaVo.Host
             ["ballPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoBallPhysics) },
             ["pathBallPrefab"] = new[] { typeof(LorlaVo.Plinko.PlinkoBallPathFollower) },
             ["selectionButtonPrefab"] = new[] { typeof(LorlaVo.SportsBetting.SportsSelectionButtonController) },
+            ["historyItemPrefab"] = new[] { typeof(TMPro.TextMeshProUGUI) },
             ["ratingButtonPrefab"] = new[] { typeof(UnityEngine.UI.Button), typeof(UnityEngine.UI.Image), typeof(TMPro.TextMeshProUGUI) },
             ["PurchaseOverlayPrefab"] = new[] { typeof(PurchaseOverlayController) },
             ["DailyActionOverlayPrefab"] = new[] { typeof(DailyActionOverlayController) },
@@ -172,12 +173,14 @@ namespace LorlaVo.Host
             ["Prefabs/SeasonIntroPopup"] = new[] { typeof(GeneralNotificationController) },
         };
 
-        /// <summary>Children that a prefab in ResourcePrefabs has its code find by name (transform.Find), by the prefab's path:
-        /// each child's path under the prefab with its components.</summary>
+        /// <summary>Children that a prefab or object has its code find by name (transform.Find, GetComponentInChildren), by the
+        /// path of a prefab in ResourcePrefabs, else by the field holding it (OwnerType.field, else field): each child's path under
+        /// it with its components.</summary>
         public static readonly Dictionary<string, (string path, Type[] components)[]> NamedChildren = new Dictionary<string, (string, Type[])[]>
         {
             ["Prefabs/LoginStreakPopup"] = new[] { ("Title", new[] { typeof(TMPro.TextMeshProUGUI) }), ("Reward", new[] { typeof(TMPro.TextMeshProUGUI) }) }
                 .Concat(Enumerable.Range(1, 7).SelectMany(day => new[] { ($"Day{day}/MarkerImage", new[] { typeof(UnityEngine.UI.Image) }), ($"Day{day}/Tick", Type.EmptyTypes) })).ToArray(),
+            ["payoutItemPrefab"] = new[] { ("BetTypeText", new[] { typeof(TMPro.TextMeshProUGUI) }), ("PayoutText", new[] { typeof(TMPro.TextMeshProUGUI) }) },
         };
 
         /// <summary>Objects that sit under a container as in the scene, so that hiding it hides them: by Owner.field of the
@@ -199,6 +202,8 @@ namespace LorlaVo.Host
             ["FriendRowView.friendControls"] = new[] { "joinGameButton" },
             ["LocationInfoPanel.playButton"] = new[] { "playButtonText" },
             ["LocationInfoPanel.comingSoonContainer"] = new[] { "comingSoonText" },
+            // The results panel shows the payout with the number (its payoutContainer is never shown) and keeps the history strip.
+            ["RouletteResultsPanel.resultContainer"] = new[] { "winningNumberText", "winningNumberBackground", "winningNumberImage", "resultMessageText", "totalPayoutText", "netResultText", "payoutListContainer" },
             ["SurveyPanelController.questionPage"] = new[] { "promptText", "progressText", "questionContainer", "backButton", "nextButton", "nextButtonLabel" },
         };
 
@@ -317,12 +322,7 @@ namespace LorlaVo.Host
                         UnityEngine.Object.DontDestroyOnLoad(resourcePrefabs);
                     }
                     prefab.transform.SetParent(resourcePrefabs.transform, false);
-                    foreach (var (path, components) in NamedChildren.TryGetValue(entry.Key, out var children) ? children : new (string, Type[])[0])
-                    {
-                        var at = prefab.transform;
-                        foreach (var part in path.Split('/')) at = at.Find(part) ?? Child(part, at.gameObject);
-                        foreach (var type in components) Fill(at.gameObject.AddComponent(type), at.gameObject, 1);
-                    }
+                    AddNamedChildren(prefab, entry.Key, 1);
                     foreach (var type in entry.Value) Fill(prefab.AddComponent(type), prefab, 1);
                     Wire(entry.Key, new[] { prefab });
                 }
@@ -456,6 +456,7 @@ namespace LorlaVo.Host
                     if (concrete == null || type.IsInterface) return null;
                     var c = Child(name, owner).gameObject.AddComponent(concrete);
                     if (concrete.Assembly != typeof(MonoBehaviour).Assembly && !ownParts) placed[type] = c;
+                    AddNamedChildren(c.gameObject, name, depth + 1);
                     Fill(c, c.gameObject, depth + 1);
                     return c;
                 }
@@ -495,9 +496,23 @@ namespace LorlaVo.Host
             // The type declaring the field being filled, for prefab entries keyed OwnerType.field.
             private Type declaringType;
 
+            /// <summary>Gives an object the children its code finds by name (NamedChildren), by OwnerType.field, else by its key.</summary>
+            private void AddNamedChildren(GameObject go, string key, int depth)
+            {
+                if (!NamedChildren.TryGetValue(declaringType?.Name + "." + key, out var children) && !NamedChildren.TryGetValue(key, out children)) return;
+                foreach (var (path, components) in children)
+                {
+                    var at = go.transform;
+                    foreach (var part in path.Split('/')) at = at.Find(part) ?? Child(part, at.gameObject);
+                    foreach (var type in components) Fill(at.gameObject.AddComponent(type), at.gameObject, depth);
+                }
+            }
+
             private GameObject Prefab(GameObject go, string name, int depth)
             {
-                if (Prefabs.TryGetValue(declaringType?.Name + "." + name, out var components) || Prefabs.TryGetValue(name, out components))
+                bool held = Prefabs.TryGetValue(declaringType?.Name + "." + name, out var components) || Prefabs.TryGetValue(name, out components);
+                AddNamedChildren(go, name, depth + 1);
+                if (held)
                     foreach (var type in components) Fill(go.AddComponent(type), go, depth + 1);
                 return go;
             }

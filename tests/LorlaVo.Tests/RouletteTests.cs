@@ -128,8 +128,12 @@ namespace LorlaVo.Tests
             Assert.True(RunUntil(() => message.gameObject.activeSelf && image.gameObject.activeSelf), Game.CurrentPhase.ToString());   // once the wheel has stopped
             Assert.EndsWith($"number_{spin.winningNumberDisplay}-100x100px", image.sprite.name);
             Assert.Equal(spin.totalPayout > 0 ? "You Win!" : "No Win", message.text);
+            var paid = Field<Transform>(panel, "payoutListContainer").GetComponentsInChildren<TextMeshProUGUI>().Where(t => t.name == "PayoutText");
+            Assert.Equal(spin.payouts.Where(p => p.payout > 0).Select(p => "+" + p.payout), paid.Select(t => t.text));   // each winning bet
+            Assert.Equal(spin.winningNumberDisplay, Field<Transform>(panel, "historyContainer").GetComponentInChildren<TextMeshProUGUI>().text);
 
             Click(Field<Button>(panel, "closeButton"));
+            Assert.False(message.gameObject.activeInHierarchy || paid.Any(t => t.gameObject.activeInHierarchy));   // closing hides the result
             Assert.Equal(RoulettePhase.Betting, Game.CurrentPhase);
             Assert.Empty(Game.GameState.currentBets);
             Click(Field<Button>(Scene, "repeatBetsButton"));
