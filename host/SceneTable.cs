@@ -181,6 +181,7 @@ namespace LorlaVo.Host
             ["Prefabs/LoginStreakPopup"] = new[] { ("Title", new[] { typeof(TMPro.TextMeshProUGUI) }), ("Reward", new[] { typeof(TMPro.TextMeshProUGUI) }) }
                 .Concat(Enumerable.Range(1, 7).SelectMany(day => new[] { ($"Day{day}/MarkerImage", new[] { typeof(UnityEngine.UI.Image) }), ($"Day{day}/Tick", Type.EmptyTypes) })).ToArray(),
             ["payoutItemPrefab"] = new[] { ("BetTypeText", new[] { typeof(TMPro.TextMeshProUGUI) }), ("PayoutText", new[] { typeof(TMPro.TextMeshProUGUI) }) },
+            ["AddChipsOverlayController.confirmButton"] = new[] { ("confirmButtonLabel", new[] { typeof(TMPro.TextMeshProUGUI) }) },
         };
 
         /// <summary>Objects that sit under a container as in the scene, so that hiding it hides them: by Owner.field of the

@@ -175,6 +175,20 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void WithTheWholeBalanceOnTheTableAddingChipsOffersTheStore()
+        {
+            SkipIntroToPoker("mid_stakes");   // 10,000 to buy in: all the balance
+            Assert.True(RunUntil(() => Table.MySeatIndex >= 0, 60), "not seated");
+            Assert.Equal(0, PlayerDataManager.Instance.GetBalance());
+
+            Click(Field<Button>(Actions, "addChipsButton"));
+            var confirm = Field<Button>(Find<AddChipsOverlayController>(), "confirmButton");
+            Assert.Equal("GET CHIPS", confirm.GetComponentInChildren<TextMeshProUGUI>().text);
+            Click(confirm);
+            Assert.True(RunUntil(() => Find<LorlaVo.UI.Overlays.PurchaseOverlayController>() != null, 60), "no store");
+        }
+
+        [Fact]
         public void ComingBackToTheAppResyncsTheTableAndLeavingCashesTheChipsOut()
         {
             var before = SeatedAtATable();
