@@ -210,6 +210,21 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void LeavingTheTableByTheBurgerMenuGivesUpTheSeatSoTheNextTableJoinsAtOnce()
+        {
+            SeatedAtATable();
+            var errors = new List<string>();
+            EventBus.Instance.OnPokerError += (message, type) => errors.Add(type);
+
+            Touch("tap burgerMenuButton");
+            Touch("tap GoToMainHub");
+            Assert.True(RunUntil(() => ActiveScene == "MainHub", 60), ActiveScene);
+            Touch("tap GoToPoker");
+            Assert.True(RunUntil(() => ActiveScene == "PokerScene" && Scene?.GetCurrentServerTableId() != null, 120), "not joined again");
+            Assert.Empty(errors);
+        }
+
+        [Fact]
         public void ASitAndGoIsPlayedToTheResultsScreenAndRecorded()
         {
             using var server = SeededServer(6);   // a deal on which the tournament ends within a few hands

@@ -150,16 +150,26 @@ namespace UnityEngine
         public static GameObject FindWithTag(string tag) => All.FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
         public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
 
-        internal void DestroyTree()
+        internal void DestroyTree() => DestroyTogether(new[] { this });
+
+        // The trees go down together, as a scene's objects do when it unloads: every OnDisable runs, then every
+        // OnDestroy (children first), and only then is any of them destroyed, so each still finds the others alive.
+        internal static void DestroyTogether(GameObject[] roots)
         {
-            if (destroyed) return;
-            if (activeInHierarchy) Lifecycle.DisableTree(this);
-            foreach (Transform child in transform.Children.ToArray()) child.gameObject.DestroyTree();
-            foreach (var c in ComponentList.ToArray()) Lifecycle.Destroyed(c);
-            transform.Detach();
-            foreach (var c in ComponentList) c.destroyed = true;
-            destroyed = true;
-            All.Remove(this);
+            roots = roots.Where(g => !g.destroyed).ToArray();
+            foreach (var go in roots) if (go.activeInHierarchy) Lifecycle.DisableTree(go);
+            var trees = roots.SelectMany(g => g.Tree()).ToArray();
+            foreach (var go in trees)
+                foreach (var c in go.ComponentList.ToArray()) if (!c.destroyed) Lifecycle.Destroyed(c);
+            foreach (var go in trees)
+            {
+                go.transform.Detach();
+                foreach (var c in go.ComponentList) c.destroyed = true;
+                go.destroyed = true;
+                All.Remove(go);
+            }
         }
+
+        private IEnumerable<GameObject> Tree() => transform.Children.ToArray().SelectMany(t => t.gameObject.Tree()).Append(this);
     }
 }

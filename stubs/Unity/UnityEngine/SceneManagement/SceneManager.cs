@@ -65,8 +65,7 @@ namespace UnityEngine.SceneManagement
                 if (!initialized) RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
                 if (mode == LoadSceneMode.Single)
                 {
-                    foreach (var go in GameObject.All.Where(g => g.transform.parent == null && g.sceneHandle != DontDestroyOnLoadHandle).ToArray())
-                        go.DestroyTree();
+                    GameObject.DestroyTogether(GameObject.All.Where(g => g.transform.parent == null && g.sceneHandle != DontDestroyOnLoadHandle).ToArray());
                     Names.Keys.Where(h => h > 0).ToList().ForEach(h => Names.Remove(h));
                 }
                 int handle = nextHandle++;
