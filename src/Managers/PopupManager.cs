@@ -67,6 +67,15 @@ namespace LorlaVo.Managers
             }
         }
 
+        // The overlay canvas is there only while one of its popups shows, so no other overlay is put on it.
+        private void LateUpdate()
+        {
+            if (popupCanvas == null) return;
+            bool showing = false;
+            foreach (Transform popup in PopupSafeArea) showing |= popup.gameObject.activeSelf;
+            popupCanvas.gameObject.SetActive(showing);
+        }
+
         #endregion
 
         #region Popup Display
@@ -131,7 +140,11 @@ namespace LorlaVo.Managers
 
         protected void EnsurePopupCanvas()
         {
-            if (popupCanvas != null) return;
+            if (popupCanvas != null)
+            {
+                popupCanvas.gameObject.SetActive(true);
+                return;
+            }
 
             string managerName = typeof(T).Name;
             GameObject canvasGO = new GameObject(managerName.Substring(0, managerName.Length - "Manager".Length) + "Canvas");

@@ -100,6 +100,7 @@ namespace LorlaVo.Managers
         {
             isTransitioning = true;
             EnsureFadeOverlay();
+            fadeGroup.gameObject.SetActive(true);
             fadeGroup.blocksRaycasts = true;
 
             yield return Fade(0f, 1f);
@@ -114,6 +115,8 @@ namespace LorlaVo.Managers
             yield return Fade(1f, 0f);
 
             fadeGroup.blocksRaycasts = false;
+            // The overlay's canvas is there only while a fade shows, so no other canvas is taken for it.
+            fadeGroup.gameObject.SetActive(false);
             fadeRoutine = null;
         }
 
