@@ -127,10 +127,12 @@ namespace LorlaVo.Tests
             Click(Field<Button>(betting, "dealButton"));
             Assert.True(RunUntil(() => stand.gameObject.activeInHierarchy || round != null), "no player_turn");
 
-            UnityEngine.EngineLoop.SetPaused(true);
-            RunUntil(() => false, 2f);
-            UnityEngine.EngineLoop.SetPaused(false);
+            Touch("pause");
+            RunUntil(() => false, 6f);           // long enough away for the device to drop the connection
+            Touch("resume");
             Assert.True(paused && resumed);
+            Assert.NotNull(Field<GeneralNotificationController>(scene, "activeNotification"));   // "Reconnecting..."
+            Assert.True(RunUntil(() => Field<GeneralNotificationController>(scene, "activeNotification") == null, 30), "not reconnected");
             Assert.Equal("BlackjackScene", ActiveScene);
             if (round == null) Click(stand);
             Assert.True(RunUntil(() => round != null), "the hand was not played on");

@@ -34,6 +34,7 @@ namespace NativeWebSocket
 
     public class WebSocket
     {
+        private static readonly ConcurrentDictionary<WebSocket, bool> Live = new ConcurrentDictionary<WebSocket, bool>();
         private readonly string url;
         private readonly Dictionary<string, string> headers;
         private readonly ConcurrentQueue<Action> events = new ConcurrentQueue<Action>();
@@ -80,7 +81,9 @@ namespace NativeWebSocket
 
             state = closeRequested ? WebSocketState.Closing : WebSocketState.Open;
             events.Enqueue(() => OnOpen?.Invoke());
+            Live[this] = true;
             WebSocketCloseCode code = await Receive().ConfigureAwait(false);
+            Live.TryRemove(this, out _);
             state = WebSocketState.Closed;
             socket.Dispose();
             events.Enqueue(() => OnClose?.Invoke(code));
@@ -153,6 +156,16 @@ namespace NativeWebSocket
             }
             if (await Task.WhenAny(finished.Task, Task.Delay(TimeSpan.FromSeconds(3))).ConfigureAwait(false) != finished.Task)
                 socket?.Abort();
+        }
+
+        /// <summary>The system drops every open connection (an app suspended in the background): each closes abnormally.</summary>
+        internal static void DropAll()
+        {
+            foreach (var ws in Live.Keys)
+            {
+                ws.state = WebSocketState.Closed;
+                ws.socket.Abort();
+            }
         }
 
         /// <summary>Raises the queued events on the calling (main) thread.</summary>

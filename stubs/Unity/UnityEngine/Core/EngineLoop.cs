@@ -93,9 +93,16 @@ namespace UnityEngine
             return condition();
         }
 
+        // A device suspends an app soon after it leaves the screen, and the system then drops its connections:
+        // an app away for longer than this comes back with its sockets closed.
+        private const float SuspendedAfterSeconds = 5;
+        private static float? pausedAt;
+
         /// <summary>Tells every running script that the application was paused or resumed, as the engine does.</summary>
         public static void SetPaused(bool paused)
         {
+            if (!paused && Time.unscaledTime - pausedAt > SuspendedAfterSeconds) NativeWebSocket.WebSocket.DropAll();
+            pausedAt = paused ? pausedAt ?? Time.unscaledTime : null;
             Lifecycle.Broadcast("OnApplicationFocus", !paused);
             Lifecycle.Broadcast("OnApplicationPause", paused);
         }

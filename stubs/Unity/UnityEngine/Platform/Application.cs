@@ -53,6 +53,8 @@ namespace UnityEngine
         {
             LastOpenedURL = url;
             Debug.Log("[Application] OpenURL: " + url);
+            // The browser opens in front of the game, which goes to the background until the player comes back.
+            EngineLoop.Post(() => EngineLoop.SetPaused(true));
         }
 
         public static void Quit() => EngineLoop.Quit();
