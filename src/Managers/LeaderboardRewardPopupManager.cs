@@ -128,6 +128,8 @@ namespace LorlaVo.Managers
 
         private void EnsurePopupInstance()
         {
+            // The overlay canvas shows again for a popup shown again.
+            EnsurePopupCanvas();
             if (currentPopup != null) return;
 
             currentPopup = CreatePopup<LeaderboardRewardPopupController>(popupResourcesPath, POPUP_ID);

@@ -84,6 +84,8 @@ namespace LorlaVo.Managers
 
         private void EnsurePopupInstance()
         {
+            // The overlay canvas shows again for a popup shown again.
+            EnsurePopupCanvas();
             if (currentPopup != null) return;
 
             currentPopup = CreatePopup<LoginStreakPopupController>(popupResourcesPath, POPUP_ID);

@@ -67,13 +67,14 @@ namespace LorlaVo.Managers
             }
         }
 
-        // The overlay canvas is there only while one of its popups shows, so no other overlay is put on it.
+        // The overlay canvas is there only while one of its popups shows (EnsurePopupCanvas turns it on), so no other
+        // overlay is put on it.
         private void LateUpdate()
         {
-            if (popupCanvas == null) return;
-            bool showing = false;
-            foreach (Transform popup in PopupSafeArea) showing |= popup.gameObject.activeSelf;
-            popupCanvas.gameObject.SetActive(showing);
+            if (popupCanvas == null || !popupCanvas.gameObject.activeSelf) return;
+            foreach (Transform popup in PopupSafeArea)
+                if (popup.gameObject.activeSelf) return;
+            popupCanvas.gameObject.SetActive(false);
         }
 
         #endregion

@@ -79,12 +79,12 @@ namespace LorlaVo.Managers
 
         private void EnsurePopupInstance()
         {
+            // The overlay canvas shows again for a popup shown again.
+            EnsurePopupCanvas();
             if (currentPopup != null) return;
 
             GameObject popupPrefab = LoadPopupPrefab(PopupResourcesPath);
             if (popupPrefab == null) return;
-
-            EnsurePopupCanvas();
 
             GameObject popupObject = Instantiate(popupPrefab, PopupSafeArea, false);
             popupObject.name = PopupId;
