@@ -111,11 +111,13 @@ public static class Crm
         var rng = new Random();
         lock (state.Sync) state.AccountDeleted += id => inbox.Remove(id);
 
-        Message Give(Account a, int templateId)
+        Message Give(Account a, int templateId) => Send(a, Templates.First(t => t.Id == templateId));
+
+        Message Send(Account a, Template t)
         {
-            var m = new Message { Id = nextId++, T = Templates.First(t => t.Id == templateId) };
-            if (m.T.HigherLower) m.State["higher_lower"] = new JsonObject { ["initial_card"] = Card(rng), ["status"] = "pending" };
-            inbox[a.Id].Add(m);
+            var m = new Message { Id = nextId++, T = t };
+            if (t.HigherLower) m.State["higher_lower"] = new JsonObject { ["initial_card"] = Card(rng), ["status"] = "pending" };
+            Inbox(a).Add(m);
             return m;
         }
 
@@ -127,7 +129,7 @@ public static class Crm
             foreach (var t in Templates.Where(t => t.Start)) Give(a, t.Id);
             return list;
         }
-        state.GivePagerMessage = (a, t) => Inbox(a).Add(new Message { Id = nextId++, T = t });
+        state.GivePagerMessage = (a, t) => Send(a, t);
 
         double Counter(Account a, string key) => state.StatCounters.TryGetValue(a.Id, out var c) ? c.GetValueOrDefault(key) : 0;
 
