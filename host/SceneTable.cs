@@ -497,10 +497,14 @@ namespace LorlaVo.Host
             // The type declaring the field being filled, for prefab entries keyed OwnerType.field.
             private Type declaringType;
 
+            /// <summary>A table's entry by OwnerType.key (the type declaring the field being filled), else by the key alone.</summary>
+            private bool Held<T>(Dictionary<string, T> table, string key, out T value) =>
+                table.TryGetValue(declaringType?.Name + "." + key, out value) || table.TryGetValue(key, out value);
+
             /// <summary>Gives an object the children its code finds by name (NamedChildren), by OwnerType.field, else by its key.</summary>
             private void AddNamedChildren(GameObject go, string key, int depth)
             {
-                if (!NamedChildren.TryGetValue(declaringType?.Name + "." + key, out var children) && !NamedChildren.TryGetValue(key, out children)) return;
+                if (!Held(NamedChildren, key, out var children)) return;
                 foreach (var (path, components) in children)
                 {
                     var at = go.transform;
@@ -511,7 +515,7 @@ namespace LorlaVo.Host
 
             private GameObject Prefab(GameObject go, string name, int depth)
             {
-                bool held = Prefabs.TryGetValue(declaringType?.Name + "." + name, out var components) || Prefabs.TryGetValue(name, out components);
+                bool held = Held(Prefabs, name, out var components);
                 AddNamedChildren(go, name, depth + 1);
                 if (held)
                     foreach (var type in components) Fill(go.AddComponent(type), go, depth + 1);
