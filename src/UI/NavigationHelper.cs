@@ -17,6 +17,15 @@ namespace LorlaVo.UI
         [Tooltip("Reference to Map instance in the scene (alternative to prefab instantiation)")]
         [SerializeField] private MapController mapInstance;
 
+        /// <summary>Opens the burger menu from a scene's own button, through the scene's NavigationHelper (one is made
+        /// when the scene has none).</summary>
+        public static void OpenSceneBurgerMenu()
+        {
+            var navHelper = FindObjectOfType<NavigationHelper>();
+            if (navHelper == null) navHelper = new GameObject("NavigationHelper").AddComponent<NavigationHelper>();
+            navHelper.OpenBurgerMenu();
+        }
+
         public void OpenBurgerMenu()
         {
             if (AudioManager.Instance != null)

@@ -3124,25 +3124,7 @@ namespace LorlaVo.UI
 
         {
 
-            // Get or create NavigationHelper instance
-
-            var navHelper = FindObjectOfType<NavigationHelper>();
-
-            if (navHelper == null)
-
-            {
-
-                var navGO = new GameObject("NavigationHelper");
-
-                navHelper = navGO.AddComponent<NavigationHelper>();
-
-            }
-
-
-
-            // Open burger menu
-
-            navHelper.OpenBurgerMenu();
+            NavigationHelper.OpenSceneBurgerMenu();
 
         }
 

@@ -1679,16 +1679,7 @@ namespace LorlaVo.Poker.Core
 
         private void OnBurgerMenuClicked()
         {
-            // Get or create NavigationHelper instance
-            var navHelper = FindObjectOfType<NavigationHelper>();
-            if (navHelper == null)
-            {
-                var navGO = new GameObject("NavigationHelper");
-                navHelper = navGO.AddComponent<NavigationHelper>();
-            }
-
-            // Open burger menu
-            navHelper.OpenBurgerMenu();
+            NavigationHelper.OpenSceneBurgerMenu();
         }
 
         private void NavigateToMainHub()

@@ -1481,16 +1481,7 @@ namespace LorlaVo.Poker.SNG
 
         private void OnBurgerMenuClicked()
         {
-            // Get or create NavigationHelper instance
-            var navHelper = FindObjectOfType<NavigationHelper>();
-            if (navHelper == null)
-            {
-                var navGO = new GameObject("NavigationHelper");
-                navHelper = navGO.AddComponent<NavigationHelper>();
-            }
-
-            // Open burger menu
-            navHelper.OpenBurgerMenu();
+            NavigationHelper.OpenSceneBurgerMenu();
         }
 
         private void NavigateToMainHub()
