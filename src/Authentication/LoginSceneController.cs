@@ -373,6 +373,7 @@ namespace LorlaVo.Authentication
             else
             {
                 // Auth failed after trying saved credentials — reset to normal login flow
+                var wasAutoLogin = isAttemptingAutoLogin;
                 isAttemptingAutoLogin = false;
 
                 // Hide auto-login label again
@@ -392,8 +393,9 @@ namespace LorlaVo.Authentication
                 // Restore login inputs in case they were disabled
                 EnableLoginInputs();
 
-                // Wire up the UI and show the normal login flow
-                CompleteNormalInitialization();
+                // Wire up the UI and show the normal login flow (already wired unless auto-login ran)
+                if (wasAutoLogin) CompleteNormalInitialization();
+                else SwitchTab(Tab.Signup, false);
             }
         }
 
