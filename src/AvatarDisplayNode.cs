@@ -452,6 +452,8 @@ public class AvatarDisplayNode : MonoBehaviour, IPointerClickHandler
 
         AvatarLoader.Instance.LoadAvatarPart(folderName, lookupKey, (loadedSprite) =>
         {
+            // A load for a part that is no longer current in this slot is dropped.
+            if (!IsCurrentPart(category, partId)) return;
             // A null sprite, or a failed load, hides the node. Either way, the load counts toward
             // completion.
             if (loadedSprite != null && sprite != null)
@@ -516,6 +518,7 @@ public class AvatarDisplayNode : MonoBehaviour, IPointerClickHandler
                         ResolveCharacterVariant(partId, partData),
                         (sprite) =>
                         {
+                            if (!IsCurrentPart(category, partId)) return;
                             ApplyLayerSprite(layerImage, sprite, blendMode);
                             if (sprite != null && activatedParents.Add(container))
                                 container.gameObject.SetActive(true);
@@ -570,6 +573,7 @@ public class AvatarDisplayNode : MonoBehaviour, IPointerClickHandler
                     ResolveCharacterVariant(spriteKey, partData),
                     (loadedSprite) =>
                     {
+                        if (!IsCurrentPart(category, partId)) return;
                         ApplyLayerSprite(capturedLayerImage, loadedSprite, capturedBlendMode);
                         if (loadedSprite != null && activatedParents.Add(capturedParent))
                             capturedParent.gameObject.SetActive(true);
@@ -596,6 +600,12 @@ public class AvatarDisplayNode : MonoBehaviour, IPointerClickHandler
         // "S1char2" loads "hat3_S1char1".
         if (partData == null || !partData.perCharacter) return spriteKey;
         return $"{spriteKey}_{GetCharacterArtKey(currentCharacterId)}";
+    }
+
+    // True when the slot still holds the given part id.
+    private bool IsCurrentPart(string category, string partId)
+    {
+        return currentAvatarData.TryGetValue(category, out var currentId) && currentId?.ToString() == partId;
     }
 
     // Canonical character id -> art-suffix key.
@@ -776,6 +786,7 @@ public class AvatarDisplayNode : MonoBehaviour, IPointerClickHandler
         {
             // Re-apply post-load adjustments | async image loads can finish after the first pass
             HandleHatHidesHair();
+            HandleBandanaHidesMouthAccessories();
             HandleHiddenCategories();
             if (canvasGroup != null)
                 canvasGroup.alpha = 1f;
@@ -954,7 +965,7 @@ public class AvatarDisplayNode : MonoBehaviour, IPointerClickHandler
     private void HandleBandanaHidesMouthAccessories()
     {
         // Only this exact neck_above_collar id hides mouth accessories. This check runs in
-        // UpdateAvatar only, not again after loads finish.
+        // UpdateAvatar and again after loads finish.
         const string BANDANA_ITEM_ID = "S1neckabovecollar1";
 
         if (!currentAvatarData.ContainsKey("neck_above_collar"))
@@ -1004,6 +1015,13 @@ public class AvatarDisplayNode : MonoBehaviour, IPointerClickHandler
             // Rebuilds from the stored data. That data no longer carries "character" or
             // "face_hidden", since they were consumed into concrete face and body entries.
             var dict = currentAvatarData.ToDictionary(k => k.Key, k => k.Value?.ToString());
+            // The character is put back so per-character variants resolve as before, and a face
+            // that was absent stays absent.
+            if (!string.IsNullOrEmpty(currentCharacterId))
+            {
+                dict["character"] = currentCharacterId;
+                if (!dict.ContainsKey("face")) dict[FACE_HIDDEN_KEY] = FACE_HIDDEN_VALUE;
+            }
             UpdateAvatar(dict);
         }
     }
