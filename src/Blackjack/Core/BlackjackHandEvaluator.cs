@@ -121,13 +121,13 @@ namespace LorlaVo.Blackjack.Core
                     hasAce = true;
                 }
 
-                // This total relies on Card.GetValue rather than the Ace logic above, so the
-                // result depends on how GetValue scores an Ace.
-                total += card.GetValue();
+                // This total counts every Ace as 1, scoring other cards with the same logic as
+                // CalculateHandValue.
+                total += card.rank == "A" ? 1 : CalculateHandValue(new List<Card> { card });
             }
 
-            // If we have an Ace and the total is still ≤21, it's a soft hand
-            return hasAce && total <= 21;
+            // If we have an Ace and counting one Ace as 11 keeps the total ≤21, it's a soft hand
+            return hasAce && total + 10 <= 21;
         }
 
         /// <summary>
@@ -197,11 +197,15 @@ namespace LorlaVo.Blackjack.Core
                 return HandOutcome.Blackjack; // Player wins with blackjack
             }
 
+            if (dealerBlackjack && !playerBlackjack)
+            {
+                return HandOutcome.Lose; // Dealer natural beats any non-natural hand
+            }
+
             // Compare hand values
             if (playerValue > dealerValue)
             {
-                // A non-natural 21 against a dealer natural also ties on value here, so it reports
-                // Push rather than Lose.
+                // A non-natural 21 against a dealer natural is already resolved above as Lose.
                 return HandOutcome.Win;
             }
             else if (playerValue < dealerValue)
