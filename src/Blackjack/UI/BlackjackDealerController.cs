@@ -273,6 +273,7 @@ namespace LorlaVo.Blackjack.UI
             if (revealCoroutine != null)
             {
                 StopCoroutine(revealCoroutine);
+                pendingCardAnimations--; // The stopped reveal will not count itself down
             }
             revealCoroutine = StartCoroutine(RevealHoleCardWithDelay());
         }
@@ -519,8 +520,16 @@ namespace LorlaVo.Blackjack.UI
             dealerHand.Clear();
             cardCount = 0;
             holeCardRevealed = false;
-            // Only cards still waiting in the queue are dropped. A deal coroutine that is already
-            // running keeps going and can add its card after the clear.
+            // Queued cards are dropped and running deal and reveal coroutines are stopped, so
+            // nothing from the old hand is added after the clear.
+            StopAllCoroutines();
+            revealCoroutine = null;
+            isRevealingHoleCard = false;
+            pendingCardAnimations = 0;
+            if (finalDelayCoroutine != null)
+            {
+                finalDelayCoroutine = StartCoroutine(FinalDelayBeforeOutcomes());
+            }
             pendingDealerHits.Clear(); // Clear any queued hits
             isProcessingDealerHit = false; // Reset coroutine guard
 
