@@ -344,6 +344,10 @@ namespace LorlaVo.Blackjack.UI
                 canvasGroup = speechBubbleContainer.AddComponent<CanvasGroup>();
             }
 
+            // Stop any tweens still running from an earlier bubble
+            canvasGroup.DOKill();
+            speechBubbleContainer.transform.DOKill();
+
             // Start fully transparent
             canvasGroup.alpha = 0f;
             // The bubble never blocks clicks meant for the table underneath it.
