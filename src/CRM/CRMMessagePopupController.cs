@@ -80,7 +80,7 @@ namespace LorlaVo.CRM
 
         /// <summary>
         /// A second call while a popup is showing restarts the animation from hiddenPos with the
-        /// new message. Any swipe handler already enabled stays subscribed until the next disable.
+        /// new message. Any swipe handler already enabled is disabled before the restart.
         /// </summary>
         public void ShowMessage(CRMMessage message)
         {
@@ -96,6 +96,7 @@ namespace LorlaVo.CRM
             if (currentAnimation != null)
             {
                 StopCoroutine(currentAnimation);
+                DisableSwipeToDismiss();
             }
 
             SetupUI(message);
@@ -125,6 +126,7 @@ namespace LorlaVo.CRM
                 StopCoroutine(currentAnimation);
                 currentAnimation = null;
             }
+            DisableSwipeToDismiss();
 
             // Hide immediately
             if (canvasGroup != null)
@@ -338,7 +340,7 @@ namespace LorlaVo.CRM
             }
             swipeToDismiss.Initialize(slideTarget, canvasGroup, restPos);
             // Each call subscribes OnSwipedAway again. Balance depends on DisableSwipeToDismiss
-            // running between calls, which the hold exit and OnSwipedAway do.
+            // running between calls, which the hold exit, ShowMessage, Hide and OnSwipedAway do.
             swipeToDismiss.OnSwipeDismissed += OnSwipedAway;
             swipeToDismiss.enabled = true;
         }
