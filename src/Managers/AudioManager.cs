@@ -265,6 +265,8 @@ namespace LorlaVo.Managers
                 return;
             }
 
+            pendingMusicTrack = "";
+
             // Crossfade needs something already audible; otherwise it falls back to fade-in or
             // plays straight away.
             if (crossfade && musicSource.isPlaying)
@@ -283,6 +285,14 @@ namespace LorlaVo.Managers
 
         private void PlayMusicImmediate(AudioClip clip, string trackId)
         {
+            if (fadeCoroutine != null)
+            {
+                StopCoroutine(fadeCoroutine);
+                fadeCoroutine = null;
+                isTransitioning = false;
+                musicSource.volume = PlayerPrefs.GetFloat(MUSIC_VOLUME_KEY, 0.4f);
+            }
+
             if (musicSource.isPlaying)
                 musicSource.Stop();
 
@@ -353,9 +363,10 @@ namespace LorlaVo.Managers
             // Crossfade: fade out over half the duration, then fade in over the other half
             // Phase 1: Fade out old track
             float halfDuration = CROSSFADE_DURATION / 2f;
-            // The volume at the start is reused as the fade-in target, so the new track ends at
-            // the same level the old one had.
+            // The saved music volume is the fade-in target, so the new track ends at the user's
+            // setting even if the old one was partly faded.
             float startVolume = musicSource.volume;
+            float targetVolume = PlayerPrefs.GetFloat(MUSIC_VOLUME_KEY, 0.4f);
             float elapsed = 0f;
             
             while (elapsed < halfDuration)
@@ -382,13 +393,13 @@ namespace LorlaVo.Managers
             while (elapsed < halfDuration)
             {
                 elapsed += Time.deltaTime;
-                musicSource.volume = Mathf.Lerp(0f, startVolume, elapsed / halfDuration);
+                musicSource.volume = Mathf.Lerp(0f, targetVolume, elapsed / halfDuration);
                 yield return null;
             }
 
             // Sets the volume exactly, because the last frame's ratio can exceed 1 while Lerp
             // clamps.
-            musicSource.volume = startVolume;
+            musicSource.volume = targetVolume;
             isTransitioning = false;
             fadeCoroutine = null;
             OnMusicTransitionComplete?.Invoke(newTrackId);
@@ -399,7 +410,9 @@ namespace LorlaVo.Managers
         /// </summary>
         public void StopMusic(bool fadeOut = false)
         {
-            // Does nothing when music is already stopped, so OnMusicStopped never fires twice for
+            pendingMusicTrack = "";
+
+            // Returns here when music is already stopped, so OnMusicStopped never fires twice for
             // one track.
             if (!musicSource.isPlaying)
                 return;
@@ -432,8 +445,8 @@ namespace LorlaVo.Managers
 
             musicSource.volume = 0f;
             musicSource.Stop();
-            // Restores the pre-fade volume so the next immediate play is not silent.
-            musicSource.volume = startVolume; // Reset for next play
+            // Restores the saved music volume so the next immediate play is not silent.
+            musicSource.volume = PlayerPrefs.GetFloat(MUSIC_VOLUME_KEY, 0.4f); // Reset for next play
 
             OnMusicStopped?.Invoke(currentTrackId);
             currentTrackId = "";
@@ -992,6 +1005,7 @@ namespace LorlaVo.Managers
                 return;
             }
 
+            pendingAmbienceTrack = "";
             PlayAmbienceImmediate(clip, trackId);
         }
 
@@ -1005,6 +1019,7 @@ namespace LorlaVo.Managers
                 ambienceSource.Stop();
                 currentAmbienceTrack = "";
             }
+            pendingAmbienceTrack = "";
         }
 
         private AudioClip LoadAmbienceClip(string trackId)
