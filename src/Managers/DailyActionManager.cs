@@ -458,11 +458,10 @@ namespace LorlaVo.Managers
                         // reached.
                         AddReward(ref summary, level.reward_type, level.reward_amount, true);
 
-                        // Levels below current_level count as earned, but only while no reward is
-                        // pending. With current_level 3 and nothing pending, levels 0, 1 and 2
-                        // count as earned; one pending reward drops the whole task's earned total
-                        // to zero.
-                        if (progress != null && i < progress.current_level && !progress.reward_pending)
+                        // Levels below current_level (1-based) have been collected and count as
+                        // earned. With current_level 3, the first two levels count; a task fully
+                        // completed with nothing pending counts every level.
+                        if (progress != null && (i + 1 < progress.current_level || (progress.completed && !progress.reward_pending)))
                         {
                             AddReward(ref summary, level.reward_type, level.reward_amount, false);
                         }
@@ -624,13 +623,12 @@ namespace LorlaVo.Managers
 
                             OnTaskProgressUpdated?.Invoke(taskId, response.current_repetitions, response.required_repetitions);
 
-                            // A level completion with a reward still pending goes straight to
-                            // OnLevelCompleted and bypasses EmitLevelCompletedOnce, so listeners
-                            // can see the same level from this path and from the local or push
-                            // path.
+                            // A level completion with a reward still pending goes through
+                            // EmitLevelCompletedOnce, so listeners see each level once even when
+                            // the local or push path already emitted it.
                             if (response.level_completed && response.reward_pending)
                             {
-                                OnLevelCompleted?.Invoke(taskId, response.current_level);
+                                EmitLevelCompletedOnce(taskId, response.current_level);
                             }
                             else if (response.isNewlyCompleted)
                             {
