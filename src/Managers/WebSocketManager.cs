@@ -359,6 +359,7 @@ namespace LorlaVo.Managers
             
             isClosing = true;
             isAuthenticated = false;
+            isConnecting = false;
             // Pending reconnect invokes are dropped so they cannot reopen the socket after close.
             CancelInvoke(); // Cancel any pending reconnection attempts
             
