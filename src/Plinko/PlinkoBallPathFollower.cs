@@ -80,6 +80,10 @@ namespace LorlaVo.Plinko
             config = boardConfig;
             pegs = boardPegs;
             HasLanded = false;
+            if (spriteRenderer != null)
+            {
+                spriteRenderer.enabled = true;
+            }
 
             // The path's final anchor is expected to be the target slot centre;
             // no end-correction is applied.
