@@ -96,10 +96,17 @@ namespace LorlaVo.Plinko
             ApplyUnifiedPhysics();
 
             isInitialized = true;
-            // Resetting these flags lets a pooled ball be reused. The position-lock flag and stuck
-            // timer are not reset here.
+            // Resetting these flags lets a pooled ball be reused. The position-lock flag, stuck
+            // timer, body type and sprite visibility are reset here as well.
             hasEnteredSlot = false;
             HasLanded = false;
+            isInPositionLock = false;
+            stuckTimer = 0f;
+            rb.isKinematic = false;
+            if (circleCollider != null)
+                circleCollider.isTrigger = false;
+            if (spriteRenderer != null)
+                spriteRenderer.enabled = true;
         }
 
         private void ApplyUnifiedPhysics()
