@@ -614,14 +614,12 @@ namespace LorlaVo.Plinko
             collider.size = new Vector2(thickness, length);
 
             // Apply physics material
-            if (runtimeWallMaterial != null)
+            if (runtimeWallMaterial == null)
             {
-                // Each call replaces the shared wall material and destroys the previous one. The
-                // wall made first then points at a destroyed material, so only the last wall keeps
-                // a live one.
-                Destroy(runtimeWallMaterial);
+                // One wall material is created once and shared by every wall; its settings are
+                // refreshed from config on each call.
+                runtimeWallMaterial = new PhysicsMaterial2D("UnifiedWallMat");
             }
-            runtimeWallMaterial = new PhysicsMaterial2D("UnifiedWallMat");
             runtimeWallMaterial.bounciness = config.bounciness;
             runtimeWallMaterial.friction = config.friction;
             collider.sharedMaterial = runtimeWallMaterial;
