@@ -456,8 +456,9 @@ namespace LorlaVo.Plinko
         
         private void HandleBallFinished(int ballIndex)
         {
-            // Counted for every finished ball, including balls with no pending state.
-            ballsCompleted++;
+            // Counted for every finished ball, including balls with no pending state; in test mode
+            // the simulated validation already counts each ball.
+            if (!useTestMode) ballsCompleted++;
 
             // This ends the game once all balls have finished and none await validation; the total
             // win is zero here.
