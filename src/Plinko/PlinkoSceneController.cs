@@ -57,6 +57,10 @@ namespace LorlaVo.Plinko
         /// between is ignored. Cleared at game end or when a disconnect notice releases the round.
         /// </summary>
         private bool isGameInProgress = false;
+        /// <summary>
+        /// True from a Play press until the server confirms the start.
+        /// </summary>
+        private bool awaitingGameStart = false;
         private GeneralNotificationController activeNotification;
         private readonly AudioChannelBinder audioBinder = new AudioChannelBinder();
         /// <summary>
@@ -358,6 +362,7 @@ namespace LorlaVo.Plinko
             }
 
             isGameInProgress = true;
+            awaitingGameStart = true;
             currentTotalBet = totalCost;
             // Session bet totals count when play is requested, before the server confirms the
             // start, so a round the server refuses is still counted.
@@ -486,6 +491,13 @@ namespace LorlaVo.Plinko
         {
             Utilities.Log.E($"[PlinkoSceneController] Error: {errorMessage}");
 
+            if (awaitingGameStart)
+            {
+                awaitingGameStart = false;
+                isGameInProgress = false;
+                UpdatePlayButtonState();
+            }
+
             // Any message containing "insufficient", in any case, counts as a currency error. It
             // tries the rebuy prompt first and shows the generic notice only if that prompt isn't
             // shown.
@@ -518,6 +530,7 @@ namespace LorlaVo.Plinko
         private void HandleGameStarted()
         {
             isGameInProgress = true;
+            awaitingGameStart = false;
             currentBallCount = gameManager.CurrentBallCount;
             ballsDropped = 0;
             currentGameResults.Clear();
@@ -894,6 +907,7 @@ namespace LorlaVo.Plinko
                 
                 // Release the game state so the player can bet again
                 isGameInProgress = false;
+                if (suppressBalanceUpdates) AnimateBalanceAfterResults();
                 SetControlsEnabled(true);
                 UpdatePlayButtonState();
                 
