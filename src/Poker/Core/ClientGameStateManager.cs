@@ -92,7 +92,7 @@ namespace LorlaVo.Poker.Core
 
                 // Community cards never shrink within a hand, so a missing or shorter list keeps
                 // the cards already shown.
-                if (oldState.communityCards != null)
+                if (oldState.communityCards != null && newState.handNumber == oldState.handNumber)
                 {
                     if (newState.communityCards == null || newState.communityCards.Count < oldState.communityCards.Count)
                     {
@@ -668,7 +668,7 @@ namespace LorlaVo.Poker.Core
         }
 
         /// <summary>
-        /// Shortcut for a snapshot: with exactly two active players the dealer seat is returned.
+        /// Shortcut for a snapshot: with exactly two active players the next active seat after the dealer is returned.
         /// Otherwise it is two seats past the dealer, with no check for empty seats.
         /// </summary>
         private int GetBigBlindSeatFromSnapshot(PokerTableState snapshot)
@@ -686,7 +686,14 @@ namespace LorlaVo.Poker.Core
             }
 
             // With 5 seats and the dealer at 4, the non-heads-up result is (4 + 2) % 5 = 1.
-            if (actualPlayerCount == 2) return dealerPos;
+            if (actualPlayerCount == 2)
+            {
+                for (int i = 1; i < totalSeats; i++)
+                {
+                    var seat = snapshot.seats[(dealerPos + i) % totalSeats];
+                    if (seat != null && !string.IsNullOrEmpty(seat.playerId) && !seat.sittingOut) return (dealerPos + i) % totalSeats;
+                }
+            }
             return (dealerPos + 2) % totalSeats;
         }
 
