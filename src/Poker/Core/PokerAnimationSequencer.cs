@@ -322,6 +322,11 @@ namespace LorlaVo.Poker.Core
             {
                 StopCoroutine(processingCoroutine);
                 processingCoroutine = null;
+                // The interrupted animation was already dequeued, so settle it here.
+                if (currentAnimation != null)
+                {
+                    ApplyFinalState(currentAnimation);
+                }
             }
             
             // Resetting the flag lets the next enqueue start a fresh loop.
@@ -407,6 +412,7 @@ namespace LorlaVo.Poker.Core
                 float speedMultiplier = IsCatchingUp ? catchUpSpeedMultiplier : 1f;
                 
                 yield return ExecuteAnimation(currentAnimation, speedMultiplier);
+                currentAnimation = null;
                 
                 OnAnimationCompleted?.Invoke(animationType);
 
@@ -892,6 +898,9 @@ namespace LorlaVo.Poker.Core
                                 {
                                     chipStack.transform.localPosition = betsCollected.OriginalLocalPositions[i];
                                 }
+                                // Restores the alpha an interrupted fade left part way down.
+                                var canvasGroup = chipStack.GetComponent<CanvasGroup>();
+                                if (canvasGroup != null) canvasGroup.alpha = 1f;
                                 chipStack.SetActive(false);
                             }
                         }
