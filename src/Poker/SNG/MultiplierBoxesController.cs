@@ -57,7 +57,7 @@ namespace LorlaVo.Poker.SNG
         // Coroutine references for cleanup
         private Coroutine currentAnimation;
         /// <summary>
-        /// Lets PlaySelectionAnimation build the maps itself if it runs before Awake.
+        /// Lets PlaySelectionAnimation and SetBoxState build the maps if they run before Awake.
         /// </summary>
         private bool isInitialized;
         
@@ -248,6 +248,11 @@ namespace LorlaVo.Poker.SNG
         
         private void SetBoxState(int multiplier, bool isOn)
         {
+            if (!isInitialized)
+            {
+                InitializeDictionaries();
+            }
+            
             // Unknown multipliers and unassigned box images are ignored rather than throwing.
             if (!boxByMultiplier.TryGetValue(multiplier, out Image boxImage) || boxImage == null)
             {
