@@ -534,7 +534,7 @@ namespace LorlaVo.Poker.SNG
             }
             
             // Determine action type based on valid actions
-            string action = canBet ? "bet" : "raise";
+            string action = canBet ? "bet" : (!canRaise && canAllIn ? "all_in" : "raise");
             
             // Send to server
             webSocketClient.SendAction(action, raiseAmount);
