@@ -48,7 +48,7 @@ namespace LorlaVo.Poker.SNG
 
         /// <summary>
         /// Must be called once the manager exists. Seats get their display index, and the pot-win
-        /// callback is attached here but only detached in OnDisable.
+        /// callback is attached here, detached in OnDisable and attached again in OnEnable.
         /// </summary>
         public void Initialize(SNGGameStateManager stateManager)
         {
@@ -74,6 +74,11 @@ namespace LorlaVo.Poker.SNG
             if (isInitialized)
             {
                 SubscribeToEvents();
+                if (potDisplayController != null)
+                {
+                    potDisplayController.OnPotWinAnimationComplete -= HandlePotWinAnimationComplete;
+                    potDisplayController.OnPotWinAnimationComplete += HandlePotWinAnimationComplete;
+                }
             }
         }
 
