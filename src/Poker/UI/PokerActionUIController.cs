@@ -652,7 +652,7 @@ namespace LorlaVo.Poker.UI
             
             // Send "bet" only when there's genuinely no prior action (server validates canBet)
             // After a call/check, the action is "raise" (server validates canRaise)
-            string action = canBet ? "bet" : "raise";
+            string action = canBet ? "bet" : (canRaise ? "raise" : "all_in");
             var mySeat = gameStateManager?.GetMySeatState();
             
             // Context-aware haptics: stronger feedback for shoving all in
