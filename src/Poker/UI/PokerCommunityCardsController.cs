@@ -50,6 +50,8 @@ namespace LorlaVo.Poker.UI
         
         // Store initial anchored positions to avoid accumulation across deals
         private Vector2[] initialCardAnchoredPositions;
+        private Vector3[] initialCardScales;
+        private Color[] initialCardColors;
         
         /// <summary>
         /// Initialize the controller with game state manager
@@ -84,11 +86,15 @@ namespace LorlaVo.Poker.UI
         private void CaptureInitialPositions()
         {
             initialCardAnchoredPositions = new Vector2[cardImages.Length];
+            initialCardScales = new Vector3[cardImages.Length];
+            initialCardColors = new Color[cardImages.Length];
             for (int i = 0; i < cardImages.Length; i++)
             {
                 if (cardImages[i] != null)
                 {
                     initialCardAnchoredPositions[i] = cardImages[i].rectTransform.anchoredPosition;
+                    initialCardScales[i] = cardImages[i].rectTransform.localScale;
+                    initialCardColors[i] = cardImages[i].color;
                 }
             }
         }
@@ -242,6 +248,11 @@ namespace LorlaVo.Poker.UI
             {
                 if (cardImages[i] != null)
                 {
+                    if (initialCardScales != null && i < initialCardScales.Length)
+                    {
+                        cardImages[i].rectTransform.localScale = initialCardScales[i];
+                        cardImages[i].color = initialCardColors[i];
+                    }
                     cardImages[i].gameObject.SetActive(false);
                 }
             }
