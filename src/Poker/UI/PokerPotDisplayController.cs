@@ -250,7 +250,7 @@ namespace LorlaVo.Poker.UI
             UpdateChipStackVisual(amount);
 
             // With no animation, or an unchanged amount, the value and text are applied at once. A
-            // running count-up is not stopped on this path.
+            // running count-up is stopped first on this path.
             if (animate && amount != currentDisplayedPot)
             {
                 if (countUpCoroutine != null)
@@ -263,6 +263,11 @@ namespace LorlaVo.Poker.UI
             }
             else
             {
+                if (countUpCoroutine != null)
+                {
+                    StopCoroutine(countUpCoroutine);
+                    countUpCoroutine = null;
+                }
                 currentDisplayedPot = amount;
                 UpdateTextDisplay();
             }
