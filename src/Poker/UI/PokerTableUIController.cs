@@ -91,7 +91,11 @@ namespace LorlaVo.Poker.UI
             if (isInitialized)
             {
                 SubscribeToEvents();
-
+                if (potDisplayController != null)
+                {
+                    potDisplayController.OnPotWinAnimationComplete -= HandlePotWinAnimationComplete;
+                    potDisplayController.OnPotWinAnimationComplete += HandlePotWinAnimationComplete;
+                }
             }
         }
 
