@@ -30,6 +30,13 @@ namespace DG.Tweening
             return t;
         }
 
+        /// <summary>Sets the object that DOTween.Kill finds the tween by.</summary>
+        public static T SetTarget<T>(this T t, object target) where T : Tween
+        {
+            if (t != null) t.target = target;
+            return t;
+        }
+
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween
         {
             if (t != null) t.onComplete = action;

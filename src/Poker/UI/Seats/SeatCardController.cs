@@ -201,14 +201,14 @@ namespace LorlaVo.Poker.UI.Seats
             card1Sequence.Join(card1RT.DOLocalRotate(new Vector3(0, 0, card1EndRotation), foldAnimationDuration, RotateMode.LocalAxisAdd).SetEase(Ease.OutQuad));
             card1Sequence.Join(card1Image.DOFade(0f, foldAnimationDuration * 1f).SetEase(Ease.InQuad));
             // Linking to the GameObject kills the tween when the seat is destroyed.
-            card1Sequence.SetLink(gameObject);
+            card1Sequence.SetLink(gameObject).SetTarget(this);
 
             var card2Sequence = DOTween.Sequence();
 
             card2Sequence.Append(card2RT.DOLocalMove(card2EndPos, foldAnimationDuration).SetEase(Ease.OutQuad));
             card2Sequence.Join(card2RT.DOLocalRotate(new Vector3(0, 0, card2EndRotation* .8f), foldAnimationDuration, RotateMode.LocalAxisAdd).SetEase(Ease.OutQuad));
             card2Sequence.Join(card2Image.DOFade(0f, foldAnimationDuration * 1f).SetEase(Ease.InQuad));
-            card2Sequence.SetLink(gameObject);
+            card2Sequence.SetLink(gameObject).SetTarget(this);
 
             // Only card1's sequence resets state; both sequences share the same duration, so card2
             // has finished by then as well.
@@ -262,10 +262,11 @@ namespace LorlaVo.Poker.UI.Seats
         /// </summary>
         public void ResetForNewHand()
         {
+            // Stops any running fold sequences without firing their OnComplete.
+            DOTween.Kill(this);
             ResetCardPositions();
             ResetCardsZOrder();
-            // Cleared directly because ResetCardPositions does not stop a running fold, whose
-            // OnComplete will still hide and reset the cards.
+            // Cleared directly because the killed fold's OnComplete will not run.
             isFoldAnimationPlaying = false;
             HideCards();
         }
