@@ -276,7 +276,7 @@ namespace LorlaVo.Poker.UI
 
             if (awardProcessingCoroutine != null)
             {
-                StopCoroutine(awardProcessingCoroutine);
+                StopAllCoroutines();
                 awardProcessingCoroutine = null;
             }
 
