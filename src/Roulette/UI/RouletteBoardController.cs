@@ -90,10 +90,9 @@ namespace LorlaVo.Roulette.UI
         /// </summary>
         private void InitializeBetPositions()
         {
-            // Order matters for hit testing. GetBetPositionAtPoint returns the first rect that
-            // contains the point in dictionary enumeration order. With no removals, that order is
-            // usually insertion order, so straight cells win over splits, corners and six lines
-            // that overlap them.
+            // GetBetPositionAtPoint returns the smallest rect that contains the point, so splits,
+            // corners and six lines win over the straight cells and streets they overlap. Among
+            // rects of equal size, the first in dictionary enumeration order wins.
             InitializeNumberPositions();
             InitializeSplitPositions();
             InitializeStreetPositions();
@@ -121,10 +120,10 @@ namespace LorlaVo.Roulette.UI
             float startY3 = 0.72f;     // Y position for 3, 6, 9, etc.
 
             // 0 and 00
-            AddBetPosition("straight_0", RouletteBetType.Straight, 0.06f, 0.61f, 0.08f, 0.22f, new int[] { 0 });
+            AddBetPosition("straight_0", RouletteBetType.Straight, 0.06f, 0.61f, startX - 0.06f, 0.22f, new int[] { 0 });
             // 00 is stored as the number 37 everywhere in this class. Winning-number checks and
             // GetWorldPositionForNumber rely on that encoding.
-            AddBetPosition("straight_00", RouletteBetType.Straight, 0.06f, 0.39f, 0.08f, 0.22f, new int[] { 37 });
+            AddBetPosition("straight_00", RouletteBetType.Straight, 0.06f, 0.39f, startX - 0.06f, 0.22f, new int[] { 37 });
 
             // Numbers 1-36
             for (int col = 0; col < 12; col++)
@@ -169,16 +168,15 @@ namespace LorlaVo.Roulette.UI
                 // 2-3 split
                 int num23 = 2 + col * 3;
                 int num32 = 3 + col * 3;
-                // y = 0.61 sits 0.11 above the 2-row start (0.50), which is half of cellHeight. It
-                // is meant as the border between row 2 and row 3.
-                AddBetPosition($"split_{num23}_{num32}", RouletteBetType.Split, x, 0.61f, splitWidth, splitHeight, new int[] { num23, num32 });
+                // The strip is centered on y = 0.72, the border between row 2 and row 3.
+                AddBetPosition($"split_{num23}_{num32}", RouletteBetType.Split, x, 0.72f - splitHeight / 2, splitWidth, splitHeight, new int[] { num23, num32 });
                 
                 // 1-2 split
                 int num12 = 1 + col * 3;
                 int num21 = 2 + col * 3;
-                // y = 0.39 is the 1/2 row border (0.28 + 0.11). For rect hits, these strips lie
+                // y = 0.50 is the 1/2 row border (0.28 + 0.22). For rect hits, these strips lie
                 // inside the straight cells they overlap.
-                AddBetPosition($"split_{num12}_{num21}", RouletteBetType.Split, x, 0.39f, splitWidth, splitHeight, new int[] { num12, num21 });
+                AddBetPosition($"split_{num12}_{num21}", RouletteBetType.Split, x, 0.50f - splitHeight / 2, splitWidth, splitHeight, new int[] { num12, num21 });
             }
 
             // Horizontal splits (between columns)
@@ -252,7 +250,7 @@ namespace LorlaVo.Roulette.UI
                 
                 // The key lists the numbers in the order 2, 5, 3, 6 (for col 0). A different
                 // ordering would make a different, unmatched key.
-                AddBetPosition($"corner_{num23}_{num26}_{num32}_{num35}", RouletteBetType.Corner, x, 0.61f - cornerSize / 2, 
+                AddBetPosition($"corner_{num23}_{num26}_{num32}_{num35}", RouletteBetType.Corner, x, 0.72f - cornerSize / 2, 
                     cornerSize, cornerSize, new int[] { num23, num26, num32, num35 });
                 
                 // Bottom row corners (1-2 / 4-5, 7-8 / 10-11, etc.)
@@ -261,7 +259,7 @@ namespace LorlaVo.Roulette.UI
                 num32 = 2 + col * 3;
                 num35 = 2 + (col + 1) * 3;
                 
-                AddBetPosition($"corner_{num23}_{num26}_{num32}_{num35}", RouletteBetType.Corner, x, 0.39f - cornerSize / 2, 
+                AddBetPosition($"corner_{num23}_{num26}_{num32}_{num35}", RouletteBetType.Corner, x, 0.50f - cornerSize / 2, 
                     cornerSize, cornerSize, new int[] { num23, num26, num32, num35 });
             }
         }
@@ -455,17 +453,19 @@ namespace LorlaVo.Roulette.UI
             float normalizedY = (localPoint.y - boardRect.y) / boardRect.height;
 
             // Check each position
+            BetPosition best = null;
             foreach (var kvp in betPositions)
             {
                 // Rect.Contains includes the min edges and excludes the max edges, so a point on a
                 // shared border belongs to the right-hand or upper cell.
-                if (kvp.Value.rect.Contains(new Vector2(normalizedX, normalizedY)))
+                if (kvp.Value.rect.Contains(new Vector2(normalizedX, normalizedY)) &&
+                    (best == null || kvp.Value.rect.width * kvp.Value.rect.height < best.rect.width * best.rect.height))
                 {
-                    return kvp.Value;
+                    best = kvp.Value;
                 }
             }
 
-            return null;
+            return best;
         }
 
         /// <summary>
