@@ -298,7 +298,12 @@ namespace LorlaVo.Roulette.UI
             chipButton.image.preserveAspect = true;
 
             // Determine if this is a plaque (rectangular chip)
-            chipButton.isPlaque = addressableKey.Contains("plaque");
+            chipButton.isPlaque = GetFlatChipAddressableKey(value)?.Contains("plaque") == true;
+            if (chipButton.isPlaque && chipButton.selectionEllipse != null && chipButton.selectionEllipse.activeSelf)
+            {
+                chipButton.selectionEllipse.SetActive(false);
+                if (chipButton.selectionRectangle != null) chipButton.selectionRectangle.SetActive(true);
+            }
 
             // Resize based on chip type
             RectTransform imageRT = chipButton.image.GetComponent<RectTransform>();
