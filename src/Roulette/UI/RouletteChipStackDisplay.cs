@@ -34,6 +34,7 @@ namespace LorlaVo.Roulette.UI
         private List<GameObject> activeChips = new List<GameObject>();
         private Stack<GameObject> chipPool = new Stack<GameObject>();
         private long currentAmount = 0;
+        private int drawGeneration = 0;
 
         /// <summary>
         /// The pool is warmed with 10 inactive chip objects, so small bets need no instantiation at
@@ -231,6 +232,7 @@ namespace LorlaVo.Roulette.UI
             }
             activeChips.Clear();
             currentAmount = 0;
+            drawGeneration++;
         }
 
         /// <summary>
@@ -282,6 +284,7 @@ namespace LorlaVo.Roulette.UI
 
             float currentX = 0f;
             float currentY = 0f;
+            int localGeneration = drawGeneration;
 
             foreach (int value in chipValues)
             {
@@ -379,13 +382,11 @@ namespace LorlaVo.Roulette.UI
                         }
                         else
                         {
-                            // The callback may run after this stack has been cleared or redrawn.
-                            // It then activates a chip that is already back in the pool. Unity's
-                            // null check on the captured objects only catches ones that were
-                            // destroyed.
+                            // The callback may run after this stack has been cleared or redrawn,
+                            // so it only touches the chip if the draw it belongs to is current.
                             existingHandle.Completed += (op) =>
                             {
-                                if (localImage != null && localChipObj != null)
+                                if (localImage != null && localChipObj != null && localGeneration == drawGeneration)
                                 {
                                     localImage.sprite = op.Status == UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationStatus.Succeeded ? op.Result : null;
                                     if (localImage.sprite == null) ApplyPlaceholderColor(localImage, value);
@@ -412,7 +413,7 @@ namespace LorlaVo.Roulette.UI
                             if (op.Status == UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationStatus.Succeeded)
                             {
                                 sharedSpriteCache[localKey] = op.Result;
-                                if (localImage != null && localChipObj != null)
+                                if (localImage != null && localChipObj != null && localGeneration == drawGeneration)
                                 {
                                     localImage.sprite = op.Result;
                                     localImage.enabled = true;
@@ -422,7 +423,7 @@ namespace LorlaVo.Roulette.UI
                             else
                             {
                                 Log.W($"[RouletteChipStackDisplay] Failed to load chip sprite: {localKey}");
-                                if (localImage != null && localChipObj != null)
+                                if (localImage != null && localChipObj != null && localGeneration == drawGeneration)
                                 {
                                     ApplyPlaceholderColor(localImage, localValue);
                                     localImage.enabled = true;
