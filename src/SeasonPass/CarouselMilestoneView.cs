@@ -51,6 +51,8 @@ namespace LorlaVo.SeasonPass
         private Material _defaultClaimFontMaterial;
         private Color _defaultClaimFontColor;
         private float _defaultClaimFontSize;
+        private bool _claimDefaultsCached;
+        private Vector2? _packBaseAnchoredPosition;
 
         [Header("State Visuals")]
         [SerializeField] private GameObject lockedOverlay; // Semi-transparent overlay for locked state
@@ -116,16 +118,16 @@ namespace LorlaVo.SeasonPass
             SpawnRewardItems();
 
             // Cache default claim button visuals before any state updates
-            if (claimButtonBackground != null)
+            if (!_claimDefaultsCached && claimButtonBackground != null)
             {
-                // The default button look is cached here, before UpdateClaimState runs.
+                // The default button look is cached here on the first call, before UpdateClaimState runs.
                 // RestoreDefaultClaimButtonStyle reads these fields, so the cache must exist
                 // before the first state is applied or Locked and Claimed would restore empty
                 // values.
                 _defaultClaimButtonSprite = claimButtonBackground.sprite;
             }
 
-            if (claimButtonText != null)
+            if (!_claimDefaultsCached && claimButtonText != null)
             {
                 // The shared material is cached and restored, not an instance, so switching states
                 // does not create a copy of the font material on every change.
@@ -133,6 +135,7 @@ namespace LorlaVo.SeasonPass
                 _defaultClaimFontColor = claimButtonText.color;
                 _defaultClaimFontSize = claimButtonText.fontSize;
             }
+            _claimDefaultsCached = true;
 
             // Set initial claim state visuals
             UpdateClaimState(data.claimState);
@@ -443,10 +446,11 @@ namespace LorlaVo.SeasonPass
                     }
                     
                     // Align with the badge by adjusting the Y position slightly downward
-                    Vector2 currentPos = packDisplayImage.rectTransform.anchoredPosition;
-                    // The offset is applied to the current anchored position, not to a stored
-                    // base. Each time this runs with a pack, the image moves another 20 units
-                    // down.
+                    if (_packBaseAnchoredPosition == null)
+                        _packBaseAnchoredPosition = packDisplayImage.rectTransform.anchoredPosition;
+                    Vector2 currentPos = _packBaseAnchoredPosition.Value;
+                    // The offset is applied to the stored base position, so repeated runs with a
+                    // pack keep the image 20 units below its original place.
                     packDisplayImage.rectTransform.anchoredPosition = new Vector2(currentPos.x, currentPos.y - 20f);
                 }
 
