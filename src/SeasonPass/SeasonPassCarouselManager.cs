@@ -287,6 +287,7 @@ namespace LorlaVo.SeasonPass
                 }
             }
             milestoneViews.Clear();
+            highlightedMilestoneIndex = -1;
 
             for (int i = 0; i < allMilestones.Count; i++)
             {
