@@ -101,7 +101,7 @@ namespace LorlaVo.Slots.UI
 
         public void ShowWin(long winAmount, bool isBigWin, string winSfxId, bool loopWinSfx, System.Action onComplete)
         {
-            if (activeRoutine != null) StopCoroutine(activeRoutine);
+            if (activeRoutine != null) HideAll();
             activeRoutine = StartCoroutine(WinRoutine(winAmount, isBigWin, winSfxId, loopWinSfx, onComplete));
         }
 
