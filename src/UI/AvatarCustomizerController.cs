@@ -118,6 +118,40 @@ namespace LorlaVo.UI
                 // and will miss the data-loaded refresh.
                 PlayerDataManager.Instance.OnUserDataLoaded.AddListener(HandleUserDataLoaded);
             }
+
+            // Start only runs once, so listeners removed in OnDisable are added again here
+            if (avatarAPI != null)
+            {
+                RestoreListeners();
+            }
+        }
+
+        /// <summary>
+        /// Re-add the API, button, dropdown and overlay listeners removed in OnDisable
+        /// </summary>
+        private void RestoreListeners()
+        {
+            avatarAPI.OnUpdateAvatarSuccess.AddListener(HandleAvatarUpdateSuccess);
+            avatarAPI.OnUpdateAvatarFailed.AddListener(HandleAvatarUpdateFailed);
+
+            if (allItemsButton != null) allItemsButton.onClick.AddListener(() => SetFilter("all"));
+            if (faceButton != null) faceButton.onClick.AddListener(() => SetFilter("face"));
+            if (bodyButton != null) bodyButton.onClick.AddListener(() => SetFilter("body"));
+            if (clothesButton != null) clothesButton.onClick.AddListener(() => SetFilter("clothes"));
+            if (accessoriesButton != null) accessoriesButton.onClick.AddListener(() => SetFilter("accessories"));
+            if (miscButton != null) miscButton.onClick.AddListener(() => SetFilter("misc"));
+
+            if (confirmButton != null) confirmButton.onClick.AddListener(OnConfirmPressed);
+            if (clearButton != null) clearButton.onClick.AddListener(OnClearPressed);
+            if (randomizeButton != null) randomizeButton.onClick.AddListener(OnRandomizePressed);
+
+            if (sortDropdown != null) sortDropdown.onValueChanged.AddListener(OnSortOptionChanged);
+
+            if (overlayBackground != null)
+            {
+                var overlayButton = overlayBackground.GetComponent<Button>();
+                if (overlayButton != null) overlayButton.onClick.AddListener(HideOverlayCard);
+            }
         }
 
         private void OnDisable()
@@ -1151,15 +1185,38 @@ namespace LorlaVo.UI
         /// </summary>
         private void OnRandomizePressed()
         {
+            // Keep the character, face and body slots, which the owned grid list cannot refill
+            var keptParts = new Dictionary<string, string>();
+            foreach (string slot in new[] { "character", "face", "body" })
+            {
+                if (selectedAvatarParts.TryGetValue(slot, out string keptId)) keptParts[slot] = keptId;
+            }
+
             // Clear current selections
             selectedAvatarParts.Clear();
+            foreach (var kept in keptParts) selectedAvatarParts[kept.Key] = kept.Value;
+
+            // Full owned data, including the face and body items left out of the grid list
+            var ownedData = PlayerDataManager.Instance != null ? PlayerDataManager.Instance.GetOwnedAvatarParts() : null;
 
             // Define which categories to randomize
             string[] randomizableCategories = new string[] { "face", "hair", "body", "clothinglayer1" };
 
             foreach (string category in randomizableCategories)
             {
+                bool isFaceOrBody = category == "face" || category == "body";
+
+                // A kept character takes the place of face and body, as in EquipItem
+                if (isFaceOrBody && selectedAvatarParts.ContainsKey("character")) continue;
+
                 var ownedInCategory = allOwnedItems.Where(item => item.type == category).ToList();
+                if (isFaceOrBody && ownedData != null && avatarPartsDatabase != null)
+                {
+                    ownedInCategory = ownedData.Where(kvp => kvp.Value > 0)
+                        .Select(kvp => avatarPartsDatabase.GetPartData(kvp.Key))
+                        .Where(part => part != null && part.type == category)
+                        .ToList();
+                }
                 if (ownedInCategory.Count > 0)
                 {
                     // Random.Range with int arguments excludes the max value, so the index is
