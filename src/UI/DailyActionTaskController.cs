@@ -113,6 +113,7 @@ namespace LorlaVo.UI
             if (levelIndicator != null) levelIndicator.gameObject.SetActive(false);
             if (lockIcon != null) lockIcon.SetActive(false);
             if (collectButton != null) collectButton.gameObject.SetActive(false);
+            if (progressContainer != null) progressContainer.gameObject.SetActive(true);
         }
         
         public void SetupWithLevels(string id, TaskInfo task, TaskProgress progress, bool hasInsideTrack)
