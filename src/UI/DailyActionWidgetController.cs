@@ -74,6 +74,8 @@ namespace LorlaVo.UI
             // Subscribe to task manager events
             if (DailyActionManager.Instance != null)
             {
+                // Drop any subscription kept from a self-hide so handlers are not added twice
+                UnsubscribeFromManager();
                 DailyActionManager.Instance.OnDailyTasksUpdated += HandleTasksUpdated;
                 DailyActionManager.Instance.OnTaskProgressUpdated += HandleProgressUpdated;
                 DailyActionManager.Instance.OnLevelCompleted += HandleLevelCompleted;
@@ -105,8 +107,8 @@ namespace LorlaVo.UI
 
         private void OnDisable()
         {
-            // Unsubscribe from events
-            if (DailyActionManager.Instance != null)
+            // Unsubscribe from events, unless the widget hid itself and still needs to hear about tasks
+            if (currentState != WidgetState.Hidden && DailyActionManager.Instance != null)
             {
                 DailyActionManager.Instance.OnDailyTasksUpdated -= HandleTasksUpdated;
                 DailyActionManager.Instance.OnTaskProgressUpdated -= HandleProgressUpdated;
@@ -131,8 +133,20 @@ namespace LorlaVo.UI
             onSpritesLoading.Clear();
         }
 
+        private void UnsubscribeFromManager()
+        {
+            if (DailyActionManager.Instance == null) return;
+            DailyActionManager.Instance.OnDailyTasksUpdated -= HandleTasksUpdated;
+            DailyActionManager.Instance.OnTaskProgressUpdated -= HandleProgressUpdated;
+            DailyActionManager.Instance.OnLevelCompleted -= HandleLevelCompleted;
+            DailyActionManager.Instance.OnRewardCollected -= HandleRewardCollected;
+            DailyActionManager.Instance.OnTaskCompleted -= HandleTaskCompleted;
+        }
+
         private void OnDestroy()
         {
+            UnsubscribeFromManager();
+
             // Release addressable sprite handles
             foreach (var handle in spriteHandles)
             {
@@ -359,9 +373,14 @@ namespace LorlaVo.UI
                 currentLevel = prog2.current_level;
                 var levelInfo = currentTaskInfo.GetLevel(currentLevel);
                 // If current_level points past the level list, GetLevel gives nothing to show, so
-                // the widget hides even when a reward is pending.
+                // the widget hides unless a reward is pending, which stays claimable.
                 if (levelInfo == null)
                 {
+                    if (prog2.reward_pending)
+                    {
+                        SetState(WidgetState.Claimable);
+                        return;
+                    }
                     SetState(WidgetState.Hidden);
                     return;
                 }
@@ -400,9 +419,9 @@ namespace LorlaVo.UI
 
             if (state == WidgetState.Hidden)
             {
-                // Hiding deactivates this GameObject, which runs OnDisable: events are
-                // unsubscribed, coroutines stop and the claim flag clears. The widget only comes
-                // back when something enables it again, which runs OnEnable and RefreshTask.
+                // Hiding deactivates this GameObject, which runs OnDisable: coroutines stop and
+                // the claim flag clears, but manager events stay subscribed. The widget comes
+                // back when a manager event finds a task, or when something enables it again.
                 gameObject.SetActive(false);
                 return;
             }
