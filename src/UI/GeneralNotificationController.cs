@@ -63,6 +63,7 @@ namespace LorlaVo.UI
             // Every Show method first stops any running countdown or auto-dismiss, so an earlier
             // timer can never hide or complete the new message.
             StopAllActiveCoroutines();
+            HideSecondaryButton();
             // Any dismiss callback from the previous message is replaced here without being
             // invoked.
             onDismissCallback = onDismiss;
@@ -91,6 +92,7 @@ namespace LorlaVo.UI
         public void ShowWithButton(string message, string buttonLabel, System.Action onButtonClick, System.Action onDismiss = null)
         {
             StopAllActiveCoroutines();
+            HideSecondaryButton();
             onDismissCallback = onDismiss;
             currentButtonAction = onButtonClick;
             
@@ -110,6 +112,7 @@ namespace LorlaVo.UI
         public void ShowWithCountdown(string baseMessage, float countdownSeconds, System.Action onCountdownComplete, System.Action onDismiss = null, string countdownFormat = "{0}s remaining")
         {
             StopAllActiveCoroutines();
+            HideSecondaryButton();
             onDismissCallback = onDismiss;
             
             // Countdown text is written by the coroutine, so messageText is not set here.
@@ -127,6 +130,7 @@ namespace LorlaVo.UI
             // Unlike ShowWithCountdown, this does not reset onDismissCallback, so a callback left
             // from an earlier call may still fire on Hide.
             StopAllActiveCoroutines();
+            HideSecondaryButton();
             
             currentButtonAction = onButtonClick;
             SetupActionButton(buttonLabel);
@@ -193,9 +197,10 @@ namespace LorlaVo.UI
             gameObject.SetActive(false);
 
             // Invoke dismiss callback if set
-            onDismissCallback?.Invoke();
+            var dismissCallback = onDismissCallback;
             // Cleared so the callback runs at most once per message.
             onDismissCallback = null;
+            dismissCallback?.Invoke();
         }
         
         /// <summary>
