@@ -60,6 +60,7 @@ namespace LorlaVo.UI
                 // The button needs its own Canvas so that its sortingOrder is independent of its
                 // siblings.
                 sortingCanvas = gameObject.AddComponent<Canvas>();
+                gameObject.AddComponent<GraphicRaycaster>();
             }
 
             // Enable Canvas override sorting for independent Z-ordering
