@@ -263,11 +263,15 @@ namespace LorlaVo.UI
             // Serial number display - hidden by default, can be enabled via SetSerialNumber()
             HideSerialNumber();
 
-            // A card is not tradable if it is basic or worth nothing. This only ever hides the
-            // button and never shows it again, so a reused card that was hidden stays hidden.
+            // A card is not tradable if it is basic or worth nothing. Otherwise the button is
+            // shown again, so a reused card that was hidden becomes tradable.
             if (data.rarity.ToLower() == "basic" || data.tradeValue <= 0)
             {
                 SetTradeButtonVisible(false);
+            }
+            else
+            {
+                SetTradeButtonVisible(true);
             }
 
             UpdateAddButtonText();
@@ -312,8 +316,8 @@ namespace LorlaVo.UI
 
 
         /// <summary>
-        /// This hides the trade button, and a later Setup does not re-show it. A null buttonText
-        /// throws at ToUpper.
+        /// This hides the trade button until a later Setup of a tradable item shows it again. A
+        /// null buttonText throws at ToUpper.
         /// </summary>
         public void SetSelectionContext(string buttonText = "Select")
         {
@@ -408,9 +412,9 @@ namespace LorlaVo.UI
                 }
                 else
                 {
-                    // For any rarity other than ultrarare, the background does not stop a previous
-                    // animation. A card reused from ultrarare to a lower rarity would keep
-                    // animating over this sprite.
+                    // For any rarity other than ultrarare, a previous animation is stopped so a
+                    // card reused from ultrarare to a lower rarity keeps this sprite.
+                    StopUltrarareAnimation();
                     SetSprite(cardBackground, basePath + "/" + prefix + "_back-texture-230x320");
                 }
             }
