@@ -312,8 +312,8 @@ namespace LorlaVo.UI
             }
             else
             {
-                // Single-game mode shows no entry denial on the play button; the only gate it
-                // applies is isAvailable.
+                // Single-game mode shows no entry denial on the play button; the click handler
+                // checks isAvailable and the entry requirements.
                 SetupSingleGameMode(locationData);
             }
         }
@@ -605,6 +605,12 @@ namespace LorlaVo.UI
             if (!currentLocationData.isAvailable)
             {
                 // Location is not available, don't trigger
+                return;
+            }
+
+            // Entry rules that are not met block the play event just as in multi-game rows.
+            if (!canEnterLocation)
+            {
                 return;
             }
 
