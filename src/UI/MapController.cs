@@ -309,8 +309,8 @@ namespace LorlaVo.UI
             PlayClickSound();
 
             // Stored before the panel opens because Play reads currentSelectedLocation. A location
-            // opened from MapClickHandler goes straight to ShowInfoPanel and leaves the previous
-            // selection in place.
+            // opened from MapClickHandler goes straight to ShowInfoPanel, which stores the
+            // selection itself.
             currentSelectedLocation = locationData;
             OnLocationSelected?.Invoke(locationData);
 
@@ -330,6 +330,7 @@ namespace LorlaVo.UI
 
             // Data is set before the overlay activates so the panel never shows stale content for
             // a frame.
+            currentSelectedLocation = locationData;
             infoPanelController.SetLocationData(locationData);
             infoPanelOverlay.SetActive(true);
             isInfoPanelOpen = true;
