@@ -90,7 +90,7 @@ namespace LorlaVo.UI
             contentRect.GetWorldCorners(contentCorners);
             // Calculate how much content we need to scroll down to reach the field
             // contentCorners[1] = top-left of content, contentCorners[0] = bottom-left of content
-            float fieldRelativeToContentTop = (contentCorners[1].y - fieldWorldTop) - visibleTop;
+            float fieldRelativeToContentTop = ((contentCorners[1].y - fieldWorldTop) - visibleTop) / contentRect.lossyScale.y;
             
             // Get scroll bounds
             float contentHeight = contentRect.rect.height;
