@@ -136,6 +136,10 @@ namespace LorlaVo.UI.Overlays
 
             // Progress
             UpdateProgress(progress.current_repetitions, currentLevelInfo.required_repetitions, isCompleted);
+            if (completedIcon != null)
+            {
+                completedIcon.gameObject.SetActive(isCompleted);
+            }
 
             // Reward
             if (rewardLabel != null)
