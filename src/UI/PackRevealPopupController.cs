@@ -151,9 +151,8 @@ namespace LorlaVo.UI
             droppableItemIds = null;
             spinPoolRequestDone = false;
             // The spin pool request runs alongside the pack animation. StartCoroutine cannot run
-            // on an inactive object, so when the popup is still inactive the request is skipped
-            // and the flag is set as if it had finished, which leaves droppableItemIds null and
-            // the spin unfiltered.
+            // on an inactive object, so the popup is activated before the request starts.
+            gameObject.SetActive(true);
             if (spinPoolAPI != null && isActiveAndEnabled)
             {
                 StartCoroutine(spinPoolAPI.FetchSpinPoolCoroutine((ids) =>
@@ -714,10 +713,10 @@ namespace LorlaVo.UI
             // use the spin path, so this check only protects against a null ItemData.
             if (card.ItemData != null && !card.ItemData.IsCurrencyBundle)
             {
-                // This shows the trade button even when CreateItemCard hid it because trading was
-                // disabled or the item is a starter item.
+                // The trade button stays hidden when trading is disabled or the item is a starter
+                // item, matching CreateItemCard.
                 card.SetKeepButtonVisible(true);
-                card.SetTradeButtonVisible(true);
+                card.SetTradeButtonVisible(!disableTrading && !card.ItemData.IsStarterItem);
             }
 
             // The icon is made transparent after the spin so FadeInIcon can bring it up from zero.
