@@ -154,6 +154,12 @@ namespace LorlaVo.UI
             {
                 briefcaseInfoButton.onClick.RemoveListener(ShowProbabilitiesPopup);
             }
+
+            // Disabling stops the hide coroutine, so hide the overlay here.
+            if (insufficientGemsOverlay != null)
+            {
+                insufficientGemsOverlay.SetActive(false);
+            }
         }
 
         private void Start()
