@@ -92,6 +92,13 @@ namespace LorlaVo.UI
             {
                 PlayerDataManager.Instance.OnUserDataLoaded.AddListener(HandleUserDataLoaded);
             }
+
+            // Re-enabling after Start: OnDisable removed the button listeners, so set them up again
+            if (isInitialized)
+            {
+                isInitialized = false;
+                InitializeScene();
+            }
         }
 
         private void OnDisable()
