@@ -283,7 +283,7 @@ namespace LorlaVo.UI.Stats
                     StatSlot slot = tabSlots[i];
                     // Bind also receives null entries from the list; StatsSlot.Bind clears the box
                     // in that case.
-                    slots[i].Bind(slot, ResolveIcon(slot.key));
+                    slots[i].Bind(slot, ResolveIcon(slot?.key));
                 }
                 else
                 {
