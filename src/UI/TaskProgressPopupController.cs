@@ -123,8 +123,9 @@ namespace LorlaVo.UI
             {
                 // currentAnimation is overwritten below, so the stopped coroutine never runs its
                 // cleanup. The new animation takes over all state, including position.
-                StopCoroutine(currentAnimation);
+                StopAllCoroutines();
             }
+            DisableSwipeToDismiss();
 
             // Update task name label
             if (taskNameLabel != null)
