@@ -37,9 +37,9 @@ namespace LorlaVo.UI
             // keeps retrying until a real size is set.
             if (baseSize.x <= 0f || baseSize.y <= 0f || parentSize.x <= 0f || parentSize.y <= 0f) return;
             // Scale uniformly by the tighter axis so the rect fits on both. Example: a 1000x600
-            // rect under an 800x600 parent scales by min(0.8, 1.0) = 0.8. Nothing here caps the
-            // scale at 1, so a larger parent makes the rect grow.
-            float scale = Mathf.Min(parentSize.x / baseSize.x, parentSize.y / baseSize.y);
+            // rect under an 800x600 parent scales by min(0.8, 1.0) = 0.8. The scale is capped
+            // at 1, so a larger parent never makes the rect grow.
+            float scale = Mathf.Min(1f, Mathf.Min(parentSize.x / baseSize.x, parentSize.y / baseSize.y));
             rectTransform.localScale = new Vector3(scale, scale, 1f);
             // Record the parent size only after applying, so Update stops re-running until the
             // parent's size changes.
