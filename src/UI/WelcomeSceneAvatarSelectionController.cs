@@ -116,6 +116,12 @@ namespace LorlaVo.UI
             {
                 skipIntroButton.onClick.AddListener(OnSkipIntroClicked);
             }
+
+            if (avatarAPIClient != null)
+            {
+                avatarAPIClient.OnUpdateAvatarSuccess.AddListener(OnAvatarSaveSuccess);
+                avatarAPIClient.OnUpdateAvatarFailed.AddListener(OnAvatarSaveFailed);
+            }
         }
         
         void OnDisable()
@@ -144,8 +150,8 @@ namespace LorlaVo.UI
                 skipIntroButton.onClick.RemoveListener(OnSkipIntroClicked);
             }
             
-            // The save callbacks are cleared here; they are added once, in Initialize, when the
-            // client is created.
+            // The save callbacks are cleared here; they are added in Initialize when the client
+            // is created, and again in OnEnable when the controller is re-enabled.
             if (avatarAPIClient != null)
             {
                 avatarAPIClient.OnUpdateAvatarSuccess.RemoveAllListeners();
