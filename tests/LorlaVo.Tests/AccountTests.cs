@@ -34,6 +34,21 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void RandomizeKeepsTheWornCharacter()
+        {
+            SignIn(Server.Register());
+            Assert.True(RunUntil(() => ActiveScene == "WelcomeChoice"), ActiveScene);
+
+            var card = OpenItemCard("S1char3");
+            Click(Field<Button>(card, "addButton"));
+            Assert.True(RunUntil(() => PlayerDataManager.Instance.GetAvatarData().GetValueOrDefault("character") == "S1char3"));
+
+            Click(Field<Button>(Find<AvatarCustomizerController>(), "randomizeButton"));
+            Assert.True(RunUntil(() => PlayerDataManager.Instance.GetAvatarData().ContainsKey("hair")));
+            Assert.Equal("S1char3", PlayerDataManager.Instance.GetAvatarData().GetValueOrDefault("character"));
+        }
+
+        [Fact]
         public void AStarterItemCannotBeTradedIn()
         {
             SignIn(Server.Register());
