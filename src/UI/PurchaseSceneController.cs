@@ -496,6 +496,16 @@ namespace LorlaVo.UI
 
             }
 
+            // Re-enabling after Start: OnDisable disconnected the buttons, so connect them again
+
+            if (purchaseAPI != null)
+
+            {
+
+                ConnectButtons();
+
+            }
+
         }
 
 
