@@ -54,6 +54,27 @@ namespace LorlaVo.SeasonPass
                 EventBus.Instance.OnSeasonPassDataUpdated += OnSeasonPassDataUpdated;
                 EventBus.Instance.OnInsideTrackPurchased += HandleInsideTrackPurchased;
             }
+
+            // Re-enabling after Start: OnDisable removed these listeners, so add them again
+            if (seasonPassAPI != null)
+            {
+                seasonPassAPI.OnSeasonPassDataReceived.AddListener(HandleSeasonPassDataReceived);
+                seasonPassAPI.OnMilestonesReceived.AddListener(HandleMilestonesReceived);
+                seasonPassAPI.OnMilestoneClaimSuccess.AddListener(HandleMilestoneClaimSuccess);
+                seasonPassAPI.OnSeasonPassError.AddListener(HandleSeasonPassError);
+                if (carouselManager != null)
+                {
+                    carouselManager.OnCurrentMilestoneChanged += HandleCarouselMilestoneChanged;
+                    carouselManager.OnMilestoneClaimRequested += HandleMilestoneClaimRequested;
+                }
+                claimAllButton.onClick.AddListener(OnClaimAllButtonClicked);
+                switchToStoryButton.onClick.AddListener(OnSwitchToStoryButtonClicked);
+                resetViewButton.onClick.AddListener(OnResetViewButtonClicked);
+                if (insideTrackButton != null)
+                {
+                    insideTrackButton.onClick.AddListener(OnInsideTrackButtonPressed);
+                }
+            }
         }
         
         void OnDisable()
@@ -164,8 +185,7 @@ namespace LorlaVo.SeasonPass
         {
             // Create API client
             seasonPassAPI = new SeasonPassAPIClient(apiConfig);
-            // These listeners are removed in OnDisable but are added only here, so re-enabling the
-            // object does not reattach them.
+            // These listeners are removed in OnDisable and added again in OnEnable.
             seasonPassAPI.OnSeasonPassDataReceived.AddListener(HandleSeasonPassDataReceived);
             seasonPassAPI.OnMilestonesReceived.AddListener(HandleMilestonesReceived);
             seasonPassAPI.OnMilestoneClaimSuccess.AddListener(HandleMilestoneClaimSuccess);
