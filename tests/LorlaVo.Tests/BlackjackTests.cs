@@ -140,6 +140,27 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void ADealTappedAsTheWelcomeLineFadesKeepsTheDealersNewLineUp()
+        {
+            SkipIntroToBlackjack();
+            Assert.True(RunUntil(() => BlackjackGameManager.Instance.CurrentPhase == GamePhase.Betting));
+            var scene = Find<BlackjackSceneController>();
+            var betting = Field<BlackjackBettingController>(scene, "bettingController");
+            var speech = Field<BlackjackDealerSpeech>(scene, "dealerSpeech");
+            var bubble = Field<UnityEngine.GameObject>(speech, "speechBubbleContainer");
+            var line = Field<TextMeshProUGUI>(speech, "speechText");
+            Assert.True(RunUntil(() => bubble.activeSelf && bubble.transform.localScale.x >= 1f), "no welcome line");
+            Assert.True(RunUntil(() => bubble.transform.localScale.x < 1f), "the welcome line does not fade");
+
+            betting.ActivateHandAndPlaceBet(0, 0);
+            Click(Field<Button>(betting, "dealButton"));
+            RunUntil(() => false, 1f);
+            Assert.True(bubble.activeSelf, "the dealing line was hidden");
+            Assert.Contains(line.text, Field<string[]>(speech, "dealingMessages"));
+            Assert.Equal(1f, bubble.transform.localScale.x);
+        }
+
+        [Fact]
         public void LeavingTheTableEndsTheGameAndReturnsToTheHub()
         {
             SkipIntroToBlackjack();
