@@ -354,6 +354,34 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void AfterATappedPagerPopupSwipingTheNextAwayLeavesTheMessageAfterItShowing()
+        {
+            SignInToHub();
+            Assert.True(RunUntil(() => Find<LorlaVo.CRM.CRMManager>() is { } crm && !Field<bool>(crm, "_isFirstLoad")), "pager messages not loaded");
+            Open("DailyAction");
+            var popups = LorlaVo.CRM.CRMMessagePopupManager.Instance;
+            foreach (var title in new[] { "First", "Second", "Third" })
+                popups.ShowMessage(new LorlaVo.CRM.CRMMessage { SenderName = "Rosa", Title = title });
+
+            LorlaVo.CRM.CRMMessagePopupController Popup() => Field<LorlaVo.CRM.CRMMessagePopupController>(popups, "currentPopup");
+            string Shown() => Popup() is { } p && p.gameObject.activeInHierarchy ? Field<TextMeshProUGUI>(p, "subjectInfo").text : null;
+            var events = UnityEngine.EventSystems.EventSystem.current;
+            Assert.True(RunUntil(() => Shown() == "First"), "no first popup");
+            RunUntil(() => false, 0.5f);                     // slid in and held
+            Popup().OnPointerClick(new UnityEngine.EventSystems.PointerEventData(events));   // tapped: it goes and the pager opens
+            Assert.Equal("Second", Shown());
+            RunUntil(() => false, 0.5f);
+
+            var swipe = Popup().GetComponent<SwipeToDismiss>();
+            swipe.OnBeginDrag(new UnityEngine.EventSystems.PointerEventData(events) { position = new Vector2(0, 0) });
+            swipe.OnDrag(new UnityEngine.EventSystems.PointerEventData(events) { position = new Vector2(0, 150) });
+            swipe.OnEndDrag(new UnityEngine.EventSystems.PointerEventData(events) { position = new Vector2(0, 150) });
+            Assert.True(RunUntil(() => Shown() != "Second"), "not swiped away");
+            RunUntil(() => false, 0.5f);
+            Assert.Equal("Third", Shown());
+        }
+
+        [Fact]
         public void TheInfoButtonOpensTheGameRulesOnTheScenesTab()
         {
             SignInToHub();
