@@ -122,6 +122,7 @@ namespace LorlaVo.Tests
         [Theory]
         [InlineData(2_000_000, 1, "Maximum bet is")]   // over the board's 1,000,000 a ball
         [InlineData(5_000, 10, null)]                    // 50,000 in all, over the new player's 10,000
+        [InlineData(10, 1, "Bets are between")]          // under the server's 50 a ball: the server refuses the start
         public void APlinkoStakeOverTheMaximumOrTheBalanceIsRefused(long stake, int balls, string notice)
         {
             SignInAndOpen(Server, "PlinkoScene");
