@@ -140,6 +140,28 @@ namespace LorlaVo.Tests
             Assert.Equal(10000, ServerBalance(Server));
         }
 
+        [Fact]
+        public void APlinkoRoundCutOffByALostConnectionShowsTheBalanceItHadReached()
+        {
+            SignInAndOpen(Server, "PlinkoScene");
+            var scene = Find<PlinkoSceneController>();
+            var game = Field<PlinkoGameManager>(scene, "gameManager");
+            var bets = Field<PlinkoBetController>(scene, "betController");
+            var validated = new List<PlinkoBallValidatedMessage>();
+            game.OnBallValidated.AddListener(validated.Add);
+            Set(scene, "ballDropDelay", 2f);
+            for (var i = 1; i < 10; i++) Click(Field<Button>(bets, "ballPlusButton"));  // 10 balls, one every 2 s
+
+            Click(Field<Button>(scene, "playButton"));
+            Assert.True(RunUntil(() => game.IsGameActive));
+            Touch("pause");
+            RunUntil(() => false, 6f);           // long enough away for the device to drop the connection
+            Touch("resume");
+            Assert.True(Field<Button>(scene, "playButton").interactable);   // the round is released
+            Assert.NotEmpty(validated);
+            Assert.True(RunUntil(() => Field<TMP_Text>(bets, "balanceLabel").text == UtilitiesManager.FormatNumber(validated.Last().balance, 4), 2));
+        }
+
         // ================= Power Pump =================
 
         [Fact]
