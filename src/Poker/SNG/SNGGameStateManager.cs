@@ -239,7 +239,7 @@ namespace LorlaVo.Poker.SNG
         {
             if (!string.IsNullOrEmpty(oldState.gamePhase) && oldState.gamePhase != "waiting" && oldState.gamePhase != "hand_complete")
             {
-                if (oldState.communityCards != null)
+                if (oldState.communityCards != null && newState.handNumber == oldState.handNumber)
                 {
                     // A partial or late snapshot with fewer board cards would make dealt cards
                     // vanish from the table, so the longer old list is kept.
