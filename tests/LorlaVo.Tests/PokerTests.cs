@@ -377,6 +377,22 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void ALateTableStateKeepsTheBoardOfItsHandButTheNextHandStartsWithoutIt()
+        {
+            var client = new PokerWebSocketClient(null);
+            var manager = new GameObject("manager").AddComponent<ClientGameStateManager>();
+            manager.Initialize(client, "me");
+            var flop = new List<Card> { new Card { rank = "A", suit = "hearts" }, new Card { rank = "K", suit = "spades" }, new Card { rank = "7", suit = "clubs" } };
+            var state = new PokerTableState { tableId = "t", handNumber = 5, gamePhase = "flop", actionOnSeat = -1, communityCards = flop, seats = new List<PlayerSeatState>(), config = new PokerTableConfig { smallBlind = 5, bigBlind = 10 } };
+            client.OnTableJoined.Invoke(new TableJoinedMessage { tableId = "t", seatIndex = 0, tableState = state });
+
+            client.OnTableState.Invoke(new TableStateMessage { tableId = "t", handNumber = 5, gamePhase = "flop", actionOnSeat = -1 });      // without the board
+            Assert.Equal(flop, manager.CurrentTableState.communityCards);
+            client.OnTableState.Invoke(new TableStateMessage { tableId = "t", handNumber = 6, gamePhase = "preflop", actionOnSeat = -1 });   // its hand_starting missed
+            Assert.Empty(manager.CurrentTableState.communityCards);
+        }
+
+        [Fact]
         public void PotAwardsAreBatchedBySidePotAndPlayedInPotOrderBeforeTheHandBoundary()
         {
             var sequencer = new GameObject("sequencer").AddComponent<PokerAnimationSequencer>();
