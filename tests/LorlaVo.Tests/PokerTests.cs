@@ -393,6 +393,21 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void ANewHandStartedDuringThePotsCountUpShowsTheNewHandsPot()
+        {
+            new GameObject("bus").AddComponent<EventBus>();
+            var pot = new GameObject("pot").AddComponent<PokerPotDisplayController>();
+
+            EventBus.Instance.TriggerTableStateUpdated(new Dictionary<string, object> { { "pot", 500L } });   // counts up over half a second
+            EngineLoop.Step();
+            EventBus.Instance.TriggerHandStarted(2, 0);
+            RunUntil(() => false, 1);
+            EventBus.Instance.TriggerTableStateUpdated(new Dictionary<string, object> { { "pot", 15L } });    // the blinds
+
+            Assert.Equal(15, pot.GetPotAmount());
+        }
+
+        [Fact]
         public void PotAwardsAreBatchedBySidePotAndPlayedInPotOrderBeforeTheHandBoundary()
         {
             var sequencer = new GameObject("sequencer").AddComponent<PokerAnimationSequencer>();
