@@ -160,6 +160,17 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void TapsOnTheBoardsLinesPlaceSplitCornerAndSixLineBets()
+        {
+            SitAtRoulette(Server);
+            TapBoard("split_2_3");                          // the first chip, 10
+            TapBoard("split_1_4");
+            TapBoard("corner_2_5_3_6");
+            TapBoard("sixline_1_4");
+            Assert.Equal(new[] { "split_2_3", "split_1_4", "corner_2_5_3_6", "sixline_1_4" }, Game.GameState.currentBets.Select(b => b.GetPositionKey()));
+        }
+
+        [Fact]
         public void ChipsOverTheTableLimitAreRefused()
         {
             SitAtRoulette(Server);
