@@ -219,6 +219,21 @@ namespace LorlaVo.Tests
             Assert.EndsWith("(5/15)", Count().text);
         }
 
+        [Fact]
+        public void ALevelReachedInPlayIsAnnouncedOnce()
+        {
+            SignInToHub();
+            Open("DailyAction");
+            var daily = DailyActionManager.Instance;
+            Assert.True(RunUntil(() => TaskCards().Count == 4), "daily tasks not shown");
+            var levels = new List<int>();
+            daily.OnLevelCompleted += (task, level) => { if (task == "spin_roulette") levels.Add(level); };
+
+            daily.TrackGameEvent("roulette_spin", 5);   // counted here, then answered and pushed by the server
+            RunUntil(() => levels.Count > 1, 2f);
+            Assert.Equal(new[] { 1 }, levels);            // one level popup, not one per report
+        }
+
         /// <summary>Earns action points as daily-task rewards, from another device: 350 points.</summary>
         private void EarnActionPoints()
         {
