@@ -185,6 +185,29 @@ namespace LorlaVo.Tests
             Assert.Equal("MainHub", ActiveScene);
         }
 
+        [Fact]
+        public void ASingleGameLocationOpenedFromItsMarkerPlaysItsOwnTableOnceItsEntryRulesAreMet()
+        {
+            SignInToHub();
+            var room = ScriptableObject.CreateInstance<LorlaVo.Data.MapLocationData>();
+            room.displayName = "The Back Room";
+            room.gameType = LorlaVo.Data.GameType.Blackjack;
+            room.tableId = "high_stakes";
+            room.entryRules = new LorlaVo.Data.LocationEntryRules { minBalance = 50000 };
+            var map = Find<MapController>();
+
+            map.ShowInfoPanel(room);   // as a tap on its map marker does
+            Click(Field<Button>(Find<LocationInfoPanel>(), "playButton"));
+            EngineLoop.Run(1f);
+            Assert.Equal("MainHub", ActiveScene);   // 10,000 chips of the 50,000 it asks
+
+            room.entryRules = default;
+            map.ShowInfoPanel(room);
+            Click(Field<Button>(Find<LocationInfoPanel>(), "playButton"));
+            Assert.True(RunUntil(() => ActiveScene == "BlackjackScene"), ActiveScene);
+            Assert.Equal("high_stakes", GameDataManager.Instance.GetData<string>("selected_table_id"));
+        }
+
         private static List<DailyActionTaskController> TaskCards() =>
             Field<List<GameObject>>(Find<DailyActionController>(), "taskInstances").Select(c => c.GetComponent<DailyActionTaskController>()).ToList();
 
