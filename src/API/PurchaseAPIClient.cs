@@ -18,7 +18,7 @@ namespace LorlaVo.API
     {
         // Events
         public UnityEvent<List<Dictionary<string, object>>> OnPackagesReceived = new UnityEvent<List<Dictionary<string, object>>>();
-        public UnityEvent<long, long> OnFreeChipsClaimed = new UnityEvent<long, long>(); // amount, newBalance
+        public UnityEvent<long, long> OnFreeChipsClaimed = new UnityEvent<long, long>(); // newBalance, lastClaimTime
         public UnityEvent<string> OnPurchaseError = new UnityEvent<string>(); // error message
 
         public PurchaseAPIClient(APIConfig config) : base(config) { }
@@ -220,10 +220,10 @@ namespace LorlaVo.API
                     {
                         // A missing field reads as 0 instead of throwing. A field that cannot
                         // convert to long throws, and the catch below handles it.
-                        long amountClaimed = response.data["new_balance"]?.Value<long>() ?? 0;
-                        long newBalance = response.data["last_free_chips_claim"]?.Value<long>() ?? 0;
+                        long newBalance = response.data["new_balance"]?.Value<long>() ?? 0;
+                        long lastClaimTime = response.data["last_free_chips_claim"]?.Value<long>() ?? 0;
 
-                        OnFreeChipsClaimed?.Invoke(amountClaimed, newBalance);
+                        OnFreeChipsClaimed?.Invoke(newBalance, lastClaimTime);
                     }
                     catch (Exception e)
                     {
