@@ -797,11 +797,11 @@ namespace LorlaVo.Managers
 
                 // Only flat tasks are marked completed locally. A levelled task sets
                 // reward_pending instead and waits for a collect to advance the level.
-                bool justJustCompleted = newProgress >= requiredReps && !progress.completed;
+                bool justCompleted = newProgress >= requiredReps && !progress.completed;
 
                 OnTaskProgressUpdated?.Invoke(taskId, newProgress, requiredReps);
 
-                if (justJustCompleted)
+                if (justCompleted)
                 {
                     if (task.HasLevels)
                     {
