@@ -20,7 +20,7 @@ namespace LorlaVo.PowerPump
         [SerializeField] private PowerPumpUIController uiController;
 
         [Header("Notifications")]
-        [Tooltip("GeneralNotification prefab — used for interrupted-session refund toast (1.0.17 PP1)")]
+        [Tooltip("GeneralNotification prefab — used for interrupted-session refund toast")]
         [SerializeField] private GameObject generalNotificationPrefab;
         [Tooltip("Parent canvas/transform for the GeneralNotification toast")]
         [SerializeField] private Transform notificationParent;
@@ -299,7 +299,7 @@ namespace LorlaVo.PowerPump
             }
         }
 
-        // AC-18 (1.0.17 PP1): Toast the refund so users aren't silently confused
+        // Toast the refund so users aren't silently confused
         // when they re-open PowerPump to an active session.
         private void HandleInterruptedRefund(InterruptedRefund refund)
         {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections;
-using System.Collections.Generic; // POW-240: List<FriendRowTableView> in the Your Friends tab
+using System.Collections.Generic; // List<FriendRowTableView> in the Your Friends tab
 using System.Globalization;
 using LorlaVo.API;
 using LorlaVo.Data;
@@ -15,7 +15,7 @@ using UnityEngine.UI;
 namespace LorlaVo.Poker.UI
 {
     /// <summary>
-    /// Player Info ('bio') popup shown when a seat is tapped (POW-173).
+    /// Player Info ('bio') popup shown when a seat is tapped.
     /// Slides in from the LEFT edge as a panel. Contains:
     ///   - Common header: avatar + name
     ///   - Tab strip:  PROFILE | FRIENDS | PHRASES | EMOTES   and   X close
@@ -58,8 +58,8 @@ namespace LorlaVo.Poker.UI
         /// <summary>Tabs available in the popup.</summary>
         private enum Tab { Profile, Friends, Phrases, Emotes }
 
-        // --- Tab font colour (POW-171) -----------------------------------------
-        [Header("Tab font colour (POW-171)")]
+        // --- Tab font colour -----------------------------------------------------
+        [Header("Tab font colour")]
         [Tooltip("TMP labels for each tab button (for the font-colour swap). Optional.")]
         [SerializeField] private TextMeshProUGUI profileTabLabel;
         [SerializeField] private TextMeshProUGUI friendsTabLabel;
@@ -72,8 +72,8 @@ namespace LorlaVo.Poker.UI
         [Tooltip("Optional. Font material applied to unselected tab labels.")]
         [SerializeField] private Material unselectedTabFontMaterial;
 
-        // --- Your Friends tab (POW-240 Phase 4 — invite to the current table) ---
-        [Header("Your Friends tab (Phase 4 — invite to your poker table)")]
+        // --- Your Friends tab (invite to the current table) ---
+        [Header("Your Friends tab (invite to your poker table)")]
         [SerializeField] private GameObject friendsRoot;
         [Tooltip("ScrollRect Content the friend rows are instantiated under.")]
         [SerializeField] private Transform friendsListContent;
@@ -117,7 +117,7 @@ namespace LorlaVo.Poker.UI
         [SerializeField] private TextMeshProUGUI botBioValue;
 
         private StatsAPIClient statsClient;
-        // POW-240 Phase 4: friends client (created from APIConfig in Awake) powering the
+        // Friends client (created from APIConfig in Awake) powering the
         // "Your Friends" tab.
         private FriendsAPIClient friendsClient;
         private BotProfileSO botProfile;
@@ -161,7 +161,7 @@ namespace LorlaVo.Poker.UI
             if (emotesTabButton != null)
                 emotesTabButton.onClick.AddListener(() => ShowTab(Tab.Emotes));
 
-            // POW-240 Phase 4: friends client for the "Your Friends" tab.
+            // Friends client for the "Your Friends" tab.
             var cfg = Resources.Load<APIConfig>("APIConfig");
             if (cfg != null)
                 friendsClient = new FriendsAPIClient(cfg);
@@ -194,7 +194,7 @@ namespace LorlaVo.Poker.UI
             botProfile = profile;
             sngMode = sngStats;
 
-            // Phase 4 scopes the Friends tab to cash poker: there is no table to
+            // The Friends tab is scoped to cash poker: there is no table to
             // invite to from an SNG table, so the tab button is hidden there.
             if (friendsTabButton != null)
                 friendsTabButton.gameObject.SetActive(!sngMode);
@@ -215,7 +215,7 @@ namespace LorlaVo.Poker.UI
             // human stats that land after a bot seat was opened.
             isBotOpen = seat.isBot;
 
-            // POW-315 — seat-popup opened; cash vs sng follows sngMode.
+            // Seat-popup opened; cash vs sng follows sngMode.
             AmplitudeManager.Instance?.TrackSeatPopupOpened(
                 sngMode ? "sng" : "poker",
                 seat.isBot ? "bot" : "human");
@@ -261,7 +261,7 @@ namespace LorlaVo.Poker.UI
             // Clearing the id makes any stats response still in flight fail the playerId check in
             // OnPlayerStats and OnPlayerSngStats.
             currentPlayerId = null;
-            ClearFriendRows(); // POW-240 Phase 4: don't carry friend rows into the next seat tap
+            ClearFriendRows(); // don't carry friend rows into the next seat tap
 
             if (slideRoutine != null)
                 StopCoroutine(slideRoutine);
@@ -529,7 +529,7 @@ namespace LorlaVo.Poker.UI
         private void OnAddFriendClicked()
         {
             // Visual-only: marks the request as sent locally.
-            // Amplitude (POW-322) — target id was cached when this popup opened.
+            // Amplitude — target id was cached when this popup opened.
             AmplitudeManager.Instance?.TrackAddFriendClicked(currentPlayerId);
             SetText(friendStatusValue, "Request Sent");
             // The button is disabled so repeated taps do not fire the tracking event again.
@@ -581,7 +581,7 @@ namespace LorlaVo.Poker.UI
             if (profileRoot != null)
                 profileRoot.SetActive(tab == Tab.Profile);
 
-            // POW-240 Phase 4: the friends list has its own root.
+            // The friends list has its own root.
             if (friendsRoot != null)
                 friendsRoot.SetActive(tab == Tab.Friends);
 
@@ -629,7 +629,7 @@ namespace LorlaVo.Poker.UI
             }
         }
 
-        // --- POW-240 Phase 4: the "Your Friends" tab (invite to the current table) ---
+        // --- The "Your Friends" tab (invite to the current table) ---
 
         /// <summary>Server table id of the table this popup was opened from, or null
         /// in SNG context (the feature is cash-only).</summary>
@@ -696,8 +696,8 @@ namespace LorlaVo.Poker.UI
         }
 
         /// <summary>
-        /// Per-row "Invite to Table" scoped to the table this popup was opened from
-        /// (POW-240 Phase 4). A failed send resets the row's CTA.
+        /// Per-row "Invite to Table" scoped to the table this popup was opened from.
+        /// A failed send resets the row's CTA.
         /// </summary>
         private void OnInviteFriend(FriendEntry friend, FriendRowTableView row)
         {
@@ -711,7 +711,7 @@ namespace LorlaVo.Poker.UI
             {
                 if (ok)
                 {
-                    // Amplitude (POW-319) — success path only; a failed send resets
+                    // Amplitude — success path only; a failed send resets
                     // the CTA and is not a sent invite.
                     AmplitudeManager.Instance?.TrackFriendInviteSent(friend.id);
                     return;

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace LorlaVo.Poker.UI
 {
     /// <summary>
-    /// Owns the Player Info popup lifecycle (POW-173).
+    /// Owns the Player Info popup lifecycle.
     /// Subscribes to <see cref="EventBus.OnSeatTapped"/>; when an occupied seat is
     /// tapped, instantiates the popup on demand (once) and forwards the seat state.
     /// The popup prefab is populated/animated by <see cref="PlayerInfoPopupController"/>.
