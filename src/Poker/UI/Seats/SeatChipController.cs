@@ -339,7 +339,7 @@ public class SeatChipController : MonoBehaviour
             return;
             
         // Get the RectTransform of the bet position or chip stack
-        var targetTransform = (betChipPosition != null ? (Transform)betChipPosition : betChipStackDisplay.transform);
+        var targetTransform = (betChipPosition != null ? betChipPosition : betChipStackDisplay.transform);
         var rectTransform = targetTransform.GetComponent<RectTransform>();
         
         if (rectTransform == null)
