@@ -8,7 +8,7 @@ namespace LorlaVo.UI.Social
 {
     /// <summary>
     /// One row in the friends panel — either an incoming friend-request row (Accept/Reject),
-    /// an established-friend row, or (POW-156) an outgoing pending row (request sent, awaiting
+    /// an established-friend row, or an outgoing pending row (request sent, awaiting
     /// accept — status "Request sent", no controls). The prefab holds all of the superset
     /// under a canvas group; the panel controller calls Bind* to shape it. Data-driven: the
     /// friend's presence drives the status line, and JOIN GAME shows only for a joinable table.
@@ -21,8 +21,8 @@ namespace LorlaVo.UI.Social
         public enum RowType
         {
             IncomingRequest,
-            OutgoingRequest,  // POW-156 request sent — pending your side
-            Friend            // accepted — includes the Figma "blocked" display until POW-232
+            OutgoingRequest,  // request sent — pending your side
+            Friend            // accepted — includes the Figma "blocked" display
         }
 
         [Header("Common")]
@@ -30,7 +30,7 @@ namespace LorlaVo.UI.Social
         [SerializeField] private AvatarDisplayNode avatar;
         [SerializeField] private TextMeshProUGUI nameLabel;
 
-        [Tooltip("Activity / status label (\"OFFLINE\" in Phase 1; \"PLAYING POKER\"/\"LOBBY\" once presence ships).")]
+        [Tooltip("Activity / status label (\"OFFLINE\", or \"PLAYING POKER\"/\"LOBBY\" from presence).")]
         [SerializeField] private TextMeshProUGUI statusLabel;
 
         [Tooltip("Status icon. Shows onlineIcon when the friend is online (lobby or in a game), offlineIcon otherwise. Hidden on request rows.")]
@@ -44,7 +44,7 @@ namespace LorlaVo.UI.Social
         [SerializeField] private Button acceptButton;
         [SerializeField] private Button rejectButton;
 
-        [Header("Outgoing request (POW-156)")]
+        [Header("Outgoing request")]
         [Tooltip("Status text shown on an outgoing pending request row (a request you sent, awaiting accept).")]
         [SerializeField] private string outgoingPendingText = "REQUEST SENT";
 
@@ -52,7 +52,7 @@ namespace LorlaVo.UI.Social
         [Tooltip("Container shown only for established-friend rows (holds the JoinGame stub).")]
         [SerializeField] private GameObject friendControls;
 
-        [Tooltip("JOIN GAME button — presence-gated; Phase 3. Hidden until then.")]
+        [Tooltip("JOIN GAME button — presence-gated.")]
         [SerializeField] private Button joinGameButton;
 
         [Header("Row tap")]
@@ -102,7 +102,7 @@ namespace LorlaVo.UI.Social
         }
 
         /// <summary>
-        /// Bind an outgoing pending row (POW-156) — a request YOU sent, not yet accepted.
+        /// Bind an outgoing pending row — a request YOU sent, not yet accepted.
         /// Status shows "REQUEST SENT"; no avatar action beyond display; no accept/reject
         /// (those are server-gated to recipients anyway).
         /// </summary>
@@ -136,7 +136,7 @@ namespace LorlaVo.UI.Social
 
         /// <summary>
         /// Bind an established-friend row. JOIN GAME shows only for a friend reported as playing a
-        /// joinable poker table (POW-145 presence); otherwise it's hidden (default/lobby rows).
+        /// joinable poker table (from presence); otherwise it's hidden (default/lobby rows).
         /// </summary>
         public void BindFriend(FriendEntry entry, Action<FriendEntry> openProfileCallback, Action<FriendEntry> joinGameCallback = null)
         {
@@ -169,7 +169,7 @@ namespace LorlaVo.UI.Social
             }
         }
 
-        /// <summary>A friend is joinable when their presence says in-game poker with a concrete table (POW-145).</summary>
+        /// <summary>A friend is joinable when their presence says in-game poker with a concrete table.</summary>
         private static bool CanJoin(FriendEntry entry)
         {
             // All three fields must match exactly; a poker player without a table id, or any other
@@ -234,7 +234,7 @@ namespace LorlaVo.UI.Social
         }
 
         /// <summary>
-        /// Activity text from the backend's presence (POW-145): "online-in-lobby" → "ONLINE";
+        /// Activity text from the backend's presence: "online-in-lobby" → "ONLINE";
         /// "online-in-game" → "PLAYING POKER"/"PLAYING SNG"/… From game over the backend returns
         /// the row to default presence, so nothing game-flavored can ever go stale here.
         /// Any other status ("online" while playing an unadvertising game, "blocked") shows OFFLINE.

@@ -28,7 +28,7 @@ namespace LorlaVo.UI.Social
         [SerializeField] private Button statsTabButton;
         [SerializeField] private Button removeTabButton;
 
-        [Header("Tab visuals (POW-171 — selected/unselected sprite + font colour)")]
+        [Header("Tab visuals (selected/unselected sprite + font colour)")]
         [Tooltip("Tab background sprite when selected. Optional — leave empty to only swap font colour.")]
         [SerializeField] private Sprite selectedTabSprite;
         [Tooltip("Tab background sprite when NOT selected.")]
@@ -54,7 +54,7 @@ namespace LorlaVo.UI.Social
         [SerializeField] private TextMeshProUGUI lifetimeWinningsLabel;
         [SerializeField] private TextMeshProUGUI lifetimeHandsLabel;
         [SerializeField] private TextMeshProUGUI itemsCollectedLabel;
-        [Tooltip("Presence-gated buttons — Phase 3. Hidden in Phase 2.")]
+        [Tooltip("Presence-gated buttons.")]
         [SerializeField] private GameObject playOnTableButton;
         [SerializeField] private GameObject joinGameButton;
 

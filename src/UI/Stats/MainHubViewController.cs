@@ -64,10 +64,10 @@ namespace LorlaVo.UI.Stats
         [SerializeField] private Material socialTabSelectedFontMaterial;
         [SerializeField] private TMP_FontAsset socialTabUnselectedFont;
 
-        [Header("SEARCH tab font colour (POW-159 — its own pair; black when unselected)")]
+        [Header("SEARCH tab font colour (its own pair; black when unselected)")]
         [Tooltip("SEARCH tab label colour when selected.")]
         [SerializeField] private Color searchTabSelectedColor = new Color32(255, 253, 238, 255);
-        [Tooltip("SEARCH tab label colour when NOT selected (black per POW-159).")]
+        [Tooltip("SEARCH tab label colour when NOT selected (black).")]
         [SerializeField] private Color searchTabUnselectedColor = Color.black;
 
         [Header("Collapse / expand (View toggle)")]
@@ -248,7 +248,7 @@ namespace LorlaVo.UI.Stats
             ApplySocialTabVisual(statsButton, statsLabel, currentSocialTab == SocialTab.Stats);
             ApplySocialTabVisual(friendsButton, friendsLabel, currentSocialTab == SocialTab.Friends);
 
-            // SEARCH tab uses its own font-colour pair (POW-159: black when unselected).
+            // SEARCH tab uses its own font-colour pair (black when unselected).
             ApplySocialTabVisual(searchButton, searchLabel, currentSocialTab == SocialTab.Search,
                 searchTabSelectedColor, searchTabUnselectedColor);
         }

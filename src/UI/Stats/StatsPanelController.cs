@@ -10,7 +10,7 @@ using UnityEngine.UI;
 namespace LorlaVo.UI.Stats
 {
     /// <summary>
-    /// Controller for the personal stats panel (POW-239): a tab bar switching between Poker /
+    /// Controller for the personal stats panel: a tab bar switching between Poker /
     /// Blackjack / Roulette / Overall, with a 2×3 grid of stat boxes for the selected tab.
     ///
     /// Driven by GET /stats (PersonalStatsService.getMyStats): one payload carries all four
@@ -151,7 +151,7 @@ namespace LorlaVo.UI.Stats
 
             if (cachedStats != null)
             {
-                // Cache → draw, per the POW-150 pattern. Fresh-ish for this open; Refresh()
+                // Cache → draw. Fresh-ish for this open; Refresh()
                 // (or a fresh panel instance) refetches.
                 RenderCurrentTab();
             }

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 namespace LorlaVo.UI.Stats
 {
     /// <summary>
-    /// One stat box of the personal stats grid (POW-239): a placeholder icon, a name label,
+    /// One stat box of the personal stats grid: a placeholder icon, a name label,
     /// and a value label. Bound from a StatsPanelController tab payload; draw-only.
     ///
     /// The backend owns the display strings: StatSlot.displayValue (e.g. "52.5%" or "2,847")
@@ -99,7 +99,7 @@ namespace LorlaVo.UI.Stats
             {
                 return;
             }
-            // Boxes reused as the "Who you've rejected" panel (POW-124) get their name labels
+            // Boxes reused as the "Who you've rejected" panel get their name labels
             // hidden by FriendRequestsPanelController; a later Bind on the same pooled box must
             // put the label back.
             if (!label.gameObject.activeSelf)
