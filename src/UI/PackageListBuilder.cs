@@ -34,9 +34,9 @@ namespace LorlaVo.UI
                 case decimal m:
                     return (float)m;
                 case long l:
-                    return (long)l;
+                    return l;
                 case int i:
-                    return (int)i;
+                    return i;
             }
 
             // Anything else, including numeric strings, is parsed with the invariant culture so
@@ -57,7 +57,7 @@ namespace LorlaVo.UI
                 case long l:
                     return l;
                 case int i:
-                    return (int)i;
+                    return i;
                 case double d:
                     // Fractional amounts truncate toward zero, e.g. 2500.9 becomes 2500;
                     // out-of-range doubles or floats give an unspecified long rather than an

@@ -1148,7 +1148,7 @@ namespace LorlaVo.UI
 
                 // The new balance is written after previousBalance is read. Reversing the order
                 // would make chipsAwarded zero.
-                PlayerDataManager.Instance.UpdateBalance((long)newBalance);
+                PlayerDataManager.Instance.UpdateBalance(newBalance);
 
 
 
