@@ -482,8 +482,7 @@ namespace LorlaVo.UI
             // Does nothing if DeferSetup was never called.
             if (deferredItemData != null)
             {
-                AvatarItemData data = deferredItemData;
-                Setup(data);
+                Setup(deferredItemData);
             }
         }
         
