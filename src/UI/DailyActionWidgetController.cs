@@ -108,13 +108,9 @@ namespace LorlaVo.UI
         private void OnDisable()
         {
             // Unsubscribe from events, unless the widget hid itself and still needs to hear about tasks
-            if (currentState != WidgetState.Hidden && DailyActionManager.Instance != null)
+            if (currentState != WidgetState.Hidden)
             {
-                DailyActionManager.Instance.OnDailyTasksUpdated -= HandleTasksUpdated;
-                DailyActionManager.Instance.OnTaskProgressUpdated -= HandleProgressUpdated;
-                DailyActionManager.Instance.OnLevelCompleted -= HandleLevelCompleted;
-                DailyActionManager.Instance.OnRewardCollected -= HandleRewardCollected;
-                DailyActionManager.Instance.OnTaskCompleted -= HandleTaskCompleted;
+                UnsubscribeFromManager();
             }
 
             // Remove listeners
