@@ -236,7 +236,7 @@ namespace LorlaVo.Roulette.UI
             // Check cache first
             if (spriteCache.TryGetValue(cacheKey, out Sprite cachedSprite))
             {
-                ApplyChipSprite(chipButton, cachedSprite, cacheKey, value);
+                ApplyChipSprite(chipButton, cachedSprite, ChipSpriteKeys.GetFlatKey(value), value);
                 return;
             }
 
@@ -268,7 +268,7 @@ namespace LorlaVo.Roulette.UI
                         spriteCache[localCacheKey] = op.Result;
                         spriteCacheHandles[localCacheKey] = op;
                     }
-                    ApplyChipSprite(localChipButton, op.Result, localCacheKey, localValue);
+                    ApplyChipSprite(localChipButton, op.Result, addressableKey, localValue);
                 }
                 else
                 {
@@ -298,7 +298,7 @@ namespace LorlaVo.Roulette.UI
             chipButton.image.preserveAspect = true;
 
             // Determine if this is a plaque (rectangular chip)
-            chipButton.isPlaque = GetFlatChipAddressableKey(value)?.Contains("plaque") == true;
+            chipButton.isPlaque = addressableKey.Contains("plaque");
             if (chipButton.isPlaque && chipButton.selectionEllipse != null && chipButton.selectionEllipse.activeSelf)
             {
                 chipButton.selectionEllipse.SetActive(false);
