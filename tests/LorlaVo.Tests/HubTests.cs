@@ -222,11 +222,15 @@ namespace LorlaVo.Tests
             Assert.True(RunUntil(() => TaskCards().Count == 4), "daily tasks not shown");
             string levelPush = null;
             WebSocketManager.Instance.data_received.AddListener(m => { if (m.Contains("daily_task_level_completed")) levelPush = m; });
+            var levels = new List<int>();
+            daily.OnLevelCompleted += (task, level) => { if (task == "spin_roulette") levels.Add(level); };
 
             daily.TrackGameEvent("roulette_spin", 5);   // as five roulette spins report it
             Assert.True(RunUntil(() => levelPush != null), "no daily_task_level_completed");
             Assert.True(daily.TaskProgress["spin_roulette"].reward_pending);
             Assert.True(RunUntil(() => Field<bool>(TaskProgressPopupManager.Instance, "isShowingPopup")), "no progress popup");
+            RunUntil(() => levels.Count > 1, 2f);
+            Assert.Equal(new[] { 1 }, levels);            // one level popup, not one per report
 
             long before = ServerBalance();
             TextMeshProUGUI Count() => Field<TextMeshProUGUI>(TaskCards().Single(c => Field<string>(c, "taskId") == "spin_roulette"), "taskDescription");
@@ -240,21 +244,6 @@ namespace LorlaVo.Tests
             Open("DailyAction");   // the cached cards, then the server's
             Assert.True(RunUntil(() => !Field<bool>(daily, "isLoading") && TaskCards().Count == 4), "daily tasks not fetched");
             Assert.EndsWith("(5/15)", Count().text);
-        }
-
-        [Fact]
-        public void ALevelReachedInPlayIsAnnouncedOnce()
-        {
-            SignInToHub();
-            Open("DailyAction");
-            var daily = DailyActionManager.Instance;
-            Assert.True(RunUntil(() => TaskCards().Count == 4), "daily tasks not shown");
-            var levels = new List<int>();
-            daily.OnLevelCompleted += (task, level) => { if (task == "spin_roulette") levels.Add(level); };
-
-            daily.TrackGameEvent("roulette_spin", 5);   // counted here, then answered and pushed by the server
-            RunUntil(() => levels.Count > 1, 2f);
-            Assert.Equal(new[] { 1 }, levels);            // one level popup, not one per report
         }
 
         /// <summary>Earns action points as daily-task rewards, from another device: 350 points.</summary>
