@@ -55,7 +55,7 @@ namespace LorlaVo.UI
         private PackRewardsData currentRewards;
         private int cardsProcessedCount = 0;
 
-        private HashSet<string> tradedItemIds = new();
+        private HashSet<AvatarItemData> tradedItems = new();
         private List<ItemCardController> instantiatedCards = new();
         private bool disableTrading = false;
         private bool pendingAvatarSync = false;
@@ -141,9 +141,9 @@ namespace LorlaVo.UI
             currentPackType = packType;
             disableTrading = disableTrade;
             cardsProcessedCount = 0;
-            // Per-reveal state is reset so that a reused instance does not carry over traded ids
+            // Per-reveal state is reset so that a reused instance does not carry over traded cards
             // or counts.
-            tradedItemIds.Clear();
+            tradedItems.Clear();
             pendingAvatarSync = false;
 
             // Both fields are reset before the new request starts, so a response left over from an
@@ -1195,10 +1195,10 @@ namespace LorlaVo.UI
                     // amount the card's event supplies.
                     long gemsAmount = card.ItemData.tradeValue;
 
-                    // The id is recorded before anything else so a later AddItemToInventory for
-                    // the same id does nothing.
+                    // The card is recorded before anything else so a later AddItemToInventory for
+                    // the same card does nothing.
                     if (!string.IsNullOrEmpty(card.ItemData.id))
-                        tradedItemIds.Add(card.ItemData.id);
+                        tradedItems.Add(card.ItemData);
 
                     AddGemsToPlayer(gemsAmount);
 
@@ -1250,7 +1250,7 @@ namespace LorlaVo.UI
             }
 
             if (!string.IsNullOrEmpty(card.ItemData.id))
-                tradedItemIds.Add(card.ItemData.id);
+                tradedItems.Add(card.ItemData);
 
             AddGemsToPlayer(gemsAmount);
 
@@ -1303,9 +1303,9 @@ namespace LorlaVo.UI
                 return;
             }
 
-            // An id traded earlier in this reveal is not added as well. Items are matched by id,
-            // so a duplicate item with the same id is also skipped once that id has been traded.
-            if (tradedItemIds.Contains(itemData.id))
+            // A card traded earlier in this reveal is not added as well. Cards are matched by
+            // their own item, so a second copy of a traded item is still added.
+            if (tradedItems.Contains(itemData))
             {
                 return;
             }

@@ -208,6 +208,23 @@ namespace LorlaVo.Tests
             Assert.All(kept, id => Assert.True(PlayerDataManager.Instance.GetOwnedAvatarParts().ContainsKey(id), id));
         }
 
+        [Fact]
+        public void OfTwoCopiesOfAnItemInAPackOneIsTradedAndTheOtherKept()
+        {
+            SignInAndOpen("PlayerPersonalisationScene");
+            var reveal = UnityEngine.Object.Instantiate(Field<GameObject>(Find<PlayerPersonalisationSceneController>(), "packRevealPopupPrefab")).GetComponent<PackRevealPopupController>();
+            reveal.gameObject.SetActive(true);
+            LorlaVo.Data.AvatarItemData RedShirt() => new() { id = "S1clothinglayer1_2", displayName = "Red Shirt", category = "clothinglayer1", rarity = "commonred", tradeValue = 20 };
+            reveal.RevealRewards("holdall", new LorlaVo.Data.PackRewardsData { items = new() { RedShirt(), RedShirt() }, currency = new() });
+
+            List<ItemCardController> cards = null;
+            Assert.True(RunUntil(() => (cards = RevealedCards(reveal)).Count(c => Field<Button>(c, "tradeButton").gameObject.activeSelf) == 2, 30f));
+            Click(Field<Button>(cards[0], "tradeButton"));
+            Click(Field<Button>(cards[1], "addButton"));
+
+            Assert.Equal(1, PlayerDataManager.Instance.GetOwnedAvatarParts().GetValueOrDefault("S1clothinglayer1_2"));
+        }
+
         /// <summary>The low-balance prompt as a play scene raises it when the player's stack is empty.</summary>
         private static LowBalancePopupController ShowRebuyPrompt()
         {
