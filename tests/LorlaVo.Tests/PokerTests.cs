@@ -377,6 +377,26 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void ATableStateThatPutsTheTurnOnThePlayerWithoutATurnMessageOffersTheOptionsItselfWithTheBetCountedIn()
+        {
+            var client = new PokerWebSocketClient(null);
+            var manager = new GameObject("manager").AddComponent<ClientGameStateManager>();
+            manager.Initialize(client, "me");
+            var seats = Enumerable.Range(0, 3).Select(i => new PlayerSeatState { seatIndex = i, playerId = "p" + i, chips = 1000 }).ToList();
+            seats[1].chips = 100;
+            seats[1].currentBet = 10;
+            var config = new PokerTableConfig { smallBlind = 5, bigBlind = 10 };
+            client.OnTableJoined.Invoke(new TableJoinedMessage { tableId = "t", seatIndex = 1, tableState = new PokerTableState { tableId = "t", gamePhase = "flop", actionOnSeat = 0, seats = seats, config = config } });
+            YourTurnMessage? turn = null;
+            client.OnYourTurn.AddListener(m => turn = m);
+
+            client.OnTableState.Invoke(new TableStateMessage { tableId = "t", gamePhase = "flop", actionOnSeat = 1, currentBet = 40, lastRaiseAmount = 20, seats = seats, config = config });
+
+            Assert.NotNull(turn);
+            Assert.Equal((30L, 60L, 110L), (turn!.Value.callAmount, turn.Value.minBet, turn.Value.maxBet));   // the 10 already in counts toward the total
+        }
+
+        [Fact]
         public void ALateTableStateKeepsTheBoardOfItsHandButTheNextHandStartsWithoutIt()
         {
             var client = new PokerWebSocketClient(null);

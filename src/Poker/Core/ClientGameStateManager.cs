@@ -570,8 +570,7 @@ namespace LorlaVo.Poker.Core
 
         /// <summary>
         /// Builds betting options purely from a table state. Unlike the timer path there is no
-        /// server time limit or preflop big-blind adjustment, and the maximum is only my remaining
-        /// chips.
+        /// server time limit or preflop big-blind adjustment.
         /// </summary>
         private void SynthesizeTurnFromTableState(PokerTableState tableState, PlayerSeatState mySeat)
         {
@@ -596,7 +595,7 @@ namespace LorlaVo.Poker.Core
             if (playerChips > toCall) validActions.Add(currentBet == 0 ? "bet" : "raise");
             if (playerChips > 0) validActions.Add("all_in");
 
-            long maxRaiseTotalBet = playerChips;
+            long maxRaiseTotalBet = playerChips + myCurrentBet;
 
             var synthesizedMsg = new YourTurnMessage
             {
