@@ -428,6 +428,23 @@ namespace LorlaVo.Tests
         }
 
         [Fact]
+        public void AChipCountArrivingDuringTheWinCountUpIsTheCountTheSeatEndsOn()
+        {
+            var seat = new GameObject("seat").AddComponent<LorlaVo.Poker.UI.Seats.SeatChipController>();
+            var label = new GameObject("chipCountLabel").AddComponent<TextMeshProUGUI>();
+            seat.GetType().GetField("chipCountLabel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(seat, label);
+            seat.SetChipCount(1000);
+            seat.SetChipCount(1500);   // a win, counted up over most of a second
+            EngineLoop.Step();
+
+            seat.SetChipCount(1490);   // the next hand's small blind
+            var shown = label.text;
+            RunUntil(() => false, 2);
+
+            Assert.Equal(shown, label.text);
+        }
+
+        [Fact]
         public void PotAwardsAreBatchedBySidePotAndPlayedInPotOrderBeforeTheHandBoundary()
         {
             var sequencer = new GameObject("sequencer").AddComponent<PokerAnimationSequencer>();

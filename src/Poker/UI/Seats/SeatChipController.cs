@@ -428,6 +428,8 @@ public class SeatChipController : MonoBehaviour
             }
             
             yield return null;
+            // A count set meanwhile (SetChipCount) becomes the target.
+            toValue = lastKnownChips;
         }
         
         // Ensure we end on exact target value
